@@ -1,0 +1,39 @@
+using MelsaRa.Shared.UpdateManager.Library.History;
+using MelsaRa.Shared.UpdateManager.Library.Packages;
+using MelsaRa.Shared.UpdateManager.Library.Results;
+using MelsaRa.Shared.UpdateManager.Library.Targets;
+using MelsaRa.Shared.UpdateManager.Library.WindowsUpdate;
+using System.Text.Json.Serialization;
+
+namespace MelsaRa.Shared.UpdateManager.Library.Export;
+
+// Source-generated JSON context for UpdateManager export/import.
+[JsonSourceGenerationOptions(
+    WriteIndented = true,
+    PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase,
+    DefaultIgnoreCondition = JsonIgnoreCondition.Never,
+    Converters = new[]
+    {
+        typeof(JsonStringEnumConverter<UpdateTargetKind>),
+        typeof(JsonStringEnumConverter<OsVersionSource>),
+        typeof(JsonStringEnumConverter<PackageState>),
+        typeof(JsonStringEnumConverter<PackageReleaseType>),
+        typeof(JsonStringEnumConverter<UpdateKind>),
+        typeof(JsonStringEnumConverter<RestartBehavior>),
+        typeof(JsonStringEnumConverter<RemovalHint>),
+        typeof(JsonStringEnumConverter<OperationType>),
+        typeof(JsonStringEnumConverter<ItemOutcome>),
+        typeof(JsonStringEnumConverter<WuSearchScope>),
+        typeof(JsonStringEnumConverter<WuUpdateType>),
+        typeof(JsonStringEnumConverter<WuHistoryOperation>),
+        typeof(JsonStringEnumConverter<WuResultCode>),
+        typeof(JsonStringEnumConverter<WuServer>),
+        typeof(JsonStringEnumConverter<PackageFileType>),
+        typeof(JsonStringEnumConverter<Applicability>),
+    })]
+[JsonSerializable(typeof(InstalledUpdatesExport))]
+[JsonSerializable(typeof(HistoryExport))]
+[JsonSerializable(typeof(WuUpdatesExport))]
+[JsonSerializable(typeof(WuHistoryExport))]
+[JsonSerializable(typeof(PackageFilesExport))]
+internal sealed partial class ExportJsonContext : JsonSerializerContext;

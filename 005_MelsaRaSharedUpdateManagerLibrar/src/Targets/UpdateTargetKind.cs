@@ -1,0 +1,28 @@
+namespace MelsaRa.Shared.UpdateManager.Library.Targets
+{
+  /// <summary>
+  /// What is serviced.
+  /// </summary>
+  public enum UpdateTargetKind
+  {
+    /// <summary>
+    /// Running system.
+    /// </summary>
+    Live,
+
+    /// <summary>
+    /// Offline Windows installation (e.g. <c>D:\Windows</c>).
+    /// </summary>
+    OfflineWindows,
+
+    /// <summary>
+    /// Directory of a mounted image.
+    /// </summary>
+    MountedImage,
+
+    /// <summary>
+    /// Image file as target (wim, vhd, vhdx, esd, other).
+    /// </summary>
+    ImageFile
+  }
+}

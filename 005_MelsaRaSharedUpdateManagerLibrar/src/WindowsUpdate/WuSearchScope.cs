@@ -1,0 +1,23 @@
+namespace MelsaRa.Shared.UpdateManager.Library.WindowsUpdate
+{
+  /// <summary>
+  /// Which part of the catalog a search covers.
+  /// </summary>
+  public enum WuSearchScope
+  {
+    /// <summary>
+    /// Neither hidden nor installed.
+    /// </summary>
+    Available,
+
+    /// <summary>
+    /// Hidden updates.
+    /// </summary>
+    Hidden,
+
+    /// <summary>
+    /// Installed updates.
+    /// </summary>
+    Installed
+  }
+}

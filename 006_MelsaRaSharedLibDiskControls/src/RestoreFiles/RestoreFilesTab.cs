@@ -1,0 +1,11 @@
+namespace MelsaRa.Shared.Lib.DiskControls.RestoreFiles;
+
+/// <summary>
+/// Tabs of the restore file picker.
+/// </summary>
+public enum RestoreFilesTab
+{
+    Drives,
+    TreeView,
+    AllFiles
+}

@@ -1,0 +1,21 @@
+using CCSWE.Collections.ObjectModel;
+using MelsaRa.DiskCommander.WinApp.Logic.FilesAndFolders;
+using System.Collections.Generic;
+
+namespace MelsaRa.DiskCommander.WinApp
+{
+	/// <summary>
+	/// Observable list of file-type rows, built on the library's synchronized collection.
+	/// </summary>
+	public class FileObjectTypeCollection : SynchronizedObservableCollection<FileObjectType>
+	{
+		public FileObjectTypeCollection()
+		{
+		}
+
+		public FileObjectTypeCollection(IEnumerable<FileObjectType> collection)
+			: base(collection)
+		{
+		}
+	}
+}

@@ -1,0 +1,134 @@
+using MelsaRa.DiskStat.WinApp.Logic.ModeBased;
+using MelsaRa.DiskStat.WinApp.Logic.ScrExport;
+using MelsaRa.DiskStat.WinApp.Main;
+using static MelsaRa.DiskStat.WinApp.Main.Content;
+using MelsaRa.DiskStat.WinApp.Support;
+using MelsaRa.DiskStat.WinApp.UI.Controls;
+using MelsaRa.Shared.Lib.UI.Support.Controls;
+using MelsaRa.Shared.Lib.UI.UserInterface.Popup.ProgressDialog;
+using System.Collections;
+using System.ComponentModel;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Threading;
+using WinApiProvider;
+using WinApiProvider.Functions.Enums;
+using Brushes = System.Windows.Media.Brushes;
+using Point = System.Windows.Point;
+using MelsaRa.DiskStat.WinApp.Logic;
+using MelsaRa.Shared.Lib.UI.Support.Input;
+using WinApiProvider.Functions.Structs;
+
+namespace MelsaRa.DiskStat.WinApp.UI.MainControls;
+
+public partial class LargestFoldersControl : BaseFilesControl
+{
+    #region Dependency Property: Compact
+    public static readonly DependencyProperty CompactProperty = DependencyProperty.Register("Compact", typeof(bool), typeof(LargestFoldersControl), new FrameworkPropertyMetadata(false, OnCompactChanged));
+    private static void OnCompactChanged(DependencyObject target, DependencyPropertyChangedEventArgs e)
+    {
+        (target as LargestFoldersControl)?.UpdateCompact();
+    }
+    public bool Compact
+    {
+        get => (bool)GetValue(CompactProperty);
+        set => SetValue(CompactProperty, value);
+    }
+    /// <summary>
+    /// Compact keeps the ten folders with the largest FolderSizeOnDiskWithoutSubfolders, or all of
+    /// them if there are fewer. That key matches the only size column compact leaves visible. The
+    /// cast requires a FileObjectCollection.
+    /// </summary>
+    protected override IEnumerable GetFileObjectCollection(IEnumerable fileObjectCollection)
+    {
+        if (!Compact)
+        {
+            return fileObjectCollection;
+        }
+
+        IEnumerable r = new FileObjectCollection(((FileObjectCollection)fileObjectCollection).OrderByDescending(p => p.FolderSizeOnDiskWithoutSubfolders).Take(10));
+        return r;
+    }
+    #endregion
+
+    public LargestFoldersControl()
+    {
+        InitializeComponent();
+
+        // This must come before the next line, which dereferences the grid.
+        SortKeepingDataGrid = DataGrid;
+        SortKeepingDataGrid.FilterItemCallback = FilterItem;
+        MarkAllCheckBox = DataGrid_MarkAllCheckBox;
+    }
+
+    private void DataGridRow_MouseRightButtonUp(object sender, MouseButtonEventArgs e)
+    {
+        MainWindow.Instance?.DiskStatContent.DataGridRow_MouseRightButtonUp(SortKeepingDataGrid, ContextMenuType.DataGridRow_FilteredFiles, sender, e);
+    }
+
+    protected void UpdateCompact()
+    {
+        // Compact can change before the constructor has assigned the grid. Only Name (stretched to
+        // fill) and Size without subfolders stay visible. Index 3 on hides Size on disk, Last
+        // modified and Path.
+        if (Compact && SortKeepingDataGrid != null)
+        {
+            SortKeepingDataGrid.Columns[0].Width = new DataGridLength(1, DataGridLengthUnitType.Star);
+
+            SortKeepingDataGrid.Columns[1].Visibility = Visibility.Collapsed; // folder icon
+            for (int i = 3; i < SortKeepingDataGrid.Columns.Count; i++)
+            {
+                SortKeepingDataGrid.Columns[i].Visibility = Visibility.Collapsed;
+            }
+        }
+    }
+
+    public override void UpdateDataContext()
+    {
+        // 2 and 5 are the positions of Size without subfolders and Path in the XAML columns, so
+        // keep them in step if columns move.
+        if (DataContext == null || DataContext is not FileObject)
+        {
+            SetItemSource(null, 2, ListSortDirection.Descending, 5, ListSortDirection.Ascending);
+            UpdateMarkAllCheckBox();
+            return;
+        }
+
+        SetItemSource(((FileObject)DataContext).LargestFolderStats, 2, ListSortDirection.Descending, 5, ListSortDirection.Ascending);
+        UpdateMarkAllCheckBox();
+    }
+
+    public override void UpdateMarkAllCheckBox()
+    {
+        UpdateDataGridMarkAllHeaders();
+    }
+
+    protected bool FilterItem(object e)
+    {
+        return e is FileObject fo && fo.CheckFilterCurrentFolderOnly;
+    }
+
+    protected override void OnFileObjectPropertyChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        base.OnFileObjectPropertyChanged(sender, e);
+
+        if (e.PropertyName == nameof(FileObject.LargestFolderStats))
+        {
+            if (!IsControlVisibleForUpdate())
+            {
+                return;
+            }
+
+            // Background priority defers the rebuild until the change notification has returned
+            // and pending input and rendering are done. A hidden control skips it.
+            Dispatcher.BeginInvoke(new Action(UpdateDataContext), DispatcherPriority.Background);
+        }
+    }
+
+    protected override bool ShouldClearVisualDataOnDataContextChange(FileObject newFileObject)
+    {
+        // This is true when the new folder has no largest-folder stats yet.
+        return (newFileObject.HasLargestFolderStats == false);
+    }
+}

@@ -1,0 +1,196 @@
+using EventViewerNET.Engine;
+
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Diagnostics.Eventing.Reader;
+using System.Linq;
+using System.Text;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Documents;
+
+namespace EventViewerNET {
+    public partial class EventViewControl : UserControl {
+        private int maxEventsInPage = 100;
+        private int currentPage = 0;
+        private EventLog EventLog;
+        private BackgroundWorker loadEventsWorker;
+
+        public EventViewControl() {
+            this.InitializeComponent();
+
+        }
+
+        public void LoadFile(string filename) {
+            this.EventLog = new EventLog(filename);
+            this.loadEventsWorker = new BackgroundWorker() { };
+            this.loadEventsWorker.DoWork += LoadEventsWorker_DoWork;
+            this.loadEventsWorker.RunWorkerCompleted += LoadEventsWorker_RunWorkerCompleted;
+            // DoWork runs on a pool thread. RunWorkerCompleted returns to the UI thread, where the
+            // progress bar is hidden and the grid re-enabled.
+            this.loadEventsWorker.RunWorkerAsync(filename);
+
+            this.loadProgress.Visibility = Visibility.Visible;
+            this.loadProgress.IsIndeterminate = true;
+            this.EventList.dg.IsEnabled = false;
+        }
+
+        private void LoadEventsWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e) {
+            this.loadProgress.IsIndeterminate = false;
+            this.loadProgress.Visibility = Visibility.Collapsed;
+            this.EventList.dg.IsEnabled = true;
+
+            this.ApplyFilter();
+        }
+
+        private void LoadEventsWorker_DoWork(object sender, DoWorkEventArgs e) {
+            try {
+                this.EventLog.LoadEvents();
+                // Controls may only be touched on the dispatcher thread. Errors inside this block
+                // are swallowed.
+                this.Dispatcher.Invoke(() => {
+                    try {
+                        // First page only: up to maxEventsInPage entries, fewer if the log is
+                        // shorter.
+                        this.EventList.eventLogEntries = new System.Collections.ObjectModel.ObservableCollection<EventLogEntry>(this.EventLog.CompleteEvents.GetRange(0, Math.Min(this.maxEventsInPage, this.EventLog.CompleteEvents.Count)));
+                        this.EventList.dg.ItemsSource = this.EventList.eventLogEntries;
+                        this.SourceCombo.ItemsSource = this.EventLog.Providers;
+                    } catch {
+
+                    }
+                });
+            } catch (Exception ex) {
+                MessageBox.Show(ex.ToString());
+            }
+        }
+
+
+        private void ApplyFilter() {
+            IEnumerable<EventLogEntry> filteredCollection = this.EventLog.CompleteEvents;
+            if (this.StartDate.SelectedDate.HasValue) {
+                // The lambdas read the pickers when the sequence is enumerated, not when it is
+                // built.
+                filteredCollection = filteredCollection.Where(q => q.DateAndTime.Ticks >= this.StartDate.SelectedDate.Value.Ticks);
+            }
+            if (this.EndDate.SelectedDate.HasValue) {
+                // Adding a day makes the end date inclusive. An end of 3 May keeps entries up to 4
+                // May 00:00.
+                filteredCollection = filteredCollection.Where(q => q.DateAndTime.Ticks <= this.EndDate.SelectedDate.Value.AddDays(1).Ticks);
+            }
+            // Selection index 0 applies no source filter. Only later items narrow by source.
+            if (this.SourceCombo.SelectedIndex > 0) {
+                filteredCollection = filteredCollection.Where(q => q.Source.Equals(this.SourceCombo.SelectedItem));
+            }
+
+            // Page 2 with 100 per page starts at entry 200. Paging past the end steps currentPage
+            // back by one.
+            var startIndex = this.currentPage * this.maxEventsInPage;
+            if ((startIndex >= filteredCollection.Count())) {
+                this.currentPage--;
+            }
+            if (this.currentPage < 0) {
+                this.currentPage = 0;
+            }
+
+
+            var filteredCollectionList = new List<EventLogEntry>(filteredCollection);
+            var countForThisPage = filteredCollectionList.Count() - startIndex;
+            // Nothing from startIndex on: the grid and counter keep showing what they showed
+            // before.
+            if (countForThisPage <= 0) {
+                return;
+            }
+            var actualCountForThisPage = Math.Min(countForThisPage, this.maxEventsInPage);
+            filteredCollection = filteredCollectionList.GetRange(startIndex, actualCountForThisPage);
+            // The counter is 1-based. Page 1 of 250 entries reads "101 - 200 (250)".
+            this.Entries.Text = $"{(startIndex) + 1} - {(startIndex + actualCountForThisPage)} ({filteredCollectionList.Count()})";
+            this.EventList.dg.ItemsSource = filteredCollection;
+        }
+
+        private void SourceCombo_SelectionChanged(object sender, SelectionChangedEventArgs e) {
+            this.currentPage = 0;
+            this.ApplyFilter();
+        }
+
+        private void Date_SelectedDateChanged(object sender, SelectionChangedEventArgs e) {
+            this.currentPage = 0;
+            this.ApplyFilter();
+        }
+
+        private void EventList_OnSelect(object sender, EventArgs e) {
+            var args = e as RoutedEventArgs;
+            if (e == null) {
+                return;
+            }
+            var dataGrid = args.OriginalSource as DataGrid;
+            if (dataGrid == null) {
+                return;
+            }
+            var logEntry = dataGrid.CurrentItem as EventLogEntry;
+            if (logEntry == null) {
+                return;
+            }
+            this.EventDescription.Text = logEntry.Content;
+            this.EventDescriptionDetail.Text = string.Join(Environment.NewLine, logEntry.Record.Properties.Select(i => {
+                if (i.Value is byte[]) {
+                    // Byte arrays are decoded with Encoding.Default, which is UTF-8 on .NET.
+                    return Encoding.Default.GetString(i.Value as byte[]);
+                } else {
+                    return i.Value.ToString();
+                }
+            }).ToArray());
+            // When the formatted message is blank, the raw property values stand in as the
+            // description.
+            if (string.IsNullOrWhiteSpace(this.EventDescription.Text.Trim())) {
+                this.EventDescription.Text = this.EventDescriptionDetail.Text;
+            }
+        }
+
+        private void NextPage_Click(object sender, RoutedEventArgs e) {
+            // No upper bound here. ApplyFilter steps back when the page runs past the end.
+            this.currentPage++;
+            this.ApplyFilter();
+        }
+
+        private void PrevPage_Click(object sender, RoutedEventArgs e) {
+            if (this.currentPage == 0) {
+                return;
+            }
+            this.currentPage--;
+            this.ApplyFilter();
+        }
+
+        private void StartDateDropDownOpened(object sender, EventArgs e) {
+            // The DatePicker is zero wide and the combo only shows its value. Opening the combo
+            // toggles the picker's calendar and keeps the combo's own list closed.
+            this.StartDate.IsDropDownOpen = !this.StartDate.IsDropDownOpen;
+            (sender as ComboBox).IsDropDownOpen = false;
+        }
+
+        private void EndDateDropDownOpened(object sender, EventArgs e) {
+            this.EndDate.IsDropDownOpen = !this.EndDate.IsDropDownOpen;
+            (sender as ComboBox).IsDropDownOpen = false;
+        }
+
+        private void StartDate_SelectedDateChanged(object sender, SelectionChangedEventArgs e) {
+            if (this.StartDate.SelectedDate.HasValue) {
+                // Every picked date is appended in the current culture's short date format, then
+                // selected by that same text.
+                this.StartDateCombo.Items.Add(this.StartDate.SelectedDate.Value.ToString("d"));
+                this.StartDateCombo.SelectedItem = this.StartDate.SelectedDate.Value.ToString("d");
+                this.currentPage = 0;
+                this.ApplyFilter();
+            }
+        }
+
+        private void EndDate_SelectedDateChanged(object sender, SelectionChangedEventArgs e) {
+            if (this.EndDate.SelectedDate.HasValue) {
+                this.EndDateCombo.Items.Add(this.EndDate.SelectedDate.Value.ToString("d"));
+                this.EndDateCombo.SelectedItem = this.EndDate.SelectedDate.Value.ToString("d");
+                this.currentPage = 0;
+                this.ApplyFilter();
+            }
+        }
+    }
+}

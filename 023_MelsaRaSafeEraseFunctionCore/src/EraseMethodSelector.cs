@@ -1,0 +1,21 @@
+namespace MelsaRa.SafeErase.Function.Core
+{
+	/// <summary>Resolves the effective erase method from target media and configuration.</summary>
+	public static class EraseMethodSelector
+	{
+		/// <summary>
+		/// Policy: when every target is flash media and solid erase is enabled, the
+		/// <c>Solid</c> method replaces the configured method.
+		/// </summary>
+		public static EraseMethod ResolveMethod(EraseMethod configuredMethod, bool allTargetsAreSSD, bool solidEraseEnabled)
+		{
+			// Both conditions must hold; otherwise the configured method is kept unchanged.
+			if (allTargetsAreSSD && solidEraseEnabled)
+			{
+				return EraseMethod.Solid;
+			}
+
+			return configuredMethod;
+		}
+	}
+}
