@@ -5,12 +5,12 @@ namespace MelsaRa.SafeErase.Function.Core
 	{
 		/// <summary>
 		/// Policy: when every target is flash media and solid erase is enabled, the
-		/// <c>Solid</c> method replaces the configured method.
+		/// <c>Solid</c> method replaces the configured method. A run that erases nothing stays so.
 		/// </summary>
 		public static EraseMethod ResolveMethod(EraseMethod configuredMethod, bool allTargetsAreSSD, bool solidEraseEnabled)
 		{
 			// Both conditions must hold; otherwise the configured method is kept unchanged.
-			if (allTargetsAreSSD && solidEraseEnabled)
+			if (configuredMethod != EraseMethod.NoErasure && allTargetsAreSSD && solidEraseEnabled)
 			{
 				return EraseMethod.Solid;
 			}

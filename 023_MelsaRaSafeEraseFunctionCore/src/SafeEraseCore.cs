@@ -890,7 +890,12 @@ namespace MelsaRa.SafeErase.Function.Core
         Bsi,
         Gutmann,
         Random,
-        Solid
+        Solid,
+        /// <summary>
+        /// Nothing is overwritten or deleted. It has no fill passes, so it is handled before
+        /// <see cref="EraseMethodFactory.CreateFillMethods"/> and never reaches it.
+        /// </summary>
+        NoErasure
     }
 
     public enum EraseOutcome
