@@ -34,7 +34,7 @@ public static class StartMenuTree
         List<StartMenuEntry> entries = Read(full, full, registry, ordering, ref total); // counts every entry read
         // The total counts nested entries as well, so the second read happens only when the whole
         // tree holds at most two entries. That read repeats every registry lookup.
-        if (ordering == StartMenuOrdering.RegistryOrder && total <= 2) // two entries or fewer: keep enumeration order
+        if (ordering == StartMenuOrdering.CppParity && total <= 2) // two entries or fewer: keep enumeration order
         {
             int ignored = 0;
             entries = Read(full, full, registry, ordering, ref ignored, sort: false);
@@ -69,7 +69,7 @@ public static class StartMenuTree
             // file name.
             string stripped = isFolder ? path : path[..^".lnk".Length];
             string relative = stripped[(root.Length + 1)..];
-            // A missing value becomes NoOrder (-1). Under RegistryOrder it sorts before every
+            // A missing value becomes NoOrder (-1). Under CppParity it sorts before every
             // stored Order of 0 or more.
             int? order = registry.GetDword("SOFTWARE\\ALRITRA\\ALRITRA ValnoLio\\Start Menu\\" + relative, "Order");
             ++total;
@@ -90,7 +90,7 @@ public static class StartMenuTree
         // sorting without relying on the framework list sort's stability
         return ordering switch 
         {
-            StartMenuOrdering.RegistryOrder 
+            StartMenuOrdering.CppParity 
                 => entries.OrderBy(f => f.Entry.Order).ThenByDescending(f => f.Position).Select(f => f.Entry).ToList(), // equal Order: later entries first
             _ when ordering == StartMenuOrdering.FoldersThenName && folder != root    // below the root: folders first, then by name
                 => entries.OrderBy(f => f.Entry.IsFolder ? 0 : 1).ThenBy(f => f.Entry.Name, StringComparer.CurrentCultureIgnoreCase).Select(f => f.Entry).ToList(),
