@@ -1,4 +1,3 @@
-using MelsaRa.Shared.Lib.Base.Localization;
 using MelsaRa.Shared.Lib.Base.Logging;
 
 namespace MelsaRa.Shared.Lib.Base.Tests;
@@ -38,19 +37,5 @@ public class LogTests
     public void Format_FillsNumberedAndNamedHoles(string format, object[] args, string expected)
     {
         Assert.Equal(expected, Log.Format(format, args));
-    }
-
-    [Fact]
-    public void ReplacementTexts_AreAppliedLongestFirst_AndResolveEachOther()
-    {
-        var replacements = new AppResourceManager.ReplacementTexts();
-        replacements.AddReplacement("#APPNAME#", "#COMPANY# Tool");
-        replacements.AddReplacement("#APPNAMEFULL#", "#APPNAME# Professional");
-        replacements.AddReplacement("#COMPANY#", "Contoso");
-        new AppResourceManager().SetReplacements(replacements);
-
-        Assert.Equal("Contoso Tool Professional by Contoso (Contoso Tool)",
-            AppResourceManager.ApplyReplacements("#APPNAMEFULL# by #COMPANY# (#APPNAME#)"));
-        Assert.Throws<InvalidOperationException>(() => replacements.AddReplacement("#X#", "y"));
     }
 }

@@ -24,7 +24,7 @@ public static class Product
     }
 
     /// <summary>The version of the entry assembly, or null when there is none.</summary>
-    public static Version? Version => _entryAssembly.Value?.GetName().Version;
+    private static Version? Version => _entryAssembly.Value?.GetName().Version;
 
     /// <summary>Major.Minor.Build, as shown to the user.</summary>
     public static string VersionString => VersionWithoutRevision?.ToString(3) ?? string.Empty;

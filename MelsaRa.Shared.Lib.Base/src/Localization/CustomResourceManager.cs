@@ -42,7 +42,7 @@ public class CustomResourceManager : ResourceManager
             types = ex.Types.Where(t => t != null).ToArray()!;
         }
 
-        foreach (var type in types)
+        foreach (var type in types.Where(t => !t.ContainsGenericParameters))
         {
             var field = type.GetField(ResourceManagerField, BindingFlags.Static | BindingFlags.NonPublic);
             if (field == null || !field.FieldType.IsAssignableFrom(typeof(CustomResourceManager)))

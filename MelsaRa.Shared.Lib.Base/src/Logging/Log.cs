@@ -96,9 +96,6 @@ public partial class Log
         }
     }
 
-    /// <summary>Whether a message of the given level would be written.</summary>
-    public bool IsEnabled(int level) => level >= Level && IsInitialized;
-
     public void Debug(string message) => Write(LevelDebug, message, null);
     public void Debug(string format, params object?[]? args) => Write(LevelDebug, Format(format, args), null);
     public void Debug(string message, Exception? exception) => Write(LevelDebug, message, exception);

@@ -21,7 +21,7 @@ public static class GoID
     }
 
     /// <summary>The address of a help page; the language defaults to the current UI language.</summary>
-    public static string GetHelpUrl(int helpID = 0, string? language = null)
+    internal static string GetHelpUrl(int helpID = 0, string? language = null)
     {
         language = string.IsNullOrWhiteSpace(language) ? CultureInfo.CurrentUICulture.TwoLetterISOLanguageName : language.Trim();
         return string.Format(CultureInfo.InvariantCulture, "{0}{1}?lang={2}", GoUrl, BaseID + Math.Max(helpID, 0), Uri.EscapeDataString(language));

@@ -61,7 +61,7 @@ public static class StartupBenchmark
     }
 
     /// <summary>The milestones recorded so far, in order, with the time since the process started.</summary>
-    public static IReadOnlyList<(string Name, TimeSpan Elapsed)> Milestones
+    private static IReadOnlyList<(string Name, TimeSpan Elapsed)> Milestones
     {
         get { lock (_sync) { return _milestones.ToArray(); } }
     }

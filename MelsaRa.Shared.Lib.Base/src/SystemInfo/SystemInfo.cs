@@ -73,11 +73,11 @@ public static class SystemInfo
         Environment.Is64BitOperatingSystem ? 64 : 32, RuntimeInformation.OSArchitecture.ToString().ToLowerInvariant());
 
     /// <summary>The build number.</summary>
-    public static int Build => int.TryParse(Value("CurrentBuildNumber") ?? Value("CurrentBuild"), NumberStyles.Integer, CultureInfo.InvariantCulture, out var build)
+    internal static int Build => int.TryParse(Value("CurrentBuildNumber") ?? Value("CurrentBuild"), NumberStyles.Integer, CultureInfo.InvariantCulture, out var build)
         ? build : Environment.OSVersion.Version.Build;
 
     /// <summary>The release of a build; null for a build outside the table.</summary>
-    public static VersionMapping? GetMapping(int build) => Windows10VersionMappings.FirstOrDefault(m => build >= m.MinBuild && build <= m.MaxBuild);
+    internal static VersionMapping? GetMapping(int build) => Windows10VersionMappings.FirstOrDefault(m => build >= m.MinBuild && build <= m.MaxBuild);
 
     private static VersionMapping? Mapping => GetMapping(Build);
 
