@@ -123,9 +123,9 @@ public sealed class SecurityProvider
                    BitLockerVolumes = bitLocker,
                    Pcr7Configuration = pcr7,
                    DeviceEncryptionSupport = !elevated
-                       ? DeviceEncryptionSupport.Undetermined
+                       ? DeviceEncryptionSupport.ElevationRequired
                        : blockers.Count == 0
-                           ? DeviceEncryptionSupport.Supported
+                           ? DeviceEncryptionSupport.MeetsPrerequisites
                            : DeviceEncryptionSupport.NotSupported,
                    DeviceEncryptionBlockers = blockers
                };
@@ -309,7 +309,7 @@ public sealed class SecurityProvider
             cancellationToken);
 
         // A failed query is only logged, and the snapshot passes through unchanged.
-        if (outcome != WmiQueryResult.Success)
+        if (outcome != WmiQueryResult.Ok)
             _log.Debug($"SecurityProvider: Win32_DeviceGuard: {outcome}");
 
         return result;
@@ -429,7 +429,7 @@ public sealed class SecurityProvider
             // read before the failure still counts.
             systemVolumeProfile = profile;
 
-            if (atRest == WmiQueryResult.Success) {
+            if (atRest == WmiQueryResult.Ok) {
                 // The list is sorted by drive letter with ordinal, case-insensitive comparison, so
                 // the output order does not depend on WMI's enumeration order.
                 return volumes.OrderBy(v => v.Drive,
@@ -454,9 +454,9 @@ public sealed class SecurityProvider
             string drive = root.Name.TrimEnd('\\');
 
             var state = ReadShellBitLockerState (root.Name);
-            // Drives that cannot be read or that report NotSupported are left out of the list and
+            // Drives that cannot be read or that report NotEncryptable are left out of the list and
             // do not appear as unencrypted.
-            if (state is null or BitLockerShellState.NotSupported)
+            if (state is null or BitLockerShellState.NotEncryptable)
                 continue;
 
             volumes.Add(new BitLockerVolumeInfo {

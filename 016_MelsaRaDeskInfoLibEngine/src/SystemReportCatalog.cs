@@ -1310,7 +1310,7 @@ internal static class SystemReportCatalog
         // An unreadable TPM state stays empty; an absent TPM is a warning.
         builder.Add("Tpm", snapshot.TpmPresent is null
             ? SystemReportValue.Empty
-            : SystemReportValue.Enum(snapshot.TpmPresent.Value ? TpmState.Present : TpmState.Absent)
+            : SystemReportValue.Enum(snapshot.TpmPresent.Value ? TpmState.Present : TpmState.NotPresent)
                 .AsWarning(!snapshot.TpmPresent.Value));
         builder.Add("TpmSpecVersion", snapshot.TpmVersion);
         // Manufacturer details are read only when elevated. Otherwise they are not written at all,
@@ -1322,10 +1322,10 @@ internal static class SystemReportCatalog
         }
 
         builder.Add("KernelDmaProtection", OnOff(snapshot.KernelDmaProtection));
-        // Both NotBound and Absent are warned about, as either one leaves PCR7 unusable for
-        // binding.
+        // Both NotSupported and BindingNotPossible are warned about, as either one leaves PCR7
+        // unusable for binding.
         builder.Add("Pcr7Configuration", SystemReportValue.Enum(snapshot.Pcr7Configuration)
-            .AsWarning(snapshot.Pcr7Configuration is Pcr7Configuration.NotBound or Pcr7Configuration.Absent));
+            .AsWarning(snapshot.Pcr7Configuration is Pcr7Configuration.NotSupported or Pcr7Configuration.BindingNotPossible));
         builder.Add("DeviceEncryptionSupport", SystemReportValue.Enum(snapshot.DeviceEncryptionSupport));
         // The blocker list is added only when non-empty, so a device with no blockers gets no row.
         if (snapshot.DeviceEncryptionBlockers.Count > 0)

@@ -87,7 +87,7 @@ public readonly record struct SystemReportValue(
     public static SystemReportValue Version(System.Version? value) =>
         value is null ? Empty : new SystemReportValue(value, SystemReportValueKind.Version);
 
-    /// <summary>A ratio (0..1) rendered as a percentage (battery charge).</summary>
+    /// <summary>A percentage (0..100), e.g. battery health or encryption progress.</summary>
     public static SystemReportValue Percent(double? value) =>
         value is null || double.IsNaN(value.Value) ? Empty
             : new SystemReportValue(value.Value, SystemReportValueKind.Percent);
