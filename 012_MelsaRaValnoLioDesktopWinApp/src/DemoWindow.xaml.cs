@@ -217,7 +217,7 @@ internal partial class DemoWindow : Window
     }
 
     /// <summary>
-    /// Returns true only for the confirm button, which reports No. Enter and Escape both land on
+    /// Returns true only for the confirm button, which reports Yes. Enter and Escape both land on
     /// the cancel button.
     /// </summary>
     private static bool Ask(string question, string confirm, string cancel) => MessageBoxEx.Show(question, DemoText.Text("Demo.Title"),
@@ -228,5 +228,5 @@ internal partial class DemoWindow : Window
                 DefaultButton = MessageBoxEx.MessageBoxButtonOverride.Button.Button3,
                 CancelButton = MessageBoxEx.MessageBoxButtonOverride.Button.Button3,
             },
-            MessageBoxImage.Question).Result == MessageBoxResult.No;
+            MessageBoxImage.Question).Result == MessageBoxResult.Yes;
 }

@@ -1,5 +1,16 @@
+using System;
 using System.Collections.Generic;
+using System.ComponentModel;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Windows;
+using System.Windows.Interop;
 using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using MelsaRa.ValnoLio.Desktop.Shortcuts;
+using MelsaRa.ValnoLio.Desktop.StartMenu;
+using MelsaRa.ValnoLio.Desktop.Surface;
+using MelsaRa.ValnoLio.Desktop.Windows;
 
 namespace MelsaRa.ValnoLio.Desktop.WinApp;
 
@@ -8,3 +19,107 @@ namespace MelsaRa.ValnoLio.Desktop.WinApp;
 /// </summary>
 internal sealed record LaunchTileView(string Caption, string LinkFile, ImageSource? Icon);
 internal sealed record LaunchGroupView(string Title, IReadOnlyList<LaunchTileView> Tiles);
+
+/// <summary>
+/// The LaunchPad: the groups of <see cref="LaunchPad.Groups"/> as tiles over the area
+/// above the taskbar; a tile starts through the taskbar's launch rules.
+/// </summary>
+public partial class LaunchPadWindow : Window
+{
+    private const uint SHGFI_ICON = 0x100;
+    private const uint SHGFI_LARGEICON = 0x0;
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    private struct SHFILEINFO
+    {
+        public nint hIcon;
+        public int iIcon;
+        public uint dwAttributes;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)]
+        public string szDisplayName;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 80)]
+        public string szTypeName;
+    }
+
+    [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
+    private static extern nint SHGetFileInfo(string path, uint attributes, ref SHFILEINFO info, uint size, uint flags);
+
+    [DllImport("user32.dll")]
+    private static extern bool DestroyIcon(nint icon);
+
+    private readonly TaskbarWindow _taskbar;
+
+    public LaunchPadWindow(TaskbarWindow taskbar)
+    {
+        _taskbar = taskbar;
+        InitializeComponent();
+        Title = Loc.Text("LaunchPad.Top");
+        GroupList.ItemsSource = Groups();
+        Loaded += (_, _) => Arrange();
+        if (taskbar.Options.LaunchPadBehindAll)
+        {
+            // Behind every window, also after a click on one of its tiles.
+            Activated += (_, _) => WindowOps.SendToBack(new WindowInteropHelper(this).Handle);
+        }
+    }
+
+    /// <summary>Covers the area above the taskbar.</summary>
+    public void Arrange()
+    {
+        Rect area = _taskbar.WindowArea();
+        Left = area.Left;
+        Top = area.Top;
+        Width = area.Width;
+        Height = area.Height;
+        if (_taskbar.Options.LaunchPadBehindAll)
+        {
+            WindowOps.SendToBack(new WindowInteropHelper(this).Handle);
+        }
+    }
+
+    private List<LaunchGroupView> Groups()
+    {
+        TaskbarOptions options = _taskbar.Options;
+        return LaunchPad.Groups(
+                ProductShortcut.Load(options.ProductShortcutsRoot),
+                StartMenuTree.Load(options.StartMenuRoot, _taskbar.RegistryValues),
+                Loc.Text("LaunchPad.Top"))
+            .Select(g => new LaunchGroupView(g.Title, g.Tiles.Select(t => new LaunchTileView(t.Caption, t.LinkFile, ShellIcon(t.LinkFile))).ToList()))
+            .ToList();
+    }
+
+    private void Tile_Click(object sender, RoutedEventArgs e)
+    {
+        if ((sender as FrameworkElement)?.DataContext is LaunchTileView tile)
+        {
+            _ = _taskbar.Launch(tile.LinkFile);
+        }
+    }
+
+    /// <summary>The shell's large icon of the file, or null when it gives none.</summary>
+    private static ImageSource? ShellIcon(string file)
+    {
+        SHFILEINFO info = new();
+        if (SHGetFileInfo(file, 0, ref info, (uint)Marshal.SizeOf<SHFILEINFO>(), SHGFI_ICON | SHGFI_LARGEICON) == 0
+            || info.hIcon == 0)
+        {
+            return null;
+        }
+
+        try
+        {
+            var source = Imaging.CreateBitmapSourceFromHIcon(info.hIcon, Int32Rect.Empty,
+                BitmapSizeOptions.FromEmptyOptions());
+            source.Freeze();
+            return source;
+        }
+        catch (Exception e) when (e is Win32Exception or COMException or ArgumentException)
+        {
+            return null;
+        }
+        finally
+        {
+            _ = DestroyIcon(info.hIcon);
+        }
+    }
+}

@@ -127,7 +127,7 @@ public sealed class TaskbarOptions
     /// left to it.
     /// </remarks>
     public string? AboutProgram { get; init; } =
-        @"X:\Program Files\ExampleVendor\ExampleAbout.exe";
+        @"X:\Program Files\OOBC\OOAbout.exe";
 
     /// <summary>Put the launchpads behind everything rather than where they are.</summary>
     /// <remarks>
