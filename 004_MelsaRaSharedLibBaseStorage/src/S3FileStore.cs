@@ -2046,7 +2046,7 @@ namespace MelsaRa.Shared.Lib.Base.Storage
         /// The body of a GET, read as it arrives. The deadline runs only while a read waits for the
         /// network; disposing the stream disposes the response and the deadline.
         /// </summary>
-        private sealed class ResponseStream : Stream
+        internal sealed class ResponseStream : Stream
         {
             private readonly HttpResponseMessage _response;
             private readonly RequestDeadline _deadline;

@@ -7,11 +7,11 @@ namespace MelsaRa.Shared.Lib.Base.Storage;
 /// </summary>
 public sealed class UploadResume
 {
-    private readonly Action<ResumableUploadState> _save;
+    private readonly Action<ResumableUploadState?> _save;
 
     /// <param name="previous">State saved by an earlier attempt, or <c>null</c> to start fresh.</param>
-    /// <param name="save">Called with the up-to-date state whenever it is saved.</param>
-    public UploadResume(ResumableUploadState? previous, Action<ResumableUploadState> save)
+    /// <param name="save">Called with the up-to-date state whenever it is saved; <c>null</c> when the record is cleared.</param>
+    public UploadResume(ResumableUploadState? previous, Action<ResumableUploadState?> save)
     {
         // Null means this is a fresh upload with nothing earlier to resume.
         Previous = previous;
@@ -26,6 +26,6 @@ public sealed class UploadResume
     /// <summary>Bytes the session already held when the most recent call began; zero on a fresh upload.</summary>
     public long ResumedBytes { get; set; }
 
-    /// <summary>Records the upload's current state by passing it to the save callback.</summary>
-    public void Save(ResumableUploadState state) => _save(state);
+    /// <summary>Records the upload's current state by passing it to the save callback; <c>null</c> clears it.</summary>
+    public void Save(ResumableUploadState? state) => _save(state);
 }
