@@ -1,0 +1,163 @@
+using System.Runtime.InteropServices;
+using System.Windows;
+using System.Windows.Interop;
+using System.Windows.Media;
+
+namespace MelsaRa.Shared.Lib.UI.Support;
+
+/// <summary>Placement and activation helpers for windows.</summary>
+public static class WindowEx
+{
+    /// <summary>
+    /// Centres the window on its owner, or on the work area of the screen under the mouse when it
+    /// has none. Effective for windows that are not shown yet.
+    /// </summary>
+    public static void CenterWindow(this Window window)
+    {
+        ArgumentNullException.ThrowIfNull(window);
+        if (window.Owner != null || TryGetActiveOwner(window) is { } owner && SetOwner(window, owner))
+        {
+            window.WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        }
+        else
+        {
+            window.WindowStartupLocation = WindowStartupLocation.CenterScreen;
+        }
+    }
+
+    /// <summary>
+    /// Moves a shown window to the centre of its owner. With <paramref name="shadow"/> the owner's
+    /// rectangle is taken without its invisible resize border (the drop shadow of Windows 10/11).
+    /// </summary>
+    public static void CenterOnOwner(this Window window, bool shadow = true)
+    {
+        ArgumentNullException.ThrowIfNull(window);
+        Window? owner = window.Owner ?? TryGetActiveOwner(window);
+        if (owner == null || owner.WindowState == WindowState.Minimized)
+        {
+            return;
+        }
+
+        Rect ownerBounds = owner.WindowState == WindowState.Maximized
+            ? SystemParameters.WorkArea
+            : new Rect(owner.Left, owner.Top, owner.ActualWidth, owner.ActualHeight);
+        if (shadow && owner.WindowState == WindowState.Normal)
+        {
+            // The resize border of a standard window is drawn outside its visible frame.
+            double border = SystemParameters.ResizeFrameVerticalBorderWidth + SystemParameters.FixedFrameVerticalBorderWidth;
+            ownerBounds.Inflate(-border, 0);
+            ownerBounds.Height = Math.Max(0, ownerBounds.Height - border);
+        }
+
+        double width = window.ActualWidth > 0 ? window.ActualWidth : window.Width;
+        double height = window.ActualHeight > 0 ? window.ActualHeight : window.Height;
+        if (double.IsNaN(width) || double.IsNaN(height))
+        {
+            return;
+        }
+
+        Point position = CenteredPosition(ownerBounds, new Size(width, height));
+        window.Left = position.X;
+        window.Top = position.Y;
+    }
+
+    /// <summary>The top-left corner that centres a window of the size on the bounds.</summary>
+    internal static Point CenteredPosition(Rect bounds, Size size)
+    {
+        return new Point(bounds.Left + (bounds.Width - size.Width) / 2, bounds.Top + (bounds.Height - size.Height) / 2);
+    }
+
+    /// <summary>
+    /// Lets a second start of the application bring this window back: the window answers the
+    /// message that <see cref="RestoreToForeground"/> broadcasts. Returns whether the hook is set.
+    /// </summary>
+    public static bool InitSingleInstance(this Window window)
+    {
+        ArgumentNullException.ThrowIfNull(window);
+        if (PresentationSource.FromVisual(window) is not HwndSource source)
+        {
+            return false;
+        }
+
+        source.AddHook((IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled) =>
+        {
+            if (msg == ShowMeMessage)
+            {
+                window.RestoreToForeground();
+                handled = true;
+            }
+
+            return IntPtr.Zero;
+        });
+        return true;
+    }
+
+    /// <summary>Restores the window from the task bar or tray and brings it to the front.</summary>
+    public static void RestoreToForeground(this Window window)
+    {
+        ArgumentNullException.ThrowIfNull(window);
+        if (!window.IsVisible)
+        {
+            window.Show();
+        }
+
+        if (window.WindowState == WindowState.Minimized)
+        {
+            window.WindowState = WindowState.Normal;
+        }
+
+        window.Activate();
+        // Topmost on and off lifts the window above others without keeping it there.
+        window.Topmost = true;
+        window.Topmost = false;
+        window.Focus();
+        IntPtr handle = new WindowInteropHelper(window).Handle;
+        if (handle != IntPtr.Zero)
+        {
+            _ = SetForegroundWindow(handle);
+        }
+    }
+
+    /// <summary>The message a second instance broadcasts to bring the first one forward.</summary>
+    public static int ShowMeMessage => _showMeMessage.Value;
+
+    private static readonly Lazy<int> _showMeMessage = new(() =>
+        RegisterWindowMessage("WM_SHOWME_" + (System.Reflection.Assembly.GetEntryAssembly()?.GetName().Name ?? "App")));
+
+    private static Window? TryGetActiveOwner(Window window)
+    {
+        Application? application = Application.Current;
+        if (application == null)
+        {
+            return null;
+        }
+
+        return application.Windows.OfType<Window>().FirstOrDefault(w => w.IsActive && !ReferenceEquals(w, window))
+               ?? (ReferenceEquals(application.MainWindow, window) ? null : application.MainWindow);
+    }
+
+    private static bool SetOwner(Window window, Window owner)
+    {
+        if (!owner.IsVisible || window.IsVisible)
+        {
+            return false;
+        }
+
+        try
+        {
+            window.Owner = owner;
+            return true;
+        }
+        catch (InvalidOperationException)
+        {
+            // The owner belongs to another thread or has not been shown.
+            return false;
+        }
+    }
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+    private static extern int RegisterWindowMessage(string message);
+
+    [DllImport("user32.dll")]
+    private static extern bool SetForegroundWindow(IntPtr hWnd);
+}
