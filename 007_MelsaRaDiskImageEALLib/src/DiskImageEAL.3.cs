@@ -9,10 +9,6 @@ namespace MelsaRa.DiskImage.EAL.Lib {
   /// </summary>
   public partial class DiskImageEAL {
     /// <summary>
-    /// A delegate allowing callbacks to internal engine functions.
-    /// </summary>
-    private delegate int TFPCommunicateStatus(System.IntPtr param);
-    /// <summary>
     /// Wrapped so that a managed exception thrown by a subscriber never crosses into the native
     /// engine; a failing handler is answered with 0.
     /// </summary>
@@ -451,8 +447,8 @@ namespace MelsaRa.DiskImage.EAL.Lib {
     /// <summary>
     /// This method determines the current factory key of built-in device factory by name.
     /// </summary>
-    public ushort GetDeviceFactoryKey(string factory) {
-      return GetDeviceFactoryKey(imageInterface, factory);
+    public ushort GetDeviceFactoryKey(string imageFactoryKey) {
+      return GetDeviceFactoryKey(imageInterface, imageFactoryKey);
     }
 
 
@@ -1064,11 +1060,6 @@ namespace MelsaRa.DiskImage.EAL.Lib {
       try { SilentEngineErrorDetected?.Invoke(error); } catch { /* a listener must not break the silent path further */ }
     }
 
-
-    /// <summary>
-    /// A delegate summarizing the event about the current status of instruction processing to other instances.
-    /// </summary>
-    private delegate DiskImageEALStatus.ResultEnum _OnCallback(DiskImageEALStatus diskImageEALStatus);
 
 
     /// <summary>

@@ -691,6 +691,7 @@ public partial class DiskImageEAL
     public enum EncryptionTypes : ushort
     {
         NonEncryption = 0,
+        None = NonEncryption,
         AES_CFB_Encryption128Bit = 44625,
         AES_CFB_Encryption192Bit = 44626,
         AES_CFB_Encryption256Bit = 44627,
@@ -719,7 +720,9 @@ public partial class DiskImageEAL
         NoDevice = 0,
         NativeDevice = 257,
         NativeFilesystemDevice = 258,
-        FTPDevice = 259
+        FTPDevice = 259,
+        // A disk image container on a file system.
+        DiskImageCOFS = NativeFilesystemDevice
     }
 
     public enum BackupType : ushort
@@ -752,7 +755,13 @@ public partial class DiskImageEAL
         IsMetaInformation = 8192,
         IsHardLink = 16384,
         HasHardLinks = 32768,
-        IsReparsePoint = 65536
+        IsReparsePoint = 65536,
+        // The names the file system readers of MelsaRa.Shared.FileSystem use.
+        Directory = IsDirectory,
+        Readonly = ReadOnly,
+        Compressed = IsCompressed,
+        Encrypted = IsCrypted,
+        OfflineReparse = IsReparsePoint
     }
 
     /// <summary>
@@ -821,7 +830,8 @@ public partial class DiskImageEAL
         ERROR_JOB_PRE_PROCESSING = 29,
         ERROR_JOB_POST_PROCESSING = 30,
         ERROR_NEED_CREDENTIALS = 31,
-        ERROR_INVALID_IMAGE_PATH = 32
+        ERROR_INVALID_IMAGE_PATH = 32,
+        WRONG_PASSWORD = ERROR_PASSWORD_INVALID
     }
 
     public enum FactoryType : ushort
@@ -837,6 +847,7 @@ public partial class DiskImageEAL
     public enum FileSystemType
     {
         Unknown = 0,
+        UNKNOWN = Unknown,
         RAW = 1,
         NTFS = 2,
         FAT = 3,

@@ -1,5 +1,6 @@
 using DiscUtils;
 using static MelsaRa.DiskImage.EAL.Lib.DiskImageEAL;
+using static MelsaRa.DiskImage.EAL.Lib.NativeMethods;
 
 namespace MelsaRa.DiskImage.EAL.Lib
 {

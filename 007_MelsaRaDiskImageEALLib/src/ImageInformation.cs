@@ -45,7 +45,7 @@ namespace MelsaRa.DiskImage.EAL.Lib
             // Format detection runs first, so a file recognised as VHD/VHDX never reaches the
             // native library.
             var format = VirtualDiskHandler.DetectFormat(filename);
-            if (format != DiskImageEAL.ImageFormat.Unknown)
+            if (format != DiskImageEAL.ImageFormat.UndefinedImage)
             {
                 if (!File.Exists(filename)) return null;
                 return new ImageInformation(filename, isVirtualDisk: true);

@@ -1,4 +1,5 @@
 using static MelsaRa.DiskImage.EAL.Lib.DiskImageEAL;
+using static MelsaRa.DiskImage.EAL.Lib.NativeMethods;
 
 namespace MelsaRa.DiskImage.EAL.Lib
 {

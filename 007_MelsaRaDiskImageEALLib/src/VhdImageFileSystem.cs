@@ -198,8 +198,8 @@ namespace MelsaRa.DiskImage.EAL.Lib
             {
                 llObjectID = objectId,
                 uiFileType = entry.IsDirectory
-                    ? DiskImageEAL.FileSystemEntryType.FSE_DIRECTORY
-                    : DiskImageEAL.FileSystemEntryType.FSE_FILE,
+                    ? DiskImageEAL.FileSystemEntryType.IsDirectory
+                    : DiskImageEAL.FileSystemEntryType.UnknownFileSystemFlag,
                 ullFileSize = (ulong)Math.Max(0L, entry.Length)
             };
 
