@@ -67,45 +67,12 @@ namespace EventViewerNET {
 
 
         private void ApplyFilter() {
-            IEnumerable<EventLogEntry> filteredCollection = this.EventLog.CompleteEvents;
-            if (this.StartDate.SelectedDate.HasValue) {
-                // The lambdas read the pickers when the sequence is enumerated, not when it is
-                // built.
-                filteredCollection = filteredCollection.Where(q => q.DateAndTime.Ticks >= this.StartDate.SelectedDate.Value.Ticks);
-            }
-            if (this.EndDate.SelectedDate.HasValue) {
-                // Adding a day makes the end date inclusive. An end of 3 May keeps entries up to 4
-                // May 00:00.
-                filteredCollection = filteredCollection.Where(q => q.DateAndTime.Ticks <= this.EndDate.SelectedDate.Value.AddDays(1).Ticks);
-            }
             // Selection index 0 applies no source filter. Only later items narrow by source.
-            if (this.SourceCombo.SelectedIndex > 0) {
-                filteredCollection = filteredCollection.Where(q => q.Source.Equals(this.SourceCombo.SelectedItem));
-            }
-
-            // Page 2 with 100 per page starts at entry 200. Paging past the end steps currentPage
-            // back by one.
-            var startIndex = this.currentPage * this.maxEventsInPage;
-            if ((startIndex >= filteredCollection.Count())) {
-                this.currentPage--;
-            }
-            if (this.currentPage < 0) {
-                this.currentPage = 0;
-            }
-
-
-            var filteredCollectionList = new List<EventLogEntry>(filteredCollection);
-            var countForThisPage = filteredCollectionList.Count() - startIndex;
-            // Nothing from startIndex on: the grid and counter keep showing what they showed
-            // before.
-            if (countForThisPage <= 0) {
-                return;
-            }
-            var actualCountForThisPage = Math.Min(countForThisPage, this.maxEventsInPage);
-            filteredCollection = filteredCollectionList.GetRange(startIndex, actualCountForThisPage);
-            // The counter is 1-based. Page 1 of 250 entries reads "101 - 200 (250)".
-            this.Entries.Text = $"{(startIndex) + 1} - {(startIndex + actualCountForThisPage)} ({filteredCollectionList.Count()})";
-            this.EventList.dg.ItemsSource = filteredCollection;
+            var source = this.SourceCombo.SelectedIndex > 0 ? this.SourceCombo.SelectedItem as string : null;
+            var page = this.EventLog.GetPage(this.StartDate.SelectedDate, this.EndDate.SelectedDate, source, this.currentPage, this.maxEventsInPage);
+            this.currentPage = page.Page;
+            this.Entries.Text = page.Counter;
+            this.EventList.dg.ItemsSource = page.Entries;
         }
 
         private void SourceCombo_SelectionChanged(object sender, SelectionChangedEventArgs e) {
@@ -120,7 +87,7 @@ namespace EventViewerNET {
 
         private void EventList_OnSelect(object sender, EventArgs e) {
             var args = e as RoutedEventArgs;
-            if (e == null) {
+            if (args == null) {
                 return;
             }
             var dataGrid = args.OriginalSource as DataGrid;
@@ -148,7 +115,7 @@ namespace EventViewerNET {
         }
 
         private void NextPage_Click(object sender, RoutedEventArgs e) {
-            // No upper bound here. ApplyFilter steps back when the page runs past the end.
+            // No upper bound here. ApplyFilter shows the last page when the page runs past the end.
             this.currentPage++;
             this.ApplyFilter();
         }
