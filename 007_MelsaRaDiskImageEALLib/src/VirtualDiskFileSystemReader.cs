@@ -45,12 +45,13 @@ namespace MelsaRa.DiskImage.EAL.Lib
                 foreach (DiscFileSystemInfo info in fileSystem.GetDirectoryInfo(folder.Length == 0 ? "\\" : folder).GetFileSystemInfos())
                 {
                     bool isDirectory = (info.Attributes & FileAttributes.Directory) != 0;
+                    string fullPath = folder + "\\" + info.Name;
                     entries.Add(new VirtualDiskFileEntry
                     {
                         Name = info.Name,
-                        FullPath = folder + "\\" + info.Name,
+                        FullPath = fullPath,
                         IsDirectory = isDirectory,
-                        Length = isDirectory ? 0 : ((DiscFileInfo)info).Length,
+                        Length = isDirectory ? 0 : fileSystem.GetFileLength(fullPath),
                         Attributes = info.Attributes,
                         CreationTimeUtc = info.CreationTimeUtc,
                         LastWriteTimeUtc = info.LastWriteTimeUtc,
