@@ -1,5 +1,3 @@
-using System.Text;
-
 namespace MelsaRa.DiskImage.EAL.Lib
 {
     /// <summary>
