@@ -108,7 +108,7 @@ public sealed class AppLoadedHive : IHiveFileEditor, IDisposable
 
     #region IHiveFileEditor
 
-    public (uint TypeCode, byte[] Data)? GetValue(string keyPath, string name)
+    public (uint Type, byte[] Data)? GetValue(string keyPath, string name)
     {
         nint key = OpenKey(keyPath, KeyQueryValue);
         if (key == nint.Zero)

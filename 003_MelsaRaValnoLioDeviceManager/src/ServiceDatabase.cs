@@ -89,7 +89,7 @@ public static class ServiceDatabase
         // Entries are sorted by the resolved name, not by the key, so the order follows what is
         // displayed.
         return new ServiceSnapshot(windowsDirectory, systemPath, controlSet,
-                                   entries.OrderBy(e => e.Name, System.StringComparer.OrdinalIgnoreCase).ToList(),
+                                   entries.OrderBy(e => e.DisplayName, System.StringComparer.OrdinalIgnoreCase).ToList(),
                                    warnings);
     }
 
@@ -139,22 +139,22 @@ public static class ServiceDatabase
         var description = strings.Resolve(Text(values, "Description"));
 
         return new ServiceEntry(
-            Key:              name,
-            Name:             string.IsNullOrWhiteSpace(display) ? name : display,
+            Name:             name,
+            DisplayName:      string.IsNullOrWhiteSpace(display) ? name : display,
             Description:      description ?? "",
             Kind:             kind,
-            TypeFlags:        type,
-            Start:            start,
-            DelayedAutostart: Dword(values, "DelayedAutostart") == 1,
-            HasTriggers:      key.SubKeys.Any(k => k.KeyName.Equals("TriggerInfo", System.StringComparison.OrdinalIgnoreCase)),
+            Type:             type,
+            StartValue:       start,
+            DelayedAutoStart: Dword(values, "DelayedAutostart") == 1,
+            TriggerStart:     key.SubKeys.Any(k => k.KeyName.Equals("TriggerInfo", System.StringComparison.OrdinalIgnoreCase)),
             ImagePath:        image,
             ServiceDll:       serviceDll,
-            ImageFile:        file,
+            File:             file,
             FileMissing:      file is not null && !System.IO.File.Exists(file),
             LogOnAs:          kind == EntryKind.Service ? logOnAs : null,
             Group:            Text(values, "Group"),
-            DependsOnService: Strings(values, "DependOnService"),
-            DependsOnGroup:   Strings(values, "DependOnGroup"));
+            DependOnService:  Strings(values, "DependOnService"),
+            DependOnGroup:    Strings(values, "DependOnGroup"));
     }
 
     internal static EntryKind Classify(uint? type, string? imagePath, string? logOnAs)

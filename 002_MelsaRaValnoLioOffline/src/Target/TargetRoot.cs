@@ -89,7 +89,7 @@ namespace MelsaRa.ValnoLio.Offline.Target
                 }
             }
 
-            using RegistryKey key = Registry.LocalMachine.OpenSubKey("SYSTEM");
+            using RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SYSTEM");
             // A missing SYSTEM key or a non-string value both come out as null through Normalize.
             return Normalize(key?.GetValue(ValueName) as string);
         }

@@ -67,7 +67,7 @@ namespace MelsaRa.ValnoLio.Offline.Target {
 
         void Run() {
             try {
-                using var key = Registry.LocalMachine.OpenSubKey(
+                using var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(
                     "SYSTEM", RegistryKeyPermissionCheck.ReadSubTree,
                     System.Security.AccessControl.RegistryRights.QueryValues
                     | System.Security.AccessControl.RegistryRights.Notify);
