@@ -137,6 +137,14 @@ public class Resources
 
     public static string EULA_Title => GetString("EULA_Title");
 
+    public static string Filter_Placeholder => GetString("Filter_Placeholder");
+
+    public static string Filter_Reset => GetString("Filter_Reset");
+
+    public static string Filter_Search => GetString("Filter_Search");
+
+    public static string Filter_Stop => GetString("Filter_Stop");
+
     public static string LanguageUsed_Default => GetString("LanguageUsed_Default");
 
     public static string MessageBox_DoNotAskAgain => GetString("MessageBox_DoNotAskAgain");
@@ -210,4 +218,8 @@ public class Resources
     public static string WindowsVersion_SystemType => GetString("WindowsVersion_SystemType");
 
     public static string WindowsVersion_Version => GetString("WindowsVersion_Version");
+
+    public static string Wizard_Back => GetString("Wizard_Back");
+
+    public static string Wizard_Next => GetString("Wizard_Next");
 }
