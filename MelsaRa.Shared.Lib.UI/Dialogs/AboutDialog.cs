@@ -290,6 +290,11 @@ public class AboutDialog : BaseHelpWindow
             actions.Children.Add(DialogParts.Link(R.About_CopySupportInfo, CopySupportText));
         }
 
+        if (parameters.HelpID != 0)
+        {
+            actions.Children.Add(DialogParts.Link(R.Settings_Help, () => BaseHelp.ShowOnlineHelp(parameters.HelpID)));
+        }
+
         body.Children.Add(actions);
 
         string notices = string.Join(Environment.NewLine + Environment.NewLine,
