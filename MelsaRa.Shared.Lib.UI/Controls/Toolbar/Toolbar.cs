@@ -1,6 +1,5 @@
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
-using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -164,14 +163,11 @@ public class ToolbarGroup : StackPanel
 
 /// <summary>
 /// A row of <see cref="ToolbarGroup"/>s. A separator stands between two groups while both show
-/// something, so hidden groups leave no doubled lines.
+/// something, so hidden groups or commands leave no doubled lines.
 /// </summary>
 [ContentProperty(nameof(Groups))]
 public class Toolbar : StackPanel
 {
-    private static readonly DependencyPropertyDescriptor? VisibilityDescriptor =
-        DependencyPropertyDescriptor.FromProperty(VisibilityProperty, typeof(UIElement));
-
     private readonly Dictionary<ToolbarGroup, ToolbarSeparator> _separators = [];
 
     public Toolbar()
@@ -197,6 +193,14 @@ public class Toolbar : StackPanel
         return shown;
     }
 
+    protected override Size MeasureOverride(Size constraint)
+    {
+        // A command or group that is shown or hidden changes the toolbar's size, so the
+        // separators are brought up to date on each measure.
+        UpdateSeparators();
+        return base.MeasureOverride(constraint);
+    }
+
     private void Groups_CollectionChanged(object? sender, NotifyCollectionChangedEventArgs e)
     {
         foreach (ToolbarSeparator separator in _separators.Values)
@@ -206,12 +210,6 @@ public class Toolbar : StackPanel
 
         foreach (ToolbarGroup group in _separators.Keys)
         {
-            VisibilityDescriptor?.RemoveValueChanged(group, Group_VisibilityChanged);
-            foreach (UIElement child in group.Children)
-            {
-                VisibilityDescriptor?.RemoveValueChanged(child, Group_VisibilityChanged);
-            }
-
             Children.Remove(group);
         }
 
@@ -227,24 +225,21 @@ public class Toolbar : StackPanel
             _separators[group] = separator;
             Children.Add(separator);
             Children.Add(group);
-            VisibilityDescriptor?.AddValueChanged(group, Group_VisibilityChanged);
-            foreach (UIElement child in group.Children)
-            {
-                VisibilityDescriptor?.AddValueChanged(child, Group_VisibilityChanged);
-            }
         }
 
-        UpdateSeparators();
+        InvalidateMeasure();
     }
-
-    private void Group_VisibilityChanged(object? sender, EventArgs e) => UpdateSeparators();
 
     private void UpdateSeparators()
     {
         bool[] shown = SeparatorsShown(Groups.Select(ShowsSomething).ToList());
         for (int i = 0; i < Groups.Count; i++)
         {
-            _separators[Groups[i]].Visibility = shown[i] ? Visibility.Visible : Visibility.Collapsed;
+            Visibility visibility = shown[i] ? Visibility.Visible : Visibility.Collapsed;
+            if (_separators[Groups[i]].Visibility != visibility)
+            {
+                _separators[Groups[i]].Visibility = visibility;
+            }
         }
     }
 
