@@ -64,6 +64,8 @@ public partial class App : System.Windows.Application
                 // names in the chosen culture.
                 MainWindow = new MainWindow(target, ServiceDatabase.Read(target, Languages()), view, true);
                 MainWindow.Show();
+                // Until now the target dialog may have been the only window; closing it must not end the program.
+                ShutdownMode = ShutdownMode.OnMainWindowClose;
             }
             catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException or
                 System.IO.InvalidDataException or InvalidOperationException)

@@ -50,10 +50,10 @@ public static class Loc
         var parts = new List<string>();
         // Delayed applies only to Auto start, and trigger applies to Auto or Demand; with neither,
         // just the plain start name is shown.
-        if (e.DelayedAutoStart && e.Start == StartType.Auto)
+        if (e.DelayedAutoStart && e.Start == StartType.Automatic)
             parts.Add(Text("Start.Delayed"));
         // "is" binds before "&&", so this reads TriggerStart && (Start is Auto or Demand).
-        if (e.TriggerStart && e.Start is StartType.Auto or StartType.Demand)
+        if (e.TriggerStart && e.Start is StartType.Automatic or StartType.Manual)
             parts.Add(Text("Start.Trigger"));
         return parts.Count == 0
             ? Start(e.Start)

@@ -10,7 +10,6 @@ using System.Windows.Threading;
 using System.Windows.Data;
 using System.ComponentModel;
 using MelsaRa.ValnoLio;
-using MelsaRa.ValnoLio.DeviceManager.Core;
 using MelsaRa.ValnoLio.Offline;
 using MelsaRa.ValnoLio.Offline.Target;
 using MelsaRa.ValnoLio.UserManager.WinApp;

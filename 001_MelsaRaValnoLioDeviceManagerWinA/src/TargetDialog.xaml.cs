@@ -46,7 +46,7 @@ namespace MelsaRa.ValnoLio.DeviceManager.WinApp
         /// <summary>
         /// Returns the windows directory chosen, or null.
         /// </summary>
-        public static string? Pick(Window? owner, string? current)
+        public static string? Pick(Window? owner = null, string? current = null)
         {
             TargetDialog dialog = new(current);
 
@@ -94,7 +94,7 @@ namespace MelsaRa.ValnoLio.DeviceManager.WinApp
                     }
                 }
             }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException or InvalidOperationException)
             {
                 // A hive that cannot be read still yields a row, with the error message in the
                 // product column so the folder can be chosen anyway.
