@@ -86,9 +86,7 @@ public sealed class ProgramTests : IDisposable
         Assert.StartsWith("[WARNING] [DriverLoader] The driver folder " + missing, error);
     }
 
-    // Off Windows, 002's TargetRoot.FindInstallations throws before it searches: the running Windows folder it
-    // leaves out is "" there, and Path.GetFullPath("") throws. Runs once that folder is taken only when it is known.
-    [Fact(Skip = "needs 002 TargetRoot.FindInstallations to skip an empty running-Windows folder")]
+    [Fact]
     public void Target_ReportsEveryReadableInstallationOfTheDemoMediumOncePerName()
     {
         string disks = Path.Combine(_dir, "Disks");

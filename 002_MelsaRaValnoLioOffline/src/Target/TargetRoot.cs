@@ -120,8 +120,9 @@ namespace MelsaRa.ValnoLio.Offline.Target
         /// </summary>
         public static System.Collections.Generic.IReadOnlyList<string> FindInstallations(System.Collections.Generic.IEnumerable<string> driveRoots = null)
         {
-            // The running Windows folder is never listed.
-            string ownWindows = System.IO.Path.GetFullPath(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Windows)).TrimEnd('\\');
+            // The running Windows folder is never listed; where there is none (off Windows), nothing is left out.
+            string ownWindows = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Windows);
+            ownWindows = ownWindows.Length == 0 ? ownWindows : System.IO.Path.GetFullPath(ownWindows).TrimEnd('\\');
             System.Collections.Generic.List<string> found = new System.Collections.Generic.List<string>();
             // Drive roots passed by the caller always win; demo mode is only consulted when none
             // are given.
