@@ -11,7 +11,7 @@ namespace MelsaRa.Shared.FileSystem
     {
         public AbstractFileDb(AbstractObjectType abstractObjectType, AbstractObject parent, VirtualFile virtualFile) : base(abstractObjectType, parent)
         {
-            AbstractType = AbstractType.Database;
+            AbstractType = AbstractType.Virtual;
 
             // A null virtualFile leaves the name, times, attributes and sizes at the base
             // defaults.

@@ -8,7 +8,7 @@ namespace MelsaRa.Shared.FileSystem
     {
         public AbstractVolumeDb(AbstractObject parent, VirtualDrive virtualDrive) : base(parent)
         {
-            AbstractType = AbstractType.Database;
+            AbstractType = AbstractType.Virtual;
 
             Init(virtualDrive);
         }

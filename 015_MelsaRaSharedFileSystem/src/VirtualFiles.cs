@@ -1,5 +1,4 @@
 using MelsaRa.Shared.FileSystem.Database;
-using MelsaRa.Shared.Lib.Base.Extensions;
 using MelsaRa.Shared.Lib.Base.FileEx;
 using MelsaRa.Shared.Lib.Base.Logging;
 using System;

@@ -25,7 +25,7 @@ namespace MelsaRa.Shared.FileSystem
 	  FILE_ATTRIBUTE_RECALL_ON_DATA_ACCESS = 0x0040_0000
 	}
 
-	public AbstractFile(AbstractObjectType abstractObjectType, AbstractObject parent) : base(abstractObjectType, parent) { }
+	public AbstractFile(AbstractObjectType abstractObjectType, AbstractObject parent = null) : base(abstractObjectType, parent) { }
 
 	/// <summary>
 	/// A null nativeFile still yields an object with AbstractType Native, an empty name, zero sizes

@@ -24,7 +24,7 @@ namespace MelsaRa.Shared.FileSystem
 	protected bool ReadAhead = false;
 
 
-	public AbstractFiles(AbstractObject parent, bool useGetFileInformationByHandleEx, bool readAhead)
+	public AbstractFiles(AbstractObject parent, bool useGetFileInformationByHandleEx = false, bool readAhead = false)
 	{
 	  Parent = parent;
 	  UseGetFileInformationByHandleEx = useGetFileInformationByHandleEx;

@@ -1,5 +1,5 @@
 using MelsaRa.DiskImage.EAL.Lib.Support;
-using MelsaRa.Shared.Lib.Base;
+using FileEx = MelsaRa.Shared.Lib.Base.FileEx;
 using System;
 
 namespace MelsaRa.Shared.FileSystem

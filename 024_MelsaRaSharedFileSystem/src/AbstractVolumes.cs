@@ -1,8 +1,7 @@
 using MelsaRa.DiskImage.EAL.Lib;
 using MelsaRa.DiskImage.EAL.Lib.Support;
 using MelsaRa.Shared.FileSystem.Security;
-using MelsaRa.Shared.Lib.Base.Logging;
-using MelsaRa.Shared.Lib.Storage;
+using Logging = MelsaRa.Shared.Lib.Base.Logging;
 using System.Security;
 
 namespace MelsaRa.Shared.FileSystem
@@ -184,6 +183,19 @@ namespace MelsaRa.Shared.FileSystem
         }
 
 
+        /// <summary>
+        /// The first volume whose name is the drive root of path, found without asking the drive
+        /// whether it is ready or connected; null when none matches.
+        /// </summary>
+        public AbstractVolume GetVolumeSkipConnectionCheck(string path)
+        {
+            string root = string.IsNullOrEmpty(path) ? null : Lib.Base.FileEx.FileOps.RemoveLastDirectorySeparator(System.IO.Path.GetPathRoot(path));
+
+            return string.IsNullOrEmpty(root) ? null
+                : this.FirstOrDefault(p => string.Equals(Lib.Base.FileEx.FileOps.RemoveLastDirectorySeparator(p.Name), root, StringComparison.OrdinalIgnoreCase));
+        }
+
+
         public void InitDiskImageFiles(List<string> analysisFilePaths)
         {
             _InitDiskImageFiles(analysisFilePaths, new List<string> { FileExtension_DiskImage
@@ -261,10 +273,9 @@ namespace MelsaRa.Shared.FileSystem
                 DiskImagePasswordManager.Instance.StorePassword(filename, password);
             }
 
-            // Unlike the load path, this extension test is case-sensitive, so "X.OMG" returns
-            // CannotOpen here.
-            bool isImage = filename.EndsWith(FileExtension_DiskImage);
-            if (!isImage && !filename.EndsWith(FileExtension_FileBackup))
+            // As on the load path, the extension test ignores case, so "X.OMG" is an image too.
+            bool isImage = filename.EndsWith(FileExtension_DiskImage, StringComparison.OrdinalIgnoreCase);
+            if (!isImage && !filename.EndsWith(FileExtension_FileBackup, StringComparison.OrdinalIgnoreCase))
             {
                 return PasswordCheckResult.CannotOpen;
             }

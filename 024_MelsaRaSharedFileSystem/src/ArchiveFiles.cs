@@ -48,7 +48,7 @@ namespace MelsaRa.Shared.FileSystem
             // ends in .zip, in any letter case, count.
             return anchor.IsArchive
                 ? anchor.IsFolder // folders inside an archive are anchors, too
-                : anchor.IsFile && anchor.AbstractType == AbstractType.File && IsArchiveFileName(anchor.Name);
+                : anchor.IsFile && anchor.AbstractType == AbstractType.Native && IsArchiveFileName(anchor.Name);
         }
 
         /// <summary>

@@ -1,4 +1,4 @@
-using MelsaRa.Shared.Lib.Base;
+using FileEx = MelsaRa.Shared.Lib.Base.FileEx;
 using System;
 using System.IO;
 

@@ -7,10 +7,6 @@ namespace MelsaRa.Shared.FileSystem
 {
     using MelsaRa.DiskImage.EAL.Lib;
     using MelsaRa.Shared.Lib.Base.Logging;
-    using MelsaRa.Shared.Lib.Base.StringEx;
-    using MelsaRa.Shared.Lib.Storage;
-    using MelsaRa.Shared.Lib.Storage.Distance;
-    using MelsaRa.Shared.Lib.Storage.Threading;
     using System.Xml.Serialization;
 
     /// <summary>

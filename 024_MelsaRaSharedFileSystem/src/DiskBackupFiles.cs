@@ -1,5 +1,4 @@
 using MelsaRa.Shared.FileSystem.DiskImage;
-using MelsaRa.Shared.Lib.Storage;
 using System;
 using System.Collections.Generic;
 
@@ -8,9 +7,6 @@ namespace MelsaRa.Shared.FileSystem
     using MelsaRa.DiskImage.EAL.Lib;
 
     using MelsaRa.Shared.Lib.Base.Logging;
-    using MelsaRa.Shared.Lib.Base.StringEx;
-    using MelsaRa.Shared.Lib.Storage.FileEx;
-    using MelsaRa.Shared.Lib.Storage.Path.Platform;
 
     /// <summary>
     /// Lists one folder of a backup volume lazily, handing out one entry per Find call.

@@ -1,5 +1,4 @@
 using MelsaRa.Shared.FileSystem.DiskImage;
-using MelsaRa.Shared.FileSystem.Hashing;
 using MelsaRa.Shared.Lib.Base.FileEx;
 using System;
 using System.Collections.Generic;
@@ -10,8 +9,6 @@ namespace MelsaRa.Shared.FileSystem
 {
     using global::MelsaRa.DiskImage.EAL.Lib;
     using global::MelsaRa.Shared.Lib.Base.Logging;
-    using global::MelsaRa.Shared.Lib.Base.StringEx;
-    using global::MelsaRa.Shared.Lib.Storage.Threading;
     using System.Xml.Serialization;
 
     /// <summary>

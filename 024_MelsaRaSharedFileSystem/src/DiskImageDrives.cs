@@ -15,7 +15,6 @@ using Image = MelsaRa.DiskImage.EAL.Lib.ImageInformation;
 namespace MelsaRa.Shared.FileSystem
 {
     using global::MelsaRa.DiskImage.EAL.Lib;
-    using global::MelsaRa.Shared.Lib.Base.Encryption;
     using global::MelsaRa.Shared.Lib.Base.Logging;
 
     using System;

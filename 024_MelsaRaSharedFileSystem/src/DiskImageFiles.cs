@@ -1,5 +1,3 @@
-using MelsaRa.Shared.Lib.Storage;
-using MelsaRa.Shared.Lib.Storage.Distance;
 using System;
 using System.Collections.Generic;
 using System.Xml.Serialization;
@@ -8,9 +6,6 @@ namespace MelsaRa.Shared.FileSystem
 {
     using Lib.Base.Logging;
     using MelsaRa.Shared.FileSystem.DiskImage;
-    using MelsaRa.Shared.Lib.Base.StringEx;
-    using MelsaRa.Shared.Lib.Storage.FileEx;
-    using MelsaRa.Shared.Lib.Storage.Path.Platform;
 
     /// <summary>
     /// Lists one folder of an image volume lazily, one entry per Find call.

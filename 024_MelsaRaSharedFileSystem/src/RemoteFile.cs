@@ -55,7 +55,7 @@ public sealed class RemoteFile : AbstractFile
     /// <param name="parent">The parent, the <see cref="RemoteConnection"/> or a folder of the same.</param>
     /// <param name="entry">The entry of the storage.</param>
     public RemoteFile(AbstractObject parent, FileStoreEntry entry)
-        : base(entry.IsDirectory ? AbstractObjectType.Directory : AbstractObjectType.File, parent)
+        : base(entry.IsDirectory ? AbstractObjectType.Folder : AbstractObjectType.File, parent)
     {
         this.AbstractType = AbstractType.Remote;
 

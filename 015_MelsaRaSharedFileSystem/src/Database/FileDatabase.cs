@@ -496,9 +496,9 @@ namespace MelsaRa.Shared.FileSystem.Database
                 }
                 else
                 {
-                    // Path.GetDirectoryName returns null for a root path such as C:\, so roots
-                    // return -1 here and are never inserted through this path.
-                    string parentFolderName = Path.GetDirectoryName(folder.FullPath).RemoveLastDirectorySeparator();
+                    // Path.GetDirectoryName returns null for a root path such as C:\; a root gets
+                    // the parent id 0 and becomes the top entry that the readers start from.
+                    string parentFolderName = (Path.GetDirectoryName(folder.FullPath) ?? string.Empty).RemoveLastDirectorySeparator();
                     if (parentFolderName == null)
                     {
                         return -1;

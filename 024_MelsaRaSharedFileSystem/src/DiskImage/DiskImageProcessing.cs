@@ -71,9 +71,9 @@ namespace MelsaRa.Shared.FileSystem.DiskImage
 
                 if (!DiskImageEAL.FreeEntry(rootEntryPtr))
                 {
-                    // If FreeEntry fails, this falls back to FreeHGlobal, which is unlike the
-                    // backup reader's fallback.
-                    Marshal.FreeHGlobal(rootEntryPtr);
+                    // If FreeEntry fails, the entry goes to the engine's own free routine, as in
+                    // the backup reader.
+                    DiskImageEAL.FreeEalPointer(rootEntryPtr);
                 }
 
                 // Create disk image file from root entry

@@ -1,5 +1,4 @@
 using MelsaRa.DiskImage.EAL.Lib;
-using MelsaRa.Shared.FileSystem.Shared;
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 

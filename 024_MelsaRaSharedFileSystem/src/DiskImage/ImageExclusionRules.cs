@@ -131,9 +131,9 @@ namespace MelsaRa.Shared.FileSystem.DiskImage
             {
                 // Trailing-separator entry: folder pattern only, file "*".
                 namePattern = "*";
-                // The trailing separator is dropped, so "\Temp\" gives the prefix "\Temp" and
-                // directory "\Temp\" then matches it.
-                directoryPrefix = path[..^1];
+                // The trailing separator is kept, so "\Temp\" gives the prefix "\Temp\", which
+                // directory "\Temp\" matches and "\Temporary\" does not.
+                directoryPrefix = path;
             }
             else
             {
