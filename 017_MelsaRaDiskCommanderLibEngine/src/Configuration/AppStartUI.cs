@@ -1,3 +1,5 @@
+using MelsaRa.Shared.Lib.Base.Support;
+
 namespace MelsaRa.DiskCommander.LibEngine.Configuration
 {
 	public class AppStartUI : AppStart

@@ -7,5 +7,11 @@ public enum TreeSortCriterionEnum
 {
     name,
     size,
-    modified
+    modified,
+
+    // The same values under the names the tree code uses; the XML keeps the lowercase ones.
+    [System.Xml.Serialization.XmlIgnore] Name = name,
+    [System.Xml.Serialization.XmlIgnore] Size = size,
+    [System.Xml.Serialization.XmlIgnore] Modified = modified,
+    [System.Xml.Serialization.XmlIgnore] ModifiedDate = modified,
 }

@@ -380,6 +380,11 @@ namespace MelsaRa.DiskCommander.LibEngine.Configuration
 		public bool ShowNavigationPane { get; set; } = true;
 
 		/// <summary>
+		/// Show the toolbar of the main window.
+		/// </summary>
+		public bool ShowToolbar { get; set; } = true;
+
+		/// <summary>
 		/// Show preview thumbnails for images and videos in grid/icon views.
 		/// </summary>
 		public bool ShowThumbnailPreviews { get; set; } = true;

@@ -37,3 +37,19 @@ public enum FilterScopeEnum
     CurrentFolder,
     AllSubFolders,
 }
+
+/// <summary>
+/// Date ranges of the filter, counted in whole days back from today; None means no date filter.
+/// </summary>
+public enum FilterDateModifiedEnum
+{
+    None,
+    Today,
+    Yesterday,
+    ThisWeek,
+    LastWeek,
+    ThisMonth,
+    LastMonth,
+    ThisYear,
+    LastYear,
+}

@@ -9,7 +9,7 @@ namespace MelsaRa.DiskCommander.LibEngine.Search
     /// <param name="Matched">Hits that source produced for the volume.</param>
     /// <param name="UnavailableReason">Why the source could not help.</param>
     /// <param name="IndexBuiltUtc">When the served index for the volume was built; default when not known.</param>
-    public readonly record struct SearchSourceStatus(string VolumeRoot, VolumeIndexState IndexState,
+    public record struct SearchSourceStatus(string VolumeRoot, VolumeIndexState IndexState,
         double IndexProgress, bool Searched, int Matched, string UnavailableReason,
         DateTime IndexBuiltUtc = default);
 }

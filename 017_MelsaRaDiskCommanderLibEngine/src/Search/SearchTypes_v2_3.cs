@@ -9,6 +9,18 @@ public enum SearchScopeKind
     AllDrives,
     MarkedSet,
     CustomRoots,
+    /// <summary>Any place the caller names by its roots.</summary>
+    Any,
+    /// <summary>The volumes of the given roots.</summary>
+    Computer,
+    /// <summary>The content catalogs only, no local volume.</summary>
+    Catalog,
+    /// <summary>Everywhere the caller hands catalogs for; no local volume of its own.</summary>
+    Everywhere,
+    /// <summary>The folder and its subfolders.</summary>
+    FolderTree = FolderAndSubFolders,
+    /// <summary>The marked items.</summary>
+    Selection = MarkedSet,
 }
 
 public enum SearchKind
@@ -23,6 +35,8 @@ public enum SearchTermKind
     Substring,
     Wildcard,
     Regex,
+    /// <summary>A plain name: a wildcard term where it holds * or ?, otherwise a substring.</summary>
+    Name = Wildcard,
 }
 
 public enum SearchTermTarget
@@ -41,6 +55,9 @@ public enum SearchContentMode
     Regex,
     AnyWord,
     AllWords,
+    Literal = PlainText,
+    AnyOf = AnyWord,
+    RegularExpression = Regex,
 }
 
 public enum ContentSkipReason
@@ -52,15 +69,6 @@ public enum ContentSkipReason
 }
 
 /// <summary>
-/// Logical compares data length; Allocated compares space reserved on disk.
-/// </summary>
-public enum SearchSizeBasis
-{
-    Logical,
-    Allocated,
-}
-
-/// <summary>
 /// Build state of a volume index; Unavailable marks a volume that cannot be indexed.
 /// </summary>
 public enum VolumeIndexState
@@ -69,4 +77,8 @@ public enum VolumeIndexState
     Building,
     Ready,
     Unavailable,
+    /// <summary>The volume is walked directly, without an index.</summary>
+    Walking,
+    Indexing = Building,
+    Indexed = Ready,
 }

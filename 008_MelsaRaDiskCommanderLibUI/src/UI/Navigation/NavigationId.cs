@@ -54,4 +54,22 @@ public enum NavigationId
     Age = 23,
 
     Tools = 24,
+
+    Result = 25,
+
+    Analysis = 26,
+
+    Compare = 27,
+
+    Duplicates = 28,
+
+    // The same pages under the names the navigation rail uses.
+
+    StartHome = Start,
+
+    AnalyzeDisk = Analyze,
+
+    Marked = MarkedFiles,
+
+    Change = FileChangeLog,
 }
