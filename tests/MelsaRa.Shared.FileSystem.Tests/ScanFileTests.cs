@@ -20,7 +20,7 @@ public sealed class ScanFileTests : IDisposable
     public void A_saved_scan_loads_back_as_a_virtual_drive_with_its_folders_and_files()
     {
         var written = new DateTime(2024, 5, 6, 7, 8, 9);
-        var volume = new AbstractVolume(null, new NativeDrive(new DriveInfo("/")))
+        var volume = new AbstractVolume(null, new NativeDrive(new DriveInfo(Path.GetPathRoot(_folder)!)))
         {
             Name = "C:", VolumeLabel = "System", DriveType = DriveType.Fixed, TotalSize = 1000, AvailableFreeSpace = 400, SerialNo = "1234-ABCD",
             DateCreated = written, // set when its scan starts
