@@ -29,6 +29,7 @@ public static class EngineTextCatalog
             ["Target_NoWindowsFound"] = "No Windows installation was found at {0}.",
             ["Target_SessionFailed"] = "The Windows installation or image could not be opened for servicing.",
             ["Target_ParseFailed"] = "The target \"{0}\" is not valid.",
+            ["Target_ImageFilePathRequired"] = "The path of the image file is required.",
             ["Discovery_MountsUnavailable"] = "Mounted images could not be listed because another servicing operation is running.",
             ["Image_EsdNotSupported"] = "ESD images cannot be mounted. Convert the image to WIM first.",
             ["Image_UnsupportedFile"] = "{0} is not a WIM, VHD or VHDX image file.",

@@ -32,10 +32,8 @@ public sealed partial class UpdateManagerEngine : IDisposable
 	/// Discarding a VHD image returns a note that the changes may not revert.
 	/// </para>
 	/// </remarks>
-	public EngineResult ReleaseImage(MountedImageTarget target, bool commitChanges)
+	private EngineResult ReleaseImageCore(MountedImageTarget target, bool commitChanges, Stopwatch stopwatch)
 	{
-		var stopwatch = Stopwatch.StartNew();
-
 		target = (MountedImageTarget)NormalizeTarget(target);
 		Internals.Log?.Info($"ReleaseImage {target.MountPath} ({(commitChanges ? "commit" : "discard")}).");
 
@@ -145,10 +143,8 @@ public sealed partial class UpdateManagerEngine : IDisposable
 	/// <summary>
 	/// Commits the uncommitted changes of a mounted image without unmounting it (<c>DismCommitImage</c>).
 	/// </summary>
-	public EngineResult CommitImage(MountedImageTarget target)
+	private EngineResult CommitImageCore(MountedImageTarget target, Stopwatch stopwatch)
 	{
-		var stopwatch = Stopwatch.StartNew();
-
 		target = (MountedImageTarget)NormalizeTarget(target);
 		Internals.Log?.Info($"CommitImage {target.Key} ({target.MountPath}).");
 

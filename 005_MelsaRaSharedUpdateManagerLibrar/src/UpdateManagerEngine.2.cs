@@ -8,6 +8,7 @@ using MelsaRa.Shared.UpdateManager.Library.Servicing;
 using MelsaRa.Shared.UpdateManager.Library.Support;
 using MelsaRa.Shared.UpdateManager.Library.Targets;
 using MelsaRa.Shared.WinRE.Dism;
+using Logging = MelsaRa.Shared.Lib.Base.Logging;
 
 namespace MelsaRa.Shared.UpdateManager.Library;
 
@@ -116,6 +117,7 @@ public sealed partial class UpdateManagerEngine : IDisposable
         return files.ToArray();
     }
 
+#if false // stays out of the build: UpdateManagerEngine_Packages.cs holds the version built (it uses the inspector as it is)
     /// <summary>
     /// Looks at the given update files, and the packages they hold, without changing anything; install or
     /// remove them directly, or pass them to <see cref="InstallPackages(UpdateTarget, IReadOnlyList{string},
@@ -167,6 +169,7 @@ public sealed partial class UpdateManagerEngine : IDisposable
             }
         }, traceExceptions: false);
     }
+#endif
 
     /// <summary>
     /// Asynchronously looks at update files and the packages they hold without changing the target.
@@ -497,6 +500,7 @@ public sealed partial class UpdateManagerEngine : IDisposable
         }
     }
 
+#if false // stays out of the build: UpdateManagerEngine_Targets.cs holds the version built (it uses FindLocalTargets and DiscoverMounts)
     /// <summary>
     /// Lists the candidate targets: the live system, offline Windows installations and mounted images.
     /// </summary>
@@ -586,6 +590,7 @@ public sealed partial class UpdateManagerEngine : IDisposable
             }
         }, traceExceptions: false);
     }
+#endif
 
     /// <summary>
     /// Asynchronously discovers offline targets and mounted images without blocking the caller.

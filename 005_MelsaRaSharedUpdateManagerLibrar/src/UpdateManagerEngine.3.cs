@@ -299,6 +299,7 @@ public sealed partial class UpdateManagerEngine : IDisposable
         });
     }
 
+#if false // stays out of the build: UpdateManagerEngine_WindowsUpdate.cs holds the version built (it passes the cancellation to the search)
     /// <summary>
     /// Searches Windows Update for available updates. Refused in Windows PE.
     /// </summary>
@@ -321,6 +322,7 @@ public sealed partial class UpdateManagerEngine : IDisposable
                 WindowsUpdateWork.Search(new WindowsUpdateHost(this), settings), stopwatch.Elapsed);
         });
     }
+#endif
 
     /// <summary>
     /// Runs <see cref="SearchWindowsUpdates"/> on the engine's worker thread — see

@@ -120,8 +120,9 @@ public sealed partial class UpdateManagerEngine
                 return FailBatchNotFound(stopwatch, id, target.Key);
             }
 
-            return EngineResult<RollbackPlan>.Succeeded(
-                RollbackPlanner.Plan(read.Entries, target, id), stopwatch.Elapsed, HistoryWarning(read.Status, read.CorruptCopyPath));
+            // The plan needs the package states of the target, which the overload with the
+            // cancellation token reads before it plans.
+            return PlanRollback(target, id, CancellationToken.None);
         });
     }
 
@@ -211,7 +212,7 @@ public sealed partial class UpdateManagerEngine
             // This passes the batch id as the history records it, taken from the first matching
             // entry, rather than the caller's trimmed id.
             return RunRollbackBatch(target, batch[0].BatchId, steps, stopToken, stopwatch);
-        }, mayStopHost: mayStopHost);
+        }, windowsUpdate: mayStopHost);
     }
 
     /// <summary>Executes a rollback plan on a worker.</summary>

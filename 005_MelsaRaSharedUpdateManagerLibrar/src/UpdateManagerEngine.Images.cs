@@ -427,14 +427,14 @@ public sealed partial class UpdateManagerEngine
         OperationType operation,
         ItemOutcome outcome,
         int? errorCode = null,
-        string? messageKey = null,
+        string? textKey = null,
         IReadOnlyList<string>? messageArgs = null,
         string? detail = null) =>
         NewHistoryEntry(mount, Guid.NewGuid().ToString("N"), operation, outcome, mount.ImageFilePath ?? mount.MountPath) with
         {
             Title = GetImageDisplayName(mount),
             ErrorCode = errorCode,
-            MessageKey = messageKey,
+            MessageKey = textKey,
             MessageArgs = messageArgs ?? [],
             Detail = detail
         };

@@ -15,6 +15,7 @@ namespace MelsaRa.Shared.UpdateManager.Library;
 
 public sealed partial class UpdateManagerEngine
 {
+#if false // stays out of the build: Update.UpdateManagerEngine.cs holds the version built (this one needs the bulk enumeration types)
     /// <summary>Lists the updates installed in a servicing target.</summary>
     public EngineResult<InstalledUpdateList> GetInstalledUpdates(
         UpdateTarget target,
@@ -102,6 +103,8 @@ public sealed partial class UpdateManagerEngine
         }, false);
     }
 
+#endif
+
     /// <summary>Lists the installed updates in the background.</summary>
     public Task<EngineResult<InstalledUpdateList>> GetInstalledUpdatesAsync(
         UpdateTarget target,
@@ -112,6 +115,7 @@ public sealed partial class UpdateManagerEngine
         return RunOnWorker(() => GetInstalledUpdates(target, query, cancellationToken));
     }
 
+#if false // stays out of the build: Update.UpdateManagerEngine.cs holds the version built (this one needs the bulk enumeration types)
     /// <summary>Reads the details of one installed package in the target by its name.</summary>
     public EngineResult<InstalledUpdate> GetUpdateDetails(
         UpdateTarget target,
@@ -174,6 +178,8 @@ public sealed partial class UpdateManagerEngine
                     PackageMapper.FromPackage(package, details, installClient, stackName), stopwatch.Elapsed);
             }), false);
     }
+
+#endif
 
     /// <summary>Reads the package details in the background.</summary>
     public Task<EngineResult<InstalledUpdate>> GetUpdateDetailsAsync(

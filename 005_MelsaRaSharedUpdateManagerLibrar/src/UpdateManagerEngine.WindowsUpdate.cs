@@ -80,7 +80,7 @@ public sealed partial class UpdateManagerEngine : IDisposable
                 // Ownership of heldLock stays with this lambda; Install only borrows it.
                 return WindowsUpdateWork.Install(new WindowsUpdateHost(this), heldLock, ids, settings, stopToken, _);
             },
-            addToHistory: true);
+            windowsUpdate: true);
 
         return batch;
     }
@@ -128,7 +128,7 @@ public sealed partial class UpdateManagerEngine : IDisposable
 
                 return WindowsUpdateWork.SetHidden(new WindowsUpdateHost(this), ids, hidden, stopToken, _);
             },
-            addToHistory: true);
+            windowsUpdate: true);
 
         return batch;
     }
@@ -144,6 +144,7 @@ public sealed partial class UpdateManagerEngine : IDisposable
         return RunOnWorker(() => SetWindowsUpdatesHidden(ids, hidden, stopToken));
     }
 
+#if false // stays out of the build: UpdateManagerEngine_WindowsUpdate.cs holds the version built (it reads the history through GetHistory)
     /// <summary>
     /// Reads the Windows Update history of the running Windows, capped at <paramref name="maxEntries"/>.
     /// </summary>
@@ -169,6 +170,7 @@ public sealed partial class UpdateManagerEngine : IDisposable
             return WindowsUpdateWork.ReadHistory(maxEntries, _);
         }, true);
     }
+#endif
 
     /// <summary>
     /// Runs <see cref="GetWindowsUpdateHistory"/> on a background worker, so the blocking calls stay off
@@ -260,8 +262,7 @@ public sealed partial class UpdateManagerEngine : IDisposable
             // The empty batch id and item list mark a run that did nothing. All change, reboot and
             // backup flags are false.
             return BatchResult.Completed(string.Empty, operation, UpdateTarget.Live, [],
-                changesApplied: false, rebootRequired: false, rebooted: false, stayedOffline: false,
-                backupCreated: false, duration: stopwatch.Elapsed);
+                false, false, false, false, false, stopwatch.Elapsed);
         }
 
         if (!_services.SystemEnvironment.IsElevated)

@@ -10,6 +10,7 @@ using MelsaRa.Shared.UpdateManager.Library.Support;
 using MelsaRa.Shared.UpdateManager.Library.Targets;
 using MelsaRa.Shared.UpdateManager.Library.WindowsUpdate;
 using MelsaRa.Shared.WinRE.Dism;
+using Logging = MelsaRa.Shared.Lib.Base.Logging;
 
 namespace MelsaRa.Shared.UpdateManager.Library;
 
@@ -281,7 +282,8 @@ public sealed partial class UpdateManagerEngine : IDisposable
     private EngineResult<T> Run<T>(
         string operationName,
         Func<Stopwatch, EngineResult<T>> body,
-        bool windowsUpdate = false)
+        bool windowsUpdate = false,
+        bool traceExceptions = true)
     {
         // The stopwatch is passed to the body so that its results carry the duration up to the
         // moment they are created.
@@ -297,7 +299,10 @@ public sealed partial class UpdateManagerEngine : IDisposable
         }
         catch (Exception ex)
         {
-            string message = ReportFailure(operationName, ex, windowsUpdate);
+            // Without tracing, the exception text stays out of the log and the status callback;
+            // the result still carries the exception.
+            string message = DescribeFailure(ex, windowsUpdate);
+            ReportFailure(operationName, message, null, traceExceptions ? ex : null, GetErrorCode(ex, windowsUpdate));
             return EngineResult<T>.Failed(stopwatch.Elapsed, message, ex, GetErrorCode(ex, windowsUpdate));
         }
     }
@@ -386,8 +391,8 @@ public sealed partial class UpdateManagerEngine : IDisposable
         string operationName,
         string message,
         string? englishMessage,
-        Exception? exception,
-        int? errorCode)
+        Exception? exception = null,
+        int? errorCode = null)
     {
         // The code is formatted through the text catalog so that the log shows the same code form
         // as the host messages.
@@ -413,32 +418,34 @@ public sealed partial class UpdateManagerEngine : IDisposable
 
     /// <summary>Reports a condition that stops an operation without being an exception and returns it as a failed result.</summary>
     private EngineResult<T> Fail<T>(
-        string operationName,
+        string operation,
         Stopwatch stopwatch,
         string textKey,
-        object[] args,
+        object[]? args = null,
         Exception? exception = null,
         int? errorCode = null)
     {
+        args ??= [];
         // The host gets the localized message while the log gets the English one, so the log stays
         // readable whatever language the host uses.
         string message = Text(textKey, args);
-        ReportFailure(operationName, message,
+        ReportFailure(operation, message,
             ServicingScope.EnglishText(textKey, args), exception, errorCode);
         return EngineResult<T>.Failed(stopwatch.Elapsed, message, exception, errorCode);
     }
 
     /// <summary>Reports a condition that stops an operation without being an exception and returns it as a failed result.</summary>
     private EngineResult Fail(
-        string operationName,
+        string operation,
         Stopwatch stopwatch,
         string textKey,
-        object[] args,
+        object[]? args = null,
         Exception? exception = null,
         int? errorCode = null)
     {
+        args ??= [];
         string message = Text(textKey, args);
-        ReportFailure(operationName, message,
+        ReportFailure(operation, message,
             ServicingScope.EnglishText(textKey, args), exception, errorCode);
         return EngineResult.Failed(stopwatch.Elapsed, message, exception, errorCode);
     }
@@ -447,34 +454,34 @@ public sealed partial class UpdateManagerEngine : IDisposable
     /// Rejections are logged at Info level and never reach the host's error callback.
     /// </summary>
     private static EngineResult<T> Reject<T>(
-        string operationName,
+        string operation,
         Stopwatch stopwatch,
         OperationOutcome outcome,
         string message)
     {
-        Logging.Internals.Log?.Info($"{operationName}: {outcome}.");
+        Logging.Internals.Log?.Info($"{operation}: {outcome}.");
         return EngineResult<T>.Rejected(outcome, stopwatch.Elapsed, message);
     }
 
     private static EngineResult Reject(
-        string operationName,
+        string operation,
         Stopwatch stopwatch,
         OperationOutcome outcome,
         string message)
     {
-        Logging.Internals.Log?.Info($"{operationName}: {outcome}.");
+        Logging.Internals.Log?.Info($"{operation}: {outcome}.");
         return EngineResult.Rejected(outcome, stopwatch.Elapsed, message);
     }
 
-    private EngineResult<T> FromScopeFailure<T>(string operationName, Stopwatch stopwatch, EngineResult failure)
+    private EngineResult<T> FromScopeFailure<T>(string operation, Stopwatch stopwatch, EngineResult failure)
     {
-        ReportScopeFailure(operationName, failure);
+        ReportScopeFailure(operation, failure);
         return EngineResult<T>.FromFailure(failure, stopwatch.Elapsed);
     }
 
-    private EngineResult FromScopeFailure(string operationName, Stopwatch stopwatch, EngineResult failure)
+    private EngineResult FromScopeFailure(string operation, Stopwatch stopwatch, EngineResult failure)
     {
-        ReportScopeFailure(operationName, failure);
+        ReportScopeFailure(operation, failure);
         return failure.WithDuration(stopwatch.Elapsed);
     }
 
@@ -502,7 +509,7 @@ public sealed partial class UpdateManagerEngine : IDisposable
             Options,
             cancellationToken,
             lockTimeout,
-            lockOwner: null,
+            heldLock: null,
             text: Text);
 
     /// <summary>
@@ -536,8 +543,8 @@ public sealed partial class UpdateManagerEngine : IDisposable
     }
 
     /// <summary>Raises <c>OnStepChanged</c>.</summary>
-    private void RaiseStepChanged(int currentStep, int totalSteps, string description)
-        => InvokeCallback(() => _callbacks.OnStepChanged(currentStep, totalSteps, description),
+    private void RaiseStepChanged(int current, int total, string description)
+        => InvokeCallback(() => _callbacks.OnStepChanged(current, total, description),
             nameof(IUpdateManagerCallbacks.OnStepChanged));
 
     /// <summary>Raises <c>OnItemStarted</c>.</summary>
@@ -550,9 +557,9 @@ public sealed partial class UpdateManagerEngine : IDisposable
         => InvokeCallback(() => _callbacks.OnItemCompleted(result),
             nameof(IUpdateManagerCallbacks.OnItemCompleted));
 
-    /// <summary>Creates the progress aggregator for a batch of <paramref name="itemCount" /> items.</summary>
-    private BatchProgress CreateBatchProgress(int itemCount)
-        => new(RaiseProgress, itemCount);
+    /// <summary>Creates the progress aggregator for a batch of <paramref name="total" /> items.</summary>
+    private BatchProgress CreateBatchProgress(int total)
+        => new(RaiseProgress, total);
 
     /// <summary>Trimmed configured operator, or the current operator of the system environment.</summary>
     /// <remarks>
@@ -603,7 +610,7 @@ public sealed partial class UpdateManagerEngine : IDisposable
     }
 
     /// <summary>Maps a failure to a short localized summary without internal terms.</summary>
-    private string DescribeFailure(Exception ex, bool windowsUpdate)
+    private string DescribeFailure(Exception ex, bool windowsUpdate = false)
     {
         // The DISM session and access failures are checked before any error code, so their fixed
         // messages win even when a code is present.
@@ -737,7 +744,8 @@ public sealed partial class UpdateManagerEngine : IDisposable
         => ObjectDisposedException.ThrowIf(Volatile.Read(ref _disposed) != 0, this);
 
     /// <summary>Rejects an unmounted image file as a servicing target.</summary>
-    private static void ThrowIfImageFile(UpdateTarget target, string parameterName)
+    private static void ThrowIfImageFile(UpdateTarget target,
+        [System.Runtime.CompilerServices.CallerArgumentExpression(nameof(target))] string parameterName = "")
     {
         ArgumentNullException.ThrowIfNull(target, parameterName);
         if (target is ImageFileTarget)

@@ -3,12 +3,9 @@ using MelsaRa.Shared.UpdateManager.Library.History;
 using MelsaRa.Shared.UpdateManager.Library.Packages;
 using MelsaRa.Shared.UpdateManager.Library.Results;
 using MelsaRa.Shared.UpdateManager.Library.Servicing;
-using MelsaRa.Shared.UpdateManager.Library.Services;
 using MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.Shared.UpdateManager.Library.Targets;
 using MelsaRa.Shared.WinRE.Dism;
-using MelsaRa.Shared.WinRE.Dism.Enums;
-using MelsaRa.Shared.WinRE.Dism.Options;
 
 namespace MelsaRa.Shared.UpdateManager.Library;
 
@@ -117,6 +114,7 @@ public sealed partial class UpdateManagerEngine
         });
     }
 
+#if false // stays out of the build: ExecuteRollback in UpdateManagerEngine.History.cs does the same
     /// <summary>
     /// Reverses a successful operation through a servicing job in the file's rollback mode.
     /// </summary>
@@ -129,6 +127,7 @@ public sealed partial class UpdateManagerEngine
         // in separately.
         return RunBatchMutation(copy.Target, "Step_RollbackHeadline", Log.Operation.Rollback, stopToken, () => ExecuteRollback(copy, stopToken));
     }
+#endif
 
     /// <summary>
     /// Mounts one image file, unless the engine finds the same image index already mounted — then
@@ -137,10 +136,11 @@ public sealed partial class UpdateManagerEngine
     /// <param name="target">The image and index; the mount point is created and registered at this level.</param>
     /// <param name="readOnly">Whether the mount is opened read-only.</param>
     /// <param name="cancellationToken">The signal and deadline that can stop this call.</param>
-    public EngineResult<MountedImageTarget> MountImage(ImageFileTarget target, bool readOnly, CancellationToken cancellationToken)
+    /// <param name="started">The stopwatch of the calling operation, which the result's duration continues.</param>
+    private EngineResult<MountedImageTarget> MountImageCore(ImageFileTarget target, bool readOnly, System.Diagnostics.Stopwatch started, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(target);
-        return RequireWritable(null, null, false, "MountImage", QuickTimeout, cancellationToken, (stopwatch) =>
+        return RequireWritable(started, null, false, "MountImage", QuickTimeout, cancellationToken, (stopwatch) =>
         {
             ImageFileTarget image = (ImageFileTarget)NormalizeTarget(target);
             Internals.Log?.Info($"MountImage {image.Key}: {image.ImageFilePath} index {image.ImageIndex}, {(readOnly ? "read-only" : "read/write")}.");

@@ -24,7 +24,7 @@ public sealed partial class UpdateManagerEngine
         ArgumentNullException.ThrowIfNull(files);
         // The inspection only reads, so it runs under the query timeout and opens the scope with
         // read access; the files themselves are never changed.
-        return RequireWritable(null, target, false, "PackageInspect", EngineLog.QueryTimeout, cancellationToken, (stopwatch) =>
+        return RequireWritable(null, target, false, "PackageInspect", QueryTimeout, cancellationToken, (stopwatch) =>
         {
             UpdateTarget normalized = NormalizeTarget(target);
             Internals.Log?.Info($"InspectPackageFiles {normalized.Kind} {normalized.Key}: {files.Count} file(s).");

@@ -2,7 +2,6 @@ using MelsaRa.Shared.UpdateManager.Library.Results;
 using MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.Shared.UpdateManager.Library.Targets;
 using MelsaRa.Shared.WinRE.Dism;
-using MelsaRa.Shared.WinRE.Dism.Enums;
 
 namespace MelsaRa.Shared.UpdateManager.Library;
 

@@ -519,7 +519,7 @@ public static class UpdateExporter
                 : null;
             return EngineResult.Failed(
                 stopwatch.Elapsed,
-                EnglishText(nameof(UpdateManagerStrings.Export_Failed), filePath),
+                EnglishText(EngineText.ExportFailed, filePath),
                 exception,
                 errorCode);
         }

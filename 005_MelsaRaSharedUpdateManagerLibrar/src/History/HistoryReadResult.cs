@@ -16,5 +16,5 @@ namespace MelsaRa.Shared.UpdateManager.Library.History;
 internal sealed record HistoryReadResult(
     IReadOnlyList<OperationHistoryEntry> Entries,
     HistoryReadStatus Status,
-    string? CorruptCopyPath,
-    HistoryTargetRecord? Target);
+    string? CorruptCopyPath = null,
+    HistoryTargetRecord? Target = null);

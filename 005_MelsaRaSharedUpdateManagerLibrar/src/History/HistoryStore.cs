@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Text.Json;
-using MelsaRa.Shared.UpdateManager.Library.Operations;
 using MelsaRa.Shared.UpdateManager.Library.Results;
 using MelsaRa.Shared.UpdateManager.Library.Support;
 using MelsaRa.Shared.UpdateManager.Library.Targets;
@@ -201,6 +200,15 @@ internal sealed partial class HistoryStore
         return Append(target, [
             entry
         ]);
+    }
+
+    /// <summary>Appends entries to their target's history, recording the given target, and caps it. False
+    /// when the entries could not be recorded.</summary>
+    internal bool Append(HistoryTargetRecord target, IReadOnlyList<OperationHistoryEntry> entries)
+    {
+        ArgumentNullException.ThrowIfNull(target);
+        ArgumentNullException.ThrowIfNull(entries);
+        return Write(target, entries, (_, candidates) => (target, candidates)) is not null;
     }
 
     /// <summary>Re-reads the current document under the lock and appends only entries absent by stable

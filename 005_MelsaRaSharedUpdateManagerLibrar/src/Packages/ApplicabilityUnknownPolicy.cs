@@ -22,6 +22,11 @@ namespace MelsaRa.Shared.UpdateManager.Library.Packages
     /// <summary>
     /// The package becomes a result item with <see cref="MelsaRa.Shared.UpdateManager.Library.Results.ItemOutcome.Skipped"/>.
     /// </summary>
-    Skip = 2
+    Skip = 2,
+
+    /// <summary>
+    /// The name of <see cref="Ask"/> that the package batches use.
+    /// </summary>
+    Prompt = Ask
   }
 }

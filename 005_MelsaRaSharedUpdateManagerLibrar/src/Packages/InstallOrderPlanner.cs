@@ -1,5 +1,4 @@
 using System.Globalization;
-using MelsaRa.Shared.UpdateManager.Library.Dism;
 
 namespace MelsaRa.Shared.UpdateManager.Library.Packages;
 

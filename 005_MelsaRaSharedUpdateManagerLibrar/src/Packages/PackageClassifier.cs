@@ -87,7 +87,7 @@ internal static partial class PackageClassifier
     /// <summary>
     /// The kinds counted as updates. Edition, Foundation and Other are not among them.
     /// </summary>
-    internal static bool IsUpdateKind(UpdateKind kind) => kind <= UpdateKind.CumulativeUpdate;
+    internal static bool IsUpdateKind(UpdateKind kind) => kind < UpdateKind.Foundation;
 
     /// <summary>
     /// An update kind whose state is neither the default one nor Removed.

@@ -18,6 +18,11 @@ namespace MelsaRa.Shared.UpdateManager.Library.Packages
     /// <summary>
     /// Neither recognized.
     /// </summary>
-    Unknown
+    Unknown,
+
+    /// <summary>
+    /// The name of <see cref="Unknown"/> that a file not yet classified carries.
+    /// </summary>
+    None = Unknown
   }
 }

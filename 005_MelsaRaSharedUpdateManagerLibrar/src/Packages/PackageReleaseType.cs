@@ -78,6 +78,11 @@ namespace MelsaRa.Shared.UpdateManager.Library.Packages
     /// <summary>
     /// On-demand pack (<c>OnDemand Pack</c>).
     /// </summary>
-    OnDemandPack
+    OnDemandPack,
+
+    /// <summary>
+    /// No release type known; not a DISM value.
+    /// </summary>
+    None = -1
   }
 }

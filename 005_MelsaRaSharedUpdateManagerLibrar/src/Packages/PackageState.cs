@@ -43,6 +43,21 @@ namespace MelsaRa.Shared.UpdateManager.Library.Packages
     /// <summary>
     /// Partially installed.
     /// </summary>
-    PartiallyInstalled
+    PartiallyInstalled,
+
+    /// <summary>
+    /// Partially uninstalled; not a DISM state.
+    /// </summary>
+    PartiallyUninstalled = 8,
+
+    /// <summary>
+    /// The target of a supersedence; not a DISM state.
+    /// </summary>
+    SuperTarget = 9,
+
+    /// <summary>
+    /// The unset state, the name of <see cref="NotPresent"/> that the package comparisons use.
+    /// </summary>
+    None = NotPresent
   }
 }

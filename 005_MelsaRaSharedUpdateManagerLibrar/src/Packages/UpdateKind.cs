@@ -58,6 +58,21 @@ namespace MelsaRa.Shared.UpdateManager.Library.Packages
     /// <summary>
     /// No assignment possible.
     /// </summary>
-    Other
+    Other,
+
+    /// <summary>
+    /// Base foundation package; not produced by the classifier.
+    /// </summary>
+    BaseFoundation,
+
+    /// <summary>
+    /// Feature pack; not produced by the classifier.
+    /// </summary>
+    FeaturePack,
+
+    /// <summary>
+    /// Language feature on demand; not produced by the classifier.
+    /// </summary>
+    LanguageFeature
   }
 }

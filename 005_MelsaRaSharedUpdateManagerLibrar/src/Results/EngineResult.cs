@@ -52,9 +52,9 @@ public class EngineResult
     /// <summary>A successful, attempt result with no value.</summary>
     /// <param name="duration">The wall clock time of the whole operation.</param>
     /// <param name="rebootRequired">True when the operation succeeded but a reboot is still needed.</param>
-    /// <param name="warning">A non-empty message worth reporting alongside the success, if any.</param>
+    /// <param name="note">A non-empty message worth reporting alongside the success, if any.</param>
     /// <returns>The result.</returns>
-    public static EngineResult Succeeded(TimeSpan duration, bool rebootRequired = false, string? warning = null) => new(rebootRequired ? OperationOutcome.SucceededRebootRequired : OperationOutcome.Succeeded, warning, null, null, duration);
+    public static EngineResult Succeeded(TimeSpan duration, bool rebootRequired = false, string? note = null) => new(rebootRequired ? OperationOutcome.SucceededRebootRequired : OperationOutcome.Succeeded, note, null, null, duration);
 
     /// <summary>A result for an operation that failed, carrying why.</summary>
     /// <param name="duration">The wall clock time of the whole operation.</param>

@@ -56,6 +56,11 @@ namespace MelsaRa.Shared.UpdateManager.Library.Results
     /// <summary>
     /// Failed.
     /// </summary>
-    Failed
+    Failed,
+
+    /// <summary>
+    /// The name of <see cref="SucceededPendingReboot"/> that history and Windows Update results use.
+    /// </summary>
+    RebootRequired = SucceededPendingReboot
   }
 }

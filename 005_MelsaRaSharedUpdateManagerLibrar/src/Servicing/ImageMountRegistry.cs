@@ -7,6 +7,7 @@ using MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.Shared.UpdateManager.Library.Support;
 using MelsaRa.Shared.UpdateManager.Library.Targets;
 using DataDirectories = MelsaRa.Shared.UpdateManager.Library.Support.DataDirectories;
+using Logging = MelsaRa.Shared.Lib.Base.Logging;
 
 namespace MelsaRa.Shared.UpdateManager.Library.Servicing;
 

@@ -186,7 +186,7 @@ namespace MelsaRa.Shared.UpdateManager.Library.Servicing
 
                 var scope = new ServicingScope(target, hostScope, session);
                 transferred = true;
-                return EngineResult<ServicingScope>.Succeeded(scope);
+                return EngineResult<ServicingScope>.Succeeded(scope, System.TimeSpan.Zero);
             }
             finally
             {
@@ -296,8 +296,9 @@ namespace MelsaRa.Shared.UpdateManager.Library.Servicing
             _hostScope.Dispose();
         }
 
-        internal static string EnglishText(string key, object[] args)
+        internal static string EnglishText(string key, object[]? args = null)
         {
+            args ??= System.Array.Empty<object>();
             string format = EngineTextCatalog.Get(key)
                 .Replace("#APPNAME#", new UpdateManagerOptions().ProductName, System.StringComparison.Ordinal)
                 .Replace("#COMPANY#", "Contoso", System.StringComparison.Ordinal);

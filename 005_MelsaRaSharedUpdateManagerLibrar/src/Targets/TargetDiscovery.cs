@@ -259,7 +259,7 @@ internal sealed class TargetDiscovery
     /// </summary>
     /// <param name="mount">Mount entry from the backend.</param>
     /// <param name="isOwnedByEngine">Whether the processor started the mount.</param>
-    internal static MountedImageTarget ToMountTarget(DismMountedImageInfo mount, bool isOwnedByEngine)
+    internal static MountedImageTarget ToMountTarget(DismMountedImageInfo mount, bool isOwnedByEngine = false)
     {
         ArgumentNullException.ThrowIfNull(mount);
 

@@ -23,6 +23,16 @@ namespace MelsaRa.Shared.UpdateManager.Library.Targets
     /// <summary>
     /// Image file as target (wim, vhd, vhdx, esd, other).
     /// </summary>
-    ImageFile
+    ImageFile,
+
+    /// <summary>
+    /// The name of <see cref="MountedImage"/> that imported 1.x history gives a folder target.
+    /// </summary>
+    Directory = MountedImage,
+
+    /// <summary>
+    /// The name of <see cref="ImageFile"/> that imported 1.x history gives an image file target.
+    /// </summary>
+    Wim = ImageFile
   }
 }

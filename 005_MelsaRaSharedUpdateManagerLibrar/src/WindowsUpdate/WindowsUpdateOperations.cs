@@ -6,6 +6,7 @@ using MelsaRa.Shared.UpdateManager.Library.Packages;
 using MelsaRa.Shared.UpdateManager.Library.Results;
 using MelsaRa.Shared.UpdateManager.Library.Servicing;
 using MelsaRa.Shared.UpdateManager.Library.Targets;
+using Logging = MelsaRa.Shared.Lib.Base.Logging;
 
 namespace MelsaRa.Shared.UpdateManager.Library.WindowsUpdate;
 
@@ -105,7 +106,7 @@ internal sealed partial class WindowsUpdateOperations : IDisposable
 
         // CallAgent wraps every agent call; it is expected to forget the session on a disconnect.
         IWindowsUpdateAgent agent = GetAgent();
-        List<WuUpdateHandle> handles = Distinct(CallAgent(() => agent.Search(criteria, options.Server, options.Online, cancellationToken)));
+        List<WuUpdateHandle> handles = Distinct(CallAgent(() => agent.Search(criteria, options.Server ?? WuServer.Default, options.Online, cancellationToken)));
 
         // Read after the search, so the result reports the state the search left behind.
         var rebootRequired = ReadSystemRebootRequired();
@@ -572,7 +573,7 @@ internal sealed partial class WindowsUpdateOperations : IDisposable
             WuUpdateHandle toInstall = handle;
             (WuItemResult item, var jobRebootRequired) = CallAgent(() => agent.InstallOne(
                 toInstall,
-                allowInteractiveRequests: !options.SkipInteractiveUpdates,
+                forceQuiet: options.SkipInteractiveUpdates,
                 report => run.Progress.ReportPhase(ToFraction(report.PercentComplete))));
 
             PackageSnapshot? after = host.TryTakeLiveSnapshot(heldLock);

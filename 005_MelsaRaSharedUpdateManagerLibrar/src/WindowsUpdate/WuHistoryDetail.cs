@@ -12,7 +12,7 @@ internal static class WuHistoryDetail
     private const string Prefix = "Windows Update ";
 
     /// <summary>One applied update's detail line: type, revision and, when given, the agent result.</summary>
-    internal static string Format(WuUpdate update, WuItemResult? result)
+    internal static string Format(WuUpdate update, WuItemResult? result = null)
     {
         ArgumentNullException.ThrowIfNull(update);
         // Invariant formatting keeps the revision digits culture-free, because IsDriverUpdate

@@ -21,4 +21,7 @@ public sealed record WuSearchOptions {
     /// Extra query predicate. <see langword="null"/> by default.
     /// </summary>
     public string? Criteria { get; init; }
+
+    /// <summary>Whether the request scans the installed updates; a search for updates to install leaves it false.</summary>
+    public bool ScanningInstalled { get; init; }
 }

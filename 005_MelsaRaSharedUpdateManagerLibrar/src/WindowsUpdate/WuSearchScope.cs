@@ -18,6 +18,11 @@ namespace MelsaRa.Shared.UpdateManager.Library.WindowsUpdate
     /// <summary>
     /// Installed updates.
     /// </summary>
-    Installed
+    Installed,
+
+    /// <summary>
+    /// The name of <see cref="Available"/> that the search options default to: the updates the installed system can take.
+    /// </summary>
+    InstalledAndUpdatable = Available
   }
 }
