@@ -12,7 +12,7 @@ using MelsaRa.Shared.Lib.UI;
 using MelsaRa.Shared.Lib.UI.MVVM;
 using MelsaRa.Shared.Lib.UI.Support;
 using MelsaRa.Shared.Lib.UI.Dialogs;
-using MelsaRa.Shared.Lib.UI.Extensions;
+using MelsaRa.Shared.Lib.UI.Controls;
 using MelsaRa.Shared.Lib.DiskControls.Properties;
 
 namespace MelsaRa.Shared.Lib.DiskControls.BackupDestination

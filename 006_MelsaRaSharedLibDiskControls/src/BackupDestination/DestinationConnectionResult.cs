@@ -100,6 +100,7 @@ public sealed record DestinationConnectionResult
             Storage.DestinationProbeFailure.HostUnreachable => DestinationConnectionFailure.HostUnreachable,
             Storage.DestinationProbeFailure.CertificateError => DestinationConnectionFailure.CertificateError,
             Storage.DestinationProbeFailure.AuthenticationFailed => DestinationConnectionFailure.AuthenticationFailed,
+            Storage.DestinationProbeFailure.AccessDenied => DestinationConnectionFailure.AuthenticationFailed,
             Storage.DestinationProbeFailure.TargetNotFound => notFound,
             Storage.DestinationProbeFailure.ReadOnly => DestinationConnectionFailure.NoWritePermission,
             Storage.DestinationProbeFailure.QuotaExceeded => DestinationConnectionFailure.QuotaExceeded,

@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using MelsaRa.Shared.Lib.DiskControls.Properties;
-using MelsaRa.Shared.Lib.Storage;
 using MelsaRa.Shared.Lib.UI.Support;
 
 namespace MelsaRa.Shared.Lib.DiskControls.BackupDestination;

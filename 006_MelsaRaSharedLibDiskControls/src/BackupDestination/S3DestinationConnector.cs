@@ -4,7 +4,6 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using MelsaRa.Shared.Lib.Base.Storage;
-using MelsaRa.Shared.Lib.Storage;
 
 namespace MelsaRa.Shared.Lib.DiskControls.BackupDestination;
 

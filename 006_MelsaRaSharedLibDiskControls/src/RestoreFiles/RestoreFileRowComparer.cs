@@ -58,10 +58,10 @@ namespace MelsaRa.Shared.Lib.DiskControls.RestoreFiles
 			{
 				switch (SortColumn)
 				{
-					case nameof(RestoreFileRowViewModel.IsEnabled):
-						// A row is ranked higher when its selection is true, so two selected rows
-						// compare as greater in both orders.
-						result = a.IsSelected == true ? 1 : b.IsSelected == true ? -1 : 0;
+					case nameof(RestoreFileRowViewModel.IsSelected):
+						// A row is ranked higher when its selection is true; two rows with the same
+						// state compare as equal.
+						result = (a.IsSelected == true).CompareTo(b.IsSelected == true);
 						break;
 
 					case nameof(RestoreFileRowViewModel.ChildrenLength):

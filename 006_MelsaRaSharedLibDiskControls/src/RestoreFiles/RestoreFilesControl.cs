@@ -4,7 +4,6 @@ using MelsaRa.Shared.Lib.UI.Controls;
 using MelsaRa.Shared.Lib.UI.Converter;
 using MelsaRa.Shared.Lib.UI.Support;
 using MelsaRa.Shared.Lib.UI.Support.Icons;
-using MelsaRa.Shared.Lib.UI.Support.Tree;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
