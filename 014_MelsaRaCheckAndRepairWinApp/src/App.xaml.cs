@@ -180,7 +180,7 @@ namespace MelsaRa.CheckAndRepair.WinApp
             {
                 // The localized dialog may fail during a crash or before resources load, so the
                 // plain MessageBox with a fixed title is the fallback.
-                MessageBoxEx.Show(msg, Properties.Resources.ApplicationName, MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBoxEx.Show(msg, WinApp.Properties.Resources.ApplicationName, MessageBoxButton.OK, MessageBoxImage.Error);
             }
             catch
             {

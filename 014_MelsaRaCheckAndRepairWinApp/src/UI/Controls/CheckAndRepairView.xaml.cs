@@ -189,10 +189,10 @@ public partial class CheckAndRepairView : UserControl, ICheckAndRepairCallbacks
             return;
         }
         parameters.OfflineWindowsRoot = installation?.Root;
-        // With no installation the file system falls back to NTFS and the previous target drive
-        // stays in place.
+        // With no installation the file system falls back to NTFS. An installation without a drive
+        // of its own has no target drive, so the disk check runs on its root.
         parameters.FileSystemType = installation?.FileSystem ?? "NTFS";
-        parameters.TargetDrive = installation?.Drive ?? parameters.TargetDrive;
+        parameters.TargetDrive = installation?.Drive;
         foreach (CheckItemRow row in _rows)
         {
             row.State = CheckItemState.None;
