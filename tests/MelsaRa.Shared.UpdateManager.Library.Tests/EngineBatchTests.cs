@@ -1,0 +1,123 @@
+using MelsaRa.Shared.UpdateManager.Library.History;
+using MelsaRa.Shared.UpdateManager.Library.Packages;
+using MelsaRa.Shared.UpdateManager.Library.Results;
+using MelsaRa.Shared.UpdateManager.Library.Targets;
+
+namespace MelsaRa.Shared.UpdateManager.Library.Tests;
+
+/// <summary>Install, history, rollback plan and rollback of an offline Windows through the engine, with DISM replaced by a package store.</summary>
+public sealed class EngineBatchTests
+{
+    private const string PackageName = "Package_for_KB5036893~31bf3856ad364e35~amd64~~22621.3447.1.7";
+
+    [Fact]
+    public void InstalledBatchIsRecordedAndRolledBack()
+    {
+        using var temp = new TempFolder();
+        var root = temp.Combine("offline");
+        Directory.CreateDirectory(root);
+        var cab = temp.File("updates/windows11.0-kb5036893-x64.cab", "payload");
+        var image = new FakeImage();
+        image.PackageOfFile["windows11.0-kb5036893-x64.cab"] = PackageName;
+        var callbacks = new RecordingCallbacks();
+        var host = new FakeDismHost(image);
+        var services = new EngineServices
+        {
+            SystemEnvironment = new FakeSystemEnvironment(),
+            DismHosts = host,
+            ServicingLock = new FreeLock(),
+            PackageExpander = new NoExpander(),
+            WindowsUpdate = new NoWindowsUpdate(),
+            TrustedBaseForTests = temp.Path,
+            ProtectDataDirectoriesForTests = false,
+        };
+        using var engine = new UpdateManagerEngine(callbacks, new UpdateManagerOptions { DataDirectory = temp.Combine("data") }, services);
+        var target = new OfflineWindowsTarget(root);
+
+        var install = engine.InstallPackages(target, [cab]);
+
+        Assert.Equal(OperationOutcome.Succeeded, install.Outcome);
+        Assert.True(install.HistoryRecorded);
+        var item = Assert.Single(install.Items);
+        Assert.Equal(ItemOutcome.Succeeded, item.Outcome);
+        Assert.Equal("KB5036893", item.KbArticleId);
+        Assert.Equal([PackageName], item.AddedPackages);
+        Assert.Empty(callbacks.Errors);
+
+        var history = engine.GetHistory(target).Value;
+        var entry = Assert.Single(history.Entries);
+        Assert.Equal(install.BatchId, entry.BatchId);
+        Assert.Equal(OperationType.Install, entry.Operation);
+        Assert.Equal(cab, entry.SourcePath);
+        Assert.False(string.IsNullOrEmpty(entry.SourceSha256));
+
+        var plan = engine.PlanRollback(target, install.BatchId);
+        Assert.True(plan.Success, plan.ErrorMessage);
+        var step = Assert.Single(plan.Value.Steps);
+        Assert.Equal(RollbackAction.RemovePackage, step.Action);
+        Assert.Equal(PackageName, step.Item);
+
+        var rollback = engine.ExecuteRollback(plan.Value);
+
+        Assert.Equal(OperationOutcome.Succeeded, rollback.Outcome);
+        Assert.Empty(image.Packages);
+        var entries = engine.GetHistory(target).Value.Entries;
+        Assert.Contains(entries, recorded => recorded.Operation == OperationType.Rollback && recorded.RollbackOfBatchId == install.BatchId);
+
+        var again = engine.PlanRollback(target, install.BatchId).Value;
+        Assert.Empty(again.Steps);
+        Assert.Equal("Rollback_AlreadyRolledBack", Assert.Single(again.NotReversible).ReasonKey);
+    }
+
+    [Fact]
+    public void NotApplicablePackageIsNotInstalled()
+    {
+        using var temp = new TempFolder();
+        var root = temp.Combine("offline");
+        Directory.CreateDirectory(root);
+        var cab = temp.File("updates/foreign-kb5000001.cab");
+        var image = new FakeImage();
+        var host = new FakeDismHost(image);
+        var services = new EngineServices
+        {
+            SystemEnvironment = new FakeSystemEnvironment(),
+            DismHosts = host,
+            ServicingLock = new FreeLock(),
+            PackageExpander = new NoExpander(),
+            WindowsUpdate = new NoWindowsUpdate(),
+            TrustedBaseForTests = temp.Path,
+            ProtectDataDirectoriesForTests = false,
+        };
+        using var engine = new UpdateManagerEngine(new RecordingCallbacks(), new UpdateManagerOptions { DataDirectory = temp.Combine("data") }, services);
+
+        var install = engine.InstallPackages(new OfflineWindowsTarget(root), [cab]);
+
+        Assert.Equal(OperationOutcome.NothingToDo, install.Outcome);
+        Assert.Equal(ItemOutcome.NotApplicable, Assert.Single(install.Items).Outcome);
+        Assert.Empty(image.Packages);
+    }
+
+    [Fact]
+    public void UnelevatedCallerIsRefusedBeforeDism()
+    {
+        using var temp = new TempFolder();
+        var root = temp.Combine("offline");
+        Directory.CreateDirectory(root);
+        var services = new EngineServices
+        {
+            SystemEnvironment = new FakeSystemEnvironment { IsElevated = false },
+            DismHosts = new FakeDismHost(new FakeImage()),
+            ServicingLock = new FreeLock(),
+            PackageExpander = new NoExpander(),
+            WindowsUpdate = new NoWindowsUpdate(),
+            TrustedBaseForTests = temp.Path,
+            ProtectDataDirectoriesForTests = false,
+        };
+        using var engine = new UpdateManagerEngine(new RecordingCallbacks(), new UpdateManagerOptions { DataDirectory = temp.Combine("data") }, services);
+
+        var install = engine.InstallPackages(new OfflineWindowsTarget(root), [temp.File("a-kb5000001.cab")]);
+
+        Assert.Equal(OperationOutcome.NotElevated, install.Outcome);
+        Assert.Empty(install.Items);
+    }
+}
