@@ -7,29 +7,12 @@ using MelsaRa.DiskCommander.WinApp.Logic.Results;
 using MelsaRa.DiskCommander.WinApp.Logic.Scan;
 using MelsaRa.DiskCommander.WinApp.Logic.Statistics;
 using MelsaRa.License;
-using MelsaRa.Shared.Caching;
-using MelsaRa.Shared.Factories;
 using MelsaRa.Shared.FileSystem;
-using MelsaRa.Shared.FileSystem.Deltas;
-using MelsaRa.Shared.FileSystem.Models;
-using MelsaRa.Shared.FileSystem.RemoteStorage;
-using MelsaRa.Shared.FileSystem.RemoteStorage.Analysis;
-using MelsaRa.Shared.FileSystem.Results;
-using MelsaRa.Shared.FileSystem.Snapshots;
 using MelsaRa.Shared.Lib.Base;
-using MelsaRa.Shared.Lib.Base.Constants;
-using MelsaRa.Shared.Lib.Base.Exceptions;
-using MelsaRa.Shared.Lib.Base.Formatting;
-using MelsaRa.Shared.Lib.Base.Helper.Math;
 using MelsaRa.Shared.Lib.Base.Logging;
-using MelsaRa.Shared.Lib.Base.Logging.Internals;
-using MelsaRa.Shared.Lib.Base.Logging.Native;
-using MelsaRa.Shared.Lib.Native.CloudFiles;
+using static MelsaRa.Shared.Lib.Base.Logging.Internals;
 using MelsaRa.Shared.Lib.Products;
-using MelsaRa.Shared.Lib.Storage.FileIndexing.Models;
-using MelsaRa.Shared.Lib.Tools.FileDataBase;
 using MelsaRa.Shared.Lib.UI;
-using MelsaRa.Shared.Lib.UI.Animation;
 using MelsaRa.Shared.Lib.UI.MVVM;
 using System;
 using System.Buffers;
@@ -63,6 +46,9 @@ public partial class FileObject : ObservableObject
         return found;
     }
 
+    // SubFolders, ChildrenWithoutSubRoots, AbstractVolume, IsVolume, HasSubFolders, TreeFolders,
+    // RemoteStorageConnection and LocalScanTracker stand fuller in the other FileObject fragments.
+#if false
     /// <summary>
     /// Reading this property loads the children through EnsureSubFoldersLoaded; bindings that only
     /// need to know whether children exist should use HasSubFolders instead.
@@ -149,6 +135,7 @@ public partial class FileObject : ObservableObject
     /// </summary>
     ScanTracker LocalScanTracker
       => ScanFileObjects.TryGetValue(this, out ScanTracker localScanTracker) ? localScanTracker : null;
+#endif
 
     public static FileObject Root = null;
     public static FileObject Computer = null;

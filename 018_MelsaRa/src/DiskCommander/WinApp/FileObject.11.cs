@@ -1,17 +1,10 @@
 using Microsoft.Data.Sqlite;
-using MelsaRa.Diagnostics;
 using MelsaRa.DiskCommander.LibEngine;
 using MelsaRa.DiskCommander.LibEngine.Configuration;
-using MelsaRa.DiskCommander.WinApp.Configuration;
 using MelsaRa.DiskCommander.WinApp.Logic;
-using MelsaRa.DiskCommander.WinApp.Logic.Analysis;
-using MelsaRa.DiskCommander.WinApp.Logic.Grading;
 using MelsaRa.DiskCommander.WinApp.Logic.Marking;
 using MelsaRa.DiskCommander.WinApp.Logic.Statistics;
 using MelsaRa.DiskCommander.WinApp.Main;
-using MelsaRa.DiskCommander.WinApp.Utils;
-using MelsaRa.DiskCommander.WinApp.Utils.Helpers;
-using MelsaRa.Shared.Database;
 using MelsaRa.Shared.FileSystem;
 using MelsaRa.Shared.Lib.Base;
 using MelsaRa.Shared.Lib.Base.Logging;

@@ -1,13 +1,10 @@
 using CCSWE.Collections.ObjectModel;
-using MelsaRa.DiskCommander.LibEngine.NTFS;
 using MelsaRa.DiskCommander.WinApp.Logic;
-using MelsaRa.DiskCommander.WinApp.Logic.FilesAndFolders;
 using MelsaRa.DiskCommander.WinApp.Logic.Marking;
 using MelsaRa.DiskCommander.WinApp.Logic.RemoteStorage;
 using MelsaRa.DiskCommander.WinApp.Logic.Scan;
 using MelsaRa.Shared.FileSystem;
 using MelsaRa.Shared.Lib.Base.Logging;
-using MelsaRa.Shared.Lib.Tools;
 using MelsaRa.Shared.Lib.UI.MVVM;
 using System;
 using System.Collections.Concurrent;

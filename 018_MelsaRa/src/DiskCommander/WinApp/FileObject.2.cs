@@ -12,24 +12,16 @@ using System.Threading;
 using System.Threading.Tasks;
 using MelsaRa.DiskCommander.LibEngine.Configuration;
 using MelsaRa.DiskCommander.LibUI;
-using MelsaRa.DiskCommander.WinApp.Description;
 using MelsaRa.DiskCommander.WinApp.Dialogs;
 using MelsaRa.DiskCommander.WinApp.Helpers;
 using MelsaRa.DiskCommander.WinApp.Logic;
 using MelsaRa.DiskCommander.WinApp.Logic.Duplicates;
 using MelsaRa.DiskCommander.WinApp.Main;
-using MelsaRa.DiskCommander.WinApp.Methods;
 using MelsaRa.DiskCommander.WinApp.Properties;
-using MelsaRa.License.ClientLib.Interface;
-using MelsaRa.License.ClientLib.Licensing;
 using MelsaRa.Shared.Lib.Base.FileEx;
-using MelsaRa.Shared.Lib.Base.Log;
-using MelsaRa.Shared.Lib.Native.General;
-using MelsaRa.Shared.Lib.Tools;
 using MelsaRa.Shared.Lib.UI.MVVM;
 using MelsaRa.Shared.FileSystem;
 using MelsaRa.Shared.FileSystem.Database;
-using MelsaRa.Shared.FileSystem.Network;
 
 namespace MelsaRa.DiskCommander.WinApp;
 

@@ -4,26 +4,19 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Threading;
-using MelsaRa.Shared.Database;
 using MelsaRa.Shared.FileSystem;
 using MelsaRa.Shared.Lib.Base;
 using MelsaRa.Shared.Lib.Base.Logging;
-using MelsaRa.Shared.Lib.Base.Threading;
-using MelsaRa.Shared.Lib.Storage;
-using MelsaRa.Shared.Lib.Tools;
 using MelsaRa.Shared.Lib.UI;
 using MelsaRa.Shared.Lib.UI.Converter;
-using MelsaRa.Shared.Lib.UI.HelperClasses;
 using MelsaRa.Shared.Lib.UI.MVVM;
 using MelsaRa.DiskCommander.LibEngine;
 using MelsaRa.DiskCommander.LibEngine.Configuration;
-using MelsaRa.DiskCommander.WinApp.Logic.Backup;
 using MelsaRa.DiskCommander.WinApp.Logic.Duplicates;
 using MelsaRa.DiskCommander.LibUI;
 using MelsaRa.DiskCommander.WinApp;
 using MelsaRa.DiskCommander.WinApp.Logic.Scan;
 using MelsaRa.DiskCommander.WinApp.Logic;
-using MelsaRa.DiskCommander.WinApp.Logic.Ftp;
 
 
 namespace MelsaRa.DiskCommander.WinApp

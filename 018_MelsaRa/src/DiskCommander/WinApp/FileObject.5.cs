@@ -1,8 +1,4 @@
-using MelsaRa.DiskCommander.LibEngine.Archiving;
 using MelsaRa.DiskCommander.LibEngine.Configuration;
-using MelsaRa.DiskCommander.LibEngine.Virtual;
-using MelsaRa.DiskCommander.WinApp.CommandLineArgs;
-using MelsaRa.DiskCommander.WinApp.Configuration;
 using MelsaRa.DiskCommander.WinApp.Helpers;
 using MelsaRa.DiskCommander.WinApp.Logic;
 using MelsaRa.DiskCommander.WinApp.ViewModels;
@@ -10,8 +6,6 @@ using MelsaRa.Shared.FileSystem;
 using MelsaRa.Shared.Lib.Base;
 using MelsaRa.Shared.Lib.Base.FileEx;
 using MelsaRa.Shared.Lib.Base.Storage;
-using MelsaRa.Shared.Lib.Native;
-using MelsaRa.Shared.Lib.Tools;
 using MelsaRa.Shared.Lib.UI;
 using MelsaRa.Shared.Lib.UI.MVVM;
 using MelsaRa.Shared.Lib.UI.Support;
@@ -22,10 +16,7 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Threading;
 using System.IO;
-using MelsaRa.Shared.Lib.Base.AppCleanup;
 using MelsaRa.DiskCommander.WinApp.Dialogs;
-using MelsaRa.Shared.Lib.Base.Storage.Cloud;
-using MelsaRa.Shared.Lib.Base.SignalSlots;
 using MelsaRa.Shared.Lib.Base.Logging;
 
 namespace MelsaRa.DiskCommander.WinApp;

@@ -13,22 +13,13 @@ using System.Windows;
 using MelsaRa.DiskCommander.LibEngine;
 using MelsaRa.DiskCommander.LibEngine.Configuration;
 using MelsaRa.DiskCommander.LibEngine.DataStructures;
-using MelsaRa.DiskCommander.LibUI.Configuration;
-using MelsaRa.DiskCommander.WinApp.Configuration;
-using MelsaRa.DiskCommander.WinApp.FileOperation;
 using MelsaRa.DiskCommander.WinApp.Logic;
 using MelsaRa.DiskCommander.WinApp.Logic.RemoteStorage;
 using MelsaRa.DiskCommander.WinApp.Logic.Statistics;
 using MelsaRa.Shared.FileSystem;
 using MelsaRa.Shared.FileSystem.Database;
-using MelsaRa.Shared.FileSystem.Execution;
-using MelsaRa.Shared.FileSystem.Network;
-using MelsaRa.Shared.FileSystem.Observing;
-using MelsaRa.Shared.FileSystem.SearchFilter;
 using MelsaRa.DiskCommander.WinApp.Dialogs;
-using MelsaRa.DiskCommander.WinApp.Logic.ArchiveBrowsing;
 using MelsaRa.Shared.Lib.Base;
-using MelsaRa.Shared.Lib.Storage.Connection;
 using MelsaRa.Shared.Lib.UI.MVVM;
 
 namespace MelsaRa.DiskCommander.WinApp

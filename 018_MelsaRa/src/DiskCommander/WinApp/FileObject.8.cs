@@ -10,7 +10,6 @@ using System.Windows;
 using System.Windows.Threading;
 using MelsaRa.DiskCommander.LibEngine.Configuration;
 using MelsaRa.DiskCommander.LibEngine.DataStructures;
-using MelsaRa.DiskCommander.WinApp.Configuration;
 using MelsaRa.DiskCommander.WinApp.Licensing;
 using MelsaRa.DiskCommander.WinApp.Logic;
 using MelsaRa.DiskCommander.WinApp.Logic.Duplicates;

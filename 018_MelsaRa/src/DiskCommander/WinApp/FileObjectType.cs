@@ -1,9 +1,7 @@
 using CCSWE.Collections.ObjectModel;
 using MelsaRa.DiskCommander.WinApp.Logic;
-using MelsaRa.DiskCommander.WinApp.Logic.FilesAndFolders;
 using MelsaRa.DiskCommander.WinApp.Logic.Marking;
 using MelsaRa.Shared.FileSystem;
-using MelsaRa.Shared.Lib.Tools;
 using MelsaRa.Shared.Lib.UI.MVVM;
 using System.Collections.Generic;
 using System.Windows.Media;

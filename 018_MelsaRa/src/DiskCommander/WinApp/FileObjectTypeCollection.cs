@@ -1,5 +1,4 @@
 using CCSWE.Collections.ObjectModel;
-using MelsaRa.DiskCommander.WinApp.Logic.FilesAndFolders;
 using System.Collections.Generic;
 
 namespace MelsaRa.DiskCommander.WinApp

@@ -6,20 +6,14 @@ using System.Windows.Controls;
 
 using MelsaRa.Shared.Lib.Base;
 using MelsaRa.DiskImage.EAL.Lib;
-using MelsaRa.Shared.Lib.Tools;
 using MelsaRa.Shared.Lib.UI.Support;
 
-using MelsaRa.Shared.Database;
 
-using MelsaRa.Shared.Lib.Storage;
 
-using MelsaRa.DiskCommander.Resources;
 
 using Microsoft.Win32;
-using MelsaRa.Shared.Lib.Native;
 using MelsaRa.Shared.FileSystem;
 
-using MelsaRa.License.SharedLib.LicenseLogic.Impl;
 
 namespace MelsaRa.DiskCommander.WinApp.Dialogs
 {

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 
 using MelsaRa.Shared.Lib.UI.Support;
 
-using MelsaRa.DiskCommander.Resources;
 using MelsaRa.DiskCommander.WinApp.Logic.Duplicates;
 using MelsaRa.DiskCommander.WinApp.ViewModels;
 

@@ -2,7 +2,6 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using MelsaRa.Shared.Lib.UI.Support;
-using MelsaRa.DiskCommander.WinApp.Support;
 namespace MelsaRa.DiskCommander.WinApp.Dialogs;
 
 /// <summary>

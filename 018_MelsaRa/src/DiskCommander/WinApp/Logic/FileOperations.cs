@@ -15,7 +15,6 @@ using MelsaRa.Shared.FileSystem.Support;
 using MelsaRa.Shared.Lib;
 using MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.Shared.Lib.UI.Dialogs;
-using MelsaRa.Shared.Lib.UI.Helper;
 
 namespace MelsaRa.DiskCommander.WinApp.Logic
 {

@@ -14,9 +14,7 @@ namespace MelsaRa.DiskCommander.WinApp.Logic
     using MelsaRa.DiskCommander.LibEngine.DataStructures;
     using MelsaRa.DiskCommander.WinApp.Properties;
     using MelsaRa.Shared.FileSystem;
-    using MelsaRa.Shared.FileSystem.Abstraction.DAL.CRUD;
     using MelsaRa.Shared.FileSystem.Abstraction.System;
-    using MelsaRa.Shared.FileSystem.Base;
     using MelsaRa.Shared.Lib.Base.FileEx;
     using MelsaRa.Shared.Lib.Base.Logging;
 

@@ -16,7 +16,6 @@ using MelsaRa.DiskCommander.WinApp.UI.Controls;
 using MelsaRa.DiskCommander.WinApp.UI.MainControls;
 using MelsaRa.Shared.Lib.UI.Controls;
 using MelsaRa.Shared.Lib.UI.Dialogs;
-using MelsaRa.Shared.Lib.UI.Views;
 
 namespace MelsaRa.DiskCommander.WinApp.Main;
 

@@ -12,7 +12,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using MelsaRa.DiskCommander.LibEngine;
 using MelsaRa.DiskCommander.LibEngine.Configuration;
-using MelsaRa.DiskCommander.LibUI.Helpers;
 using MelsaRa.DiskCommander.WinApp.Dialogs;
 using MelsaRa.DiskCommander.WinApp.Logic.Marking;
 using MelsaRa.DiskCommander.WinApp.Logic.Navigation;

@@ -13,7 +13,6 @@ using MelsaRa.DiskCommander.WinApp.Logic.Marking;
 using MelsaRa.DiskCommander.WinApp.Logic.Navigation;
 using MelsaRa.DiskCommander.WinApp.Logic.Results;
 using MelsaRa.DiskCommander.WinApp.Properties;
-using MelsaRa.DiskCommander.WinApp.Support;
 using MelsaRa.DiskCommander.WinApp.UI.Controls;
 using MelsaRa.DiskCommander.WinApp.UI.MainControls;
 using MelsaRa.DiskCommander.WinApp.ViewModels;

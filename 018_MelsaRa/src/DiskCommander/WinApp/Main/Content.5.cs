@@ -8,45 +8,18 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using MelsaRa.DiskCommander.LibEngine.DataAccess;
-using MelsaRa.DiskCommander.LibEngine.Snapshot;
-using MelsaRa.DiskCommander.LibUI.Download;
 using MelsaRa.DiskCommander.LibUI;
-using MelsaRa.DiskCommander.WinApp.Configuration;
-using MelsaRa.DiskCommander.WinApp.Https;
-using MelsaRa.DiskCommander.LibUI.Search;
-using MelsaRa.DiskCommander.WinApp.Logic.Filtering;
-using MelsaRa.DiskCommander.WinApp.Logic.Categorizing;
-using MelsaRa.DiskCommander.WinApp.Logic.Analysis;
 using MelsaRa.DiskCommander.WinApp.Dialogs;
-using MelsaRa.DiskCommander.WinApp.Logic.DiskManagement;
 using MelsaRa.DiskCommander.WinApp.Logic.Duplicates;
-using MelsaRa.DiskCommander.WinApp.Functions;
-using MelsaRa.DiskCommander.WinApp.Logic.Locations;
 using MelsaRa.DiskCommander.WinApp.Logic.Navigation;
 using MelsaRa.DiskCommander.WinApp.Logic.Statistics;
-using MelsaRa.DiskCommander.WinApp.Main.Search;
-using MelsaRa.LicenseManagement.Dialogs;
-using MelsaRa.LicenseManagement.Dialogs.Models;
-using MelsaRa.LicenseManagement.Dialogs.Uninstall;
 using MelsaRa.DiskCommander.WinApp.Logic.Results;
-using MelsaRa.Shared.Database;
-using MelsaRa.DiskCommander.WinApp.Actions;
-using MelsaRa.DiskCommander.WinApp.Logic.Monitoring;
-using MelsaRa.DiskCommander.WinApp.Logic.Opening;
-using MelsaRa.Shared.Lib.Native.Windows;
 using MelsaRa.DiskCommander.WinApp.UI;
 using MelsaRa.DiskCommander.WinApp.UI.Charts;
 using MelsaRa.DiskCommander.WinApp.UI.Controls;
 using MelsaRa.DiskCommander.WinApp.UI.MainControls;
-using MelsaRa.Shared.Logic.Parallel;
 using MelsaRa.Shared.Lib.UI.Controls;
 using MelsaRa.Shared.Lib.UI.Dialogs;
-using MelsaRa.Shared.Lib.UI.Extensions;
-using MelsaRa.Shared.Lib.UI.Images;
-using MelsaRa.Shared.Lib.Tools;
-using MelsaRa.Shared.Lib.Base.Tasks.Observable;
-using MelsaRa.Shared.Lib.Base.Functions.FileSystem;
 
 namespace MelsaRa.DiskCommander.WinApp.Main;
 
@@ -66,12 +39,15 @@ public partial class Content : UserControl, INotifyPropertyChanged
     /// </summary>
     internal static string ResultTimeText(ResultPage page) => (page.Finished?.LocalDateTime ?? page.Location?.AnalysisCreated)?.ToString("g", CultureInfo.CurrentCulture) ?? String.Empty;
 
+    // SearchTarget stands, documented, in Content.4.cs.
+#if false
     internal enum SearchTarget
     {
         Disk,
         ResultRows,
         ResultGroup
     }
+#endif
 
     public enum SelectedFolderSourceType
     {

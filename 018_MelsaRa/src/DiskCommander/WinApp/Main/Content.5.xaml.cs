@@ -7,15 +7,12 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Threading;
-using MelsaRa.DiskCommander.LibEngine.Operations.Base.Objects;
 using MelsaRa.DiskCommander.WinApp.Dialogs;
 using MelsaRa.DiskCommander.WinApp.Logic;
 using MelsaRa.DiskCommander.WinApp.Logic.Navigation;
 using MelsaRa.DiskCommander.WinApp.Logic.Results;
-using MelsaRa.DiskCommander.WinApp.Support;
 using MelsaRa.DiskCommander.WinApp.UI.Controls;
 using MelsaRa.DiskCommander.WinApp.UI.MainControls;
-using MelsaRa.Shared.Lib.Native;
 
 namespace MelsaRa.DiskCommander.WinApp.Main;
 

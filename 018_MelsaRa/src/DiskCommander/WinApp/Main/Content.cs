@@ -112,6 +112,8 @@ namespace MelsaRa.DiskCommander.WinApp.Main
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }
 
+        // SelectedFolderSourceType stands in Content.5.cs with the members the code uses.
+#if false
         public enum SelectedFolderSourceType
         {
             None,
@@ -120,6 +122,7 @@ namespace MelsaRa.DiskCommander.WinApp.Main
             DataGrid,
             CommandStrip
         }
+#endif
 
         public SelectedFolderSourceType SelectedFolderSource { get; set; }
 

@@ -33,9 +33,7 @@ using static MelsaRa.Shared.Lib.Base.Logging.Internals;
 using MelsaRa.Shared.Lib.Base.Support;
 using MelsaRa.Shared.Lib.Base.SystemInfo;
 using MelsaRa.Shared.Lib.Controls.MetroWindow.Extensions;
-using MelsaRa.Shared.Lib.Native;
 using MelsaRa.Shared.Lib.UI.Dialogs;
-using MelsaRa.Shared.Lib.UI.Extensions;
 using MelsaRa.Shared.Lib.UI.Support;
 using MelsaRa.Shared.Lib.UI.Support.Help;
 

@@ -4,11 +4,7 @@ using System.Windows;
 using System.Windows.Data;
 using System.Windows.Media;
 using System.Diagnostics;
-using MelsaRa.DiskCommander.LibEngine.Utilities;
-using MelsaRa.DiskCommander.WinApp.Logic.Workers;
 using MelsaRa.DiskCommander.LibEngine.DataStructures;
-using FileAttributes = MelsaRa.DiskCommander.LibEngine.Utilities.FileAttributes;
-using MelsaRa.DiskCommander.LibEngine.Anomalies;
 
 namespace MelsaRa.DiskCommander.WinApp.UI
 {

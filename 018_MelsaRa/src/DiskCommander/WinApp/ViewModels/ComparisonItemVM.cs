@@ -1,5 +1,4 @@
 using System;
-using MelsaRa.DiskCommander.LibEngine.Configuration.Settings;
 using MelsaRa.DiskCommander.WinApp.Properties;
 using MelsaRa.Shared.Lib.UI.MVVM;
 

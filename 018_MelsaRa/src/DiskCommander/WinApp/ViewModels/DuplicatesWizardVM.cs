@@ -13,7 +13,6 @@ using MelsaRa.DiskCommander.WinApp.Logic.Duplicates;
 using MelsaRa.DiskCommander.WinApp.Logic.Marking;
 using MelsaRa.DiskCommander.WinApp.Properties;
 using MelsaRa.Shared.FileSystem.Support;
-using MelsaRa.Shared.Lib.Base.Logging.Extensions;
 using MelsaRa.Shared.Lib.UI.Converter;
 using MelsaRa.Shared.Lib.UI.MVVM;
 

@@ -1,8 +1,6 @@
 using MelsaRa.DiskCommander.LibEngine;
 using MelsaRa.DiskCommander.LibEngine.Configuration;
 using MelsaRa.DiskCommander.LibUI;
-using MelsaRa.DiskCommander.WinApp.Services;
-using MelsaRa.DiskCommander.WinApp.Views;
 using MelsaRa.Shared.FileSystem;
 using MelsaRa.Shared.Lib.UI.MVVM;
 using System;

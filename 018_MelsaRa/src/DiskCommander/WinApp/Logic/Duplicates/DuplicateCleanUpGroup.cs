@@ -1,4 +1,3 @@
-using MelsaRa.DiskCommander.LibEngine.Data;
 
 namespace MelsaRa.DiskCommander.WinApp.Logic.Duplicates;
 

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
-using MelsaRa.DiskCommander.WinApp.Logic.Tasks;
 using MelsaRa.Shared.FileSystem;
 using MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.Shared.Lib.Base.Storage;

@@ -4,7 +4,6 @@ using System.Runtime.CompilerServices;
 using System.Text.Json;
 using MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.DiskCommander.LibEngine.Configuration;
-using MelsaRa.DiskCommander.WinApp.Logic.ExtensionMethods;
 
 namespace MelsaRa.DiskCommander.WinApp.Logic.Duplicates;
 

@@ -5,8 +5,6 @@ using System.Net;
 using MelsaRa.DiskCommander.LibEngine;
 using MelsaRa.DiskCommander.LibEngine.Configuration;
 using MelsaRa.DiskCommander.WinApp.Logic.Statistics;
-using MelsaRa.Extension.FileObject.Entities;
-using MelsaRa.Shared.Common.FileSystem;
 using MelsaRa.Shared.Lib.UI.Converter;
 
 namespace MelsaRa.DiskCommander.WinApp.Logic.Export;

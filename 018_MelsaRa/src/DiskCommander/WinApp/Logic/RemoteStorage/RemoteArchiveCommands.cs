@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
-using MelsaRa.DiskCommander.WinApp.Commands;
 using MelsaRa.DiskCommander.WinApp.Dialogs;
 using MelsaRa.Shared.FileSystem;
 using MelsaRa.Shared.Lib.UI.Dialogs;

@@ -1,11 +1,8 @@
 using System;
 using System.IO;
 using System.Threading;
-using MelsaRa.DiskCommander.WinApp.Commands;
 using MelsaRa.Shared.FileSystem;
-using MelsaRa.Shared.Lib.Base.Cloud;
 using MelsaRa.Shared.Lib.Base.Storage;
-using MelsaRa.Shared.Lib.Tools;
 using MelsaRa.Shared.Lib.UI.Dialogs;
 
 namespace MelsaRa.DiskCommander.WinApp.Logic.RemoteStorage;

@@ -1,6 +1,5 @@
 using MelsaRa.DiskCommander.WinApp.Dialogs;
 using MelsaRa.DiskCommander.WinApp.Properties;
-using MelsaRa.DiskCommander.WinApp.Support;
 using MelsaRa.Shared.FileSystem;
 using MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.Shared.Lib.Base.Storage;

@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Http;
 using System.Security.Authentication;
-using DiskCommander.WinApp.Context;
 using MelsaRa.DiskCommander.LibEngine.Configuration;
 using MelsaRa.DiskCommander.LibEngine.DataStructures;
 using MelsaRa.DiskCommander.WinApp.Dialogs;
@@ -11,7 +10,6 @@ using MelsaRa.DiskCommander.WinApp.Properties;
 using MelsaRa.Shared.FileSystem;
 using MelsaRa.Shared.Lib.Base.Settings;
 using MelsaRa.Shared.Lib.Base.Storage;
-using MelsaRa.Shared.Lib.Base.Tools;
 
 namespace MelsaRa.DiskCommander.WinApp.Logic.RemoteStorage;
 

@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using System.Globalization;
 using System.Windows;
-using DiskCommander.WinApp.Context;
 using MelsaRa.DiskCommander.LibEngine.Configuration;
 using MelsaRa.DiskCommander.LibEngine.DataStructures;
 using MelsaRa.DiskCommander.WinApp.Dialogs;

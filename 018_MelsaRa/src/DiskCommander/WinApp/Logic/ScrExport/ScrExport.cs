@@ -2,7 +2,6 @@ using Microsoft.Win32;
 using MelsaRa.Shared.Lib.Base;
 using MelsaRa.Shared.Lib.UI.Dialogs;
 using MelsaRa.DiskCommander.WinApp.Properties;
-using MelsaRa.DiskCommander.WinApp.Support;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -12,7 +12,6 @@ using MelsaRa.Shared.Lib.Products;
 using MelsaRa.Shared.Lib.Products.Catalog;
 using MelsaRa.Shared.Lib.Products.Interaction;
 using MelsaRa.Shared.Lib.Products.Properties;
-using MelsaRa.Shared.Lib.Tools;
 using MelsaRa.Shared.Lib.UI.Dialogs;
 
 namespace MelsaRa.DiskCommander.WinApp.Logic.Tools;

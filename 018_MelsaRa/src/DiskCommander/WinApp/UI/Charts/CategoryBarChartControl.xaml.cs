@@ -1,5 +1,3 @@
-using MelsaRa.DiskCommander.WinApp.Logic.Converter;
-using MelsaRa.DiskCommander.WinApp.Logic.Location;
 using MelsaRa.DiskCommander.WinApp.Logic.Statistics;
 using MelsaRa.DiskCommander.WinApp.Main;
 using MelsaRa.DiskCommander.WinApp.UI.Charts.Core;

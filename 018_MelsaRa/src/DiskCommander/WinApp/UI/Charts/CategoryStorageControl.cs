@@ -7,11 +7,9 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using MelsaRa.DiskCommander.Logic.Storage;
 using MelsaRa.DiskCommander.WinApp.Logic.Statistics;
 using MelsaRa.DiskCommander.WinApp.Main;
 using MelsaRa.DiskCommander.WinApp.UI.Charts.Core;
-using MelsaRa.DiskCommander.WinApp.UI.MVVM;
 using MelsaRa.Shared.Lib.UI.Converter;
 using Resources = MelsaRa.DiskCommander.WinApp.Properties.Resources;
 

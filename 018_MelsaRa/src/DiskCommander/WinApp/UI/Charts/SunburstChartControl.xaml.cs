@@ -1,4 +1,3 @@
-using MelsaRa.DiskCommander.LibEngine.Localization;
 using MelsaRa.DiskCommander.WinApp.Logic;
 using MelsaRa.DiskCommander.WinApp.Main;
 using MelsaRa.DiskCommander.WinApp.UI.Charts.Core;

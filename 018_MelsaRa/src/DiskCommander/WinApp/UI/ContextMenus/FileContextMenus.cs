@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using MelsaRa.DiskCommander.WinApp.Logic;
 using MelsaRa.DiskCommander.WinApp.Main;
 using MelsaRa.DiskCommander.WinApp.Properties;
-using MelsaRa.DiskCommander.WinApp.Support;
 using MelsaRa.DiskCommander.WinApp.UI.Controls;
 using MelsaRa.Shared.FileSystem;
 using MelsaRa.Shared.FileSystem.Abstraction.System;

@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using MelsaRa.DiskCommander.LibEngine.Configuration;
 using MelsaRa.DiskCommander.LibEngine.DataStructures;
-using MelsaRa.DiskCommander.WinApp.UI.Services;
 
 namespace MelsaRa.DiskCommander.WinApp.UI.Controls
 {

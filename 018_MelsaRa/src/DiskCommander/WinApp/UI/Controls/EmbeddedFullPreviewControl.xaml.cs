@@ -1,7 +1,4 @@
 using MelsaRa.DiskCommander.LibUI.UI.Controls;
-using MelsaRa.DiskCommander.LibUI.ViewModels;
-using MelsaRa.Shared.Lib.Tools.CommandLine;
-using MelsaRa.Shared.Lib.Tools.Files;
 using System;
 using System.Collections.Generic;
 using System.IO;

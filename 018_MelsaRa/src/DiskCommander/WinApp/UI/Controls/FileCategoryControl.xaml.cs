@@ -3,8 +3,6 @@ using MelsaRa.DiskCommander.LibEngine.DataStructures;
 using MelsaRa.DiskCommander.WinApp.Dialogs;
 using MelsaRa.DiskCommander.WinApp.ViewModels;
 using MelsaRa.Shared.Lib.Base.Logging;
-using MelsaRa.Shared.Lib.Tools.CommandLine;
-using MelsaRa.Shared.Lib.Tools.Files;
 using MelsaRa.Shared.Lib.UI.Dialogs;
 using System;
 using System.Collections.Generic;

@@ -1,9 +1,7 @@
 using MelsaRa.DiskCommander.LibEngine;
-using MelsaRa.DiskCommander.WinApp.Localization;
 using MelsaRa.DiskCommander.WinApp.Logic;
 using MelsaRa.DiskCommander.WinApp.Main;
 using MelsaRa.DiskCommander.WinApp.Properties;
-using MelsaRa.DiskCommander.WinApp.Util;
 using System;
 using System.Windows;
 using System.Windows.Controls;

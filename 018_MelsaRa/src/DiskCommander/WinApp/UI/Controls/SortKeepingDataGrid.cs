@@ -16,7 +16,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using MelsaRa.DiskCommander.WinApp.Logic;
 using MelsaRa.DiskCommander.WinApp.UI.Controls.ColumnFilter;
-using MelsaRa.DiskCommander.WinApp.UI.Preview;
 
 namespace MelsaRa.DiskCommander.WinApp.UI.Controls
 {

@@ -12,9 +12,7 @@ using MelsaRa.DiskCommander.WinApp.Dialogs;
 using MelsaRa.DiskCommander.WinApp.Helpers;
 using MelsaRa.DiskCommander.WinApp.Logic;
 using MelsaRa.DiskCommander.WinApp.Logic.Marking;
-using MelsaRa.DiskCommander.WinApp.Logic.Search;
 using MelsaRa.DiskCommander.WinApp.Main;
-using MelsaRa.DiskCommander.WinApp.Misc;
 using MelsaRa.DiskCommander.WinApp.Properties;
 using MelsaRa.Shared.Lib.UI.Converter;
 

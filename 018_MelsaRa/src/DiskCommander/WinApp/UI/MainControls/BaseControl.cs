@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Windows;
 using System.ComponentModel;
-using MelsaRa.DiskCommander.WinApp.Commands;
 using MelsaRa.DiskCommander.LibEngine.DataStructures;
 using System.Windows.Media;
 using System.Windows.Controls;

@@ -11,11 +11,9 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using MelsaRa.DiskCommander.WinApp.Logic;
 using MelsaRa.DiskCommander.WinApp.Main;
-using MelsaRa.DiskCommander.WinApp.Main.Content;
+using static MelsaRa.DiskCommander.WinApp.Main.Content;
 using MelsaRa.DiskCommander.WinApp.UI.Controls;
 using MelsaRa.DiskCommander.WinApp.UI.ContextMenus;
-using MelsaRa.DiskCommander.WinApp.UI.Pages;
-using MelsaRa.DiskCommander.WinApp.Logic.Filesystem;
 using MelsaRa.DiskCommander.WinApp.Logic.Marking;
 using MelsaRa.Shared.Lib.Base;
 

@@ -4,8 +4,6 @@ using System.Linq;
 using System.Windows.Controls;
 using System.Windows.Input;
 using MelsaRa.DiskCommander.WinApp.Logic;
-using MelsaRa.DiskCommander.WinApp.Logic.Content;
-using MelsaRa.DiskCommander.WinApp.Logic.Filesystem;
 using MelsaRa.DiskCommander.WinApp.Main;
 using MelsaRa.DiskCommander.WinApp.UI.ContextMenus;
 

@@ -1,9 +1,5 @@
-using MelsaRa.DiskCommander.WinApp.Apps;
-using MelsaRa.DiskCommander.WinApp.Assign;
-using MelsaRa.DiskCommander.WinApp.Business;
 using MelsaRa.DiskCommander.WinApp.Main;
 using MelsaRa.DiskCommander.WinApp.UI.ContextMenus;
-using MelsaRa.DiskCommander.WinApp.UI.MainControls.FileListCommon;
 using System.Collections;
 using System.ComponentModel;
 using System.Linq;

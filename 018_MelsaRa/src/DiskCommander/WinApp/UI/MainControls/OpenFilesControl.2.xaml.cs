@@ -9,7 +9,6 @@ using MelsaRa.DiskCommander.WinApp.Properties;
 using MelsaRa.DiskCommander.WinApp.UI;
 using MelsaRa.DiskCommander.WinApp.ViewModels;
 using MelsaRa.Shared.Lib.UI.MVVM;
-using MelsaRa.Shared.SharedEnums;
 
 using System;
 using System.Collections.Generic;

@@ -9,17 +9,15 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using MelsaRa.Models.Files;
 using MelsaRa.Shared.Lib.UI.Dialogs;
 using MelsaRa.DiskCommander.WinApp.Helpers;
 using MelsaRa.DiskCommander.WinApp.Logic.Navigation;
 using MelsaRa.DiskCommander.WinApp.Logic.Results;
 using MelsaRa.DiskCommander.WinApp.Logic.Scan;
 using MelsaRa.DiskCommander.WinApp.Main;
-using MelsaRa.DiskCommander.WinApp.Main.Content;
+using static MelsaRa.DiskCommander.WinApp.Main.Content;
 using MelsaRa.DiskCommander.WinApp.UI.Controls;
 using MelsaRa.DiskCommander.WinApp.ViewModels;
-using MelsaRa.Shared.Lib.Base.Misc;
 
 namespace MelsaRa.DiskCommander.WinApp.UI.MainControls
 {

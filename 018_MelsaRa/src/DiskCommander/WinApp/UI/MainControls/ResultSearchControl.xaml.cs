@@ -10,7 +10,6 @@ using MelsaRa.DiskCommander.WinApp.Logic.Results;
 using MelsaRa.DiskCommander.WinApp.Main;
 using MelsaRa.DiskCommander.WinApp.Properties;
 using MelsaRa.Shared.Lib.UI.MVVM;
-using MelsaRa.Shared.SharedEnums;
 
 namespace MelsaRa.DiskCommander.WinApp.UI.MainControls
 {

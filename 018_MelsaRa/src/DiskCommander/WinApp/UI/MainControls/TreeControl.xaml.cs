@@ -15,7 +15,6 @@ using MelsaRa.DiskCommander.WinApp.Logic.Navigation;
 using MelsaRa.DiskCommander.WinApp.Main;
 using MelsaRa.DiskCommander.WinApp.UI.ContextMenus;
 using MelsaRa.Shared.Lib.Base.Logging;
-using MelsaRa.Shared.Lib.Native;
 using MelsaRa.Shared.FileSystem.Support;
 using MelsaRa.Shared.Lib.UI.Dialogs;
 using MelsaRa.DiskCommander.WinApp.Properties;
