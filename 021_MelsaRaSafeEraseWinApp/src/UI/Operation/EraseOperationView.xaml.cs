@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
-using MelsaRa.SafeErase.Function.Browser.Configuration.DriveLetters;
 using MelsaRa.SafeErase.Function.Browser.Configuration.EraseTargets;
 using MelsaRa.SafeErase.Function.Browser.Configuration.Models;
 using MelsaRa.SafeErase.Function.Configuration;
@@ -19,7 +18,6 @@ using MelsaRa.SafeErase.Function.Tasks;
 using MelsaRa.SafeErase.Function.Utilities;
 using static MelsaRa.SafeErase.Function.Utilities.Constants;
 using MelsaRa.SafeErase.Function.Utilities.Common;
-using MelsaRa.SafeErase.WinApp.Services.Migration;
 using MelsaRa.SafeErase.WinApp.UI.Fortress;
 using MelsaRa.Shared.Lib.UI.Controls;
 using MelsaRa.Shared.Lib.UI.Support;
@@ -761,7 +759,7 @@ public partial class EraseOperationView : UserControl, INavigationPage
             // to them. The support info is then built from the copies.
             errors = [.. _supportErrors];
             disks = _supportDisks.Select(disk => new SupportDisk(disk.DiskId, disk.DiskName, disk.Size, disk.StorageBusType,
-                disk.DiskType == XmlDiskType.Usb,
+                disk.DiskType == XmlDiskType.SolidStateDrive,
                 _failedDisks.ContainsKey(disk.DiskId) ? SupportDiskResult.Failed
                     : _erasedDisks.Contains(disk.DiskId) ? SupportDiskResult.Erased : SupportDiskResult.NotReached,
                 _failedDisks.GetValueOrDefault(disk.DiskId))).ToList();
