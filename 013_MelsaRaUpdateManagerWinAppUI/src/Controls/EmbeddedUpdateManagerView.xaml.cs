@@ -1,24 +1,10 @@
 using MelsaRa.Shared.Lib.Install;
-using MelsaRa.Shared.Lib.Install.Contracts;
-using MelsaRa.Shared.Lib.Products.Models;
-using MelsaRa.Shared.Lib.Tools.Http;
-using MelsaRa.Shared.Lib.Tools.Installer;
-using MelsaRa.Shared.Lib.Tools.Products;
-using MelsaRa.Shared.Lib.Tools.Specialized.CaseStudy;
-using MelsaRa.Shared.Lib.Tools.WebBrowser;
 using MelsaRa.Shared.Lib.UI.Controls;
-using MelsaRa.Shared.Lib.UI.Helpers;
 using MelsaRa.Shared.UpdateManager.Library;
 using MelsaRa.Shared.UpdateManager.Library.History;
-using MelsaRa.Shared.UpdateManager.Library.LocalStore;
 using MelsaRa.Shared.UpdateManager.Library.Packages;
-using MelsaRa.Shared.UpdateManager.Library.Planning;
 using MelsaRa.Shared.UpdateManager.Library.Results;
-using MelsaRa.Shared.UpdateManager.Library.RestartFlow;
 using MelsaRa.Shared.UpdateManager.Library.WindowsUpdate;
-using MelsaRa.UpdateManager.WinApp.Dialogs;
-using MelsaRa.UpdateManager.WinApp.Models;
-using MelsaRa.UpdateManager.WinApp.UI.Effects;
 using MelsaRa.UpdateManager.WinApp.UI.Models;
 using System.Collections;
 using System.Diagnostics.Tracing;
@@ -123,7 +109,7 @@ public partial class UpdateManagerView : IUpdateManagerCallbacks
         int Ignored,
         string EmptyFolder);
 
-    internal static bool Contains(
+    internal static bool MatchesIgnoreCase(
         string? value,
         string part
     ) {

@@ -10,10 +10,8 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
 using MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.Shared.UpdateManager.Library;
-using MelsaRa.Shared.UpdateManager.Library.Commands;
 using MelsaRa.Shared.UpdateManager.Library.History;
 using MelsaRa.Shared.UpdateManager.Library.Packages;
-using MelsaRa.Shared.UpdateManager.Library.Progress;
 using MelsaRa.Shared.UpdateManager.Library.Results;
 using MelsaRa.Shared.UpdateManager.Library.WindowsUpdate;
 using MelsaRa.UpdateManager.WinApp.UI.Models;
@@ -50,9 +48,9 @@ public sealed partial class UpdateManagerView
 
         // Only one notice shows: ignored files take precedence over the empty-folder hint.
         if (result.Ignored > 0)
-            SetTransientNotice(NoticeGlyph.Info, CountText.FilesIgnored(result.Ignored));
+            SetTransientNotice(Models.NoticeGlyph.Info, CountText.FilesIgnored(result.Ignored));
         else if (result.EmptyFolder != null)
-            SetTransientNotice(NoticeGlyph.Info, string.Format(CultureInfo.CurrentCulture, Properties.Resources.Notice_FolderEmpty_Format, result.EmptyFolder));
+            SetTransientNotice(Models.NoticeGlyph.Info, string.Format(CultureInfo.CurrentCulture, Properties.Resources.Notice_FolderEmpty_Format, result.EmptyFolder));
 
         UpdateChrome();
     }
@@ -118,7 +116,7 @@ public sealed partial class UpdateManagerView
             // The error shows only when the outcome really failed; a completed outcome with no
             // usable value returns silently.
             if (context.Result is EngineResult<IReadOnlyList<PackageFileInfo>> failed
-                && failed.Outcome is not (OperationOutcome.Completed or OperationOutcome.CompletedWithWarnings))
+                && failed.Outcome is not (OperationOutcome.Succeeded or OperationOutcome.NothingToDo))
                 ShowError(ItemTexts.DetailText(failed.ErrorMessage, failed.ErrorCode) ?? Properties.Resources.OperationFailed);
             return;
         }
@@ -154,7 +152,7 @@ public sealed partial class UpdateManagerView
         {
             PreCheck = false,                        // already ticked in review
             OrderPackages = false,                   // honour «Sort»: snapshot order above
-            WhenApplicabilityUnknown = ApplicabilityUnknownPolicy.InstallAnyway,
+            WhenApplicabilityUnknown = ApplicabilityUnknownPolicy.Install,
             ContinueOnError = true,
         };
 
@@ -177,7 +175,7 @@ public sealed partial class UpdateManagerView
             // installing it can no longer apply.
             var done = row.OpState is OperationItemState.Succeeded or OperationItemState.SucceededRebootRequired
                                            or OperationItemState.SucceededServicingChanged or OperationItemState.AlreadyPresent
-                || row.Info is { Applicability: Applicability.Superseded };
+                || row.Info is { Applicability: Applicability.AlreadyInstalled };
             if (done)
                 _queueRows.Remove(row);
             else

@@ -178,7 +178,7 @@ namespace MelsaRa.UpdateManager.WinApp.UI.Controls
             }
 
             // An access-denied batch with no item of its own raises no error box here.
-            if (batch.Outcome != OperationOutcome.AccessDenied)
+            if (batch.Outcome != OperationOutcome.NotElevated)
             {
                 ShowError(ItemTexts.DetailText(batch.ErrorMessage, batch.ErrorCode) ?? MelsaRa.UpdateManager.WinApp.Properties.Resources.OperationFailed);
             }
@@ -310,9 +310,9 @@ namespace MelsaRa.UpdateManager.WinApp.UI.Controls
             if (!download.Success || download.Value == null)
             {
                 ShowWuFinish(context, rows, BatchResult.NotStarted(
-                    OperationType.WindowsUpdateDownload,
+                    OperationType.WindowsUpdateInstall,
                     UpdateTarget.Live,
-                    download.Outcome == OperationOutcome.AccessDenied ? OperationOutcome.AccessDenied : download.Outcome,
+                    download.Outcome == OperationOutcome.NotElevated ? OperationOutcome.NotElevated : download.Outcome,
                     ItemTexts.DetailText(download.ErrorMessage, download.ErrorCode) ?? MelsaRa.UpdateManager.WinApp.Properties.Resources.OperationFailed,
                     download.Duration, download.Exception, download.ErrorCode));
                 return;
@@ -337,7 +337,7 @@ namespace MelsaRa.UpdateManager.WinApp.UI.Controls
             {
                 BatchResult failed = BatchResult.Completed(
                     string.Empty,
-                    OperationType.WindowsUpdateDownload,
+                    OperationType.WindowsUpdateInstall,
                     UpdateTarget.Live,
                     download.Value.Items,
                     false,
@@ -430,7 +430,7 @@ namespace MelsaRa.UpdateManager.WinApp.UI.Controls
         private bool IsCurrentWorker => _busy != BusyKind.None && Thread.CurrentThread == _worker;
 
         /// <summary>Starts a background operation, or reports that it did not start (busy/nothing to run).</summary>
-        private bool StartWorker(BusyKind kind, TargetItem target, string status, Action<WorkerContext> work, Action<WorkerContext> finish)
+        private bool StartWorker(BusyKind kind, TargetItem target, string statusText, Action<WorkerContext> work, Action<WorkerContext> onSuccess)
         {
             // Only one worker runs at a time. A second start, or one without an engine, returns
             // false and changes nothing.
@@ -448,7 +448,7 @@ namespace MelsaRa.UpdateManager.WinApp.UI.Controls
             WorkerContext context = new WorkerContext(kind, target, _targetGeneration, _cancelSource?.Token ?? CancellationToken.None, _stopSource?.Token ?? CancellationToken.None);
             _currentContext = context;
             _diagnostics.BeginRun(kind.ToString(), target?.Target.DisplayPath);
-            EnterBusyState(kind, status);
+            EnterBusyState(kind, statusText);
 
             Thread worker = new Thread(() =>
             {
@@ -470,7 +470,7 @@ namespace MelsaRa.UpdateManager.WinApp.UI.Controls
                 {
                     // The finish step is always posted to the UI thread, after success, cancel or
                     // crash alike. Without this the UI would stay busy.
-                    Dispatcher.BeginInvoke(() => FinishWorker(context, finish));
+                    Dispatcher.BeginInvoke(() => FinishWorker(context, onSuccess));
                 }
             })
             {

@@ -7,17 +7,11 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Input;
 using MelsaRa.Shared.Lib.Base.Logging;
-using MelsaRa.Shared.Lib.Base.Shell;
-using MelsaRa.Shared.Lib.Products.Paths;
-using MelsaRa.Shared.Lib.Tools;
 using MelsaRa.Shared.Lib.UI;
 using MelsaRa.Shared.Lib.UI.Support.Help;
 using MelsaRa.Shared.UpdateManager.Library;
 using MelsaRa.Shared.UpdateManager.Library.History;
-using MelsaRa.Shared.UpdateManager.Library.Maintenance;
-using MelsaRa.Shared.UpdateManager.Library.Mounting;
 using MelsaRa.Shared.UpdateManager.Library.Packages;
-using MelsaRa.Shared.UpdateManager.Library.Supersedence;
 using MelsaRa.Shared.UpdateManager.Library.Targets;
 using MelsaRa.Shared.UpdateManager.Library.WindowsUpdate;
 using MelsaRa.UpdateManager.WinApp.UI.Models;
@@ -38,7 +32,7 @@ public partial class UpdateManagerView : IUpdateManagerCallbacks
         bool OnFinish = Step == FlowStep.Finish;
 
         bool HasTarget = _target != null && _target.IsAvailable, CanMutate = HasTarget && !_target!.IsReadOnly;
-        bool OnLive = _target?.Kind == UpdateTargetKind.LiveSystem;
+        bool OnLive = _target?.Kind == UpdateTargetKind.Live;
 
         // The chrome's facts, gathered once.
         ChromeInput Input = BuildChromeInput(Step);
@@ -140,7 +134,7 @@ public partial class UpdateManagerView : IUpdateManagerCallbacks
         // every undo, even for runs that claim CanUndo.
         foreach (HistoryRunRow Run in _historyRuns)
             Run.CanUndoNow = Run.CanUndo && !Busy && CanMutate
-                             && _historyView?.Status != HistoryReadStatus.Unreadable;
+                             && _historyView?.Status != HistoryReadStatus.Unavailable;
 
         foreach (AvailableUpdateRow Row in _wuRows)
         {
@@ -256,7 +250,7 @@ public partial class UpdateManagerView : IUpdateManagerCallbacks
     // --- Chrome input — facts gathered once per recomposition -----
 
     /// <summary>Windows Update's history is offered on the live system only.</summary>
-    private bool ShowsWuHistory => _target?.Kind == UpdateTargetKind.LiveSystem
+    private bool ShowsWuHistory => _target?.Kind == UpdateTargetKind.Live
                                    && (HistorySource.SelectedItem as HistorySourceItem)?.Kind == HistorySourceKind.WindowsUpdate;
 
     private HistoryTargetSummary? SelectedOtherHistory
@@ -269,7 +263,7 @@ public partial class UpdateManagerView : IUpdateManagerCallbacks
     private ChromeInput BuildChromeInput(FlowStep step)
     {
         TargetItem? Target = _target;
-        bool OnLive = Target?.Kind == UpdateTargetKind.LiveSystem;
+        bool OnLive = Target?.Kind == UpdateTargetKind.Live;
         bool CanMutate = Target != null && Target.IsAvailable && !Target.IsReadOnly;
         // A pending restart is taken from the installed list's own flag or from any single
         // installed update marked pending. Either one is enough.

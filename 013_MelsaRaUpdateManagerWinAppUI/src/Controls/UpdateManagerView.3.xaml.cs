@@ -6,12 +6,10 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using MelsaRa.Shared.UpdateManager.Library;
-using MelsaRa.Shared.UpdateManager.Library.Adapters;
 using MelsaRa.Shared.UpdateManager.Library.Targets;
 using MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.Shared.Lib.Base.Support;
 using MelsaRa.Shared.Lib.UI.Dialogs;
-using MelsaRa.UpdateManager.WinApp.Supports;
 using MelsaRa.UpdateManager.WinApp.UI.Models;
 using MelsaRa.UpdateManager.WinApp.UI.Support;
 
@@ -519,7 +517,7 @@ public partial class UpdateManagerView : IUpdateManagerCallbacks
         break;
       case NoticeKind.DetailsIncomplete:
         ClearTransientNotice();
-        StartScan(reload: true);
+        StartScan(detailsOnly: true);
         break;
       case NoticeKind.Transient:
         var action = _transientAction;

@@ -15,51 +15,25 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Threading;
 
-using MelsaRa.Shared.Lib.Base.Logging.Internals;
+using static MelsaRa.Shared.Lib.Base.Logging.Internals;
 
 using MelsaRa.Shared.Lib.Base;
-using MelsaRa.Shared.Lib.Base.Commands;
-using MelsaRa.Shared.Lib.Base.Logging;
 
-using MelsaRa.Shared.Lib.Base.Products;
-using MelsaRa.Shared.Lib.Base.Text;
 using MelsaRa.Shared.Lib.Install;
-using MelsaRa.Shared.Lib.Install.Deployment;
-using MelsaRa.Shared.Lib.Install.Services;
 using MelsaRa.Shared.Lib.Native;
-using MelsaRa.Shared.Lib.Native.Process;
-using MelsaRa.Shared.Lib.Native.Windows;
 using MelsaRa.Shared.Lib.Products;
-using MelsaRa.Shared.Lib.Products.Update.Usage;
-using MelsaRa.Shared.Lib.Products.Usage;
 using MelsaRa.Shared.Lib.UI;
-using MelsaRa.Shared.Lib.UI.Forms;
-using MelsaRa.Shared.Lib.UI.Wpf;
-using MelsaRa.Shared.Lib.UI.Wpf.Base;
 using MelsaRa.Shared.UpdateManager.Library;
 using MelsaRa.Shared.UpdateManager.Library.Discovery;
 using MelsaRa.Shared.UpdateManager.Library.Export;
-using MelsaRa.Shared.UpdateManager.Library.Health;
 using MelsaRa.Shared.UpdateManager.Library.History;
-using MelsaRa.Shared.UpdateManager.Library.Inventory;
-using MelsaRa.Shared.UpdateManager.Library.Logging;
-using MelsaRa.Shared.UpdateManager.Library.Operations;
 using MelsaRa.Shared.UpdateManager.Library.Packages;
-using MelsaRa.Shared.UpdateManager.Library.Paths;
-using MelsaRa.Shared.UpdateManager.Library.Privilege;
-using MelsaRa.Shared.UpdateManager.Library.Progress;
-using MelsaRa.Shared.UpdateManager.Library.Registry;
 using MelsaRa.Shared.UpdateManager.Library.Results;
-using MelsaRa.Shared.UpdateManager.Library.Systems;
 using MelsaRa.Shared.UpdateManager.Library.Targets;
-using MelsaRa.Shared.UpdateManager.Library.Tasks;
-using MelsaRa.Shared.UpdateManager.Library.Virtualization;
-using MelsaRa.Shared.UpdateManager.Library.VolumeShadowCopy;
 using MelsaRa.Shared.UpdateManager.Library.WindowsUpdate;
 using MelsaRa.UpdateManager.WinApp.UI.Controls;
 using MelsaRa.UpdateManager.WinApp.UI.Dialogs;
 using MelsaRa.UpdateManager.WinApp.UI.Models;
-using MelsaRa.UpdateManager.WinApp.UI.Services;
 using MelsaRa.UpdateManager.WinApp.UI.Support;
 using MelsaRa.UpdateManager.WinApp.Properties;
 
@@ -608,7 +582,7 @@ public partial class UpdateManagerView : UserControl, IUpdateManagerCallbacks
         // The loaded history no longer holds the imported entries, so it is read again on the next
         // load.
         _historyStale = true;
-        SetTransientNotice(NoticeGlyph.Done, CountText.LegacyImported(count));
+        SetTransientNotice(Models.NoticeGlyph.Done, CountText.LegacyImported(count));
         return true;
     }
 

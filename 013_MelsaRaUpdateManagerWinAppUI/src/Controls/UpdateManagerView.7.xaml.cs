@@ -9,15 +9,9 @@ namespace MelsaRa.UpdateManager.WinApp.UI.Controls;
 public partial class UpdateManagerView : UserControl, IUpdateManagerCallbacks
 {
    /// <summary>
-   /// Ergebnis des Sammellaufs — die gefundenen Quelldateien mit ihrer Groesse, die Zahl der
-   /// uebergangenen Eintraege und der leere Ordner.
-   /// </summary>
-   private sealed record CollectResult(IReadOnlyList<(string Path, long Size)> Files, int Ignored, string EmptyFolder);
-
-   /// <summary>
    /// Ergebnis des Batch-Hintergrundlaufs — der BatchResult und der gelesene Stand des Live-Neustart-Ziels.
    /// </summary>
-   private sealed record RunResult(BatchResult Batch, LiveRestartState Restart);
+   private sealed record RunResult(BatchResult Batch, LiveRestartState Restart = null);
 
    /// <summary>
    /// Ergebnis des Erkennungslaufs — Umgebung, Ziele, verwaiste eingehaengte Abbilder, Live-Neustart-Stand,
@@ -42,10 +36,4 @@ public partial class UpdateManagerView : UserControl, IUpdateManagerCallbacks
    /// und ob das Abbild als unsauber gilt.
    /// </summary>
    private sealed record AdoptResult(EngineResult Remount, TargetInfo Info, bool Dirty);
-
-   /// <summary>
-   /// Ergebnis des Windows-Update-Suchlaufs — Umgebung, Status und die Suchergebnisse fuer
-   /// verfuegbare und ausgeblendete Updates.
-   /// </summary>
-   private sealed record WuSearchRun(EngineEnvironment Environment, WuStatus Status, EngineResult<WuSearchResult> Available, EngineResult<WuSearchResult> Hidden);
 }

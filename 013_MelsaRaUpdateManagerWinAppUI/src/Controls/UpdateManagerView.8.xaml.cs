@@ -5,32 +5,16 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Threading;
 using MelsaRa.Shared.Lib.Base.Logging;
-using MelsaRa.Shared.Lib.Base.OS;
-using MelsaRa.Shared.Lib.Base.Updating.Install.AppUpdate;
-using MelsaRa.Shared.Lib.Base.Diagnostic;
-using MelsaRa.Shared.Lib.Base.Extensions;
-using MelsaRa.Shared.Lib.Base.Helper;
 using MelsaRa.Shared.Lib.Base.Localization;
-using MelsaRa.Shared.Lib.Install.Contracts.Environment;
-using MelsaRa.Shared.Lib.Install.Contracts.Protocol;
-using MelsaRa.Shared.Lib.Install.Contracts.Reporting;
 using MelsaRa.Shared.UpdateManager.Library;
-using MelsaRa.Shared.UpdateManager.Library.Descriptors;
-using MelsaRa.Shared.UpdateManager.Library.DismCli;
-using MelsaRa.Shared.UpdateManager.Library.Formatting;
 using MelsaRa.Shared.UpdateManager.Library.History;
 using MelsaRa.Shared.UpdateManager.Library.Packages;
-using MelsaRa.Shared.UpdateManager.Library.Preflight;
 using MelsaRa.Shared.UpdateManager.Library.Results;
 using MelsaRa.Shared.UpdateManager.Library.Targets;
-using MelsaRa.Shared.UpdateManager.Library.Undo;
 using MelsaRa.Shared.UpdateManager.Library.WindowsUpdate;
-using MelsaRa.Shared.UpdateManager.WinApp.UI.Localization;
 using MelsaRa.UpdateManager.WinApp.Properties;
-using MelsaRa.UpdateManager.WinApp.UI.Infrastructure;
 using MelsaRa.UpdateManager.WinApp.UI.Models;
 using MelsaRa.UpdateManager.WinApp.UI.Support;
-using MelsaRa.UpdateManager.WinApp.UI.Windows;
 
 namespace MelsaRa.UpdateManager.WinApp.UI.Controls;
 
@@ -101,7 +85,7 @@ public partial class UpdateManagerView : UserControl, IUpdateManagerCallbacks {
     /// whether the image's changes are kept or discarded.
     /// </summary>
     private void UnmountTarget(MountedImageTarget target, bool commit, TargetItem mount, Action? then) {
-        RunWorker(BusyKind.Imaging, mount, context => { context.Result = _engine.ReleaseImage(target, commit); }, context => {
+        StartWorker(BusyKind.Imaging, mount, string.Format(CultureInfo.CurrentCulture, commit ? Properties.Resources.Unmount_Status_Commit_Format : Properties.Resources.Unmount_Status_Discard_Format, mount.InSentenceName), context => { context.Result = _engine.ReleaseImage(target, commit); }, context => {
             // A missing or differently typed result means there is nothing to act on, so the list
             // is left as it was.
             if (context.Result is not EngineResult result) {
@@ -110,7 +94,7 @@ public partial class UpdateManagerView : UserControl, IUpdateManagerCallbacks {
 
             if (!result.Success) {
                 ShowError(ItemTexts.DetailText(result.ErrorMessage, result.ErrorCode)
-                    ?? string.Format(CultureInfo.CurrentCulture, Resources.Image_UnmountFailed, target.MountPath));
+                    ?? string.Format(CultureInfo.CurrentCulture, Properties.Resources.Image_UnmountFailed, target.MountPath));
                 // The caller's follow-up still runs after a failed unmount, so a chained sequence
                 // is not left waiting.
                 if (then != null) {
@@ -129,7 +113,7 @@ public partial class UpdateManagerView : UserControl, IUpdateManagerCallbacks {
             RemoveTarget(mount);
             if (!string.IsNullOrEmpty(result.ErrorMessage)) {
                 // The unload finished but reported a warning; surface it as a notice.
-                SetTransientNotice(NoticeGlyph.Info, result.ErrorMessage);
+                SetTransientNotice(Models.NoticeGlyph.Info, result.ErrorMessage);
             }
             // When the removed mount was selected, or nothing is selected, selection falls back to
             // the first live image and otherwise to the first target.

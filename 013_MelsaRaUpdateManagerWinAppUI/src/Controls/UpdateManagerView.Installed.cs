@@ -30,7 +30,7 @@ public partial class UpdateManagerView
         // load error is dropped first, so a new scan clears the previous failure message.
         if (IsBusy || _target is not { IsAvailable: true } target) { return; }
         _loadErrors.Remove(UmTask.Installed);
-        StartWorker(BusyKind.Scan, target, Resources.Installed_Scanning,
+        StartWorker(BusyKind.Scan, target, Properties.Resources.Installed_Scanning,
             context =>
             {
                 // The result is rebuilt with 'with' and handed to context.Result after each stage.
@@ -262,7 +262,7 @@ public partial class UpdateManagerView
                 ShellLaunch.OpenUrl(url);
                 break;
             case "CopyDetailsButton":
-                ClipboardHelper.SetText(row.GetDetailsText());
+                _ = ClipboardEx.CopyTo(row.GetDetailsText(), false);
                 break;
             case "RemoveThisButton":
                 if (IsBusy || CurrentStep != FlowStep.Select || !row.CanRemoveThis) { return; }
@@ -292,10 +292,10 @@ public partial class UpdateManagerView
     {
         var list = _installedList;
         if (list is null || _target is not { } target) { return; }
-        var ask = AskExportFile(Resources.Export_Title, Resources.Export_FileName_Format, TargetTexts.ExportShortName(target.Target));
+        var ask = AskExportFile(Properties.Resources.Export_Title, Properties.Resources.Export_FileName_Format, TargetTexts.ExportShortName(target.Target));
         // A cancelled dialog returns null, and the export stops.
         if (ask is not ({ } path, var exportFormat)) { return; }
-        WriteExport(() => UpdateExporter.Format(list, exportFormat), path, exportFormat, Resources.Export_What_Installed);
+        WriteExport(() => UpdateExporter.Format(list, exportFormat), path, exportFormat, Properties.Resources.Export_What_Installed);
     }
 
     private (string Path, ExportFormat Format)? AskExportFile(string title, string fileNameFormat, string shortName)
@@ -303,7 +303,7 @@ public partial class UpdateManagerView
         var dialog = new Microsoft.Win32.SaveFileDialog
         {
             Title = title,
-            Filter = Resources.Export_Filter,
+            Filter = Properties.Resources.Export_Filter,
             FilterIndex = 1,
             FileName = string.Format(System.Globalization.CultureInfo.CurrentCulture, fileNameFormat, shortName,
                 DateTime.Now.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture)),
@@ -324,8 +324,8 @@ public partial class UpdateManagerView
             if (System.IO.File.Exists(path))
             {
                 var overwrite = MessageBoxEx.Show(
-                    string.Format(System.Globalization.CultureInfo.CurrentCulture, Resources.Export_Overwrite_Format, System.IO.Path.GetFileName(path)),
-                    Resources.ApplicationName, MessageBoxButton.YesNo, MessageBoxImage.Warning, false);
+                    string.Format(System.Globalization.CultureInfo.CurrentCulture, Properties.Resources.Export_Overwrite_Format, System.IO.Path.GetFileName(path)),
+                    Properties.Resources.ApplicationName, MessageBoxButton.YesNo, MessageBoxImage.Warning, false);
                 if (overwrite != MessageBoxResult.Yes) { return null; }
             }
         }
@@ -349,14 +349,14 @@ public partial class UpdateManagerView
         }
         if (failure is not { Success: true })
         {
-            var exportFailed = string.Format(System.Globalization.CultureInfo.CurrentCulture, Resources.Export_Failed, path);
+            var exportFailed = string.Format(System.Globalization.CultureInfo.CurrentCulture, Properties.Resources.Export_Failed, path);
             // The error code is added when known, otherwise the plain message is shown.
             ShowError(ItemTexts.DetailText(exportFailed, failure?.ErrorCode) ?? exportFailed);
             return;
         }
         Internals.Log?.Info("Exported to '{0}' ({1}).", path, exportFormat);
-        SetTransientNotice(Models.NoticeGlyph.Done, string.Format(System.Globalization.CultureInfo.CurrentCulture, Resources.Notice_Exported_Format, what, path),
-            Resources.Notice_OpenFolder, () => ShellLaunch.OpenFolderAndSelect(path));
+        SetTransientNotice(Models.NoticeGlyph.Done, string.Format(System.Globalization.CultureInfo.CurrentCulture, Properties.Resources.Notice_Exported_Format, what, path),
+            Properties.Resources.Notice_OpenFolder, () => ShellLaunch.OpenFolderAndSelect(path));
     }
     #endregion
 
@@ -370,8 +370,8 @@ public partial class UpdateManagerView
         ClearTransientNotice();
         var dialog = new Microsoft.Win32.OpenFileDialog
         {
-            Title = Resources.Packages_FileDialog_Title,
-            Filter = Resources.Packages_FileFilter,
+            Title = Properties.Resources.Packages_FileDialog_Title,
+            Filter = Properties.Resources.Packages_FileFilter,
             Multiselect = true,
             CheckFileExists = true
         };
@@ -384,7 +384,7 @@ public partial class UpdateManagerView
         ClearTransientNotice();
         var dialog = new Microsoft.Win32.OpenFolderDialog
         {
-            Title = Resources.Packages_FolderDialog_Title,
+            Title = Properties.Resources.Packages_FolderDialog_Title,
             Multiselect = false
         };
         if (dialog.ShowDialog(Window.GetWindow(this)) == true && !string.IsNullOrEmpty(dialog.FolderName)) { CollectPackages([dialog.FolderName]); }
@@ -414,7 +414,7 @@ public partial class UpdateManagerView
     {
         var roots = paths.Where(path => !string.IsNullOrWhiteSpace(path)).ToList();
         if (roots.Count == 0) { return; }
-        StartWorker(BusyKind.Collect, null, Resources.Packages_Collecting,
+        StartWorker(BusyKind.Collect, null, Properties.Resources.Packages_Collecting,
             context =>
             {
                 var files = UpdateManagerEngine.CollectPackageFiles(roots, true);

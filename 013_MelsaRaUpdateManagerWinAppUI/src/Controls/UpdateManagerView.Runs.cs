@@ -10,14 +10,11 @@ using MelsaRa.UpdateManager.WinApp.Properties;
 using MelsaRa.UpdateManager.WinApp.UI.Models;
 using MelsaRa.UpdateManager.WinApp.UI.Support;
 using MelsaRa.Shared.UpdateManager.Library;
-using MelsaRa.Shared.UpdateManager.Library.Common;
 using MelsaRa.Shared.UpdateManager.Library.History;
 using MelsaRa.Shared.UpdateManager.Library.Packages;
 using MelsaRa.Shared.UpdateManager.Library.Results;
-using MelsaRa.Shared.UpdateManager.Library.Scanning;
 using MelsaRa.Shared.UpdateManager.Library.Targets;
 using MelsaRa.Shared.UpdateManager.Library.WindowsUpdate;
-using LibraryUpdateProgress = MelsaRa.Shared.UpdateManager.Library.UpdateProgress;
 
 namespace MelsaRa.UpdateManager.WinApp.UI.Controls
 {
@@ -115,7 +112,7 @@ namespace MelsaRa.UpdateManager.WinApp.UI.Controls
             _runStarted = 0;
         }
 
-        private void FinishRun(WorkerContext context, Func<BatchResult, BatchResult> combine)
+        private void FinishRun(WorkerContext context, Func<BatchResult, BatchResult> combine = null)
         {
             BatchResult batch;
             if (context.Result is RunResult runResult)
@@ -132,7 +129,7 @@ namespace MelsaRa.UpdateManager.WinApp.UI.Controls
                 // With no run result, a failed not-started batch stands in so the finish step
                 // still shows an outcome.
                 batch = BatchResult.NotStarted(OperationOf(context.Kind), context.Target?.Target,
-                    OperationOutcome.Failed, Properties.Resources.OperationFailed);
+                    OperationOutcome.Failed, Properties.Resources.OperationFailed, TimeSpan.Zero);
             }
             if (combine != null)
             {
@@ -182,9 +179,9 @@ namespace MelsaRa.UpdateManager.WinApp.UI.Controls
                 case BusyKind.Install:
                     return OperationType.Install;
                 case BusyKind.Undo:
-                    return OperationType.Undo;
+                    return OperationType.Rollback;
                 default:
-                    return OperationType.Servicing;
+                    return OperationType.WindowsUpdateInstall;
             }
         }
 

@@ -3,6 +3,8 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using MelsaRa.Shared.Lib.Base.Logging;
+using MelsaRa.Shared.UpdateManager.Library;
+using MelsaRa.Shared.UpdateManager.Library.WindowsUpdate;
 using MelsaRa.UpdateManager.WinApp.UI.Models;
 using MelsaRa.UpdateManager.WinApp.UI.Support;
 using MelsaRa.Shared.UpdateManager.Library.Results;
@@ -103,7 +105,7 @@ namespace MelsaRa.UpdateManager.WinApp.UI.Controls
             // import notice already took the slot.
             if (detect.Targets.Success && !string.IsNullOrEmpty(detect.Targets.ErrorMessage) && !legacyNoted)
             {
-                SetTransientNotice(NoticeGlyph.Info, detect.Targets.ErrorMessage, null, null);
+                SetTransientNotice(Models.NoticeGlyph.Info, detect.Targets.ErrorMessage, null, null);
             }
             Internals.Log?.Info("Targets detected: {0}, orphaned mounts: {1}, Windows PE: {2}.", _targets.Count,
                 _orphans.Count, detect.Environment.IsWindowsPE);

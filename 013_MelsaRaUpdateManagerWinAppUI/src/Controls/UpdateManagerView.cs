@@ -238,7 +238,7 @@ public partial class UpdateManagerView : UserControl, IUpdateManagerCallbacks
                 ReplaceTarget(item, new TargetItem(refreshed, item.IsSessionMount));
             _loadErrors.Clear();
             _installedStale = _historyStale = true;
-            QueueFollowUp(() => LoadTaskData(preserveSelection: true), null);
+            QueueFollowUp(() => LoadTaskData(), null);
         });
     }
     /// <summary>Swaps a target's entry for an updated one, keeping the current-target link and the list position.</summary>
@@ -345,8 +345,8 @@ public partial class UpdateManagerView : UserControl, IUpdateManagerCallbacks
         if (IsBusy || CurrentStep != FlowStep.Start || _engine is null) return;
         ClearTransientNotice();
         var images = _targets.Where(item => item.Kind == UpdateTargetKind.MountedImage).ToList();
-        var offline = _targets.Where(item => item.Kind == UpdateTargetKind.Offline).ToList();
-        var dialog = new TargetDialog(images, offline, ReadImageIndexes, _environment?.IsWindowsPE == true);
+        var offline = _targets.Where(item => item.Kind == UpdateTargetKind.OfflineWindows).ToList();
+        var dialog = new TargetDialog(offline, images, ReadImageIndexes, _environment?.IsWindowsPE == true);
         if (dialog.ShowDialog() != true || dialog.Result is not { } request) return;
         Internals.Log?.Info("Other target chosen: {0} {1}{2}", request.Kind, request.Path,
             request.ImageIndex is { } index ? $" [{index.ToString(System.Globalization.CultureInfo.InvariantCulture)}]" : string.Empty);

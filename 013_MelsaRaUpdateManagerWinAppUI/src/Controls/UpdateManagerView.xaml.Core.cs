@@ -189,7 +189,7 @@ public partial class UpdateManagerView : System.Windows.Controls.UserControl, IU
 		string statusText = string.Format(CultureInfo.CurrentCulture, commit ? Properties.Resources.Unmount_Status_Commit_Format : Properties.Resources.Unmount_Status_Discard_Format, mount.InSentenceName);
 		return StartWorker(BusyKind.Unmount, mount, statusText, delegate(WorkerContext context)
 		{
-			context.Result = this._engine.UnmountImage(target, commit);
+			context.Result = this._engine.ReleaseImage(target, commit);
 		}, delegate(WorkerContext context)
 		{
 			if (!(context.Result is EngineResult engineResult))
@@ -494,14 +494,14 @@ public partial class UpdateManagerView : System.Windows.Controls.UserControl, IU
 			{
 				EngineResult<WuSearchResult> engineResult = this._engine.SearchWindowsUpdates(new WuSearchOptions
 				{
-					Scope = WuSearchScope.PendingForOffline,
+					Scope = WuSearchScope.Available,
 					IncludeDrivers = includeDrivers
 				}, context.Cancel);
 				// Hidden updates are searched only after the pending search succeeded and was not
 				// cancelled.
 				EngineResult<WuSearchResult> engineResult2 = ((((MelsaRa.Shared.UpdateManager.Library.Results.EngineResult)engineResult).Success && showHidden && !context.Cancel.IsCancellationRequested) ? this._engine.SearchWindowsUpdates(new WuSearchOptions
 				{
-					Scope = WuSearchScope.HiddenForOffline,
+					Scope = WuSearchScope.Hidden,
 					IncludeDrivers = includeDrivers
 				}, context.Cancel) : null);
 				// Status is read again after a successful search; if that returns nothing, the

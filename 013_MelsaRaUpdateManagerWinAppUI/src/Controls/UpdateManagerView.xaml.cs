@@ -10,11 +10,8 @@ using System.Windows.Ink;
 using System.Windows.Threading;
 using MelsaRa.Shared.Lib.Base;
 using MelsaRa.Shared.Lib.Base.Logging;
-using MelsaRa.Shared.Lib.Install.WindowsInstallerUtils;
 using MelsaRa.Shared.Lib.Products;
-using MelsaRa.Shared.Lib.UI.Base;
 using MelsaRa.Shared.Lib.UI.Dialogs;
-using MelsaRa.Shared.Lib.UI.Pickers;
 using MelsaRa.Shared.UpdateManager.Library;
 using MelsaRa.Shared.UpdateManager.Library.History;
 using MelsaRa.Shared.UpdateManager.Library.Packages;
@@ -23,10 +20,8 @@ using MelsaRa.Shared.UpdateManager.Library.Targets;
 using MelsaRa.Shared.UpdateManager.Library.WindowsUpdate;
 using MelsaRa.UpdateManager.WinApp.Configuration;
 using MelsaRa.UpdateManager.WinApp.Properties;
-using MelsaRa.UpdateManager.WinApp.UI.Export;
 using MelsaRa.UpdateManager.WinApp.UI.Models;
 using MelsaRa.UpdateManager.WinApp.UI.Support;
-using MelsaRa.UpdateManager.WinApp.UI.Windows;
 
 namespace MelsaRa.UpdateManager.WinApp.UI.Controls;
 
@@ -224,14 +219,14 @@ public partial class UpdateManagerView : System.Windows.Controls.UserControl, Me
             // The session mount path is given only when the session target is a
             // `MountedImageTarget`; otherwise it is null.
             return new MelsaRa.UpdateManager.WinApp.UI.Models.SupportInfo(
-                Target: _target is null ? null : (_target.Kind + ": " + _target.DisplayText),
-                ReadOnly: _target?.IsReadOnly ?? false,
+                TargetText: _target is null ? null : (_target.Kind + ": " + _target.DisplayText),
+                IsReadOnly: _target?.IsReadOnly ?? false,
                 SessionMountPath: (session?.Target as MelsaRa.Shared.UpdateManager.Library.Targets.MountedImageTarget)?.MountPath,
                 DataDirectory: _environment?.DataDirectory,
                 DataDirectoryTrusted: _environment?.IsDataDirectoryTrusted ?? false,
-                WindowsUpdateSource: _wuStatus is null ? "n/a" : (_wuStatus.UsesManagedServer ? (_wuStatus.ManagedServerUrl ?? "managed server") : "Microsoft"),
-                DismLogPath: _engine?.DismLogFilePath,
-                CbsLogPath: _engine?.CbsLogFilePath);
+                WuSource: _wuStatus is null ? "n/a" : (_wuStatus.UsesManagedServer ? (_wuStatus.ManagedServerUrl ?? "managed server") : "Microsoft"),
+                DismLog: _engine?.DismLogFilePath,
+                CbsLog: _engine?.CbsLogFilePath);
         }
     }
 
@@ -405,7 +400,7 @@ public partial class UpdateManagerView : System.Windows.Controls.UserControl, Me
     }
 
     /// <summary>Loads the active tab's list - only when the step 1 view is shown, nothing runs and the target is available.</summary>
-    private void LoadTaskData(System.Boolean force)
+    private void LoadTaskData(System.Boolean refresh = false)
     {
         // Loading needs an idle view, the start step, and a target that exists and is available.
         // Otherwise the call does nothing and the stale flags stay set for a later load.
@@ -418,17 +413,17 @@ public partial class UpdateManagerView : System.Windows.Controls.UserControl, Me
         {
             // The previous load error for this tab is cleared before scanning again, so its empty
             // state does not outlive the retry.
-            case MelsaRa.UpdateManager.WinApp.UI.Models.UmTask.Installed when force || _installedStale:
+            case MelsaRa.UpdateManager.WinApp.UI.Models.UmTask.Installed when refresh || _installedStale:
                 _loadErrors.Remove(MelsaRa.UpdateManager.WinApp.UI.Models.UmTask.Installed);
                 StartScan(false);
                 break;
             // History has two sources. Windows Update history is loaded once, or when forced; the
             // update manager's own history reloads whenever it is marked stale.
-            case MelsaRa.UpdateManager.WinApp.UI.Models.UmTask.History when ShowsWuHistory && (force || !_wuHistoryLoaded):
+            case MelsaRa.UpdateManager.WinApp.UI.Models.UmTask.History when ShowsWuHistory && (refresh || !_wuHistoryLoaded):
                 _loadErrors.Remove(MelsaRa.UpdateManager.WinApp.UI.Models.UmTask.History);
                 StartWuHistory();
                 break;
-            case MelsaRa.UpdateManager.WinApp.UI.Models.UmTask.History when !ShowsWuHistory && (force || _historyStale):
+            case MelsaRa.UpdateManager.WinApp.UI.Models.UmTask.History when !ShowsWuHistory && (refresh || _historyStale):
                 _loadErrors.Remove(MelsaRa.UpdateManager.WinApp.UI.Models.UmTask.History);
                 StartLoadHistory();
                 break;
@@ -486,7 +481,7 @@ public partial class UpdateManagerView : System.Windows.Controls.UserControl, Me
         if (_closeWhenIdle is not null)
         {
             // A close waited for the work to end - the pending follow-up is resolved and the close runs next.
-            ResolvePendingFollowUp(continueFlow: true);
+            ResolvePendingFollowUp(drop: true);
             // Deferred through the dispatcher so the close runs after `LeaveBusyState` and its
             // callers have unwound, not inside them.
             Dispatcher.BeginInvoke(new System.Action(RunCloseWhenIdle));
@@ -500,7 +495,7 @@ public partial class UpdateManagerView : System.Windows.Controls.UserControl, Me
 
         // Reached only when no close is waiting and no prompt is open. Any follow-up still pending
         // here is resolved without continuing the flow.
-        ResolvePendingFollowUp(continueFlow: false);
+        ResolvePendingFollowUp(drop: false);
         // A target published while this work ran is adopted now.
         TryFollowPublishedTarget();
     }

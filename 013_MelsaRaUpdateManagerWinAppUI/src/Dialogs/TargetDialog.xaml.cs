@@ -413,7 +413,7 @@ namespace MelsaRa.UpdateManager.WinApp.UI.Dialogs
 					OperationOutcome outcome = result.Outcome;
 					// Only incompatible or corrupted images show the engine's own detail; any
 					// other failure shows the generic message.
-					bool flag = outcome == OperationOutcome.IncompatibleImage || outcome == OperationOutcome.CorruptedImage;
+					bool flag = outcome == OperationOutcome.NotSupported || outcome == OperationOutcome.Failed;
 					_readError = (flag ? (ItemTexts.DetailText(result.ErrorMessage, result.ErrorCode) ?? Properties.Resources.TargetDialog_Error_ImageInfo) : Properties.Resources.TargetDialog_Error_ImageInfo);
 					ImageIndexCombo.ItemsSource = null;
 					Internals.Log?.Info("The images of '{0}' could not be read: {1} {2}", file, result.Outcome, result.ErrorMessage);

@@ -1,7 +1,6 @@
 using System.Runtime.Versioning;
 
 using MelsaRa.Shared.Lib.UI.Converter;
-using MelsaRa.Shared.Lib.UI.Interfaces;
 using MelsaRa.Shared.UpdateManager.Library.Results;
 using MelsaRa.Shared.UpdateManager.Library.WindowsUpdate;
 

@@ -1,4 +1,3 @@
-using MelsaRa.Shared.Lib.Install.Enums;
 using MelsaRa.Shared.UpdateManager.Library.Results;
 
 namespace MelsaRa.UpdateManager.WinApp.UI.Models;

@@ -65,7 +65,7 @@ internal sealed class HistoryRunRow : RowBase
         CultureInfo.CurrentCulture,
         Resources.History_Run_Summary_Format,
         Batch.SucceededCount,
-        Items.Count(item => item.Entry.Outcome is ItemOutcome.Failed or ItemOutcome.NeedsRestart));
+        Items.Count(item => item.Entry.Outcome is ItemOutcome.Failed or ItemOutcome.RebootRequired));
 
     public bool IsUndone => Batch.IsRolledBack;
 

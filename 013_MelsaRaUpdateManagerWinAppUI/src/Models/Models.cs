@@ -108,10 +108,10 @@ internal sealed class InstalledUpdateRow : OperationRowBase
 	public string? NotSelectableReason =>
 		_update.Removal switch
 		{
-			RemovalHint.Permanent => Resources.Installed_NotRemovable_Permanent,
-			RemovalHint.UserOptional => Resources.Remove_NotRemovable,
-			RemovalHint.RestartRequired => Resources.Installed_NotRemovable_Pending,
-			_ => _update.State is PackageState.Staged or PackageState.Superseded or PackageState.OnlyResolvable
+			RemovalHint.ProbablyPermanent => Resources.Installed_NotRemovable_Permanent,
+			RemovalHint.NotRemovable => Resources.Remove_NotRemovable,
+			RemovalHint.PendingRestart => Resources.Installed_NotRemovable_Pending,
+			_ => _update.State is PackageState.Staged or PackageState.Superseded
 				? Resources.Installed_NotRemovable_Pending : null
 		};
 
@@ -125,9 +125,9 @@ internal sealed class InstalledUpdateRow : OperationRowBase
 
 	/// <summary>The update is security-relevant – security rollup or cumulative package.</summary>
 	public bool IsSecurityRelevant => _update.ReleaseType
-		is PackageReleaseType.SecurityUpdate or PackageReleaseType.SecurityDefinitionUpdate or PackageReleaseType.Defender
+		is PackageReleaseType.SecurityUpdate or PackageReleaseType.CriticalUpdate
 		|| IsCumulative;
-	public bool IsCumulative => _update.Kind == UpdateKind.Cumulative;
+	public bool IsCumulative => _update.Kind == UpdateKind.CumulativeUpdate;
 
 	public bool CanExpand
 	{
@@ -165,7 +165,7 @@ internal sealed class InstalledUpdateRow : OperationRowBase
 	protected override StateTone RestingTone => _update.State switch
 	{
 		PackageState.Installed => StateTone.Success,
-		PackageState.Staged or PackageState.Superseded or PackageState.OnlyResolvable => StateTone.Pending,
+		PackageState.Staged or PackageState.Superseded => StateTone.Pending,
 		_ => StateTone.Neutral
 	};
 
@@ -220,8 +220,8 @@ internal sealed class InstalledUpdateRow : OperationRowBase
 
 	protected override void OnCanToggleChanged() => Raise(nameof(CanRemoveThis));
 
-	private bool ShowsKind => _update.Kind is UpdateKind.Cumulative or UpdateKind.ServicingStack
-		or UpdateKind.Feature or UpdateKind.LanguagePack;
+	private bool ShowsKind => _update.Kind is UpdateKind.CumulativeUpdate or UpdateKind.ServicingStack
+		or UpdateKind.EnablementPackage or UpdateKind.LanguagePack;
 
 	private IReadOnlyList<KeyValueRow> BuildDetailLines()
 	{

@@ -14,6 +14,6 @@ internal sealed record Notice(
      NoticeKind      Kind, 
      NoticeGlyph     Glyph, 
      string          Text, 
-     string          Action1Text, 
-     string          Action2Text)
+     string          Action1Text = null, 
+     string          Action2Text = null)
 {}

@@ -8,7 +8,7 @@ namespace MelsaRa.UpdateManager.WinApp.UI.Models;
 /// Such a file is a CAB or an MSU.
 /// This row tracks the queued file, before installing, while <see cref="PackageCheckState.Checking"/>, and carries the setup <see cref="PackageFileInfo"/> once <see cref="PackageCheckState.Checked"/>.
 /// <para/>
-/// Only a checked file whose applicability is <see cref="Applicability.Applicable"/> or <see cref="Applicability.NotInstalled"/> is <see cref="IsSelectable"/>.
+/// Only a checked file whose applicability is <see cref="Applicability.Applicable"/> or <see cref="Applicability.Unknown"/> is <see cref="IsSelectable"/>.
 /// </summary>
 /// <param name="filePath">The file path.</param>
 /// <param name="sizeBytes">The file size in bytes.</param>
@@ -35,13 +35,13 @@ internal sealed class PackageFileRow(string filePath, long sizeBytes) : Operatio
    {
        ".cab" => PackageFileType.Cab,
        ".msu" => PackageFileType.Msu,
-       _      => PackageFileType.Other
+       _      => PackageFileType.Unknown
    };
    /// <summary>
    /// For Other the extension itself is shown, so "a.zip" reads "ZIP", and a file with no extension
    /// shows an empty kind.
    /// </summary>
-   public string KindText => FileType != PackageFileType.Other ? FileType.ToString().ToUpperInvariant() : System.IO.Path.GetExtension(FileName).TrimStart('.').ToUpperInvariant();
+   public string KindText => FileType != PackageFileType.Unknown ? FileType.ToString().ToUpperInvariant() : System.IO.Path.GetExtension(FileName).TrimStart('.').ToUpperInvariant();
 
    /// <summary>The KB number found in the file name.</summary>
    private string FileNameKb { get; } = KbArticle.FindAll(System.IO.Path.GetFileName(filePath)).FirstOrDefault();
@@ -100,7 +100,7 @@ internal sealed class PackageFileRow(string filePath, long sizeBytes) : Operatio
    /// <summary>The setup's own words behind the verdict.
    ///
    ///          Null when there is nothing to add, and for an applicable file, whose verdict reads on its own.</summary>
-   public string MessageText => _info is { Applicability: Applicability.NotInstalled or Applicability.InstalledSuperseded or Applicability.NotApplicable }
+   public string MessageText => _info is { Applicability: Applicability.Unknown or Applicability.AlreadyInstalled or Applicability.NotApplicable }
                                 && !string.IsNullOrWhiteSpace(_info.Message)
                                     ? _info.Message
                                     : null;
@@ -128,11 +128,14 @@ internal sealed class PackageFileRow(string filePath, long sizeBytes) : Operatio
    /// </summary>
    public string OrderText => _orderNumber is { } number ? $"#{number.ToString(System.Globalization.CultureInfo.CurrentCulture)}" : string.Empty;
 
+   /// <summary>The file was moved in the order by hand, away from the planner's place.</summary>
+   public bool IsOrderMoved { get; set; }
+
    /// <summary>
    /// NotInstalled counts as selectable here, although ApplicabilityTone gives it Neutral rather
    /// than Success.
    /// </summary>
-   public override bool IsSelectable => _checkState == PackageCheckState.Checked && _info is { Applicability: Applicability.Applicable or Applicability.NotInstalled };
+   public override bool IsSelectable => _checkState == PackageCheckState.Checked && _info is { Applicability: Applicability.Applicable or Applicability.Unknown };
 
    /// <summary>Why the file is not selectable: the applicability text.
    ///          Null when it is selectable, and before it is checked.</summary>

@@ -18,7 +18,7 @@ internal abstract class RowBase : INotifyPropertyChanged
     /// <param name="field">The field in the class.</param>
     /// <param name="value">The field new value.</param>
     /// <param name="propertyName">The name of the property that changed.</param>
-    protected bool Set<T>(ref T field, T value, string propertyName)
+    protected bool Set<T>(ref T field, T value, [System.Runtime.CompilerServices.CallerMemberName] string propertyName = "")
     {
         // Uses the default comparer, so setting the same value again raises nothing and returns
         // false.

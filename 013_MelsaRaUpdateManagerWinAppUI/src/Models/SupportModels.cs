@@ -22,6 +22,10 @@ internal sealed class TargetItem
     public TargetItem(UpdateTarget target, bool isSessionMount = false)
         : this(target ?? throw new ArgumentNullException(nameof(target)), info: null, isSessionMount) { }
 
+    /// <summary>Wraps an inspected target with its information.</summary>
+    public TargetItem(TargetInfo info, bool isSessionMount = false)
+        : this((info ?? throw new ArgumentNullException(nameof(info))).Target, info, isSessionMount) { }
+
     /// <summary>
     /// Every copy goes through here, so the derived flags are recomputed from the target and the
     /// given information rather than carried over from the source item.

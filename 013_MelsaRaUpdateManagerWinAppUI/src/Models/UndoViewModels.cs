@@ -48,11 +48,11 @@ internal sealed class UndoItemRow : OperationRowBase
                 return Step.Action switch
                 {
                     RollbackAction.RemovePackage => Resources.Undo_Can_Remove,
-                    RollbackAction.AddBack => string.Format(CultureInfo.CurrentCulture,
+                    RollbackAction.ReinstallFromFile => string.Format(CultureInfo.CurrentCulture,
                         Resources.Undo_Can_Reinstall_Format,
                         string.IsNullOrWhiteSpace(Step.SourcePath) ? Step.Item : Step.SourcePath),
-                    RollbackAction.Unhide => Resources.Undo_Can_Unhide,
-                    RollbackAction.Hide => Resources.Undo_Can_Hide,
+                    RollbackAction.UnhideWindowsUpdate => Resources.Undo_Can_Unhide,
+                    RollbackAction.HideWindowsUpdate => Resources.Undo_Can_Hide,
                     _ => EnumTexts.Text(Step.Action),
                 };
             }
@@ -77,8 +77,8 @@ internal sealed class UndoItemRow : OperationRowBase
     /// </summary>
     protected override ItemVerb Verb => Step.Action switch
     {
-        RollbackAction.Unhide => ItemVerb.Unhide,
-        RollbackAction.Hide => ItemVerb.Hide,
+        RollbackAction.UnhideWindowsUpdate => ItemVerb.Unhide,
+        RollbackAction.HideWindowsUpdate => ItemVerb.Hide,
         _ => ItemVerb.Undo,
     };
 

@@ -160,7 +160,7 @@ internal sealed record ChromeInput
     // ---- captured predicates ----
     // These read only this record's own fields, so they cost nothing to capture and let
     // every chrome owner decide over the same snapshot.
-    public bool IsLive => TargetKind is UpdateTargetKind.CurrentlyRunning;
+    public bool IsLive => TargetKind is UpdateTargetKind.Live;
     /// <summary>
     /// A target whose kind is known but which is unavailable counts as no target here, so every
     /// predicate built on this one sees it as absent.

@@ -44,25 +44,25 @@ internal static class ChromeRules
         {
             FlowStep.Choose => input.Task switch
             {
-                UmTask.Installed => new StepAction(Res.Installed_Remove, IsAfterAction: false,
-                    IsEnabled: input.CheckedCount > 0 && input.Writable),
-                UmTask.Packages => new StepAction(Res.Packages_Check, IsAfterAction: false,
-                    IsEnabled: input.QueueCount > 0 && input.HasTarget),
-                UmTask.WindowsUpdate => new StepAction(Res.Wu_Search, IsAfterAction: false,
-                    IsEnabled: input.IsLive && input.HasTarget &&
+                UmTask.Installed => new StepAction(Res.Installed_Remove, Danger: false,
+                    Enabled: input.CheckedCount > 0 && input.Writable),
+                UmTask.Packages => new StepAction(Res.Packages_Check, Danger: false,
+                    Enabled: input.QueueCount > 0 && input.HasTarget),
+                UmTask.WindowsUpdate => new StepAction(Res.Wu_Search, Danger: false,
+                    Enabled: input.IsLive && input.HasTarget &&
                                (input.WuStatus is null || input.WuStatus.IsAvailable)),
                 _ => StepAction.None
             },
             FlowStep.Review => input.Task switch
             {
-                UmTask.Installed => new StepAction(CountText.RemoveStart(input.CheckedCount), IsAfterAction: true,
-                    IsEnabled: hasSelection),
-                UmTask.Packages => new StepAction(CountText.InstallStart(input.CheckedCount), IsAfterAction: false,
-                    IsEnabled: hasSelection && input.Writable),
-                UmTask.WindowsUpdate => new StepAction(CountText.WuInstall(input.CheckedCount), IsAfterAction: false,
-                    IsEnabled: hasSelection && (!input.LicenceNeeded || input.LicenceAccepted)),
+                UmTask.Installed => new StepAction(CountText.RemoveStart(input.CheckedCount), Danger: true,
+                    Enabled: hasSelection),
+                UmTask.Packages => new StepAction(CountText.InstallStart(input.CheckedCount), Danger: false,
+                    Enabled: hasSelection && input.Writable),
+                UmTask.WindowsUpdate => new StepAction(CountText.WuInstall(input.CheckedCount), Danger: false,
+                    Enabled: hasSelection && (!input.LicenceNeeded || input.LicenceAccepted)),
                 UmTask.History => new StepAction(CountText.UndoStart(input.CheckedCount),
-                    IsAfterAction: input.ReviewHasRemovalSteps, IsEnabled: hasSelection && input.Writable),
+                    Danger: input.ReviewHasRemovalSteps, Enabled: hasSelection && input.Writable),
                 _ => StepAction.None
             },
             _ => StepAction.None
@@ -241,7 +241,7 @@ internal static class ChromeRules
                 }
 
                 return TargetState(input) ?? input.LoadError ?? (
-                    input.HistoryStatus == HistoryReadStatus.Unreadable
+                    input.HistoryStatus == HistoryReadStatus.Unavailable
                         ? new EmptyState(EmptyKind.HistoryUnavailable, Res.History_Unavailable_Title,
                             Res.History_Unavailable)
                         : !input.HistoryLoaded || input.HistoryEntryCount != 0
@@ -268,7 +268,7 @@ internal static class ChromeRules
 
         // An unsupported target is reported as a target problem on every page except Windows
         // Update. That page falls through to its own search-failed state.
-        if (result.Outcome == OperationOutcome.UnsupportedTarget && task != UmTask.WindowsUpdate)
+        if (result.Outcome == OperationOutcome.TargetUnavailable && task != UmTask.WindowsUpdate)
         {
             return new EmptyState(EmptyKind.TargetUnavailable, Res.Target_Unavailable_Title,
                 Combine(string.Format(CultureInfo.CurrentCulture, Res.Target_Unavailable_Format, targetDisplayPath),
@@ -277,7 +277,7 @@ internal static class ChromeRules
 
         return task switch
         {
-            UmTask.Installed when result.Outcome == OperationOutcome.ScanBusy => new EmptyState(EmptyKind.ScanBusy,
+            UmTask.Installed when result.Outcome == OperationOutcome.Busy => new EmptyState(EmptyKind.ScanBusy,
                 Res.Installed_Busy_Title, result.ErrorMessage ?? Res.Servicing_Busy, Res.Action_TryAgain),
             UmTask.Installed => new EmptyState(EmptyKind.ScanFailed, Res.Installed_ScanFailed_Title,
                 Combine(
@@ -361,8 +361,8 @@ internal static class ChromeRules
         {
             var text = input.HistoryStatus switch
             {
-                HistoryReadStatus.Recovered => Res.History_Recovered,
-                HistoryReadStatus.RecoveredLogStartedEmpty => string.Format(CultureInfo.CurrentCulture,
+                HistoryReadStatus.RecoveredFromBackup => Res.History_Recovered,
+                HistoryReadStatus.StartedEmpty => string.Format(CultureInfo.CurrentCulture,
                     Res.History_StartedEmpty, input.HistoryCorruptCopyPath ?? string.Empty),
                 HistoryReadStatus.NewerSchema => Res.History_NewerSchema,
                 _ => null
@@ -399,16 +399,16 @@ internal static class ChromeRules
         // A run "changes this Windows" when the target is the live system or the task is Windows
         // Update, which only runs against the live system. Only then does a reboot request turn
         // into a restart headline. An offline or image target never shows one.
-        var windowChanging = target?.Kind == Shared.UpdateManager.Library.Targets.UpdateTargetKind.LiveSystem ||
+        var windowChanging = target?.Kind == Shared.UpdateManager.Library.Targets.UpdateTargetKind.Live ||
                              task == UmTask.WindowsUpdate;
-        // Items that are NotAttempted or Skipped are left out of the attempted count. For example,
+        // Items that are Skipped are left out of the attempted count. For example,
         // 5 items with 2 skipped and 1 never attempted give attempted = 2, so a Cancelled run
         // reads "2 of 5".
         var total = batch.Items.Count;
         var succeeded = batch.SucceededCount;
         var failed = batch.FailedCount;
         var attempted = batch.Items.Count(item =>
-            item.Outcome is not (ItemOutcome.NotAttempted or ItemOutcome.Skipped));
+            item.Outcome is not ItemOutcome.Skipped);
         var anyAttempted = attempted > 0;
         // A failure can show even when FailedCount is 0, because any item flagged IsFailure also
         // counts. That keeps NoActionable from taking the green "nothing to do" branch while a
@@ -426,7 +426,7 @@ internal static class ChromeRules
         switch (batch.Outcome)
         {
             case OperationOutcome.Succeeded:
-            case OperationOutcome.Rebooted:
+            case OperationOutcome.SucceededRebootRequired:
                 var successTitle = task switch
                 {
                     UmTask.Installed => CountText.ResultRemoved(succeeded),
@@ -457,7 +457,7 @@ internal static class ChromeRules
 
                 break;
 
-            case OperationOutcome.PartialFailure:
+            case OperationOutcome.PartiallySucceeded:
                 style = "StatusErrorBackgroundBrush";
                 title = PartialTitle(succeeded, total);
                 body = Res.Result_Partial_Text;
@@ -465,7 +465,7 @@ internal static class ChromeRules
 
             // NoActionable takes this branch only when no failure is shown. With a failure present
             // it drops to the default branch and shows the error-styled "none" headline instead.
-            case OperationOutcome.NoActionable when !anyFailureShown:
+            case OperationOutcome.NothingToDo when !anyFailureShown:
                 style = "StatusSuccessBackgroundBrush";
                 title = Res.Result_NothingToDo_Title;
                 body = Res.Result_NothingToDo_Text;
@@ -477,10 +477,10 @@ internal static class ChromeRules
                 body = Res.Result_Stopped_Text;
                 break;
 
-            case OperationOutcome.ScanBusy:
-            case OperationOutcome.AccessDenied:
-            case OperationOutcome.NotStarted:
-            case OperationOutcome.UnsupportedTarget:
+            case OperationOutcome.Busy:
+            case OperationOutcome.NotElevated:
+            case OperationOutcome.NotSupported:
+            case OperationOutcome.TargetUnavailable:
                 // These outcomes stop the run early, so the headline depends on how far it got.
                 // With nothing attempted it shows the engine's own error detail. With some
                 // successes it uses the partial title, for example "3 of 7". With none it uses the

@@ -44,16 +44,16 @@ internal static class EnumTexts
     public static string Text(UpdateKind value) =>
         Lookup("Kind_", value);
 
-    public static string Text(ItemOutcome value) =>
+    public static string Text(this ItemOutcome value) =>
         Lookup("Outcome_", value);
 
-    public static string Text(OperationType value) =>
+    public static string Text(this OperationType value) =>
         Lookup("Operation_", value);
 
     public static string Text(Applicability value) =>
         Lookup("Applicability_", value);
 
-    public static string Text(RestartBehavior value) =>
+    public static string Text(this RestartBehavior value) =>
         Lookup("Restart_", value);
 
     public static string Text(UpdateTargetKind value) =>

@@ -26,18 +26,18 @@ internal static class ItemTexts
         // RestartRequired.
         return result.Outcome switch
         {
-            ItemOutcome.Success when !result.RebootRequired => OperationItemState.Succeeded,
-            ItemOutcome.RestartRequired
-                or ItemOutcome.Success => liveTarget
+            ItemOutcome.Succeeded when !result.RebootRequired => OperationItemState.Succeeded,
+            ItemOutcome.RebootRequired
+                or ItemOutcome.Succeeded => liveTarget
                 ? OperationItemState.SucceededPendingRestart
                 : OperationItemState.SucceededPendingStart,
             ItemOutcome.AlreadyInstalled => OperationItemState.AlreadyInstalled,
             ItemOutcome.NotPresent => OperationItemState.NotPresent,
             ItemOutcome.NotApplicable => OperationItemState.NotApplicable,
-            ItemOutcome.BlockedByDependency => OperationItemState.NotRemovable,
+            ItemOutcome.NotRemovable => OperationItemState.NotRemovable,
             ItemOutcome.Declined => OperationItemState.Declined,
             ItemOutcome.Skipped => OperationItemState.Skipped,
-            ItemOutcome.UserCancelled => OperationItemState.Cancelled,
+            ItemOutcome.Cancelled => OperationItemState.Cancelled,
             _ => OperationItemState.Failed,
         };
     }
@@ -50,7 +50,7 @@ internal static class ItemTexts
         ArgumentNullException.ThrowIfNull(result);
         // Download results are always mapped as for a live target, so a non-success outcome never
         // becomes SucceededPendingStart.
-        return result.Outcome is ItemOutcome.Success or ItemOutcome.RestartRequired
+        return result.Outcome is ItemOutcome.Succeeded or ItemOutcome.RebootRequired
             ? OperationItemState.Downloaded
             : ToState(result, liveTarget: true);
     }
@@ -75,9 +75,9 @@ internal static class ItemTexts
     public static StateTone ToneOf(ItemOutcome outcome) =>
         outcome switch
         {
-            ItemOutcome.Success => StateTone.Success,
-            ItemOutcome.RestartRequired => StateTone.Pending,
-            ItemOutcome.Failed or ItemOutcome.BlockedByDependency => StateTone.Error,
+            ItemOutcome.Succeeded => StateTone.Success,
+            ItemOutcome.RebootRequired => StateTone.Pending,
+            ItemOutcome.Failed or ItemOutcome.NotRemovable => StateTone.Error,
             _ => StateTone.Neutral,
         };
 

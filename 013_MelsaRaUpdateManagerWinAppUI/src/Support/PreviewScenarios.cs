@@ -105,7 +105,7 @@ namespace MelsaRa.UpdateManager.WinApp.UI.Support
             Ubr = 5011,
             DisplayVersion = "22H2",
             Architecture = "amd64",
-            Source = OsVersionSource.OfflineHive
+            Source = OsVersionSource.KernelFileVersion
         };
 
         private static readonly OsVersionInfo SecondOfflineOs = new()
@@ -114,7 +114,7 @@ namespace MelsaRa.UpdateManager.WinApp.UI.Support
             Ubr = 4317,
             DisplayVersion = "23H2",
             Architecture = "amd64",
-            Source = OsVersionSource.OfflineHive
+            Source = OsVersionSource.KernelFileVersion
         };
 
         /// <summary>Applies a named scenario to <paramref name="view"/>.</summary>
@@ -237,7 +237,7 @@ namespace MelsaRa.UpdateManager.WinApp.UI.Support
             {
                 Queue = CheckedQueue(),
                 Step = FlowStep.Finish,
-                Outcome = Batch(OperationType.Add, UpdateTarget.Live, rebootRequired: false, new[]
+                Outcome = Batch(OperationType.Install, UpdateTarget.Live, rebootRequired: false, new[]
                 {
                     new OperationItemResult { Item = QueueFolder + StackFile, Title = StackFile, Outcome = ItemOutcome.Succeeded },
                     new OperationItemResult
@@ -298,7 +298,7 @@ namespace MelsaRa.UpdateManager.WinApp.UI.Support
                         ImageFilePath = @"D:\Images\install.wim",
                         ImageIndex = 6,
                         IsOwnedByEngine = true,
-                        State = MountState.MountedNeedsRemount
+                        State = MountState.NeedsRemount
                     }
                 ]
             };
@@ -401,7 +401,7 @@ namespace MelsaRa.UpdateManager.WinApp.UI.Support
                 LastWuSearchUtc = At(2026, 10, 6, 8, 15),
                 WuUpdates = new[] { DefenderUpdate(), RemovalToolUpdate(licenceAccepted: true) },
                 Step = FlowStep.Finish,
-                Outcome = Batch(OperationType.WuInstall, UpdateTarget.Live, rebootRequired: false, new[]
+                Outcome = Batch(OperationType.WindowsUpdateInstall, UpdateTarget.Live, rebootRequired: false, new[]
                 {
                     new OperationItemResult { Item = DefenderId, KbArticleId = "KB2267602", Outcome = ItemOutcome.Succeeded },
                     new OperationItemResult { Item = RemovalToolId, KbArticleId = "KB890830", Outcome = ItemOutcome.Succeeded }
@@ -425,7 +425,7 @@ namespace MelsaRa.UpdateManager.WinApp.UI.Support
                 MaxDownloadSize = 157_286_400,
                 IsMandatory = true,
                 LicenseAccepted = true,
-                RestartBehavior = RestartBehavior.NotRequired
+                RestartBehavior = RestartBehavior.Never
             };
         }
 
@@ -455,7 +455,7 @@ namespace MelsaRa.UpdateManager.WinApp.UI.Support
                 MaxDownloadSize = 82_837_504,
                 LicenseAccepted = licenceAccepted,
                 LicenseText = licenceAccepted ? null : "License terms of this update (sample text of the preview).\n\nBy installing the update you agree to these terms.",
-                RestartBehavior = RestartBehavior.NotRequired
+                RestartBehavior = RestartBehavior.Never
             };
         }
 
@@ -522,7 +522,7 @@ namespace MelsaRa.UpdateManager.WinApp.UI.Support
                         // This key must equal HistoryOtherKey below, so the summary row matches
                         // the selection of the other target.
                         Key = "windows-6b1f0c2e-8d4a-4f7b-9c3e-2a5d7e9f1b03",
-                        Kind = UpdateTargetKind.Offline,
+                        Kind = UpdateTargetKind.OfflineWindows,
                         DisplayPath = @"D:\",
                         EntryCount = history.Entries.Count,
                         LastEntryUtc = At(2026, 10, 1, 14, 20)
@@ -591,9 +591,9 @@ namespace MelsaRa.UpdateManager.WinApp.UI.Support
             DateTimeOffset run = At(2026, 9, 10, 9, 0);
             OperationHistoryEntry[] entries = new[]
             {
-                Entry("c41f7a2e9b0d4e6f", run, OperationType.Add, QueueFolder + CumulativeFile, "2026-09 Cumulative Update for Windows 11 Version 24H2 for x64-based Systems (KB5065426)", "KB5065426", ItemOutcome.RebootRequired, "WinApp", @"CONTOSO\Administrator"),
-                Entry("c41f7a2e9b0d4e6f", run.AddMinutes(9), OperationType.Add, QueueFolder + StackFile, "Servicing Stack Update 26100.6580", null, ItemOutcome.Succeeded, "WinApp", @"CONTOSO\Administrator"),
-                Entry("c41f7a2e9b0d4e6f", run.AddMinutes(11), OperationType.Add, QueueFolder + PendingFile, "Update for Windows 11 Version 24H2 (KB5063666)", "KB5063666", ItemOutcome.Succeeded, "WinApp", @"CONTOSO\Administrator")
+                Entry("c41f7a2e9b0d4e6f", run, OperationType.Install, QueueFolder + CumulativeFile, "2026-09 Cumulative Update for Windows 11 Version 24H2 for x64-based Systems (KB5065426)", "KB5065426", ItemOutcome.RebootRequired, "WinApp", @"CONTOSO\Administrator"),
+                Entry("c41f7a2e9b0d4e6f", run.AddMinutes(9), OperationType.Install, QueueFolder + StackFile, "Servicing Stack Update 26100.6580", null, ItemOutcome.Succeeded, "WinApp", @"CONTOSO\Administrator"),
+                Entry("c41f7a2e9b0d4e6f", run.AddMinutes(11), OperationType.Install, QueueFolder + PendingFile, "Update for Windows 11 Version 24H2 (KB5063666)", "KB5063666", ItemOutcome.Succeeded, "WinApp", @"CONTOSO\Administrator")
             };
             HistoryView history = new()
             {
@@ -604,7 +604,7 @@ namespace MelsaRa.UpdateManager.WinApp.UI.Support
                     {
                         // The summary counts must agree with the three entries above: ItemCount 3,
                         // and all three count as success, including the one that needs a restart.
-                        BatchId = "c41f7a2e9b0d4e6f", Operation = OperationType.Add, StartedUtc = run,
+                        BatchId = "c41f7a2e9b0d4e6f", Operation = OperationType.Install, StartedUtc = run,
                         ItemCount = 3, SucceededCount = 3, CanRollBack = true,
                         Host = "WinApp", Operator = @"CONTOSO\Administrator"
                     }
@@ -615,15 +615,15 @@ namespace MelsaRa.UpdateManager.WinApp.UI.Support
             {
                 BatchId = "c41f7a2e9b0d4e6f",
                 Target = UpdateTarget.Live,
-                OriginalOperation = OperationType.Add,
+                OriginalOperation = OperationType.Install,
                 Steps = new[]
                 {
-                    new RollbackStep { Action = RollbackAction.Remove, Item = CumulativePackage, Title = entries[0].Title, KbArticleId = "KB5065426", OriginalItem = entries[0].Item }
+                    new RollbackStep { Action = RollbackAction.RemovePackage, Item = CumulativePackage, Title = entries[0].Title, KbArticleId = "KB5065426", OriginalItem = entries[0].Item }
                 },
                 NotReversible = new[]
                 {
-                    new RollbackStep { Action = RollbackAction.Remove, Item = StackPackage, Title = entries[1].Title, ReasonKey = "Rollback_Permanent", Reason = Resources.Rollback_Permanent, OriginalItem = entries[1].Item },
-                    new RollbackStep { Action = RollbackAction.Remove, Item = PendingPackage, Title = entries[2].Title, KbArticleId = "KB5063666", ReasonKey = "Rollback_Changed", Reason = Resources.Rollback_Changed, OriginalItem = entries[2].Item }
+                    new RollbackStep { Action = RollbackAction.RemovePackage, Item = StackPackage, Title = entries[1].Title, ReasonKey = "Rollback_Permanent", Reason = Resources.Rollback_Permanent, OriginalItem = entries[1].Item },
+                    new RollbackStep { Action = RollbackAction.RemovePackage, Item = PendingPackage, Title = entries[2].Title, KbArticleId = "KB5063666", ReasonKey = "Rollback_Changed", Reason = Resources.Rollback_Changed, OriginalItem = entries[2].Item }
                 }
             };
 
@@ -647,7 +647,7 @@ namespace MelsaRa.UpdateManager.WinApp.UI.Support
             // reference. A copy made with another "with" would no longer match.
             OperationHistoryEntry permanent = Entry(
                 "9e3b5d7f1a2c4e60", updateRun.AddMinutes(6), OperationType.Remove, StackPackage,
-                "Servicing Stack Update 26100.6580", null, ItemOutcome.NotFound, "WinApp", @"CONTOSO\Administrator") with
+                "Servicing Stack Update 26100.6580", null, ItemOutcome.NotRemovable, "WinApp", @"CONTOSO\Administrator") with
             {
                 ErrorCode = -2146498523, // 0x800F0825, CBS_E_CANNOT_UNINSTALL: refused as permanent
                 MessageKey = "Remove_Permanent"
@@ -657,13 +657,13 @@ namespace MelsaRa.UpdateManager.WinApp.UI.Support
             {
                 Entry("9e3b5d7f1a2c4e60", updateRun, OperationType.Remove, CumulativePackage, "2026-09 Cumulative Update for Windows 11 Version 24H2 for x64-based Systems (KB5065426)", "KB5065426", ItemOutcome.RebootRequired, "WinApp", @"CONTOSO\Administrator"),
                 permanent,
-                Entry("7a1c3e5f9b0d2f48", servicingRun, OperationType.Repair, DriverId, "Intel Corporation - System - 10.1.19.4", null, ItemOutcome.Succeeded, "WinApp", @"CONTOSO\Administrator"),
+                Entry("7a1c3e5f9b0d2f48", servicingRun, OperationType.UpdateDriver, DriverId, "Intel Corporation - System - 10.1.19.4", null, ItemOutcome.Succeeded, "WinApp", @"CONTOSO\Administrator"),
 
                 // The Undo run: it rolls back the original install below.
-                Entry("5f8d0b2e4c6a1937", rollbackRun, OperationType.Uninstall, "Package_for_KB5062553~31bf3856ad364e35~amd64~~26100.4652.1.3", "Update for Windows 11 Version 24H2 (KB5062553)", "KB5062553", ItemOutcome.Succeeded, "WinApp", @"CONTOSO\Administrator") with { RollbackOfBatchId = "3c6e9a1d5b7f0e24" },
+                Entry("5f8d0b2e4c6a1937", rollbackRun, OperationType.Rollback, "Package_for_KB5062553~31bf3856ad364e35~amd64~~26100.4652.1.3", "Update for Windows 11 Version 24H2 (KB5062553)", "KB5062553", ItemOutcome.Succeeded, "WinApp", @"CONTOSO\Administrator") with { RollbackOfBatchId = "3c6e9a1d5b7f0e24" },
 
                 // The original install that the Undo run above rolled back.
-                Entry("3c6e9a1d5b7f0e24", originalRun, OperationType.Add, @"C:\Updates\windows11.0-kb5062553-x64_2f1e0d9c8b7a.msu", "windows11.0-kb5062553-x64_2f1e0d9c8b7a.msu", "KB5062553", ItemOutcome.Succeeded, "Cmd", @"NT AUTHORITY\SYSTEM")
+                Entry("3c6e9a1d5b7f0e24", originalRun, OperationType.Install, @"C:\Updates\windows11.0-kb5062553-x64_2f1e0d9c8b7a.msu", "windows11.0-kb5062553-x64_2f1e0d9c8b7a.msu", "KB5062553", ItemOutcome.Succeeded, "Cmd", @"NT AUTHORITY\SYSTEM")
             };
             HistoryView view = new()
             {
@@ -681,19 +681,19 @@ namespace MelsaRa.UpdateManager.WinApp.UI.Support
                     },
                     new BatchSummary
                     {
-                        BatchId = "7a1c3e5f9b0d2f48", Operation = OperationType.Repair, StartedUtc = servicingRun,
+                        BatchId = "7a1c3e5f9b0d2f48", Operation = OperationType.UpdateDriver, StartedUtc = servicingRun,
                         ItemCount = 1, SucceededCount = 1, CanRollBack = true,
                         Host = "WinApp", Operator = @"CONTOSO\Administrator"
                     },
                     new BatchSummary
                     {
-                        BatchId = "5f8d0b2e4c6a1937", Operation = OperationType.Uninstall, StartedUtc = rollbackRun,
+                        BatchId = "5f8d0b2e4c6a1937", Operation = OperationType.Rollback, StartedUtc = rollbackRun,
                         ItemCount = 1, SucceededCount = 1, RollbackOfBatchId = "3c6e9a1d5b7f0e24",
                         Host = "WinApp", Operator = @"CONTOSO\Administrator"
                     },
                     new BatchSummary
                     {
-                        BatchId = "3c6e9a1d5b7f0e24", Operation = OperationType.Add, StartedUtc = originalRun,
+                        BatchId = "3c6e9a1d5b7f0e24", Operation = OperationType.Install, StartedUtc = originalRun,
                         ItemCount = 1, SucceededCount = 1, IsRolledBack = true, RolledBackUtc = rollbackRun,
                         Host = "Cmd", Operator = @"NT AUTHORITY\SYSTEM"
                     }
@@ -735,7 +735,7 @@ namespace MelsaRa.UpdateManager.WinApp.UI.Support
         {
             // Each call builds a fresh live item. Target is set to this same instance, so a
             // reference comparison against Targets finds it at index 0.
-            TargetItem live = new(new TargetInfo { Target = UpdateTarget.Live, IsAvailable = true, Os = LiveOs }, isCustom: false);
+            TargetItem live = new(new TargetInfo { Target = UpdateTarget.Live, IsAvailable = true, Os = LiveOs }, isSessionMount: false);
 
             return new PreviewState
             {
@@ -757,7 +757,7 @@ namespace MelsaRa.UpdateManager.WinApp.UI.Support
 
         private static TargetItem OfflineItem(string root, OsVersionInfo os)
         {
-            return new TargetItem(new TargetInfo { Target = new OfflineWindowsTarget(root), IsAvailable = true, Os = os }, isCustom: false);
+            return new TargetItem(new TargetInfo { Target = new OfflineWindowsTarget(root), IsAvailable = true, Os = os }, isSessionMount: false);
         }
 
         private static InstalledUpdateList InstalledList(UpdateTarget target, IReadOnlyList<InstalledUpdate> updates)
@@ -801,8 +801,8 @@ namespace MelsaRa.UpdateManager.WinApp.UI.Support
                     ReleaseType = PackageReleaseType.Update,
                     State = PackageState.Installed,
                     InstalledUtc = At(2026, 9, 10, 9, 5),
-                    Restart = RestartBehavior.NotRequired,
-                    Removal = RemovalHint.SupersededByNewer,
+                    Restart = RestartBehavior.Never,
+                    Removal = RemovalHint.Removable,
                     ProductVersion = "10.0.26100.6580",
                     InstallClient = "UpdateAgentLCU",
                     HasDetails = true
@@ -813,7 +813,7 @@ namespace MelsaRa.UpdateManager.WinApp.UI.Support
                     KbArticleId = "KB5064401",
                     DisplayName = "Cumulative Update for .NET Framework 3.5 and 4.8.1 for Windows 11, version 24H2 for x64 (KB5064401)",
                     Description = "Fix for KB5064401",
-                    Kind = UpdateKind.NetFramework,
+                    Kind = UpdateKind.DotNetFramework,
                     ReleaseType = PackageReleaseType.Update,
                     State = PackageState.Installed,
                     InstalledUtc = At(2026, 8, 28, 18, 40),
@@ -828,12 +828,12 @@ namespace MelsaRa.UpdateManager.WinApp.UI.Support
                     KbArticleId = "KB5063666",
                     DisplayName = "Update for Windows 11 Version 24H2 (KB5063666)",
                     Description = "Fix for KB5063666",
-                    Kind = UpdateKind.RegularQualityUpdate,
+                    Kind = UpdateKind.Update,
                     ReleaseType = PackageReleaseType.Update,
                     State = PackageState.UninstallPending,
                     InstalledUtc = At(2026, 8, 27, 8, 30),
                     Restart = RestartBehavior.Required,
-                    Removal = RemovalHint.Permanent,
+                    Removal = RemovalHint.ProbablyPermanent,
                     InstallClient = "DISM Package Manager Provider",
                     HasDetails = true
                 },
@@ -858,11 +858,11 @@ namespace MelsaRa.UpdateManager.WinApp.UI.Support
                     KbArticleId = "KB5007651",
                     DisplayName = "Update for Windows 11 Version 24H2 for x64-based Systems (KB5007651)",
                     Description = "Fix for KB5007651",
-                    Kind = UpdateKind.RegularQualityUpdate,
+                    Kind = UpdateKind.Update,
                     ReleaseType = PackageReleaseType.Update,
                     State = PackageState.Installed,
                     InstalledUtc = At(2026, 6, 12, 10, 15),
-                    Restart = RestartBehavior.NotRequired,
+                    Restart = RestartBehavior.Never,
                     InstallClient = "WindowsUpdateAgent",
                     HasDetails = true
                 }
@@ -881,11 +881,11 @@ namespace MelsaRa.UpdateManager.WinApp.UI.Support
         {
             return
             [
-                QueueFile(CumulativeFile, 851_443_712, Applicability.New, UpdateKind.CumulativeUpdate, "KB5065426", RestartBehavior.Required, null),
-                QueueFile(StackFile, 18_874_368, Applicability.New, UpdateKind.ServicingStack, null, RestartBehavior.NotRequired, null),
-                QueueFile(DotNetFile, 72_351_744, Applicability.AlreadyInstalled, UpdateKind.NetFramework, "KB5064401", RestartBehavior.Possible, null),
-                QueueFile(PendingFile, 36_700_160, Applicability.PendingRestart, UpdateKind.RegularQualityUpdate, "KB5063666", RestartBehavior.Required, Resources.Install_AlreadyInstalled),
-                QueueFile(OtherWindowsFile, 681_574_400, Applicability.DifferentWindows, UpdateKind.CumulativeUpdate, "KB5031356", RestartBehavior.Required, Resources.Install_NotApplicable)
+                QueueFile(CumulativeFile, 851_443_712, Applicability.Applicable, UpdateKind.CumulativeUpdate, "KB5065426", RestartBehavior.Required, null),
+                QueueFile(StackFile, 18_874_368, Applicability.Applicable, UpdateKind.ServicingStack, null, RestartBehavior.Never, null),
+                QueueFile(DotNetFile, 72_351_744, Applicability.AlreadyInstalled, UpdateKind.DotNetFramework, "KB5064401", RestartBehavior.Possible, null),
+                QueueFile(PendingFile, 36_700_160, Applicability.AlreadyInstalled, UpdateKind.Update, "KB5063666", RestartBehavior.Required, Resources.Install_AlreadyInstalled),
+                QueueFile(OtherWindowsFile, 681_574_400, Applicability.NotApplicable, UpdateKind.CumulativeUpdate, "KB5031356", RestartBehavior.Required, Resources.Install_NotApplicable)
             ];
         }
 
@@ -916,8 +916,8 @@ namespace MelsaRa.UpdateManager.WinApp.UI.Support
                 target,
                 items,
                 rebootRequired,
-                saveRequired: false,
-                snapshotRequired: true,
+                imageModified: false,
+                historyRecorded: true,
                 stoppedEarly,
                 cancelled,
                 TimeSpan.FromMinutes(4),

@@ -18,8 +18,8 @@ internal sealed record PreviewState
     public IReadOnlyList<TargetItem> Targets { get; init; } = [];
     public TargetItem? Target { get; init; }
     public IReadOnlyList<MountedImageTarget> Orphans { get; init; } = [];
-    public LiveRestartState LiveRestart { get; init; } = LiveRestartState.NoneUi;
-    public WuStatus WuStatus { get; init; } = WuStatus.NotInstalled;
+    public LiveRestartState LiveRestart { get; init; } = new();
+    public WuStatus WuStatus { get; init; } = new();
     public UmTask Task { get; init; }
     public FlowStep Step { get; init; }
     /// <summary>
