@@ -11,6 +11,7 @@ using MelsaRa.SafeErase.Function.Utilities;
 using MelsaRa.SafeErase.Function.Utilities.Common;
 using MelsaRa.SafeErase.Resources.Properties;
 using MelsaRa.SafeErase.WinApp.UI;
+using MelsaRa.SafeErase.WinApp.UI.Controls;
 using MelsaRa.SafeErase.WinApp.UI.Drives;
 using MelsaRa.SafeErase.WinApp.UI.Fortress;
 using MelsaRa.SafeErase.WinApp.UI.Operation;
@@ -126,6 +127,17 @@ public partial class MainWindow : Window, IEraseOperationHost
     /// <summary>Runs the queued tasks (<see cref="TasksToExecute"/>) on the erase page.</summary>
     public void StartEraseOperation(EraseOperationRequest request)
     {
+        // The locks of the drive and free-space erase hold at the start too, whatever page queued them.
+        FeatureLock locked = EraseLocks.GetLockOf(TasksToExecute.MarkedForExecution);
+        if (locked != FeatureLock.None)
+        {
+            Shared.Lib.Base.Logging.Internals.Log?.Info($"Erase start refused: {locked}");
+            TasksToExecute.Clear();
+            Shared.Lib.UI.Dialogs.MessageBoxEx.Show(EraseLocks.Describe(locked), SharedGlobals.ApplicationName,
+                MessageBoxButton.OK, MessageBoxImage.Information, false);
+            return;
+        }
+
         if (SharedConfig.IsFortressMode && request.Logs is null)
         {
             request = request with { Logs = FortressLogs.Prepare(Path.GetTempPath(), false, LogShareFolder, DateTime.Now) };
@@ -197,7 +209,7 @@ public partial class MainWindow : Window, IEraseOperationHost
             Getter = () => settings.StdMethod,
             Setter = value => settings.StdMethod = value is EraseMethod chosen ? chosen : EraseMethodInfo.Default,
         };
-        foreach (EraseMethod choice in UI.Controls.EraseMethodPicker.Methods)
+        foreach (EraseMethod choice in EraseMethodPicker.Methods)
         {
             method.Add(choice, new Constants.TMethod(choice).Name);
         }

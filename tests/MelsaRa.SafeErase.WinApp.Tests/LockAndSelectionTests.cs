@@ -1,5 +1,6 @@
 using MelsaRa.SafeErase.Function.Browser.Configuration.EraseTargets;
 using MelsaRa.SafeErase.Function.Configuration;
+using MelsaRa.SafeErase.Function.Tasks;
 using MelsaRa.SafeErase.WinApp.UI.Controls;
 using MelsaRa.SafeErase.WinApp.Verification;
 
@@ -14,6 +15,10 @@ public class LockAndSelectionTests
         Assert.Equal("Trial", SharedGlobals.BaseApplicationEdition);
         Assert.Equal(FeatureLock.Trial, EraseLocks.GetEraseLock(freeSpace: true));
         Assert.Equal(FeatureLock.Trial, EraseLocks.GetEraseLock(freeSpace: false));
+        // The start refuses them whichever page queued them; other tasks are not locked.
+        Assert.Equal(FeatureLock.Trial, EraseLocks.GetLockOf([DeleteRecyclerTask.Instance, FreeSpaceWipingTask.Instance]));
+        Assert.Equal(FeatureLock.Trial, EraseLocks.GetLockOf([DiskEraseTask.Instance]));
+        Assert.Equal(FeatureLock.None, EraseLocks.GetLockOf([DeleteRecyclerTask.Instance]));
     }
 
     [Theory]

@@ -41,6 +41,26 @@ public static class EraseLocks
         return task.Enabled ? FeatureLock.None : FeatureLock.NotAdministrator;
     }
 
+    /// <summary>
+    /// The lock that holds for the tasks about to run: the free-space erase and the drive erase
+    /// are locked as on their page, whichever page queued them; other tasks have no lock.
+    /// </summary>
+    public static FeatureLock GetLockOf(IEnumerable<BaseTask> tasks)
+    {
+        List<BaseTask> list = [.. tasks];
+        FeatureLock freeSpace = list.Any(task => task is FreeSpaceWipingTask) ? GetEraseLock(true) : FeatureLock.None;
+        return freeSpace != FeatureLock.None ? freeSpace
+            : list.Any(task => task is DiskEraseTask) ? GetEraseLock(false) : FeatureLock.None;
+    }
+
+    /// <summary>What the lock means, for the user.</summary>
+    public static string Describe(FeatureLock featureLock) => featureLock switch
+    {
+        FeatureLock.Trial => "The trial version does not erase drives or free space.",
+        FeatureLock.NotAdministrator => Resources.Properties.Strings.FeatureLocked_Admin,
+        _ => string.Empty,
+    };
+
     /// <summary>True for the trial edition, and for an edition no licence check has named.</summary>
     public static bool IsTrial(string? edition) =>
         string.IsNullOrWhiteSpace(edition) || string.Equals(edition.Trim(), TrialEdition, StringComparison.OrdinalIgnoreCase);

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
-using MelsaRa.SafeErase.Resources.Properties;
 
 namespace MelsaRa.SafeErase.WinApp.UI.Controls;
 
@@ -50,12 +49,7 @@ public class FeatureLockedPanel : Border
     private void ShowLock()
     {
         Visibility = Lock == FeatureLock.None ? Visibility.Collapsed : Visibility.Visible;
-        _text.Text = Lock switch
-        {
-            FeatureLock.Trial => "The trial version does not erase drives or free space.",
-            FeatureLock.NotAdministrator => Strings.FeatureLocked_Admin,
-            _ => string.Empty,
-        };
+        _text.Text = EraseLocks.Describe(Lock);
         _settingsLink.IsEnabled = OpenSettingsCallback is not null;
     }
 }

@@ -2,6 +2,7 @@ using MelsaRa.SafeErase.Function.Browser.Configuration;
 using MelsaRa.SafeErase.Function.Browser.Configuration.EraseTargets;
 using MelsaRa.SafeErase.Function.Tasks;
 using MelsaRa.SafeErase.Function.Utilities.Common;
+using MelsaRa.SafeErase.WinApp.UI.Controls;
 using MelsaRa.SafeErase.WinApp.UI.Operation;
 
 namespace MelsaRa.SafeErase.WinApp.UI.Start;
@@ -66,10 +67,19 @@ public sealed class TracesPlan
     public bool IsPreselected(TracesArea area, int interval, DateTime now) => Has(area) && (area != TracesArea.FreeSpace
         || CleanupHistory.IsDue(History.FreeSpaceLatest, interval, now));
 
-    /// <summary>Finds the volumes that hold the user's data and temporary folders (slow: asks Windows' storage service).</summary>
+    /// <summary>
+    /// Finds the volumes that hold the user's data and temporary folders (slow: asks Windows'
+    /// storage service); none while the free-space erase is locked (trial, rights).
+    /// </summary>
     public void LoadFreeSpaceDrives()
     {
         _freeSpaceDrives.Clear();
+        // The free-space pass is offered only where the free-space erase itself is not locked.
+        if (EraseLocks.GetEraseLock(true) != FeatureLock.None)
+        {
+            return;
+        }
+
         try
         {
             HashSet<string> roots = new[]
