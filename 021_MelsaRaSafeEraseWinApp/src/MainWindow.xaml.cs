@@ -36,6 +36,7 @@ public partial class MainWindow : Window, IEraseOperationHost
     private EraseOperationView? _operation;
     private NavTarget _current = NavTarget.Start;
     private bool _selecting;
+    private bool _closing;
 
     public MainWindow()
     {
@@ -193,8 +194,6 @@ public partial class MainWindow : Window, IEraseOperationHost
         _closing = true;
         Application.Current.Shutdown();
     }
-
-    private bool _closing;
 
     /// <summary>The settings the pages link to: methods and SSDs, free space, reminder.</summary>
     internal static SettingsModel CreateSettings(UserSettings settings)
