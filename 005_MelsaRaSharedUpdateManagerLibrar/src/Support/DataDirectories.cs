@@ -10,7 +10,7 @@ namespace MelsaRa.Shared.UpdateManager.Library.Support;
 /// it lies inside its root, is no reparse point and, where protection is required, only SYSTEM and
 /// the Administrators can change it.
 /// </summary>
-internal static class DataDirectories
+public static class DataDirectories
 {
     /// <summary>The data root, made absolute; <c>%ProgramData%\MelsaRa\UpdateManager</c> when none is configured.</summary>
     internal static string ResolveRoot(string? configured)
@@ -22,7 +22,7 @@ internal static class DataDirectories
 
     internal static string Cache(string root) => Path.Combine(root, "Cache");
 
-    internal static string History(string root) => Path.Combine(root, "History");
+    public static string History(string root) => Path.Combine(root, "History");
 
     /// <summary>The folder below which the engine creates its mount folders.</summary>
     internal static string Mount(string root) => Path.Combine(root, "Mount");

@@ -226,7 +226,7 @@ namespace MelsaRa.UpdateManager.WinApp.UI.Main
             supportText.AddText("Data directory", string.IsNullOrEmpty(support.DataDirectory) ? "-" : (support.DataDirectoryTrusted ? support.DataDirectory : support.DataDirectory + " (untrusted)"));
             // The history path is only derived when a data directory is known; otherwise "-" is
             // written.
-            supportText.AddText("History", string.IsNullOrEmpty(support.DataDirectory) ? "-" : Path.Combine(support.DataDirectory, "History"));
+            supportText.AddText("History", string.IsNullOrEmpty(support.DataDirectory) ? "-" : DataDirectories.History(support.DataDirectory));
             supportText.AddText("Windows Update source", support.WuSource);
             supportText.AddSeparator();
 
