@@ -2,9 +2,9 @@ using System;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Threading;
-using MelsaRa.DiskStat.FileSystem;
-using MelsaRa.DiskStat.FileSystem.Security;
-using MelsaRa.DiskStat.LibEngine.Configuration;
+using MelsaRa.Shared.FileSystem;
+using MelsaRa.Shared.FileSystem.Security;
+using MelsaRa.DiskCommander.LibEngine.Configuration;
 using MelsaRa.DiskStat.WinApp.Main;
 using MelsaRa.DiskStat.WinApp.Properties;
 using MelsaRa.License.ClientLib.Crypto;
@@ -133,7 +133,7 @@ public partial class App : Application
 		// Kept so RestartApp can pass the same arguments to the new process.
 		Args = e.Args;
 
-		MelsaRa.DiskStat.FileSystem.Config.DatabasePath = SharedConfig.StartupPath;
+		MelsaRa.Shared.FileSystem.Config.DatabasePath = SharedConfig.StartupPath;
 
 		// This must run before the splash screen, because the splash text is read from resources
 		// in the current culture and its position comes from BasicUserSettings loaded here.

@@ -8,12 +8,11 @@ using System.Runtime.Versioning;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using MelsaRa.DiskStat.FileSystem;
-using MelsaRa.DiskStat.FileSystem.Database;
+using MelsaRa.Shared.FileSystem;
+using MelsaRa.Shared.FileSystem.Database;
 using MelsaRa.DiskStat.WinApp.Dialogs;
 using MelsaRa.DiskStat.WinApp.Logic;
 using MelsaRa.Shared.Lib.Base.FileEx;
-using MelsaRa.Shared.Lib.Native.Drive;
 using MelsaRa.Shared.Lib.UI.Converter;
 using MelsaRa.Shared.Lib.UI.MVVM;
 

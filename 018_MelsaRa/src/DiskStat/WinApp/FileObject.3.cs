@@ -5,18 +5,14 @@
 using Microsoft.Win32.SafeHandles;
 
 using MelsaRa.DiskImage.EAL.Lib;
-using MelsaRa.DiskStat.FileSystem;
-using MelsaRa.DiskStat.LibEngine.Checksum;
-using MelsaRa.DiskStat.LibEngine.Configuration;
-using MelsaRa.DiskStat.LibEngine.FileSystem;
-using MelsaRa.DiskStat.LibEngine.Utility;
+using MelsaRa.Shared.FileSystem;
+using MelsaRa.DiskCommander.LibEngine.Checksum;
+using MelsaRa.DiskCommander.LibEngine.Configuration;
 using MelsaRa.DiskStat.WinApp.Logic;
 using MelsaRa.DiskStat.WinApp.Main;
 using MelsaRa.DiskStat.WinApp.UI.MainControls;
 using MelsaRa.Shared.Lib.Base;
 using MelsaRa.Shared.Lib.Base.Logging;
-using MelsaRa.Shared.Lib.Native;
-using MelsaRa.Shared.Lib.UI.HelperControls;
 using MelsaRa.Shared.Lib.UI.MVVM;
 
 using System.Diagnostics;

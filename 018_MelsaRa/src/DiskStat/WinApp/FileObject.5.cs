@@ -1,9 +1,8 @@
-using MelsaRa.DiskStat.FileSystem;
-using MelsaRa.DiskStat.LibEngine;
-using MelsaRa.DiskStat.LibEngine.Configuration;
-using MelsaRa.DiskStat.LibEngine.DataStructures;
+using MelsaRa.Shared.FileSystem;
+using MelsaRa.DiskCommander.LibEngine;
+using MelsaRa.DiskCommander.LibEngine.Configuration;
+using MelsaRa.DiskCommander.LibEngine.DataStructures;
 using MelsaRa.DiskStat.WinApp.Main;
-using MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.Shared.Lib.UI.Converter;
 using MelsaRa.Shared.Lib.UI.MVVM;
 using System;

@@ -1,13 +1,9 @@
-using MelsaRa.DiskStat.LibEngine.Analysis;
-using MelsaRa.DiskStat.LibEngine.Analysis.Structures;
-using MelsaRa.DiskStat.LibEngine.Configuration;
-using MelsaRa.DiskStat.LibEngine.DataStructures;
-using MelsaRa.DiskStat.WinApp.Analysis;
+using MelsaRa.DiskCommander.LibEngine.Configuration;
+using MelsaRa.DiskCommander.LibEngine.DataStructures;
 using MelsaRa.DiskStat.WinApp.Configuration;
-using MelsaRa.DiskStat.WinApp.Controls;
 using MelsaRa.DiskStat.WinApp.Logic.Statistics;
 using MelsaRa.DiskStat.WinApp.Main;
-using MelsaRa.Shared.Lib.Base.Logging.Internals;
+using static MelsaRa.Shared.Lib.Base.Logging.Internals;
 using MelsaRa.Shared.Lib.UI.MVVM;
 using System;
 using System.Linq;

@@ -1,6 +1,6 @@
 #region
 
-using MelsaRa.DiskStat.LibEngine.DataStructures;
+using MelsaRa.DiskCommander.LibEngine.DataStructures;
 using MelsaRa.DiskStat.WinApp.Logic;
 using MelsaRa.DiskStat.WinApp.Logic.Statistics;
 using System.ComponentModel;
@@ -8,10 +8,11 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Windows;
 using System.Windows.Threading;
-using MelsaRa.DiskStat.FileSystem;
-using MelsaRa.DiskStat.LibEngine.Configuration;
+using MelsaRa.Shared.FileSystem;
+using MelsaRa.DiskCommander.LibEngine.Configuration;
 using MelsaRa.DiskStat.WinApp.Configuration;
 using MelsaRa.Shared.Lib.Base.FileEx;
+using OLog = MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.Shared.Lib.UI.MVVM;
 
 #endregion
@@ -328,6 +329,9 @@ public partial class FileObject : ObservableObject
 
     #region Scan
 
+    // The scan steps ScanFolder, ScanOneFolderPreparation, ScanOneFolder and ScanChildrenOfThisFolder
+    // are built from FileObject.7.cs; these repeats stay out of the build.
+#if false
     private async Task ScanFolder()
     {
         await ScanAllFoldersConcurrently();
@@ -350,6 +354,7 @@ public partial class FileObject : ObservableObject
             OLog.Internals.Log?.Error(e, "Folder scan failed for {FolderPath}", FullPath);
         }
     }
+#endif
 
     private async Task ScanAllFoldersConcurrently()
     {
@@ -369,6 +374,7 @@ public partial class FileObject : ObservableObject
         await Task.WhenAll(taskList).ConfigureAwait(false);
     }
 
+#if false
     private async Task ScanChildrenOfThisFolder()
     {
         string currentFile = null;
@@ -450,6 +456,7 @@ public partial class FileObject : ObservableObject
         UpdateFolderSize();
         UpdateMaxUsedSpace();
     }
+#endif
 
     #region Virtual Files
 
@@ -480,15 +487,15 @@ public partial class FileObject : ObservableObject
 
     #endregion
 
-    private void NotifyParentOfFinishedScan(bool cancel = false)
+    private void NotifyParentOfFinishedScan(bool isCancelled = false)
     {
 
         // On cancel the folder is marked not analyzed, and the cancel flag is passed up so every
         // ancestor is also left not analyzed rather than showing partial totals as complete.
-        IsFolderAnalyzed = !cancel;
+        IsFolderAnalyzed = !isCancelled;
         IsScanInProgress = false;
         
-        if (!cancel && IsFolderAnalyzed)
+        if (!isCancelled && IsFolderAnalyzed)
         {
             IncrementalStatsTracker tracker = GetIncrementalTracker();
             tracker?.AddFolder(this);
@@ -515,7 +522,7 @@ public partial class FileObject : ObservableObject
             if (Interlocked.Decrement(ref Parent.ScanCurrentFolderCount) <= 0)
             {
                 Parent.GetVolume?.UpdateScanProgressValue();
-                Parent.NotifyParentOfFinishedScan(cancel);
+                Parent.NotifyParentOfFinishedScan(isCancelled);
             }
         }
 

@@ -1,6 +1,6 @@
-using MelsaRa.DiskStat.FileSystem;
-using MelsaRa.DiskStat.LibEngine.Configuration;
-using MelsaRa.DiskStat.LibEngine.DataStructures;
+using MelsaRa.Shared.FileSystem;
+using MelsaRa.DiskCommander.LibEngine.Configuration;
+using MelsaRa.DiskCommander.LibEngine.DataStructures;
 using MelsaRa.DiskStat.WinApp.Logic;
 using MelsaRa.DiskStat.WinApp.Logic.Statistics;
 using MelsaRa.Shared.Lib.Base.FileEx;

@@ -1,4 +1,4 @@
-using MelsaRa.DiskStat.LibEngine.Native;
+using MelsaRa.DiskCommander.LibEngine.Native;
 using System;
 using System.Windows;
 

@@ -3,7 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using MelsaRa.DiskStat.LibEngine.Configuration;
+using MelsaRa.DiskCommander.LibEngine.Configuration;
 using MelsaRa.DiskStat.WinApp.Main;
 using MelsaRa.Shared.Lib.UI.Dialogs;
 

@@ -1,7 +1,5 @@
 using MelsaRa.DiskStat.WinApp.Properties;
-using MelsaRa.DiskStat.WinApp.Save_and_Restore;
 using MelsaRa.Shared.Lib.UI.Support;
-using MelsaRa.Shared.Lib.UI.SupportClasses;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Windows;

@@ -2,7 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using MelsaRa.DiskStat.LibEngine.DataStructures;
+using MelsaRa.DiskCommander.LibEngine.DataStructures;
 using MelsaRa.DiskStat.WinApp.ViewModels;
 using MelsaRa.License.RegWizardLib.UIElements;
 

@@ -2,10 +2,8 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 
-using MelsaRa.DiskStat.LibEngine;
-using MelsaRa.DiskStat.LibEngine.Actions;
-using MelsaRa.DiskStat.LibEngine.Configuration;
-using MelsaRa.Shared.Lib.Base.Documentation;
+using MelsaRa.DiskCommander.LibEngine;
+using MelsaRa.DiskCommander.LibEngine.Configuration;
 using MelsaRa.Shared.Lib.Base.Help;
 using MelsaRa.Shared.Lib.Base.Settings;
 using MelsaRa.Shared.Lib.UI.Support;

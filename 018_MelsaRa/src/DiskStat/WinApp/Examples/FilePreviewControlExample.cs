@@ -1,7 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using MelsaRa.DiskStat.LibUI.UI.Controls;
+using MelsaRa.DiskCommander.LibUI.UI.Controls;
 
 namespace MelsaRa.DiskStat.WinApp.Examples;
 

@@ -1,5 +1,5 @@
 using MelsaRa.License.ClientLib;
-using Lib = MelsaRa.DiskStat.LibEngine.Configuration;
+using Lib = MelsaRa.DiskCommander.LibEngine.Configuration;
 
 namespace MelsaRa.DiskStat.WinApp.Licensing;
 

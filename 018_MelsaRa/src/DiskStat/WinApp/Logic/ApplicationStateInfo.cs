@@ -1,4 +1,3 @@
-using MelsaRa.DiskStat.LibEngine.Models.Base;
 using System;
 
 namespace MelsaRa.DiskStat.WinApp.Logic {

@@ -1,6 +1,6 @@
 using CCSWE.Collections.ObjectModel;
-using MelsaRa.DiskStat.FileSystem;
-using MelsaRa.DiskStat.LibEngine.Configuration;
+using MelsaRa.Shared.FileSystem;
+using MelsaRa.DiskCommander.LibEngine.Configuration;
 using System.Collections.Generic;
 using System.Linq;
 

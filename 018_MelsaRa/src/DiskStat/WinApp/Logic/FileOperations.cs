@@ -1,4 +1,4 @@
-using MelsaRa.DiskStat.FileSystem.Support;
+using MelsaRa.Shared.FileSystem.Support;
 using MelsaRa.DiskStat.WinApp.Dialogs;
 using MelsaRa.Shared.Lib.Base.Logging;
 using System.IO;

@@ -10,14 +10,11 @@ using System.Windows.Threading;
 
 using MelsaRa.DiskStat.WinApp.Licensing;
 using MelsaRa.DiskStat.WinApp.Logic.Navigation;
-using MelsaRa.DiskStat.WinApp.Support;
 using MelsaRa.DiskStat.WinApp.UI.Controls;
-using MelsaRa.DiskStat.WinApp.UI.Controls.Header;
-using MelsaRa.DiskStat.WinApp.UI.Support;
-using MelsaRa.DiskStat.LibEngine;
-using MelsaRa.DiskStat.LibEngine.Configuration;
-using MelsaRa.DiskStat.LibUI.UI;
-using MelsaRa.DiskStat.FileSystem;
+using MelsaRa.DiskCommander.LibEngine;
+using MelsaRa.DiskCommander.LibEngine.Configuration;
+using MelsaRa.DiskCommander.LibUI.UI;
+using MelsaRa.Shared.FileSystem;
 using MelsaRa.License.SharedLib;
 using RegWizardResources = MelsaRa.License.RegWizardLib.Properties.Resources;
 using MelsaRa.Shared.Lib.Base.Config;
@@ -27,11 +24,9 @@ using MelsaRa.Shared.Lib.Base.Online;
 using MelsaRa.Shared.Lib.Base.Support;
 using MelsaRa.Shared.Lib.UI.Dialogs;
 using MelsaRa.Shared.Lib.UI.Support;
-using MelsaRa.Shared.Lib.Native;
-using MelsaRa.DiskStat.WinApp.UI.Windows;
 using MelsaRa.Shared.Lib.Controls.MetroWindow.Extensions;
-using MelsaRa.DiskStat.FileSystem.DiskImage;
-using MelsaRa.DiskStat.FileSystem.Security;
+using MelsaRa.Shared.FileSystem.DiskImage;
+using MelsaRa.Shared.FileSystem.Security;
 using MelsaRa.DiskStat.WinApp.Dialogs;
 using System.Security;
 
@@ -974,7 +969,7 @@ namespace MelsaRa.DiskStat.WinApp.Main
                 {
                     // The URI points to the folder of colour dictionaries that the switch chooses
                     // from.
-                    ResDictSwitch = new ResDictSwitch(this, "pack://application:,,,/MelsaRa.DiskStat.LibUI;component/ResourceDictionaries/Colors/");
+                    ResDictSwitch = new ResDictSwitch(this, "pack://application:,,,/MelsaRa.DiskCommander.LibUI;component/ResourceDictionaries/Colors/");
                 }
                 // Applied on every call, including each system parameter change, so the theme
                 // follows AppViewMode.

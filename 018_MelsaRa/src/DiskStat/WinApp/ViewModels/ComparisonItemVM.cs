@@ -1,5 +1,5 @@
-using MelsaRa.DiskStat.LibEngine.Configuration;
-using MelsaRa.DiskStat.LibEngine.DataStructures;
+using MelsaRa.DiskCommander.LibEngine.Configuration;
+using MelsaRa.DiskCommander.LibEngine.DataStructures;
 using MelsaRa.DiskStat.WinApp.Properties;
 using MelsaRa.Shared.Lib.UI.MVVM;
 using System;

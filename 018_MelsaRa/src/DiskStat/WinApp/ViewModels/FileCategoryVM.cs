@@ -1,4 +1,4 @@
-using MelsaRa.DiskStat.LibEngine.DataStructures;
+using MelsaRa.DiskCommander.LibEngine.DataStructures;
 using MelsaRa.DiskStat.WinApp.Properties;
 using MelsaRa.Shared.Lib.UI.MVVM;
 using System;

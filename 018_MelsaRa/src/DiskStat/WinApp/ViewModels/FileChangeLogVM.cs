@@ -1,4 +1,4 @@
-using MelsaRa.DiskStat.LibEngine.Configuration;
+using MelsaRa.DiskCommander.LibEngine.Configuration;
 using MelsaRa.Shared.Lib.UI.MVVM;
 using System;
 using System.Collections.ObjectModel;

@@ -1,4 +1,4 @@
-using MelsaRa.DiskStat.LibEngine.DataStructures;
+using MelsaRa.DiskCommander.LibEngine.DataStructures;
 
 namespace MelsaRa.DiskStat.WinApp.Logic.Statistics;
 

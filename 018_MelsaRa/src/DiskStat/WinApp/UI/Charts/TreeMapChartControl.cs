@@ -1,6 +1,6 @@
 using System.ComponentModel;
 using System.Windows;
-using MelsaRa.DiskStat.LibEngine.DataStructures;
+using MelsaRa.DiskCommander.LibEngine.DataStructures;
 using MelsaRa.DiskStat.WinApp.Main;
 using MelsaRa.DiskStat.WinApp.UI.MainControls;
 

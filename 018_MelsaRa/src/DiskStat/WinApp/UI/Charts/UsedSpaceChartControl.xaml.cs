@@ -1,5 +1,4 @@
-using DotNetProjects.Input.Toolkit;
-using MelsaRa.DiskStat.LibEngine.Configuration;
+using MelsaRa.DiskCommander.LibEngine.Configuration;
 using MelsaRa.DiskStat.WinApp.Logic.Extrapolation;
 using MelsaRa.DiskStat.WinApp.Main;
 using MelsaRa.Shared.Lib.UI.Controls;
@@ -12,11 +11,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using Converter = MelsaRa.Shared.Lib.UI.Converter.Converter;
-using FileDialogs = MelsaRa.Shared.Lib.UI.Helper.FileDialogs;
-using CommunicationHelpers = MelsaRa.Shared.Lib.UI.Helper.CommunicationHelpers;
-using MelsaRa.DiskStat.LibEngine.Core;
-using MelsaRa.DiskStat.LibEngine.Scanner;
-using MelsaRa.DiskStat.FileSystemLib.DriveInfo;
 using MelsaRa.DiskStat.WinApp.Logic.Statistics;
 using OxyPlot;
 using OxyPlot.Series;

@@ -1,4 +1,4 @@
-using MelsaRa.DiskStat.LibEngine.Configuration;
+using MelsaRa.DiskCommander.LibEngine.Configuration;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -12,9 +12,9 @@ public partial class CategoryControl : UserControl
     /// <summary>
     /// Category shown as text by the TextBlock; whether it appears at all depends on ShowCategory.
     /// </summary>
-    public MelsaRa.DiskStat.LibEngine.DataStructures.FileCategory.CategoryType Category
+    public MelsaRa.DiskCommander.LibEngine.DataStructures.FileCategory.CategoryType Category
     {
-        get => (MelsaRa.DiskStat.LibEngine.DataStructures.FileCategory.CategoryType)GetValue(CategoryProperty);
+        get => (MelsaRa.DiskCommander.LibEngine.DataStructures.FileCategory.CategoryType)GetValue(CategoryProperty);
         set => SetValue(CategoryProperty, value);
     }
 
@@ -40,7 +40,7 @@ public partial class CategoryControl : UserControl
     public bool IsCategoryVisible => ShowCategory;
 
     public static readonly DependencyProperty CategoryProperty =
-        DependencyProperty.Register("Category", typeof(MelsaRa.DiskStat.LibEngine.DataStructures.FileCategory.CategoryType), typeof(CategoryControl));
+        DependencyProperty.Register("Category", typeof(MelsaRa.DiskCommander.LibEngine.DataStructures.FileCategory.CategoryType), typeof(CategoryControl));
 
     public static readonly DependencyProperty ShowCategoryProperty =
         DependencyProperty.Register("ShowCategory", typeof(bool), typeof(CategoryControl));

@@ -12,14 +12,14 @@ public partial class CategoryIconControl : UserControl
     /// The whole category object becomes the ContentPresenter's content, so its look comes from
     /// whatever template WPF resolves for that type.
     /// </summary>
-    public MelsaRa.DiskStat.LibEngine.DataStructures.FileCategory Category
+    public MelsaRa.DiskCommander.LibEngine.DataStructures.FileCategory Category
     {
-        get => (MelsaRa.DiskStat.LibEngine.DataStructures.FileCategory)GetValue(CategoryProperty);
+        get => (MelsaRa.DiskCommander.LibEngine.DataStructures.FileCategory)GetValue(CategoryProperty);
         set => SetValue(CategoryProperty, value);
     }
 
     public static readonly DependencyProperty CategoryProperty =
-        DependencyProperty.Register("Category", typeof(MelsaRa.DiskStat.LibEngine.DataStructures.FileCategory), typeof(CategoryIconControl));
+        DependencyProperty.Register("Category", typeof(MelsaRa.DiskCommander.LibEngine.DataStructures.FileCategory), typeof(CategoryIconControl));
 
     public CategoryIconControl()
     {

@@ -1,5 +1,5 @@
-using MelsaRa.DiskStat.LibEngine.Configuration;
-using MelsaRa.DiskStat.LibUI.UI;
+using MelsaRa.DiskCommander.LibEngine.Configuration;
+using MelsaRa.DiskCommander.LibUI.UI;
 using MelsaRa.DiskStat.WinApp.Properties;
 using MelsaRa.DiskStat.WinApp.ViewModels;
 using MelsaRa.Shared.Lib.UI.Dialogs;
@@ -128,7 +128,7 @@ public partial class ExcludedFoldersControl : System.Windows.Controls.UserContro
             Properties.Resources.ExcludedFoldersControl_Reset_Title,
             MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes && UserSettings is not null)
         {
-            UserSettings.ExcludedFileObjects = MelsaRa.DiskStat.LibEngine.Configuration.SharedConfig.GetDefaultExcludedFolders();
+            UserSettings.ExcludedFileObjects = MelsaRa.DiskCommander.LibEngine.Configuration.SharedConfig.GetDefaultExcludedFolders();
             Update();
         }
     }

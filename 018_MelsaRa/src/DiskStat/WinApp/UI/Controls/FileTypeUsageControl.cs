@@ -6,14 +6,13 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Markup;
 using System.Windows.Media;
-using MelsaRa.DiskStat.LibEngine.DataStructures;
+using MelsaRa.DiskCommander.LibEngine.DataStructures;
 using MelsaRa.DiskStat.WinApp.Logic.Cleanup;
 using MelsaRa.DiskStat.WinApp.Logic.Statistics;
 using MelsaRa.DiskStat.WinApp.Properties;
 using MelsaRa.DiskStat.WinApp.UI.MainControls;
 using MelsaRa.Shared.Lib.UI.Converter;
 using Application = System.Windows.Application;
-using StringFormat = MelsaRa.Shared.Lib.UI.Converter.StringFormat;
 
 namespace MelsaRa.DiskStat.WinApp.UI.Controls;
 

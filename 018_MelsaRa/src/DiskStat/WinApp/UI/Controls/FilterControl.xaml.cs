@@ -1,4 +1,4 @@
-using MelsaRa.DiskStat.LibEngine.Configuration;
+using MelsaRa.DiskCommander.LibEngine.Configuration;
 using MelsaRa.DiskStat.WinApp.Main;
 using System;
 using System.Windows;
@@ -9,7 +9,7 @@ namespace MelsaRa.DiskStat.WinApp.UI.Controls;
 
 public partial class FilterControl : UserControl
 {
-    public Action<LibEngine.DataStructures.Filter>? UpdateFilterCallback;
+    public Action<MelsaRa.DiskCommander.LibEngine.DataStructures.Filter>? UpdateFilterCallback;
     private bool HasTextboxFocus;
     private Content? DiskStatContent => MainWindow.Instance?.DiskStatContent;
 

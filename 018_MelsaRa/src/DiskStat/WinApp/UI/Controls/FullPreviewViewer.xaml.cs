@@ -4,9 +4,8 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using MelsaRa.DiskStat.LibUI.UI.Controls;
+using MelsaRa.DiskCommander.LibUI.UI.Controls;
 using MelsaRa.DiskStat.WinApp.Properties;
-using StringFormat = MelsaRa.Shared.Lib.UI.Converter.StringFormat;
 using Path = System.IO.Path;
 
 namespace MelsaRa.DiskStat.WinApp.UI.Controls;

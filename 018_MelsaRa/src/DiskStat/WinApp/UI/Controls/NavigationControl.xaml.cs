@@ -1,16 +1,13 @@
-using MelsaRa.DiskStat.LibEngine.Configuration;
+using MelsaRa.DiskCommander.LibEngine.Configuration;
 using MelsaRa.DiskStat.WinApp.Dialogs;
 using MelsaRa.DiskStat.WinApp.Logic;
-using MelsaRa.DiskStat.WinApp.Logic.FileTasks;
 using MelsaRa.DiskStat.WinApp.Logic.Navigation;
 using MelsaRa.DiskStat.WinApp.Logic.ScrExport;
 using MelsaRa.DiskStat.WinApp.Main;
 using MelsaRa.DiskStat.WinApp.Properties;
-using MelsaRa.DiskStat.WinApp.Support;
 
 using MelsaRa.Shared.Lib.Base.Online;
 using MelsaRa.Shared.Lib.Base.Settings;
-using MelsaRa.Shared.Lib.UI.Diagnostics;
 using MelsaRa.Shared.Lib.UI.Dialogs;
 using MelsaRa.Shared.Lib.UI.Support;
 

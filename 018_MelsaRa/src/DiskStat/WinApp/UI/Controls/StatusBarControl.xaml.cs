@@ -1,5 +1,5 @@
-using MelsaRa.DiskStat.LibEngine;
-using MelsaRa.DiskStat.LibEngine.Configuration;
+using MelsaRa.DiskCommander.LibEngine;
+using MelsaRa.DiskCommander.LibEngine.Configuration;
 using MelsaRa.Shared.Lib.UI.Converter;
 using MelsaRa.DiskStat.WinApp.Logic;
 using MelsaRa.DiskStat.WinApp.Helpers;

@@ -4,10 +4,9 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using MelsaRa.DiskStat.Database;
-using MelsaRa.DiskStat.LibEngine.Configuration;
+using MelsaRa.DiskCommander.LibEngine.Configuration;
 using MelsaRa.DiskStat.WinApp.Main;
-using MelsaRa.DiskStat.WinApp.Main.Content;
+using static MelsaRa.DiskStat.WinApp.Main.Content;
 using MelsaRa.Shared.Lib.UI.Converter;
 using MelsaRa.Shared.Lib.UI.Support;
 

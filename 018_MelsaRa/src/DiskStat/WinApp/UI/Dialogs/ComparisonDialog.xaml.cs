@@ -4,7 +4,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using MelsaRa.Shared.Lib.UI.Dialogs;
-using MelsaRa.DiskStat.LibEngine.Configuration;
+using MelsaRa.DiskCommander.LibEngine.Configuration;
 using MelsaRa.DiskStat.WinApp.Properties;
 
 namespace MelsaRa.DiskStat.WinApp.UI.Dialogs

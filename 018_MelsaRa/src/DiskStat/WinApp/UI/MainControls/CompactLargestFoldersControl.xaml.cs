@@ -1,7 +1,6 @@
 using MelsaRa.DiskStat.WinApp.Logic;
 using MelsaRa.DiskStat.WinApp.Main;
-using MelsaRa.DiskStat.WinApp.Main.Content;
-using MelsaRa.Shared.Lib.UI.UserControls;
+using static MelsaRa.DiskStat.WinApp.Main.Content;
 using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;

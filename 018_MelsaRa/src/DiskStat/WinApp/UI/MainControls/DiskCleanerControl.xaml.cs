@@ -2,7 +2,6 @@ using MelsaRa.DiskStat.WinApp.Logic.Cleanup;
 using MelsaRa.DiskStat.WinApp.Properties;
 using MelsaRa.Shared.Lib.UI.Converter;
 using MelsaRa.Shared.Lib.UI.Dialogs;
-using MelsaRa.Shared.Lib.UI.TreeViewExtensions;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;

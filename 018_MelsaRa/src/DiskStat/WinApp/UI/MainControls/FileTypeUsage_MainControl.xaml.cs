@@ -1,4 +1,4 @@
-using MelsaRa.DiskStat.LibEngine;
+using MelsaRa.DiskCommander.LibEngine;
 using System;
 using System.ComponentModel;
 using System.Windows;

@@ -1,6 +1,6 @@
-using MelsaRa.DiskStat.LibEngine;
+using MelsaRa.DiskCommander.LibEngine;
 using MelsaRa.DiskStat.WinApp.Main;
-using MelsaRa.DiskStat.WinApp.Main.Content;
+using static MelsaRa.DiskStat.WinApp.Main.Content;
 using MelsaRa.Shared.Lib.UI.Support;
 using System;
 using System.Collections;

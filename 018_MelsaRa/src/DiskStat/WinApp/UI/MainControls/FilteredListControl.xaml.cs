@@ -4,13 +4,13 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
-using MelsaRa.DiskStat.LibEngine.Configuration;
-using MelsaRa.DiskStat.LibEngine.DataStructures;
+using MelsaRa.DiskCommander.LibEngine.Configuration;
+using MelsaRa.DiskCommander.LibEngine.DataStructures;
 using MelsaRa.DiskStat.WinApp.Main;
-using MelsaRa.DiskStat.WinApp.Main.Content;
+using static MelsaRa.DiskStat.WinApp.Main.Content;
 using MelsaRa.DiskStat.WinApp.UI.Controls;
 using MelsaRa.DiskStat.WinApp.ViewModels;
-using FileCategory = MelsaRa.DiskStat.LibEngine.DataStructures.FileCategory;
+using FileCategory = MelsaRa.DiskCommander.LibEngine.DataStructures.FileCategory;
 
 namespace MelsaRa.DiskStat.WinApp.UI.MainControls
 {

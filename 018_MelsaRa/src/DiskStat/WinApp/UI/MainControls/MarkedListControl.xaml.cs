@@ -2,17 +2,12 @@ using MelsaRa.DiskStat.WinApp.Logic;
 using MelsaRa.DiskStat.WinApp.Logic.ScrExport;
 using MelsaRa.DiskStat.WinApp.Main;
 using static MelsaRa.DiskStat.WinApp.Main.Content;
-using MelsaRa.DiskStat.WinApp.Support;
 using MelsaRa.DiskStat.WinApp.UI.Controls;
-using MelsaRa.Shared.Lib.UI.Support.Controls;
-using MelsaRa.Shared.Lib.UI.UserInterface.Popup;
 using System.Collections;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using WinApiProvider;
-using WinApiProvider.Functions.Enums;
 using Brushes = System.Windows.Media.Brushes;
 using Point = System.Windows.Point;
 

@@ -2,11 +2,9 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using MelsaRa.DiskStat.LibEngine.Globalization;
-using MelsaRa.DiskStat.LibEngine.Context;
 using MelsaRa.DiskStat.WinApp.Helpers;
 using MelsaRa.DiskStat.WinApp.Main;
-using MelsaRa.DiskStat.WinApp.Main.Content;
+using static MelsaRa.DiskStat.WinApp.Main.Content;
 using MelsaRa.DiskStat.WinApp.ViewModels;
 using MelsaRa.Shared.Lib.UI.Dialogs;
 

@@ -5,12 +5,9 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using Logging = MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.Shared.Lib.UI.Dialogs;
-using MelsaRa.DiskStat.LibEngine.Configuration;
+using MelsaRa.DiskCommander.LibEngine.Configuration;
 using MelsaRa.DiskStat.WinApp.Main;
-using MelsaRa.DiskStat.WinApp.Main.Content;
-using MelsaRa.DiskStat.WinApp.Main.Overview;
-using MelsaRa.DiskStat.WinApp.UI.Main;
-using MelsaRa.DiskStat.WinApp.UI.Main.ExplorerControl;
+using static MelsaRa.DiskStat.WinApp.Main.Content;
 using MelsaRa.DiskStat.WinApp.Helpers;
 
 namespace MelsaRa.DiskStat.WinApp.UI.MainControls

@@ -1,5 +1,5 @@
 using MelsaRa.DiskStat.WinApp.Main;
-using MelsaRa.DiskStat.WinApp.Main.Content;
+using static MelsaRa.DiskStat.WinApp.Main.Content;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
