@@ -8,8 +8,6 @@ namespace MelsaRa.DeskInfo.Lib.Engine;
 /// </summary>
 public sealed class DeskInfoEngine : IDisposable
 {
-    private readonly Lazy<DriveProvider> _drives;
-    private readonly Lazy<PerformanceMonitor> _performance;
     private readonly object _usbLock = new();
     private EventHandler<UsbDeviceArrivedEventArgs>? _usbDeviceArrived;
     private ManagementEventWatcher? _usbWatcher;
@@ -28,8 +26,6 @@ public sealed class DeskInfoEngine : IDisposable
         Security = new SecurityProvider(this, Options);
         Gpus = new GpuProvider(Options);
         Network = new NetworkProvider(Options);
-        _drives = new Lazy<DriveProvider>(() => new DriveProvider(Options));
-        _performance = new Lazy<PerformanceMonitor>(() => new PerformanceMonitor(Options));
     }
 
     public EngineOptions Options { get; }
@@ -54,12 +50,6 @@ public sealed class DeskInfoEngine : IDisposable
 
     public NetworkProvider Network { get; }
 
-    /// <summary>The live logical drives; created on first use.</summary>
-    public DriveProvider Drives => _drives.Value;
-
-    /// <summary>The live CPU, memory, network and GPU load; created on first use, started by the caller.</summary>
-    public PerformanceMonitor Performance => _performance.Value;
-
     /// <summary>
     /// Reads the whole system report (summary, security, hardware resources, components,
     /// software environment, product keys) on the thread pool.
@@ -70,7 +60,7 @@ public sealed class DeskInfoEngine : IDisposable
 
     /// <summary>
     /// Raised on a WMI thread when a USB device arrives. The first handler starts the watch, the
-    /// last one removed stops it. Each arrival also marks the drive list for re-enumeration.
+    /// last one removed stops it.
     /// </summary>
     public event EventHandler<UsbDeviceArrivedEventArgs>? UsbDeviceArrived
     {
@@ -145,9 +135,6 @@ public sealed class DeskInfoEngine : IDisposable
             }
 
             string description = WmiQuery.GetString(device, "Name") ?? WmiQuery.GetString(device, "Description") ?? pnpDeviceId;
-            if (_drives.IsValueCreated)
-                Drives.NotifyDeviceChanged();
-
             List<UsbDeviceInfo> drives;
             using (var usbDrives = new SystemUsbDrives())
             {
@@ -198,9 +185,5 @@ public sealed class DeskInfoEngine : IDisposable
             _usbDeviceArrived = null;
             StopUsbWatcher();
         }
-        if (_performance.IsValueCreated)
-            _performance.Value.Dispose();
-        if (_drives.IsValueCreated)
-            _drives.Value.Dispose();
     }
 }
