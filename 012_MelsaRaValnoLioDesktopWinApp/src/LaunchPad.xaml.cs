@@ -6,7 +6,7 @@ using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Media;
-using System.Windows.Media.Imaging;
+using MelsaRa.Shared.Lib.UI.Support.Icons;
 using MelsaRa.ValnoLio.Desktop.Shortcuts;
 using MelsaRa.ValnoLio.Desktop.StartMenu;
 using MelsaRa.ValnoLio.Desktop.Surface;
@@ -28,24 +28,6 @@ public partial class LaunchPadWindow : Window
 {
     private const uint SHGFI_ICON = 0x100;
     private const uint SHGFI_LARGEICON = 0x0;
-
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    private struct SHFILEINFO
-    {
-        public nint hIcon;
-        public int iIcon;
-        public uint dwAttributes;
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)]
-        public string szDisplayName;
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 80)]
-        public string szTypeName;
-    }
-
-    [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
-    private static extern nint SHGetFileInfo(string path, uint attributes, ref SHFILEINFO info, uint size, uint flags);
-
-    [DllImport("user32.dll")]
-    private static extern bool DestroyIcon(nint icon);
 
     private readonly TaskbarWindow _taskbar;
 
@@ -99,8 +81,8 @@ public partial class LaunchPadWindow : Window
     /// <summary>The shell's large icon of the file, or null when it gives none.</summary>
     private static ImageSource? ShellIcon(string file)
     {
-        SHFILEINFO info = new();
-        if (SHGetFileInfo(file, 0, ref info, (uint)Marshal.SizeOf<SHFILEINFO>(), SHGFI_ICON | SHGFI_LARGEICON) == 0
+        Shell32.Shfileinfo info = new();
+        if (Shell32.SHGetFileInfo(file, 0, ref info, (uint)Marshal.SizeOf<Shell32.Shfileinfo>(), SHGFI_ICON | SHGFI_LARGEICON) == 0
             || info.hIcon == 0)
         {
             return null;
@@ -108,10 +90,7 @@ public partial class LaunchPadWindow : Window
 
         try
         {
-            var source = Imaging.CreateBitmapSourceFromHIcon(info.hIcon, Int32Rect.Empty,
-                BitmapSizeOptions.FromEmptyOptions());
-            source.Freeze();
-            return source;
+            return IconHelper.FromIconHandle(info.hIcon);
         }
         catch (Exception e) when (e is Win32Exception or COMException or ArgumentException)
         {
@@ -119,7 +98,7 @@ public partial class LaunchPadWindow : Window
         }
         finally
         {
-            _ = DestroyIcon(info.hIcon);
+            _ = User32.DestroyIcon(info.hIcon);
         }
     }
 }
