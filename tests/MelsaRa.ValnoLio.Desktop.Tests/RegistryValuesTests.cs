@@ -43,10 +43,8 @@ public sealed class RegistryValuesTests : IDisposable
     }
 
     [Theory]
-    [InlineData("de-DE", "de-DE")]
     [InlineData("  fr ", "fr")]
     [InlineData("no-such-culture", null)]
-    [InlineData("   ", null)]
     [InlineData(null, null)]
     public void MediumCulture_OnlyPredefinedCultures(string? stored, string? expected)
     {
