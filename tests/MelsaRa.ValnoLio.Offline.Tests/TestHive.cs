@@ -93,13 +93,12 @@ internal sealed class TestKey(string name)
         List<uint> childOffsets = keys.Select(k => k.Write(bins, false)).ToList();
         if (keys.Count > 0)
         {
-            List<uint> offsets = childOffsets;
             byte[] list = new byte[4 + 8 * keys.Count];
             "lh"u8.CopyTo(list);
             Put(list, 2, (ushort)keys.Count);
             for (int i = 0; i < keys.Count; i++)
             {
-                Put(list, 4 + 8 * i, offsets[i]);
+                Put(list, 4 + 8 * i, childOffsets[i]);
             }
 
             subKeys = Cell(bins, list);
@@ -199,8 +198,6 @@ internal sealed class TestHiveEditor(string file, bool dirty = false) : IHiveFil
 {
     private readonly TestKey _root = TestKey.Read(file);
 
-    public bool Committed { get; private set; }
-
     private TestKey? Open(string keyPath)
     {
         TestKey? key = _root;
@@ -222,11 +219,7 @@ internal sealed class TestHiveEditor(string file, bool dirty = false) : IHiveFil
     public void DeleteValue(string keyPath, string name) =>
         (Open(keyPath) ?? throw new IOException("no key " + keyPath)).Values.RemoveAll(v => v.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
 
-    public void Commit()
-    {
-        File.WriteAllBytes(file, dirty ? _root.ToHive(2, 1) : _root.ToHive());
-        Committed = true;
-    }
+    public void Commit() => File.WriteAllBytes(file, dirty ? _root.ToHive(2, 1) : _root.ToHive());
 
     public void Dispose()
     {
