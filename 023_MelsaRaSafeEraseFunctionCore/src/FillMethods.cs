@@ -12,9 +12,6 @@ namespace MelsaRa.SafeErase.Function.Core
 			_value = value;
 		}
 
-		/// <summary>The value written.</summary>
-		public byte Value => _value;
-
 		public bool IsConstantBetweenRuns => true;
 
 		public void Fill(byte[] buffer, int offset, int length) =>
@@ -50,9 +47,6 @@ namespace MelsaRa.SafeErase.Function.Core
 
 			_pattern = (byte[])pattern.Clone();
 		}
-
-		/// <summary>A copy of the pattern.</summary>
-		public byte[] Pattern => (byte[])_pattern.Clone();
 
 		public bool IsConstantBetweenRuns => true;
 

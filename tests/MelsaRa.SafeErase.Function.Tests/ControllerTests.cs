@@ -19,7 +19,6 @@ public sealed class ControllerTests : IDisposable
     {
         SharedGlobals.ReportFolder = Path.Combine(_tree.Root, "reports");
         SharedGlobals.SettingsFolder = Path.Combine(_tree.Root, "settings");
-        SharedConfig.Reload();
     }
 
     public void Dispose() => _tree.Dispose();
@@ -51,11 +50,8 @@ public sealed class ControllerTests : IDisposable
 
     private static void Queue(params string[] paths)
     {
-        var task = DeleteFilesTask.Instance;
-        task.Paths.Clear();
-        task.Paths.AddRange(paths);
         TasksToExecute.Clear();
-        Assert.True(TasksToExecute.Add(task));
+        Assert.True(TasksToExecute.Add(new TraceFilesTask("Files", "Files", () => paths)));
     }
 
     [Fact]
@@ -81,7 +77,7 @@ public sealed class ControllerTests : IDisposable
         Assert.NotNull(report);
         Assert.Equal(XmlReportStatus.Success, report.ReportStatus);
         Assert.False(report.IsAnalyse);
-        Assert.Equal([DeleteFilesTask.Instance.Name], report.XmlReportTasks);
+        Assert.Equal(["Files"], report.XmlReportTasks);
 
         // The figures the program shows: two items, progress only forward, 100 at the end.
         var tracker = new EraseProgressTracker(TasksToExecute.MarkedForExecution, false);

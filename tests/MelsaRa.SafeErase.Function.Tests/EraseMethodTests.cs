@@ -5,12 +5,16 @@ namespace MelsaRa.SafeErase.Function.Tests;
 public class EraseMethodTests
 {
     private static string Plan(EraseMethod method, int? passes = null) =>
-        string.Join(" ", EraseMethodFactory.CreateFillMethods(method, passes).Select(fill => fill switch
+        string.Join(" ", EraseMethodFactory.CreateFillMethods(method, passes).Select(fill =>
         {
-            FillChar c => c.Value.ToString(),
-            FillRandom => "R",
-            FillUserPattern p => string.Join("/", p.Pattern),
-            _ => "?"
+            if (fill is FillRandom)
+            {
+                return "R";
+            }
+
+            var bytes = new byte[fill is FillUserPattern ? 3 : 1];
+            fill.Fill(bytes, 0, bytes.Length);
+            return string.Join("/", bytes);
         }));
 
     [Fact]

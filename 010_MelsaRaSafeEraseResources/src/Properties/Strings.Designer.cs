@@ -523,7 +523,6 @@ namespace MelsaRa.SafeErase.Resources.Properties
         public static string Task_DiskErase => ResourceManager.GetString("Task_DiskErase", resourceCulture) ?? "Task_DiskErase";
 
         /// <summary>Erase files and folders</summary>
-        public static string Task_Files => ResourceManager.GetString("Task_Files", resourceCulture) ?? "Task_Files";
 
         /// <summary>Erase free space</summary>
         public static string Task_FreeSpace => ResourceManager.GetString("Task_FreeSpace", resourceCulture) ?? "Task_FreeSpace";

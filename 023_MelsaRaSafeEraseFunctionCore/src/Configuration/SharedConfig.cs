@@ -22,15 +22,6 @@ namespace MelsaRa.SafeErase.Function.Configuration
 			}
 		}
 
-		/// <summary>Drops the settings in memory, so the next use reads the file again.</summary>
-		public static void Reload()
-		{
-			lock (SettingsLock)
-			{
-				_userSettings = null;
-			}
-		}
-
 		/// <summary>
 		/// Fortress mode: the program started from its own boot medium to erase a whole computer;
 		/// set by the program at start.

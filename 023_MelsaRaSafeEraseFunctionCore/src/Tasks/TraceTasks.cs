@@ -44,34 +44,6 @@ namespace MelsaRa.SafeErase.Function.Tasks
 			Directory.Exists(folder) ? Directory.EnumerateFileSystemEntries(folder, pattern) : [];
 	}
 
-	/// <summary>Files and folders the user chose on the files page.</summary>
-	public sealed class DeleteFilesTask : TraceFilesTask
-	{
-		private static readonly Lazy<DeleteFilesTask> Shared = new(() => new DeleteFilesTask());
-
-		private DeleteFilesTask() : base("Files", Strings.Task_Files, () => [])
-		{
-		}
-
-		public static DeleteFilesTask Instance => Shared.Value;
-
-		/// <summary>The chosen files and folders.</summary>
-		public List<string> Paths { get; } = new List<string>();
-
-		/// <summary>Links inside chosen folders are followed to their targets (by the link rules of the wipe engine).</summary>
-		public bool FollowLinks { get; set; }
-
-		protected internal override void Execute(TaskContext context)
-		{
-			List<string> items = [.. Paths];
-			context.BeginItems(items.Count);
-			for (int index = 0; index < items.Count && !context.StopRequested; index++)
-			{
-				context.EraseFileOrFolder(items[index], index, FollowLinks);
-			}
-		}
-	}
-
 	/// <summary>The group of browser traces: each installed browser's cache, cookies and history.</summary>
 	public sealed class DeleteInternetFilesTask : BaseTask
 	{

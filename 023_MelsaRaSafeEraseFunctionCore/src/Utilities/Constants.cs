@@ -45,9 +45,6 @@ namespace MelsaRa.SafeErase.Function.Utilities
 				_ => Strings.Method_Random,
 			};
 
-			/// <summary>The number of overwrite passes; 0 for NoErasure.</summary>
-			public int Cycles => MethodCycles.TryGetValue(Method, out int cycles) ? cycles : 0;
-
 			public override string ToString() => Name;
 		}
 	}
