@@ -20,18 +20,7 @@ public sealed class EngineBatchTests
         var image = new FakeImage();
         image.PackageOfFile["windows11.0-kb5036893-x64.cab"] = PackageName;
         var callbacks = new RecordingCallbacks();
-        var host = new FakeDismHost(image);
-        var services = new EngineServices
-        {
-            SystemEnvironment = new FakeSystemEnvironment(),
-            DismHosts = host,
-            ServicingLock = new FreeLock(),
-            PackageExpander = new NoExpander(),
-            WindowsUpdate = new NoWindowsUpdate(),
-            TrustedBaseForTests = temp.Path,
-            ProtectDataDirectoriesForTests = false,
-        };
-        using var engine = new UpdateManagerEngine(callbacks, new UpdateManagerOptions { DataDirectory = temp.Combine("data") }, services);
+        using var engine = TestEngine.Create(temp, image, callbacks);
         var target = new OfflineWindowsTarget(root);
 
         var install = engine.InstallPackages(target, [cab]);
@@ -77,18 +66,7 @@ public sealed class EngineBatchTests
         Directory.CreateDirectory(root);
         var cab = temp.File("updates/foreign-kb5000001.cab");
         var image = new FakeImage();
-        var host = new FakeDismHost(image);
-        var services = new EngineServices
-        {
-            SystemEnvironment = new FakeSystemEnvironment(),
-            DismHosts = host,
-            ServicingLock = new FreeLock(),
-            PackageExpander = new NoExpander(),
-            WindowsUpdate = new NoWindowsUpdate(),
-            TrustedBaseForTests = temp.Path,
-            ProtectDataDirectoriesForTests = false,
-        };
-        using var engine = new UpdateManagerEngine(new RecordingCallbacks(), new UpdateManagerOptions { DataDirectory = temp.Combine("data") }, services);
+        using var engine = TestEngine.Create(temp, image);
 
         var install = engine.InstallPackages(new OfflineWindowsTarget(root), [cab]);
 
@@ -103,17 +81,7 @@ public sealed class EngineBatchTests
         using var temp = new TempFolder();
         var root = temp.Combine("offline");
         Directory.CreateDirectory(root);
-        var services = new EngineServices
-        {
-            SystemEnvironment = new FakeSystemEnvironment { IsElevated = false },
-            DismHosts = new FakeDismHost(new FakeImage()),
-            ServicingLock = new FreeLock(),
-            PackageExpander = new NoExpander(),
-            WindowsUpdate = new NoWindowsUpdate(),
-            TrustedBaseForTests = temp.Path,
-            ProtectDataDirectoriesForTests = false,
-        };
-        using var engine = new UpdateManagerEngine(new RecordingCallbacks(), new UpdateManagerOptions { DataDirectory = temp.Combine("data") }, services);
+        using var engine = TestEngine.Create(temp, new FakeImage(), environment: new FakeSystemEnvironment { IsElevated = false });
 
         var install = engine.InstallPackages(new OfflineWindowsTarget(root), [temp.File("a-kb5000001.cab")]);
 

@@ -41,17 +41,7 @@ public sealed class PackageFileTests
         image.PackageOfFile["ndp481-windows11.0-kb5036620-x64.cab"] = "Package_for_DotNetRollup_481~31bf3856ad364e35~amd64~~10.0.9236.1";
         var expander = new ListedExpander();
         expander.Payloads["ndp481-kb5036620-x64.msu"] = ["ndp481-windows11.0-kb5036620-x64.cab", "WSUSSCAN.cab", "ndp481-kb5036620-x64-pkgProperties.txt"];
-        var services = new EngineServices
-        {
-            SystemEnvironment = new FakeSystemEnvironment(),
-            DismHosts = new FakeDismHost(image),
-            ServicingLock = new FreeLock(),
-            PackageExpander = expander,
-            WindowsUpdate = new NoWindowsUpdate(),
-            TrustedBaseForTests = temp.Path,
-            ProtectDataDirectoriesForTests = false,
-        };
-        using var engine = new UpdateManagerEngine(new RecordingCallbacks(), new UpdateManagerOptions { DataDirectory = temp.Combine("data") }, services);
+        using var engine = TestEngine.Create(temp, image, expander: expander);
         var files = UpdateManagerEngine.CollectPackageFiles([temp.Combine("updates")]);
 
         var result = engine.InspectPackageFiles(new OfflineWindowsTarget(root), files, CancellationToken.None);

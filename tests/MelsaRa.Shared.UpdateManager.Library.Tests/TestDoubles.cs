@@ -41,6 +41,23 @@ internal sealed class TempFolder : IDisposable
     }
 }
 
+/// <summary>An engine over the test's services: the image as DISM, the data folder inside the temporary folder.</summary>
+internal static class TestEngine
+{
+    internal static UpdateManagerEngine Create(TempFolder temp, FakeImage image, IUpdateManagerCallbacks? callbacks = null,
+        ISystemEnvironment? environment = null, IPackageExpander? expander = null)
+        => new(callbacks ?? new RecordingCallbacks(), new UpdateManagerOptions { DataDirectory = temp.Combine("data") }, new EngineServices
+        {
+            SystemEnvironment = environment ?? new FakeSystemEnvironment(),
+            DismHosts = new FakeDismHost(image),
+            ServicingLock = new FreeLock(),
+            PackageExpander = expander ?? new NoExpander(),
+            WindowsUpdate = new NoWindowsUpdate(),
+            TrustedBaseForTests = temp.Path,
+            ProtectDataDirectoriesForTests = false,
+        });
+}
+
 /// <summary>The system facts of a test: the file system as it is, everything else as set.</summary>
 internal sealed class FakeSystemEnvironment : ISystemEnvironment
 {
@@ -177,11 +194,10 @@ internal sealed class NoWindowsUpdate : IWindowsUpdateAgentFactory
 internal sealed class RecordingCallbacks : IUpdateManagerCallbacks
 {
     internal List<string> Errors { get; } = [];
-    internal List<OperationItemResult> Completed { get; } = [];
     public void OnProgressChanged(double fraction) { }
     public void OnStatusTextChanged(string text) { }
     public void OnStepChanged(int currentStep, int totalSteps, string stepDescription) { }
     public void OnError(string message, string title) => Errors.Add(message);
     public bool OnConfirmation(string message, string title) => false;
-    public void OnItemCompleted(OperationItemResult result) => Completed.Add(result);
+    public void OnItemCompleted(OperationItemResult result) { }
 }
