@@ -909,9 +909,9 @@ namespace MelsaRa.DiskStat.WinApp
 
         public FileObject()
         {
-            // The parameterless constructor creates an empty object of type Nothing with no
-            // parent.
-            Init(new AbstractFile(AbstractObjectType.Nothing, null), null);
+            // The parameterless constructor creates the root object, which builds the computer
+            // node, its drive groups and the drives below it.
+            Init(new AbstractFile(AbstractObjectType.Root, null), null);
         }
 
         public FileObject(AbstractObject abstractObject, FileObject parent)

@@ -265,7 +265,7 @@ public static class TabItemVisibilityBehavior
 
     private static bool ShouldPromptForAnalysisCancellation(TabControl tabControl)
     {
-        if (!Logic.FileObject.IsAnyScanRunningOrScheduled)
+        if (!FileObject.IsAnyScanRunningOrScheduled)
             return false;
 
         if (!IsLastVisibleTab(tabControl))
@@ -305,10 +305,10 @@ public static class TabItemVisibilityBehavior
             Properties.Resources.TabClose_CancelAnalysis_Title,
             MessageBoxButton.YesNo,
             MessageBoxImage.Question,
-            showDoNotAskCheckbox: true);
+            showDoNotAskAgain: true, allowSave: false);
 
         // The do-not-ask choice is saved even when the user answers No.
-        if (result.Checkbox)
+        if (result.CheckBoxChecked)
         {
             SharedConfig.UserSettings.DoNotAskCancelAnalysis = true;
         }

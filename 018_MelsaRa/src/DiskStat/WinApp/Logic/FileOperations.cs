@@ -35,7 +35,7 @@ public class FileOperations
 
         try
         {
-            var paths = FileObjectCollection.GetPaths(fileObjects, onlyMarked: false);
+            var paths = FileObjectCollection.GetPaths(fileObjects, pathEnclosed: false);
 
             if (paths.Count > 0)
             {
@@ -116,7 +116,7 @@ public class FileOperations
                 }
             }
 
-            var paths = FileObjectCollection.GetPaths(fileObjects, onlyMarked: false);
+            var paths = FileObjectCollection.GetPaths(fileObjects, pathEnclosed: false);
 
             // An empty target string passes Directory.Exists only if it resolves, so it is still
             // rejected here.
@@ -565,7 +565,7 @@ public class FileOperations
                 throw new DirectoryNotFoundException(Resources.FileOp_Error_TargetDirNotExist);
             }
 
-            var paths = FileObjectCollection.GetPaths(fileObjects, onlyMarked: false);
+            var paths = FileObjectCollection.GetPaths(fileObjects, pathEnclosed: false);
 
             if (paths.Count > 0 && targetPath.Length > 0)
             {

@@ -224,8 +224,7 @@ namespace MelsaRa.DiskStat.WinApp.Main
                     Properties.Resources.MainWindow_CloseApp_Message_Short,
                     Properties.Resources.ApplicationName,
                     MessageBoxButton.YesNo,
-                    MessageBoxImage.Question,
-                    restoreMainWindow: false) != MessageBoxResult.Yes)
+                    MessageBoxImage.Question) != MessageBoxResult.Yes)
             {
                 e.Cancel = true;
             }

@@ -349,6 +349,18 @@ namespace MelsaRa.DiskStat.WinApp.Properties {
             }
         }
 
+        public static string Content_Delete_Confirm_Message {
+            get {
+                return ResourceManager.GetString("Content_Delete_Confirm_Message", resourceCulture);
+            }
+        }
+
+        public static string Content_NewFolderName {
+            get {
+                return ResourceManager.GetString("Content_NewFolderName", resourceCulture);
+            }
+        }
+
         public static string Database_DumpToFile_Failed {
             get {
                 return ResourceManager.GetString("Database_DumpToFile_Failed", resourceCulture);
@@ -1123,9 +1135,111 @@ namespace MelsaRa.DiskStat.WinApp.Properties {
             }
         }
 
+        public static string Menu_Analyze {
+            get {
+                return ResourceManager.GetString("Menu_Analyze", resourceCulture);
+            }
+        }
+
+        public static string Menu_BatchProcessing_Delete {
+            get {
+                return ResourceManager.GetString("Menu_BatchProcessing_Delete", resourceCulture);
+            }
+        }
+
+        public static string Menu_BatchProcessing_MarkAllDuplicateFiles {
+            get {
+                return ResourceManager.GetString("Menu_BatchProcessing_MarkAllDuplicateFiles", resourceCulture);
+            }
+        }
+
+        public static string Menu_BatchProcessing_MarkAllOriginalFiles {
+            get {
+                return ResourceManager.GetString("Menu_BatchProcessing_MarkAllOriginalFiles", resourceCulture);
+            }
+        }
+
+        public static string Menu_Collapse {
+            get {
+                return ResourceManager.GetString("Menu_Collapse", resourceCulture);
+            }
+        }
+
+        public static string Menu_Copy {
+            get {
+                return ResourceManager.GetString("Menu_Copy", resourceCulture);
+            }
+        }
+
         public static string Menu_CustomizeColumns {
             get {
                 return ResourceManager.GetString("Menu_CustomizeColumns", resourceCulture);
+            }
+        }
+
+        public static string Menu_Cut {
+            get {
+                return ResourceManager.GetString("Menu_Cut", resourceCulture);
+            }
+        }
+
+        public static string Menu_Edit_Delete {
+            get {
+                return ResourceManager.GetString("Menu_Edit_Delete", resourceCulture);
+            }
+        }
+
+        public static string Menu_Edit_NewFolder {
+            get {
+                return ResourceManager.GetString("Menu_Edit_NewFolder", resourceCulture);
+            }
+        }
+
+        public static string Menu_Edit_Properties {
+            get {
+                return ResourceManager.GetString("Menu_Edit_Properties", resourceCulture);
+            }
+        }
+
+        public static string Menu_Edit_Rename {
+            get {
+                return ResourceManager.GetString("Menu_Edit_Rename", resourceCulture);
+            }
+        }
+
+        public static string Menu_Expand {
+            get {
+                return ResourceManager.GetString("Menu_Expand", resourceCulture);
+            }
+        }
+
+        public static string Menu_Explore {
+            get {
+                return ResourceManager.GetString("Menu_Explore", resourceCulture);
+            }
+        }
+
+        public static string Menu_Mark {
+            get {
+                return ResourceManager.GetString("Menu_Mark", resourceCulture);
+            }
+        }
+
+        public static string Menu_Open {
+            get {
+                return ResourceManager.GetString("Menu_Open", resourceCulture);
+            }
+        }
+
+        public static string Menu_Paste {
+            get {
+                return ResourceManager.GetString("Menu_Paste", resourceCulture);
+            }
+        }
+
+        public static string Menu_Unmark {
+            get {
+                return ResourceManager.GetString("Menu_Unmark", resourceCulture);
             }
         }
 

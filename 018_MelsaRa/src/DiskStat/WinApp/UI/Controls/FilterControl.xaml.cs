@@ -89,7 +89,7 @@ public partial class FilterControl : UserControl
             // The reset button replaces the search button only when the applied filter has data.
             ToggleFilterIcon(false);
             // A clone is stored so later edits to CurrentFilter do not change history entries.
-            SharedConfig.UserSettings.FilterList.AddFilter((LibEngine.DataStructures.Filter)UserSettings.CurrentFilter.Clone());
+            SharedConfig.UserSettings.FilterList.AddFilter((MelsaRa.DiskCommander.LibEngine.DataStructures.Filter)UserSettings.CurrentFilter.Clone());
         }
         ShowFilterOptionsControl(false);
         UpdateFilterCallback?.Invoke(UserSettings.CurrentFilter);

@@ -28,6 +28,9 @@ namespace MelsaRa.DiskStat.WinApp.UI.MainControls
         public IEnumerable? GetItemsSource => SortKeepingDataGrid?.ItemsSource;
         public int ItemsCount => SortKeepingDataGrid?.Items.Count ?? 0;
 
+        // Internal accessor to the grid holding the rows of this page.
+        internal SortKeepingDataGrid? ListGrid => SortKeepingDataGrid;
+
         protected void BaseFilesControl_MouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
             OpenFileOrFolderInList(SortKeepingDataGrid);
@@ -281,6 +284,19 @@ namespace MelsaRa.DiskStat.WinApp.UI.MainControls
 
         /// <summary> The rows currently selected in this page's DataGrid</summary>
         public FileObjectCollection? SelectedItems => SortKeepingDataGrid?.SelectedItemsClean;
+
+        /// <summary> Public entry point for the rename command: start in-place rename on the single
+        /// selected row.
+        /// </summary>
+        public void StartInplaceRenameForSelectedItem()
+        {
+            if (SortKeepingDataGrid?.SelectedItems?.Count == 1 &&
+                SortKeepingDataGrid.SelectedItem is { } selectedItem)
+            {
+                if (SortKeepingDataGrid.ItemContainerGenerator.ContainerFromItem(selectedItem) is DataGridRow row)
+                    StartInplaceRename(row);
+            }
+        }
 
         protected override void ClearVisualData()
         {
