@@ -35,9 +35,7 @@ namespace MelsaRa.UpdateManager.WinApp
                 AppGlobals.Hosting.ApplyDefaults(Settings);
             }
 
-            // Falls back to MediumLanguage.Culture when the configured language does not resolve
-            // to a culture.
-            UICulture.SetCurrentCulture(AppGlobals.Hosting.ResolveLanguageCulture(Settings.Language) ?? MediumLanguage.Culture, null, false);
+            UICulture.SetCurrentCulture(AppGlobals.Hosting.ResolveLanguageCulture(Settings.Language), null, false);
 
             var replacements = new AppResourceManager.ReplacementTexts();
             replacements.AddReplacement("#APPNAME#", AppGlobals.ApplicationName);

@@ -42,14 +42,6 @@ public class StartAndPreviewTests
         }
     }
 
-    [Fact]
-    public void MediumLanguage_AcceptsOnlyRealCultures()
-    {
-        Assert.Equal("de-DE", MediumLanguage.Normalize(" de "));
-        Assert.Null(MediumLanguage.Normalize("xx-invalid"));
-        Assert.Null(MediumLanguage.Normalize(""));
-    }
-
     private static IReadOnlyDictionary<string, PreviewState> Scenarios()
     {
         var table = (Array)typeof(PreviewScenarios).GetField("Scenarios", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;

@@ -2,10 +2,7 @@ using MelsaRa.Shared.Lib.Base.Online;
 using MelsaRa.Shared.Lib.Base.Settings;
 using MelsaRa.Shared.Lib.Base.Support;
 
-using Microsoft.Win32;
-
 using System.Diagnostics;
-using System.Globalization;
 using System.Xml.Serialization;
 
 namespace MelsaRa.UpdateManager.WinApp.Configuration;
@@ -21,8 +18,6 @@ public static class AppGlobals
 	public const string ApplicationName					= "ALRITRA UpdateManager";
 
 	public const string AppBaseName						= "GalteVia";
-
-	public const string ApplicationIcon					= "pack://application:,,,/Resources/appicon.ico";
 
 	// Tool id used to read the shared tool hosting
 	public const string SharedToolId					= "UpdateManager";
@@ -48,19 +43,7 @@ public static class AppGlobals
 	public static readonly IReadOnlyList<string> Localizations = ["en", "de", "es", "fr", "it", "ja", "ru", "zh"];
 
 	// No Go-ID base is assigned to this product yet; online help then opens the home page.
-	public static int BaseGoID							{ get { return 0; } }
-
-	public static bool HasGoIdBase						=> BaseGoID > 0;
-
-	static AppGlobals()
-	{
-		// Runs before the first member of this class is used, so the base id is set before
-		// anything else here is used.
-		if (HasGoIdBase)
-		{
-			GoID.SetBaseID(BaseGoID);
-		}
-	}
+	public static bool HasGoIdBase						=> false;
 
 	//d Returns the filename of the user settings file for the applicaton
 	public static string GetUserSettingsFilename()
@@ -164,15 +147,6 @@ public class AppUserSettings : BasicUserSettings, IUpdateSettings, ILogSettings
 
 	public bool NewsletterSubscribed { get; set; }
 
-	/// <summary>
-	/// The explicit implementation forwards to the base property, so both views share one value.
-	/// </summary>
-	bool ILogSettings.LogEnabled
-	{
-		get => base.LogEnabled;
-		set => base.LogEnabled = value;
-	}
-
 	public override string GetConfigFilename()
 	{
 		// Empty until InitSettings has been called.
@@ -209,73 +183,3 @@ public class AppUserSettings : BasicUserSettings, IUpdateSettings, ILogSettings
 	}
 }
 
-
-/// <summary>
-/// The UI language of a boot media start, taken from the registry of the boot image.
-/// </summary>
-/// <remarks>
-/// Only a medium start makes use of it; otherwise the system language wins, as usual.
-///
-/// The value may be absent altogether.
-/// </remarks>
-internal static class MediumLanguage
-{
-	public const string Key = @"SOFTWARE\ALRITRA\ALRITRA ValnoLio\SubProduct";
-	public const string Value = "Language";
-
-	// Resolved once, on first use.
-	//i Returns <c>null</c> unless this is a medium start.
-	public static string Culture => _culture.Value;
-
-	/// <summary>
-	/// Lazy is thread-safe by default, so the registry is read at most once. Outside the recovery
-	/// environment the value is always null.
-	/// </summary>
-	private static readonly Lazy<string> _culture = new(() =>
-		RecoveryEnvironment.AmIRecoveryEnvironment ? Read() : null);
-
-	private static string Read()
-	{
-		try
-		{
-			// The 64-bit view is opened so that a 32-bit process reads the same key and is not
-			// redirected.
-			using var hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-			using RegistryKey key = hklm.OpenSubKey(Key);
-
-			return Normalize(key?.GetValue(Value) as string);
-		}
-		catch (Exception)
-		{
-			// Any failure, such as a missing hive or denied access, counts as an absent value.
-			return null;
-		}
-	}
-
-	// Returns the value if - and only if - it names a culture this UI can really use.
-	//i The invariant culture is no culture at all.
-	internal static string Normalize(string value)
-	{
-		// Null, empty or whitespace-only input yields null.
-		string culture = value?.Trim();
-		if (string.IsNullOrEmpty(culture))
-			return null;
-
-		try
-		{
-			// With predefinedOnly, an unknown name throws CultureNotFoundException instead of
-			// creating a custom culture; that exception is caught below.
-			var info = CultureInfo.GetCultureInfo(culture, predefinedOnly: true);
-			if (info.Equals(CultureInfo.InvariantCulture))
-				return null;
-
-			// The registry stores the culture as it was entered, this UI always uses its canonical name.
-			return SettingsBase.ConvertLangCodeToCulture(info.Name) is { Length: > 0 } canonical ? canonical : null;
-		}
-		catch (CultureNotFoundException)
-		{
-		}
-
-		return null;
-	}
-}

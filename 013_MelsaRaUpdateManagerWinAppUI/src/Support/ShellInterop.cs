@@ -44,7 +44,7 @@ internal static class ShellInterop
 /// <summary>Opens links in the default browser.</summary>
 internal static class Browser
 {
-    /// <summary>Hands the link to the shell; false when no program took it.</summary>
+    /// <summary>Hands the link to the shell; a link no program takes throws.</summary>
     public static bool OpenURI(string url)
     {
         using var process = Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
