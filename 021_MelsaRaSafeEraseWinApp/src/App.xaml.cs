@@ -25,9 +25,6 @@ public partial class App : Application
     /// <summary>Opens the free-space erase with these volumes ticked ("C:;D:"); the program closes after that run when the setting asks so.</summary>
     public const string FreeSpaceSwitch = "/FREESPACE:";
 
-    /// <summary>The language of the program ("de"), instead of the saved one.</summary>
-    public const string LanguageSwitch = "/LANG:";
-
     private void Application_Startup(object sender, StartupEventArgs e)
     {
         StartArguments arguments = StartArguments.Parse(e.Args);
@@ -42,10 +39,9 @@ public partial class App : Application
         }
 
         Internals.Log?.Info($"{SharedGlobals.ApplicationName} {Constants.AssemblyFileVersion} started (Fortress mode {SharedConfig.IsFortressMode}, ValnoLio {SharedConfig.IsValnoLio}, edition {SharedGlobals.BaseApplicationEdition})");
-        string language = arguments.Language ?? settings.Language;
-        if (!string.IsNullOrEmpty(language))
+        if (!string.IsNullOrEmpty(settings.Language))
         {
-            UICulture.SetCurrentCulture(Shared.Lib.Base.Settings.SettingsBase.ConvertLangCodeToCulture(language));
+            UICulture.SetCurrentCulture(Shared.Lib.Base.Settings.SettingsBase.ConvertLangCodeToCulture(settings.Language));
         }
 
         DispatcherUnhandledException += OnDispatcherUnhandledException;
@@ -76,12 +72,12 @@ public partial class App : Application
 }
 
 /// <summary>The command line of the program (see the switches of <see cref="App"/>); unknown arguments are ignored.</summary>
-public sealed record StartArguments(bool FortressMode, string? LogShare, IReadOnlyList<string>? FreeSpaceVolumes, string? Language)
+public sealed record StartArguments(bool FortressMode, string? LogShare, IReadOnlyList<string>? FreeSpaceVolumes)
 {
     public static StartArguments Parse(IEnumerable<string> args)
     {
         bool fortress = false;
-        string? share = null, language = null;
+        string? share = null;
         List<string>? volumes = null;
         foreach (string arg in args)
         {
@@ -99,12 +95,8 @@ public sealed record StartArguments(bool FortressMode, string? LogShare, IReadOn
                 volumes = [.. value.Split([';', ','], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
                     .Select(CommandLineArgs.NormalizeVolume).Where(volume => volume.Length > 0)];
             }
-            else if (AppStart.GetArgument(arg, App.LanguageSwitch, ref value))
-            {
-                language = value.Trim();
-            }
         }
 
-        return new StartArguments(fortress, string.IsNullOrEmpty(share) ? null : share, volumes, language);
+        return new StartArguments(fortress, string.IsNullOrEmpty(share) ? null : share, volumes);
     }
 }

@@ -95,7 +95,7 @@ public class OperationTests
         Assert.True(arguments.FortressMode);
         Assert.Equal(@"\\server\logs", arguments.LogShare);
         Assert.Equal(["C:", "D:"], arguments.FreeSpaceVolumes);
-        Assert.Equal(new StartArguments(false, null, null, null), StartArguments.Parse([]));
+        Assert.Equal(new StartArguments(false, null, null), StartArguments.Parse([]));
     }
 
     [Fact]

@@ -27,9 +27,6 @@ public class EraseMethodPicker : UserControl
         Fill(EraseMethodInfo.Default);
     }
 
-    /// <summary>Raised when the user picks another method.</summary>
-    public event EventHandler? SelectedMethodChanged;
-
     public EraseMethod SelectedMethod
     {
         get => (_list.SelectedItem as Entry)?.Method ?? EraseMethodInfo.Default;
@@ -54,7 +51,6 @@ public class EraseMethodPicker : UserControl
 
     private void Fill(EraseMethod selected)
     {
-        _list.SelectionChanged -= List_SelectionChanged;
         List<Entry> entries = [.. Methods.Select(method => new Entry(method, _dataSize))];
         if (!Methods.Contains(selected))
         {
@@ -63,10 +59,7 @@ public class EraseMethodPicker : UserControl
 
         _list.ItemsSource = entries;
         _list.SelectedItem = entries.First(entry => entry.Method == selected);
-        _list.SelectionChanged += List_SelectionChanged;
     }
-
-    private void List_SelectionChanged(object sender, SelectionChangedEventArgs e) => SelectedMethodChanged?.Invoke(this, EventArgs.Empty);
 
     private sealed record Entry(EraseMethod Method, long DataSize)
     {
