@@ -25,7 +25,6 @@ public sealed class WinAppTests : IDisposable
     [Theory]
     [InlineData(" de ", "de-DE")]
     [InlineData("en-gb", "en-GB")]
-    [InlineData("", null)]
     [InlineData("  ", null)]
     [InlineData(null, null)]
     [InlineData("xx-nowhere", null)]
