@@ -1,3 +1,4 @@
+using Logging = MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.DiskCommander.LibEngine.Configuration;
 using MelsaRa.Shared.Lib.Base.Config;
 using MelsaRa.Shared.Lib.Base.Logging;

@@ -1,3 +1,4 @@
+using Logging = MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.Shared.FileSystem;
 using MelsaRa.Shared.Lib.Base;
 using MelsaRa.Shared.Lib.Base.Logging;

@@ -1,3 +1,4 @@
+using Logging = MelsaRa.Shared.Lib.Base.Logging;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -1,3 +1,4 @@
+using Logging = MelsaRa.Shared.Lib.Base.Logging;
 using CCSWE.Collections.ObjectModel;
 using MelsaRa.DiskCommander.LibEngine;
 using MelsaRa.DiskCommander.LibEngine.Configuration;

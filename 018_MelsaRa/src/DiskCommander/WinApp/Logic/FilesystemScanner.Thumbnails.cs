@@ -1,3 +1,4 @@
+using Logging = MelsaRa.Shared.Lib.Base.Logging;
 using Microsoft.Data.Sqlite;
 using System;
 using System.Collections.Concurrent;

@@ -1,3 +1,4 @@
+using Logging = MelsaRa.Shared.Lib.Base.Logging;
 namespace MelsaRa.DiskCommander.WinApp.ViewModels
 {
     using MelsaRa.DiskCommander.LibEngine.Configuration;

@@ -1,3 +1,4 @@
+using Logging = MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.DiskCommander.LibEngine.Configuration;
 using MelsaRa.DiskCommander.LibEngine.DataStructures;
 using MelsaRa.DiskCommander.WinApp.Dialogs;
