@@ -78,7 +78,7 @@ public class StartAndPreviewTests
         Assert.Equal(CountText.ResultWuInstalled(2), Outcome("finish-success").BannerTitle);
         Assert.True(Outcome("finish-restart").RestartRequired);
         Assert.Equal(string.Format(Res.Result_Partial_Title_Format, 2, 3), Outcome("finish-partial").BannerTitle);
-        Assert.Equal(string.Format(Res.Result_Stopped_Title_Format, 2, 2), Outcome("finish-stopped").BannerTitle);
+        Assert.Equal(string.Format(Res.Result_Stopped_Title_Format, 1, 2), Outcome("finish-stopped").BannerTitle);
         Assert.Equal(UpdateTargetKind.OfflineWindows, states["target-choose"].Targets[0].Kind);
     }
 }

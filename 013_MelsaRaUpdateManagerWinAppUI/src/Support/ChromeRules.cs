@@ -401,14 +401,14 @@ internal static class ChromeRules
         // into a restart headline. An offline or image target never shows one.
         var windowChanging = target?.Kind == Shared.UpdateManager.Library.Targets.UpdateTargetKind.Live ||
                              task == UmTask.WindowsUpdate;
-        // Items that are Skipped are left out of the attempted count. For example,
-        // 5 items with 2 skipped and 1 never attempted give attempted = 2, so a Cancelled run
-        // reads "2 of 5".
+        // Items that are Skipped, or Cancelled because the stop came before them, are left out of
+        // the attempted count. For example, 5 items with 2 skipped and 1 cancelled give
+        // attempted = 2, so a Cancelled run reads "2 of 5".
         var total = batch.Items.Count;
         var succeeded = batch.SucceededCount;
         var failed = batch.FailedCount;
         var attempted = batch.Items.Count(item =>
-            item.Outcome is not ItemOutcome.Skipped);
+            item.Outcome is not (ItemOutcome.Cancelled or ItemOutcome.Skipped));
         var anyAttempted = attempted > 0;
         // A failure can show even when FailedCount is 0, because any item flagged IsFailure also
         // counts. That keeps NoActionable from taking the green "nothing to do" branch while a
