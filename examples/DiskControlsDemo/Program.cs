@@ -73,7 +73,7 @@ internal static class Program
 
     private static UIElement Drives()
     {
-        var disk0 = new DriveRow("Samsung SSD 980", 512 * GB, null) { IsSystem = true };
+        var disk0 = new DriveRow("System SSD", 512 * GB, null) { IsSystem = true };
         var disk1 = new DriveRow("USB Drive", 64 * GB, null);
         var rows = new ObservableCollection<DriveRow>
         {

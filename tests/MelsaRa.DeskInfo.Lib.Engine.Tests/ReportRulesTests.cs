@@ -59,7 +59,7 @@ public class ReportRulesTests
     [Fact]
     public void MonitorAndDeviceValues()
     {
-        Assert.Equal("DELL U2720Q", SystemReportCatalog.EdidString([68, 69, 76, 76, 32, 85, 50, 55, 50, 48, 81, 10, 32, 0, 65]));
+        Assert.Equal("MONITOR 27Q", SystemReportCatalog.EdidString([77, 79, 78, 73, 84, 79, 82, 32, 50, 55, 81, 10, 32, 0, 65]));
         Assert.Null(SystemReportCatalog.EdidString([0, 65]));
         Assert.Equal("24\"", SystemReportCatalog.DiagonalInches(53, 30));
         Assert.Null(SystemReportCatalog.DiagonalInches(0, 30));

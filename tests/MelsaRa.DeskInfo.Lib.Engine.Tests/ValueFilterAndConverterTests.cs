@@ -23,7 +23,7 @@ public class ValueFilterAndConverterTests
     [Fact]
     public void Filter_KeepsRealValuesTrimmed()
     {
-        Assert.Equal("ASUSTeK COMPUTER INC.", SystemInfoValueFilter.FilterValueOrNull("  ASUSTeK COMPUTER INC. "));
+        Assert.Equal("Example Computer Inc.", SystemInfoValueFilter.FilterValueOrNull("  Example Computer Inc. "));
         Assert.Equal("1010", SystemInfoValueFilter.FilterValue("1010"));
     }
 

@@ -36,7 +36,7 @@ public static class DiskEraseSelection
         return targets;
     }
 
-    /// <summary>The name of a target in the last warning: "Samsung SSD (disk 1, 500 GB)" or "D: Data (disk 1)".</summary>
+    /// <summary>The name of a target in the last warning: "System SSD (disk 1, 500 GB)" or "D: Data (disk 1)".</summary>
     public static string GetConfirmationName(EraseTarget target)
     {
         string disk = target.DiskId >= 0 ? $"disk {target.DiskId}" : string.Empty;
