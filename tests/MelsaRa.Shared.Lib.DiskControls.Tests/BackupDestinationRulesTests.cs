@@ -8,7 +8,7 @@ public sealed class BackupDestinationUriTests
     [Theory]
     [InlineData(@"\\nas\share\my.s3.files", BackupDestinationType.NetworkShare)]
     [InlineData("s3://s3.example.com/bucket", BackupDestinationType.S3Compatible)]
-    [InlineData("https://bucket.s3.eu-west-1.amazonaws.com/webdav", BackupDestinationType.S3Compatible)]
+    [InlineData("https://bucket.s3.eu-west-1.example.com/webdav", BackupDestinationType.S3Compatible)]
     [InlineData("https://cloud.example.com/remote.php/dav/files/anna", BackupDestinationType.WebDav)]
     [InlineData("webdav://dav.example.com", BackupDestinationType.WebDav)]
     [InlineData(@"D:\Backups", BackupDestinationType.LocalFolder)]
