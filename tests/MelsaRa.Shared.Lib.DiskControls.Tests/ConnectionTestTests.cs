@@ -1,14 +1,15 @@
 using MelsaRa.Shared.Lib.Base.Storage;
+using MelsaRa.Shared.Lib.Base.Storage.Tests;
 using MelsaRa.Shared.Lib.DiskControls.BackupDestination;
 
 namespace MelsaRa.Shared.Lib.DiskControls.Tests;
 
 /// <summary>The destination dialogs' connection test of S3 buckets, against moto checking signatures.</summary>
-public sealed class S3ConnectionTestTests : IClassFixture<MotoServer>
+public sealed class S3ConnectionTestTests : IClassFixture<SigningMotoServer>
 {
-    private readonly MotoServer _server;
+    private readonly SigningMotoServer _server;
 
-    public S3ConnectionTestTests(MotoServer server) => _server = server;
+    public S3ConnectionTestTests(SigningMotoServer server) => _server = server;
 
     private Task<DestinationConnectionResult> Test(string bucket, string secret) =>
         S3DestinationConnector.TestAccessAsync(_server.Location, string.Empty, bucket, string.Empty, _server.AccessKey, secret, useSsl: false);
@@ -40,16 +41,16 @@ public sealed class WebDavConnectionTestTests : IClassFixture<WebDavServer>
     public WebDavConnectionTestTests(WebDavServer server) => _server = server;
 
     private Task<DestinationConnectionResult> Test(string folder, string password) =>
-        WebDavDestinationConnector.TestAccessAsync(_server.Location, string.Empty, false, folder, WebDavServer.User, password);
+        WebDavDestinationConnector.TestAccessAsync("http://127.0.0.1:" + _server.Port, string.Empty, false, folder, WebDavServer.User, password);
 
     [Fact]
     public async Task The_test_names_why_a_folder_cannot_be_used()
     {
-        var ok = await Test(WebDavServer.Folder, WebDavServer.Password);
+        var ok = await Test(string.Empty, WebDavServer.Password);
         Assert.True(ok.Success, ok.Detail);
         Assert.Equal(Properties.Resources.BackupDestinations_ConnectionSuccessful, ok.Message);
 
-        Assert.Equal(DestinationConnectionFailure.AuthenticationFailed, (await Test(WebDavServer.Folder, "wrong")).Failure);
+        Assert.Equal(DestinationConnectionFailure.AuthenticationFailed, (await Test(string.Empty, "wrong")).Failure);
         // A missing folder is the WebDAV reading of "nothing at the target", not a missing bucket.
         Assert.Equal(DestinationConnectionFailure.PathNotFound, (await Test("nothing-here", WebDavServer.Password)).Failure);
     }
