@@ -834,7 +834,7 @@ public partial class FileObject : ObservableObject
    {
       // Refuses to start a second search on the same object, on a folder that was not analyzed, or
       // on a file node; callers see false as "nothing ran".
-      if (this.IsDuplicatesProcessing || !this.IsFolderAnalyzed || this.NodeAbstractType == AbstractType.File)
+      if (this.IsDuplicatesProcessing || !this.IsFolderAnalyzed || this.IsFile)
       {
          return false;
       }

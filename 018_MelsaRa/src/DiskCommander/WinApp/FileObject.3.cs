@@ -761,20 +761,20 @@ namespace MelsaRa.DiskCommander.WinApp
 
             if (NetworkDrives is null && ValidDrives.HasNetworkDrives && Computer?.AbstractObject is not null)
             {
-                NetworkDrives = new FileObject(new AbstractFile(AbstractObjectType.Network, Computer.AbstractObject), Computer) { _Children = new FileObjectCollection() };
+                NetworkDrives = new FileObject(new AbstractFile(AbstractObjectType.NetworkDrives, Computer.AbstractObject), Computer) { _Children = new FileObjectCollection() };
                 AddComputerGroup(NetworkDrives);
             }
 
             if (LoadedSnapshots is null && ValidDrives.HasLoadedDrives && Computer?.AbstractObject is not null)
             {
-                LoadedSnapshots = new FileObject(new AbstractFile(AbstractObjectType.LoadedSnapshots, Computer.AbstractObject), Computer) { _Children = new FileObjectCollection() };
+                LoadedSnapshots = new FileObject(new AbstractFile(AbstractObjectType.LoadedAnalyses, Computer.AbstractObject), Computer) { _Children = new FileObjectCollection() };
                 AddComputerGroup(LoadedSnapshots);
             }
 
             if (MountedDrives is null && (ValidDrives.HasDiskImageDrives || ValidDrives.HasDiskBackupDrives)
                 && Root?.AbstractObject is not null)
             {
-                MountedDrives = new FileObject(new AbstractFile(AbstractObjectType.MountedDrives, Root.AbstractObject), Root) { _Children = new FileObjectCollection() };
+                MountedDrives = new FileObject(new AbstractFile(AbstractObjectType.LoadedImages, Root.AbstractObject), Root) { _Children = new FileObjectCollection() };
                 // sorted top-level: mounted images belong between Computer and the
                 // remembered catalogs groups, not after it
                 var sortAfter = RememberedDrivesGroup is not null && Root.Children is not null
@@ -790,7 +790,7 @@ namespace MelsaRa.DiskCommander.WinApp
             if (RememberedDrivesGroup is null && ValidDrives.Any(volume => volume.IsVirtual && RememberedDriveStore.IsCatalog(volume.DatabasePath))
                 && Root?.AbstractObject is not null)
             {
-                RememberedDrivesGroup = new FileObject(new AbstractFile(AbstractObjectType.LoadedSnapshots, Root.AbstractObject), Root) { _Children = new FileObjectCollection() };
+                RememberedDrivesGroup = new FileObject(new AbstractFile(AbstractObjectType.LoadedAnalyses, Root.AbstractObject), Root) { _Children = new FileObjectCollection() };
                 Root.AddChild(RememberedDrivesGroup, false);
             }
 

@@ -165,9 +165,9 @@ namespace MelsaRa.DiskCommander.WinApp
 
 		private FileObject CreateArchivePlaceholder()
 		{
-			return new FileObject(new AbstractFile(AbstractObjectType.Unknown)
+			return new FileObject(new AbstractFile(AbstractObjectType.None)
 			{
-				AbstractType = AbstractType.SubFolder,
+				AbstractType = AbstractType.Archive,
 				FileAttributes = FileAttributes.Directory
 			}, this);
 		}
@@ -466,7 +466,7 @@ namespace MelsaRa.DiskCommander.WinApp
 			{
 				string path = ParentPath;
 
-				if (NodeAbstractType == AbstractType.Volume)
+				if (IsVolume)
 				{
 					// For volumes the volume ID is prefixed, so the path names the drive and not
 					// only the parent path.

@@ -188,7 +188,7 @@ namespace MelsaRa.DiskCommander.WinApp
 
             if (RemoteStoragesGroup == null)
             {
-                RemoteStoragesGroup = new FileObject(new AbstractFile(AbstractObjectType.RemoteStoragesGroup, Computer.AbstractObject), Computer)
+                RemoteStoragesGroup = new FileObject(new AbstractFile(AbstractObjectType.RemoteStorages, Computer.AbstractObject), Computer)
                 {
                     _Children = new FileObjectCollection()
                 };

@@ -536,6 +536,34 @@ namespace MelsaRa.DiskCommander.WinApp
             if (!VisitDescendants(folder, IsAlwaysTrue, addFileToCategory))
                 return null;
 
+            // The category of each file in the engine's model (by extension, path or name); files
+            // in a cloud folder count in a tile of their own.
+            void addFileToCategory(FileObject file)
+            {
+                if (!file.IsFile)
+                    return;
+                FileCategory category = file.Category;
+                if (hasCloudFolders && !ReferenceEquals(lastParent, file.Parent))
+                {
+                    lastParent = file.Parent;
+                    lastParentIsCloud = FileCategory.IsCloudMatch(file.Parent?.FullPath ?? string.Empty, true);
+                }
+                var slot = ((FileCategory.CategoryType?)category.Category, hasCloudFolders && lastParentIsCloud);
+                if (slots.TryGetValue(slot, out int i))
+                {
+                    var totals = categoryList[i];
+                    categoryList[i] = (totals.ReferenceCategory, totals.IsCloud, totals.SizeOnDisk + file.SizeOnDisk, totals.FileCount + 1);
+                }
+                else
+                {
+                    slots[slot] = categoryList.Count;
+                    categoryList.Add((category, slot.Item2, file.SizeOnDisk, 1));
+                }
+            }
+            // The detection below rests on a category model the engine does not have (cloud and
+            // binary categories, Windows locations, file system flags); the block above stands in
+            // for it.
+#if false
             void addFileToCategory(FileObject file)
             {
                     if (!file.IsFile)
@@ -672,6 +700,7 @@ namespace MelsaRa.DiskCommander.WinApp
                         else return false;
                     }
                 }
+#endif
             return categoryList.Select(x => new FileCategoryStats
             {
                 Category = x.ReferenceCategory,

@@ -869,7 +869,7 @@ namespace MelsaRa.DiskCommander.WinApp
             Parent = parent;
             _NodeName = name;
             ObjectType = isDirectory ? AbstractObjectType.Folder : AbstractObjectType.File;
-            NodeAbstractType = AbstractType.Real;
+            NodeAbstractType = AbstractType.Native;
             _CreationTime = creationTime;
             _LastWriteTime = lastWriteTime;
             _FileAttributes = attributes;
@@ -917,7 +917,7 @@ namespace MelsaRa.DiskCommander.WinApp
         {
             // Only real and snapshot nodes keep enough inline data to rebuild the object later
             // through MaterializeAbstractObject.
-            if (NodeAbstractType != AbstractType.Real && NodeAbstractType != AbstractType.LoadedSnapshots)
+            if (NodeAbstractType != AbstractType.Native && NodeAbstractType != AbstractType.Virtual)
             {
                 return;
             }
@@ -932,7 +932,7 @@ namespace MelsaRa.DiskCommander.WinApp
         /// </summary>
         internal bool IsNativeNode
         {
-            get { return NodeAbstractType == AbstractType.Real; }
+            get { return NodeAbstractType == AbstractType.Native; }
         }
 
         /// <summary>
@@ -944,7 +944,7 @@ namespace MelsaRa.DiskCommander.WinApp
             get
             {
                 return ObjectType == AbstractObjectType.File
-                    && NodeAbstractType == AbstractType.Real
+                    && NodeAbstractType == AbstractType.Native
                     && MelsaRa.Shared.FileSystem.ArchiveFiles.IsArchiveFileName(_NodeName)
                     && !IsContentStoredRemotely;
             }
@@ -955,7 +955,7 @@ namespace MelsaRa.DiskCommander.WinApp
         /// </summary>
         public bool IsArchiveEntry
         {
-            get { return NodeAbstractType == AbstractType.ArchiveFile; }
+            get { return NodeAbstractType == AbstractType.Archive; }
         }
 
         /// <summary>
@@ -971,7 +971,7 @@ namespace MelsaRa.DiskCommander.WinApp
         /// </summary>
         public bool IsRemote
         {
-            get { return NodeAbstractType == AbstractType.RemoteStorage; }
+            get { return NodeAbstractType == AbstractType.Remote; }
         }
 
         /// <summary>
@@ -990,7 +990,7 @@ namespace MelsaRa.DiskCommander.WinApp
         private AbstractFile MaterializeAbstractObject()
         {
             AbstractObject? parentObject = Parent?.AbstractObject;
-            var childType = NodeAbstractType == AbstractType.LoadedSnapshots ? AbstractType.LoadedSnapshots : AbstractType.Real;
+            var childType = NodeAbstractType == AbstractType.Virtual ? AbstractType.Virtual : AbstractType.Native;
             // When the parent's object was dropped too, a folder standing for the parent is made
             // from its path instead of rebuilding the whole chain.
             if (parentObject == null && Parent != null)

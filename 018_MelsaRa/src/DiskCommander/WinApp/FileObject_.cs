@@ -802,11 +802,11 @@ namespace MelsaRa.DiskCommander.WinApp
 
         public bool IsRoot => (ObjectType == AbstractObjectType.Root);
         public bool IsComputer => (ObjectType == AbstractObjectType.Computer);
-        public bool IsVolume => (ObjectType == AbstractObjectType.VolumeBase);
+        public bool IsVolume => (ObjectType == AbstractObjectType.Volume);
         public bool IsLocalDrives => (ObjectType == AbstractObjectType.LocalDrives);
         public bool IsNetworkDrives => (ObjectType == AbstractObjectType.NetworkDrives);
         public bool IsCloudRootFolder => (ObjectType == AbstractObjectType.CloudRootFolder);
-        public bool IsLoadedSnapshots => (ObjectType == AbstractObjectType.LoadedSnapshots) && !IsRememberedDrivesGroup;
+        public bool IsLoadedSnapshots => (ObjectType == AbstractObjectType.LoadedAnalyses) && !IsRememberedDrivesGroup;
         public bool IsLoadedImages => (ObjectType == AbstractObjectType.LoadedImages);
         public bool IsRemoteStorages => (ObjectType == AbstractObjectType.RemoteStorages);
         public bool IsRemoteConnection => (ObjectType == AbstractObjectType.RemoteConnection);

@@ -192,14 +192,14 @@ namespace MelsaRa.DiskCommander.WinApp.Main
             // Cannot be undone, so the default button is Cancel.
             MessageBoxEx.MessageBoxButtonOverride buttons = new()
             {
-                Button1 = Resources.Remembered_Forget,
-                Button2 = Resources.Restore_Conflict_Cancel,
+                Button1 = Properties.Resources.Remembered_Forget,
+                Button2 = Properties.Resources.Restore_Conflict_Cancel,
                 DefaultButton = MessageBoxEx.MessageBoxButtonOverride.Button.Button2,
                 CancelButton = MessageBoxEx.MessageBoxButtonOverride.Button.Button2
             };
             MessageBoxEx.MessageBoxButtonOverride.Button? answer = MessageBoxEx.TranslateMessageBoxResult(MessageBoxEx.Show(
-                string.Format(CultureInfo.CurrentCulture, Resources.Remembered_Forget_Question, RememberedDriveStore.DisplayName(drive)),
-                Resources.Remembered_Forget_Title, buttons, MessageBoxImage.Question, false).Item1);
+                string.Format(CultureInfo.CurrentCulture, Properties.Resources.Remembered_Forget_Question, RememberedDriveStore.DisplayName(drive)),
+                Properties.Resources.Remembered_Forget_Title, buttons, MessageBoxImage.Question, false).Item1);
             // Any answer other than Forget, including closing the box, cancels the action.
             if (answer != MessageBoxEx.MessageBoxButtonOverride.Button.Button1)
             {
@@ -313,19 +313,19 @@ namespace MelsaRa.DiskCommander.WinApp.Main
             // plain notice and builds nothing.
             if (pictures == 0)
             {
-                MessageBoxEx.Show(string.Format(culture, Resources.Thumbnails_NoPictures, name), Resources.Thumbnails_Title, MessageBoxButton.OK, MessageBoxImage.Information);
+                MessageBoxEx.Show(string.Format(culture, Properties.Resources.Thumbnails_NoPictures, name), Properties.Resources.Thumbnails_Title, MessageBoxButton.OK, MessageBoxImage.Information);
             }
             else if (MessageBoxEx.TranslateMessageBoxResult(MessageBoxEx.Show(
-                         string.Format(culture, Resources.Thumbnails_Question, pictures.ToString("N0", culture), name, Converter.ConvertBytes(pictures * 30720L, 2, true)),
-                         Resources.Thumbnails_Title, new MessageBoxEx.MessageBoxButtonOverride
+                         string.Format(culture, Properties.Resources.Thumbnails_Question, pictures.ToString("N0", culture), name, Converter.ConvertBytes(pictures * 30720L, 2, true)),
+                         Properties.Resources.Thumbnails_Title, new MessageBoxEx.MessageBoxButtonOverride
                          {
-                             Button1 = Resources.Thumbnails_Keep, Button2 = Resources.Restore_Conflict_Cancel, DefaultButton = MessageBoxEx.MessageBoxButtonOverride.Button.Button1, CancelButton = MessageBoxEx.MessageBoxButtonOverride.Button.Button2
+                             Button1 = Properties.Resources.Thumbnails_Keep, Button2 = Properties.Resources.Restore_Conflict_Cancel, DefaultButton = MessageBoxEx.MessageBoxButtonOverride.Button.Button1, CancelButton = MessageBoxEx.MessageBoxButtonOverride.Button.Button2
                          }, MessageBoxImage.Question).Item1) == MessageBoxEx.MessageBoxButtonOverride.Button.Button1)
             {
                 CancellationTokenSource cancel = new();
-                ProgressDialog dialog = new(Resources.Thumbnails_Title, cancel) { Owner = System.Windows.Application.Current.MainWindow };
-                dialog.UseHeadlines(Resources.Thumbnails_Running, Resources.Thumbnails_Finished, Resources.Thumbnails_Cancelled);
-                dialog.SetText(string.Format(culture, Resources.Thumbnails_Explanation, name));
+                ProgressDialog dialog = new(Properties.Resources.Thumbnails_Title, cancel) { Owner = System.Windows.Application.Current.MainWindow };
+                dialog.UseHeadlines(Properties.Resources.Thumbnails_Running, Properties.Resources.Thumbnails_Finished, Properties.Resources.Thumbnails_Cancelled);
+                dialog.SetText(string.Format(culture, Properties.Resources.Thumbnails_Explanation, name));
                 dialog.SetTarget(RememberedThumbnails.StorePathOf(drive),false);
                 dialog.Show();
                 Progress<(int Done, int Total, string Name)> progress = new(step => dialog.UpdateProgress(new()
@@ -367,8 +367,8 @@ namespace MelsaRa.DiskCommander.WinApp.Main
         /// <summary>Removes a drive's thumbnails after asking.</summary>
         internal void RemoveThumbnails(RememberedDrive drive)
         {
-            if (MessageBoxEx.Show(string.Format(CultureInfo.CurrentCulture, Resources.Thumbnails_Remove_Question, RememberedDriveStore.DisplayName(drive)),
-                    Resources.Thumbnails_Title, MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
+            if (MessageBoxEx.Show(string.Format(CultureInfo.CurrentCulture, Properties.Resources.Thumbnails_Remove_Question, RememberedDriveStore.DisplayName(drive)),
+                    Properties.Resources.Thumbnails_Title, MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
             {
                 return;
             }
@@ -450,9 +450,9 @@ namespace MelsaRa.DiskCommander.WinApp.Main
                 return false;
             }
             CultureInfo culture = CultureInfo.CurrentCulture;
-            BackupBannerText.Text = string.Format(culture, Resources.Remembered_Banner, RememberedDriveStore.DisplayName(drive), RememberedDriveStore.LastSeenLong(drive), drive.LastLetter, drive.FileCount.ToString("N0", culture), Converter.ConvertBytes(drive.UsedBytes, 2, true));
+            BackupBannerText.Text = string.Format(culture, Properties.Resources.Remembered_Banner, RememberedDriveStore.DisplayName(drive), RememberedDriveStore.LastSeenLong(drive), drive.LastLetter, drive.FileCount.ToString("N0", culture), Converter.ConvertBytes(drive.UsedBytes, 2, true));
             // The note only appears when thumbnails are kept and there are some.
-            ShowThumbnailNote(drive.KeepThumbnails && drive.ThumbnailCount > 0 ? string.Format(culture, Resources.Thumbnails_StatusNote, drive.ThumbnailCount.ToString("N0", culture)) : null);
+            ShowThumbnailNote(drive.KeepThumbnails && drive.ThumbnailCount > 0 ? string.Format(culture, Properties.Resources.Thumbnails_StatusNote, drive.ThumbnailCount.ToString("N0", culture)) : null);
             BackupBanner.Visibility = Visibility.Visible;
             // Not analyzed and no scan running → analyze.
             if (!target.IsFolderAnalyzed && !target.IsScanRunningOrScheduled)

@@ -97,7 +97,7 @@ public static class ElevationOffer
         MelsaRa.Shared.FileSystem.AbstractVolume rootVolume = scanTarget.AbstractRootVolume;
         if (rootVolume != null)
         {
-            return rootVolume.AbstractType == MelsaRa.Shared.FileSystem.AbstractType.Drive
+            return rootVolume.AbstractType == MelsaRa.Shared.FileSystem.AbstractType.Native
                    && !rootVolume.IsNetwork
                    && IsNtfs(rootVolume.Name);
         }

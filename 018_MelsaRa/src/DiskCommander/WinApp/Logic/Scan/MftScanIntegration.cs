@@ -24,7 +24,7 @@ public static class MftScanIntegration {
   /// </summary>
   public static bool TryPrepareIndex(FileObject scanRoot, FileObject.ScanTracker scanTracker) {
     var volume = scanRoot?.AbstractRootVolume;
-    if (volume is not { AbstractType: AbstractType.VolumeNTFS, IsNetwork: false }) {
+    if (volume is not { AbstractType: AbstractType.Native, IsNetwork: false }) {
       return false;
     }
 
@@ -157,7 +157,7 @@ public static class MftScanIntegration {
 
   private static MftVolumeIndex GetIndex(FileObject fileObject) {
     var volume = fileObject?.AbstractRootVolume;
-    if (volume == null || volume.AbstractType != AbstractType.VolumeNTFS) {
+    if (volume == null || volume.AbstractType != AbstractType.Native) {
       return null;
     }
 

@@ -41,9 +41,9 @@ public static class ScanResumeTarget {
     // Only the four root node types resolve; any other type or an unparsable name gives null.
     return System.Enum.TryParse(value[1..], out AbstractObjectType type) ? type switch {
       AbstractObjectType.Computer => FileObject.Computer,
-      AbstractObjectType.Drives => FileObject.LocalDrives,
+      AbstractObjectType.LocalDrives => FileObject.LocalDrives,
       AbstractObjectType.NetworkDrives => FileObject.NetworkDrives,
-      AbstractObjectType.Snapshots => FileObject.LoadedSnapshots,
+      AbstractObjectType.LoadedAnalyses => FileObject.LoadedSnapshots,
       _ => null
     } : null;
   }

@@ -152,9 +152,9 @@ namespace MelsaRa.DiskCommander.WinApp.UI.MainControls
                 if (stats.CoveredFiles > AsFilesAskAbove
                     && MessageBoxEx.Show(
                            string.Format(System.Globalization.CultureInfo.CurrentCulture,
-                               Resources.MarkedFiles_AsFiles_Many,
+                               Properties.Resources.MarkedFiles_AsFiles_Many,
                                stats.CoveredFiles),
-                           Resources.ApplicationName,
+                           Properties.Resources.ApplicationName,
                            MessageBoxButton.YesNo,
                            MessageBoxImage.Question) != MessageBoxResult.Yes)
                 {
@@ -164,8 +164,8 @@ namespace MelsaRa.DiskCommander.WinApp.UI.MainControls
                 {
                     // Not fully analyzed yet.
                     MessageBoxEx.Show(
-                        Resources.MarkedFiles_AsFiles_NotAnalyzed,
-                        Resources.ApplicationName,
+                        Properties.Resources.MarkedFiles_AsFiles_NotAnalyzed,
+                        Properties.Resources.ApplicationName,
                         MessageBoxButton.OK,
                         MessageBoxImage.Information);
                 }
