@@ -143,6 +143,13 @@ public class FilterControl : UserControl
     }
 
     /// <summary>Raised when the filter text is to be applied.</summary>
+    /// <summary>Puts the keyboard focus into the filter text, with all of it selected.</summary>
+    public void FocusFilterTextBox()
+    {
+        _box.Focus();
+        _box.SelectAll();
+    }
+
     public event RoutedEventHandler ApplyFilter
     {
         add => AddHandler(ApplyFilterEvent, value);

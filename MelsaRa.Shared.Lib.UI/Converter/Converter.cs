@@ -22,6 +22,9 @@ public static class Converter
         return bytes < 0 ? null : ConvertBytes((ulong)bytes, digits, abbrevalate);
     }
 
+    /// <summary>The size with two decimals at most, trailing zeros left out ("1.5 GB").</summary>
+    public static string? ConvertBytes(long bytes) => ConvertBytes(bytes, 2, true);
+
     /// <inheritdoc cref="ConvertBytes(long, int, bool)"/>
     public static string? ConvertBytes(ulong bytes, int digits, bool abbrevalate)
     {
