@@ -11,6 +11,7 @@ using MelsaRa.License.ClientLib.Crypto;
 using MelsaRa.Shared.Lib.Base.Config;
 using MelsaRa.Shared.Lib.Base.Localization;
 using MelsaRa.Shared.Lib.Base.Logging;
+using Logging = MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.Shared.Lib.Base.Settings;
 using MelsaRa.Shared.Lib.Base.Support;
 using MelsaRa.Shared.Lib.UI.Dialogs;
@@ -68,7 +69,7 @@ public partial class App : Application
 		BasicUserSettings.Init(SharedConfig.UserSettings.GetConfigFilename());
 		// A language code given on the command line overrides the saved culture; a null or empty
 		// code falls back to the saved one.
-		UI.Support.UICulture.SetCurrentCulture(!string.IsNullOrEmpty(AppStart.Param.LangCode) ? SettingsBase.ConvertLangCodeToCulture(AppStart.Param.LangCode) : BasicUserSettings.LanguageCulture, null);
+		MelsaRa.Shared.Lib.UI.Support.UICulture.SetCurrentCulture(!string.IsNullOrEmpty(AppStart.Param.LangCode) ? SettingsBase.ConvertLangCodeToCulture(AppStart.Param.LangCode) : BasicUserSettings.LanguageCulture, null);
 		var replacements = new AppResourceManager.ReplacementTexts();
 		replacements.AddReplacement("#APPNAME#", "O&O DiskCommander");
 		replacements.AddReplacement("#APPNAMEFULL#", SharedGlobals.ApplicationNameFull);

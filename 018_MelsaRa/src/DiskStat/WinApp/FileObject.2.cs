@@ -86,7 +86,7 @@ public partial class FileObject : ObservableObject
         // are always left out.
         foreach (FileObject item in Children
                      .Where(p => !p.IsFile && (!p.IsReparsePoint ||
-                                               !LibEngine.Configuration.SharedConfig.UserSettings.CloudFolders.IsCloudObjectExcluded(
+                                               !MelsaRa.DiskCommander.LibEngine.Configuration.SharedConfig.UserSettings.CloudFolders.IsCloudObjectExcluded(
                                                    p.FullName, true))))
         {
             _SubFolders.Add(item);
@@ -505,7 +505,7 @@ public partial class FileObject : ObservableObject
             {
                 fileDatabase.Commit();
                 progressState.State = ProgressDialog.ProgressState.StateType.Finished;
-                LibEngine.Configuration.SharedConfig.AddNewAnalysisFile(filename);
+                MelsaRa.DiskCommander.LibEngine.Configuration.SharedConfig.AddNewAnalysisFile(filename);
             }
         }
         catch
@@ -941,13 +941,13 @@ public partial class FileObject : ObservableObject
 
     public long DuplicatesOfThisFileSize => DuplicatesOfThisFile?.Sum((FileObject p) => p.Size) ?? 0;
 
-    private bool IsFileObjectExcluded => LibEngine.Configuration.SharedConfig.UserSettings.ExcludedFileObjects?.Exists(FullPath) ?? false;
+    private bool IsFileObjectExcluded => MelsaRa.DiskCommander.LibEngine.Configuration.SharedConfig.UserSettings.ExcludedFileObjects?.Exists(FullPath) ?? false;
 
     private void AddDuplicateCandidate()
     {
         // Zero-length files are never candidates, whatever the minimum size setting is, so all
         // empty files never match each other.
-        if (!IsFile || Size == 0 || Size < LibEngine.Configuration.SharedConfig.UserSettings.MinimumFileSizeForDuplicateCheckInBytes)
+        if (!IsFile || Size == 0 || Size < MelsaRa.DiskCommander.LibEngine.Configuration.SharedConfig.UserSettings.MinimumFileSizeForDuplicateCheckInBytes)
         {
             return;
         }

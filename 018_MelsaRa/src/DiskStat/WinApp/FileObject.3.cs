@@ -113,7 +113,7 @@ namespace MelsaRa.DiskStat.WinApp
                 if (_Duplicates == null && IsFolderAnalyzed && AnalyzeDuplicates)
                 {
                     AnalyzeDuplicates = false;
-                    _ = ScanFilesAndFoldersStats(AnalysisType.Duplicates);
+                    ScanFilesAndFoldersStats(AnalysisType.Duplicates);
                 }
                 return _Duplicates;
             }
@@ -844,8 +844,8 @@ namespace MelsaRa.DiskStat.WinApp
 
             // Computer must exist before InitValidDrives, because the group nodes are created only
             // when Computer has an AbstractObject.
-            Computer = new FileObject(new AbstractFile(AbstractObjectType.VirtualComputer, Root.AbstractObject), Root);
-            _ = AddChild(Computer, false);
+            Computer = new FileObject(new AbstractFile(AbstractObjectType.Computer, Root.AbstractObject), Root);
+            AddChild(Computer, false);
             Computer._Children = [];
 
             InitValidDrives();
@@ -879,7 +879,7 @@ namespace MelsaRa.DiskStat.WinApp
             {
                 if (Computer?.AbstractObject != null)
                 {
-                    LocalDrives = new FileObject(new AbstractFile(AbstractObjectType.VirtualLocalDrives, Computer.AbstractObject), Computer)
+                    LocalDrives = new FileObject(new AbstractFile(AbstractObjectType.LocalDrives, Computer.AbstractObject), Computer)
                     {
                         _Children = []
                     };
@@ -891,7 +891,7 @@ namespace MelsaRa.DiskStat.WinApp
             {
                 if (Computer?.AbstractObject != null)
                 {
-                    NetworkDrives = new FileObject(new AbstractFile(AbstractObjectType.VirtualNetworkDrives, Computer.AbstractObject), Computer)
+                    NetworkDrives = new FileObject(new AbstractFile(AbstractObjectType.NetworkDrives, Computer.AbstractObject), Computer)
                     {
                         _Children = []
                     };
@@ -902,7 +902,7 @@ namespace MelsaRa.DiskStat.WinApp
             {
                 if (Computer?.AbstractObject != null)
                 {
-                    LoadedSnapshots = new FileObject(new AbstractFile(AbstractObjectType.VirtualLoadedDrives, Computer.AbstractObject), Computer)
+                    LoadedSnapshots = new FileObject(new AbstractFile(AbstractObjectType.LoadedAnalyses, Computer.AbstractObject), Computer)
                     {
                         _Children = []
                     };
@@ -913,7 +913,7 @@ namespace MelsaRa.DiskStat.WinApp
             {
                 if (Computer?.AbstractObject != null)
                 {
-                    LoadedImages = new FileObject(new AbstractFile(AbstractObjectType.VirtualLoadedImages, Computer.AbstractObject), Computer)
+                    LoadedImages = new FileObject(new AbstractFile(AbstractObjectType.LoadedImages, Computer.AbstractObject), Computer)
                     {
                         _Children = []
                     };

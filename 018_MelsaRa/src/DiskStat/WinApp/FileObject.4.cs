@@ -10,6 +10,7 @@ using MelsaRa.Shared.Lib.UI.MVVM;
 using MelsaRa.DiskStat.WinApp.Logic;
 using MelsaRa.Shared.Lib.UI.Support;
 using System;
+using NativeMethods = MelsaRa.DiskStat.WinApp.Main.NativeMethods;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
@@ -62,7 +63,7 @@ namespace MelsaRa.DiskStat.WinApp
             }
             else
             {
-                newSubRoot = new FileObject(new AbstractFile(AbstractObjectType.DiskImage, LoadedImages.AbstractObject)
+                newSubRoot = new FileObject(new AbstractFile(AbstractObjectType.LoadedImagesFileObject, LoadedImages.AbstractObject)
                 {
                     Name = diskImageFileName,
                 }, LoadedImages);

@@ -120,6 +120,10 @@ namespace MelsaRa.DiskStat.WinApp
 			}
 		}
 
+		// RaiseAnalysisChanged is an older notification path that nothing calls; the result stacks,
+		// sort order manager and group results it refreshes stand nowhere, so it stays out of the
+		// build. The pages follow the property changes of the statistics instead.
+#if false
 		/// <summary>
 		/// async void, and every exception is swallowed. The view refresh runs on the thread pool,
 		/// and the window content update runs only after it completes.
@@ -176,6 +180,7 @@ namespace MelsaRa.DiskStat.WinApp
 			{
 			}
 		}
+#endif
 
 		public async Task ScanFolder()
 		{

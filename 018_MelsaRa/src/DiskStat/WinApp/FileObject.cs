@@ -483,7 +483,7 @@ namespace MelsaRa.DiskStat.WinApp
         {
             get
             {
-                return Converter.ConvertBytes(Size);
+                return Converter.ConvertBytes(Size, 2, true);
             }
         }
 
@@ -824,7 +824,7 @@ namespace MelsaRa.DiskStat.WinApp
             {
                 // Color is notified on every assignment, even when the value did not change.
                 _Ignored = value;
-                RaisePropertyChanged(nameof(FileObject.Color));
+                RaisePropertyChanged("Color");
             }
         }
 

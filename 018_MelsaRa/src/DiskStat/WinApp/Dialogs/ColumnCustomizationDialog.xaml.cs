@@ -33,20 +33,20 @@ namespace MelsaRa.DiskStat.WinApp.Dialogs
             Columns = new ObservableCollection<ColumnItem>();
 
             // Standard-Spalten
-            Columns.Add(new ColumnItem("Name", Properties.Resources.NameHeader, alwaysVisible: true, isDefault: true, isRemovable: true));
-            Columns.Add(new ColumnItem("Drive", Properties.Resources.Drive, GetColumnVisibility("Drive", false), isDefault: true, isRemovable: false));
-            Columns.Add(new ColumnItem("Modified", Properties.Resources.ModifiedHeader, GetColumnVisibility("Modified", true), isDefault: true, isRemovable: false));
-            Columns.Add(new ColumnItem("Filetype", Properties.Resources.FiletypeHeader, GetColumnVisibility("Filetype", true), isDefault: true, isRemovable: false));
-            Columns.Add(new ColumnItem("Size", Properties.Resources.SizeHeader, GetColumnVisibility("Size", true), isDefault: true, isRemovable: false));
-            Columns.Add(new ColumnItem("SizeOnDisk", Properties.Resources.SizeOnDiskHeader, GetColumnVisibility("SizeOnDisk", true), isDefault: true, isRemovable: false));
-            Columns.Add(new ColumnItem("Files", Properties.Resources.FilesHeader, GetColumnVisibility("Files", true), isDefault: true, isRemovable: false));
-            Columns.Add(new ColumnItem("Folders", Properties.Resources.FoldersHeader, GetColumnVisibility("Folders", true), isDefault: true, isRemovable: false));
+            Columns.Add(new ColumnItem("Name", Properties.Resources.NameHeader, isActive: true, isDefault: true, isAlwaysVisible: true));
+            Columns.Add(new ColumnItem("Drive", Properties.Resources.Drive, GetColumnVisibility("Drive", false), isDefault: true, isAlwaysVisible: false));
+            Columns.Add(new ColumnItem("Modified", Properties.Resources.ModifiedHeader, GetColumnVisibility("Modified", true), isDefault: true, isAlwaysVisible: false));
+            Columns.Add(new ColumnItem("Filetype", Properties.Resources.FiletypeHeader, GetColumnVisibility("Filetype", true), isDefault: true, isAlwaysVisible: false));
+            Columns.Add(new ColumnItem("Size", Properties.Resources.SizeHeader, GetColumnVisibility("Size", true), isDefault: true, isAlwaysVisible: false));
+            Columns.Add(new ColumnItem("SizeOnDisk", Properties.Resources.SizeOnDiskHeader, GetColumnVisibility("SizeOnDisk", true), isDefault: true, isAlwaysVisible: false));
+            Columns.Add(new ColumnItem("Files", Properties.Resources.FilesHeader, GetColumnVisibility("Files", true), isDefault: true, isAlwaysVisible: false));
+            Columns.Add(new ColumnItem("Folders", Properties.Resources.FoldersHeader, GetColumnVisibility("Folders", true), isDefault: true, isAlwaysVisible: false));
 
             // Optionale Spalten
-            Columns.Add(new ColumnItem("Owner", Properties.Resources.OwnerHeader, GetColumnVisibility("Owner", false), isDefault: false, isRemovable: false));
-            Columns.Add(new ColumnItem("AccessRights", Properties.Resources.AccessRightsHeader, GetColumnVisibility("AccessRights", false), isDefault: false, isRemovable: false));
-            Columns.Add(new ColumnItem("DigitalSignature", Properties.Resources.DigitalSignatureHeader, GetColumnVisibility("DigitalSignature", false), isDefault: false, isRemovable: false));
-            Columns.Add(new ColumnItem("SHA256", Properties.Resources.SHA256Header, GetColumnVisibility("SHA256", false), isDefault: false, isRemovable: false));
+            Columns.Add(new ColumnItem("Owner", Properties.Resources.OwnerHeader, GetColumnVisibility("Owner", false), isDefault: false, isAlwaysVisible: false));
+            Columns.Add(new ColumnItem("AccessRights", Properties.Resources.AccessRightsHeader, GetColumnVisibility("AccessRights", false), isDefault: false, isAlwaysVisible: false));
+            Columns.Add(new ColumnItem("DigitalSignature", Properties.Resources.DigitalSignatureHeader, GetColumnVisibility("DigitalSignature", false), isDefault: false, isAlwaysVisible: false));
+            Columns.Add(new ColumnItem("SHA256", Properties.Resources.SHA256Header, GetColumnVisibility("SHA256", false), isDefault: false, isAlwaysVisible: false));
 
             DataGrid.ItemsSource = Columns;
 

@@ -4,6 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using MelsaRa.DiskCommander.LibEngine.DataStructures;
 using MelsaRa.DiskStat.WinApp.ViewModels;
+using MelsaRa.Shared.Lib.UI.Support;
 using MelsaRa.License.RegWizardLib.UIElements;
 
 namespace MelsaRa.DiskStat.WinApp.Dialogs
@@ -33,7 +34,7 @@ namespace MelsaRa.DiskStat.WinApp.Dialogs
         {
             InitializeComponent();
 
-            CenteredWindow.Set(this);
+            this.CenterWindow();
 
             if (fileGroup != null)
             {
@@ -47,7 +48,7 @@ namespace MelsaRa.DiskStat.WinApp.Dialogs
             {
                 OriginalFileGroup = null;
                 // A new category is always of user type, so its name stays editable.
-                NewFileGroup = new FileCategory(FileCategory.CategoryType.User);
+                NewFileGroup = new FileCategory(FileCategory.CategoryType.Custom);
                 Title = Properties.Resources.FileGroupDialog_Title_Add;
             }
 
@@ -69,7 +70,7 @@ namespace MelsaRa.DiskStat.WinApp.Dialogs
 
             // Only user categories can be renamed. Built-in ones show a read-only note, and focus
             // goes to Extensions.
-            if (FileGroupVM?.FileType == FileCategory.CategoryType.User)
+            if (FileGroupVM?.FileType == FileCategory.CategoryType.Custom)
             {
                 FileGroupDialog_Name_ReadOnly.Visibility = Visibility.Collapsed;
                 FocusManager.SetFocusedElement(FocusManager.GetFocusScope(FileGroupDialog_Name), FileGroupDialog_Name);

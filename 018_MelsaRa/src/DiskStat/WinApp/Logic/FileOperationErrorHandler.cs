@@ -1,6 +1,7 @@
 using System.IO;
 using MelsaRa.DiskStat.WinApp.Properties;
 using MelsaRa.Shared.Lib.Base.Logging;
+using Logging = MelsaRa.Shared.Lib.Base.Logging;
 
 namespace MelsaRa.DiskStat.WinApp.Logic;
 

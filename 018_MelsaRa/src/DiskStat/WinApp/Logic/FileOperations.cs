@@ -1,6 +1,7 @@
 using MelsaRa.Shared.FileSystem.Support;
 using MelsaRa.DiskStat.WinApp.Dialogs;
 using MelsaRa.Shared.Lib.Base.Logging;
+using Logging = MelsaRa.Shared.Lib.Base.Logging;
 using System.IO;
 using MelsaRa.DiskStat.WinApp.Properties;
 

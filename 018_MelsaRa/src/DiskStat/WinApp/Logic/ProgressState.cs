@@ -1,6 +1,7 @@
 using MelsaRa.DiskStat.WinApp.Configuration;
 using MelsaRa.DiskStat.WinApp.UI.Controls;
 using MelsaRa.Shared.Lib.Base.Logging;
+using Logging = MelsaRa.Shared.Lib.Base.Logging;
 using System.Windows.Threading;
 
 namespace MelsaRa.DiskStat.WinApp.Logic;

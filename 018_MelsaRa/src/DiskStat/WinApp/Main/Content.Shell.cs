@@ -141,8 +141,8 @@ namespace MelsaRa.DiskStat.WinApp.Main
 
             if (SharedConfig.UserSettings.AskBeforeDeletion
                 && MessageBoxEx.Show(
-                    string.Format(Resources.Content_Delete_Confirm_Message, fileObjects.Count),
-                    Resources.ApplicationName,
+                    string.Format(Properties.Resources.Content_Delete_Confirm_Message, fileObjects.Count),
+                    Properties.Resources.ApplicationName,
                     MessageBoxButton.YesNo,
                     MessageBoxImage.Question) != MessageBoxResult.Yes)
             {
@@ -172,7 +172,7 @@ namespace MelsaRa.DiskStat.WinApp.Main
 
             try
             {
-                string path = NewFolderPath(target.FullPath, Resources.Content_NewFolderName);
+                string path = NewFolderPath(target.FullPath, Properties.Resources.Content_NewFolderName);
                 // The folder is selected once the file watcher has added it to the tree.
                 FileObject.RegisterFolderForSelectionWhenCreated(path, folder => SelectFolder(folder, SelectedFolderSourceType.DataGrid));
                 Directory.CreateDirectory(path);
@@ -395,7 +395,7 @@ namespace MelsaRa.DiskStat.WinApp.Main
             {
                 if (row.DataContext is FileObjectType fileObjectType)
                 {
-                    row.ContextMenu = GetContextMenu(contextMenuType, new FileObjectTypeCollection { fileObjectType });
+                    row.ContextMenu = GetContextMenuForMarks(fileObjectType);
                 }
             }
             else if (row.DataContext is FileObject fileObject)
@@ -408,14 +408,14 @@ namespace MelsaRa.DiskStat.WinApp.Main
         /// A DataGrid menu works on the folder shown. Every other type needs a collection whose
         /// first element drives the menu.
         /// </summary>
-        public ContextMenu GetContextMenu(ContextMenuType contextMenuType, IEnumerable fileObjects)
+        public ContextMenu GetContextMenu(ContextMenuType contextMenuType, FileObjectCollection fileObjects)
         {
             if (contextMenuType == ContextMenuType.DataGrid)
             {
                 return GetContextMenuForDataGrid(SelectedFolder);
             }
 
-            object first = fileObjects?.Cast<object>().FirstOrDefault();
+            FileObject first = fileObjects?.FirstOrDefault();
             if (first == null)
             {
                 return null;
@@ -424,11 +424,11 @@ namespace MelsaRa.DiskStat.WinApp.Main
             return contextMenuType switch
             {
                 ContextMenuType.DataGridRow_FileTypeStats => GetContextMenuForMarks(first),
-                ContextMenuType.DataGridRow => GetContextMenuForFile(first as FileObject, withPaste: true),
-                ContextMenuType.DataGridRow_FilteredFiles => GetContextMenuForFile(first as FileObject, withPaste: false),
-                ContextMenuType.DataGridRow_Duplicates => GetContextMenuForDuplicate(first as FileObject),
-                ContextMenuType.TreeView => GetContextMenuForTreeViewItem(first as FileObject),
-                ContextMenuType.TreeMap => GetContextMenuForTreeMapItem(first as FileObject),
+                ContextMenuType.DataGridRow => GetContextMenuForFile(first, withPaste: true),
+                ContextMenuType.DataGridRow_FilteredFiles => GetContextMenuForFile(first, withPaste: false),
+                ContextMenuType.DataGridRow_Duplicates => GetContextMenuForDuplicate(first),
+                ContextMenuType.TreeView => GetContextMenuForTreeViewItem(first),
+                ContextMenuType.TreeMap => GetContextMenuForTreeMapItem(first),
                 _ => null
             };
         }
@@ -447,10 +447,10 @@ namespace MelsaRa.DiskStat.WinApp.Main
         private ContextMenu GetContextMenuForDataGrid(FileObject selectedFolder)
         {
             var contextMenu = new ContextMenu();
-            contextMenu.Items.Add(CreateMenuItem(Resources.Menu_Explore, (_, _) => Explore(selectedFolder), selectedFolder != null));
+            contextMenu.Items.Add(CreateMenuItem(Properties.Resources.Menu_Explore, (_, _) => Explore(selectedFolder), selectedFolder != null));
             contextMenu.Items.Add(new Separator());
-            contextMenu.Items.Add(CreateMenuItem(Resources.Menu_Paste, (_, _) => Shell_Paste(), IsPasteAllowed));
-            contextMenu.Items.Add(CreateMenuItem(Resources.Menu_Edit_NewFolder, (_, _) => Shell_NewFolder(), IsNewFolderAllowed));
+            contextMenu.Items.Add(CreateMenuItem(Properties.Resources.Menu_Paste, (_, _) => Shell_Paste(), IsPasteAllowed));
+            contextMenu.Items.Add(CreateMenuItem(Properties.Resources.Menu_Edit_NewFolder, (_, _) => Shell_NewFolder(), IsNewFolderAllowed));
             return contextMenu;
         }
 
@@ -458,12 +458,12 @@ namespace MelsaRa.DiskStat.WinApp.Main
         {
             if (marked != true)
             {
-                contextMenu.Items.Add(CreateMenuItem(Resources.Menu_Mark, (_, _) => MarkRows(rows(), true)));
+                contextMenu.Items.Add(CreateMenuItem(Properties.Resources.Menu_Mark, (_, _) => MarkRows(rows(), true)));
             }
 
             if (marked != false)
             {
-                contextMenu.Items.Add(CreateMenuItem(Resources.Menu_Unmark, (_, _) => MarkRows(rows(), false)));
+                contextMenu.Items.Add(CreateMenuItem(Properties.Resources.Menu_Unmark, (_, _) => MarkRows(rows(), false)));
             }
         }
 
@@ -478,43 +478,43 @@ namespace MelsaRa.DiskStat.WinApp.Main
         private ContextMenu GetContextMenuForFile(FileObject fileObject, bool withPaste)
         {
             var contextMenu = new ContextMenu();
-            contextMenu.Items.Add(CreateMenuItem(Resources.Menu_Open, (_, _) => OpenFileOrFolderInList(fileObject, SelectedFolderSourceType.DataGrid), fileObject != null));
-            contextMenu.Items.Add(CreateMenuItem(Resources.Menu_Explore, (_, _) => Explore(fileObject), fileObject?.IsReadOnly == false));
+            contextMenu.Items.Add(CreateMenuItem(Properties.Resources.Menu_Open, (_, _) => OpenFileOrFolderInList(fileObject, SelectedFolderSourceType.DataGrid), fileObject != null));
+            contextMenu.Items.Add(CreateMenuItem(Properties.Resources.Menu_Explore, (_, _) => Explore(fileObject), fileObject?.IsReadOnly == false));
 
             if (withPaste && fileObject is { IsFolder: true } or { IsVolume: true })
             {
                 contextMenu.Items.Add(new Separator());
-                contextMenu.Items.Add(CreateMenuItem(Resources.Menu_Analyze, (_, _) => MainWindow.Instance?.StartScan(fileObject, true)));
+                contextMenu.Items.Add(CreateMenuItem(Properties.Resources.Menu_Analyze, (_, _) => MainWindow.Instance?.StartScan(fileObject, true)));
             }
 
             contextMenu.Items.Add(new Separator());
             AddMarkItems(contextMenu, fileObject?.Marked, () => GridSelection);
 
             contextMenu.Items.Add(new Separator());
-            contextMenu.Items.Add(CreateMenuItem(Resources.Menu_Copy, (_, _) => Shell_Copy(GridSelection), fileObject?.IsCopyAllowed == true));
-            contextMenu.Items.Add(CreateMenuItem(Resources.Menu_Cut, (_, _) => Shell_Cut(GridSelection), fileObject?.IsCutAllowed == true));
+            contextMenu.Items.Add(CreateMenuItem(Properties.Resources.Menu_Copy, (_, _) => Shell_Copy(GridSelection), fileObject?.IsCopyAllowed == true));
+            contextMenu.Items.Add(CreateMenuItem(Properties.Resources.Menu_Cut, (_, _) => Shell_Cut(GridSelection), fileObject?.IsCutAllowed == true));
             if (withPaste)
             {
-                contextMenu.Items.Add(CreateMenuItem(Resources.Menu_Paste, (_, _) => Shell_Paste(), IsPasteAllowed));
+                contextMenu.Items.Add(CreateMenuItem(Properties.Resources.Menu_Paste, (_, _) => Shell_Paste(), IsPasteAllowed));
             }
 
             if (fileObject?.IsRenameAllowed == true)
             {
-                contextMenu.Items.Add(CreateMenuItem(Resources.Menu_Edit_Rename, (_, _) => GetActiveFilesControl()?.StartInplaceRenameForSelectedItem()));
+                contextMenu.Items.Add(CreateMenuItem(Properties.Resources.Menu_Edit_Rename, (_, _) => GetActiveFilesControl()?.StartInplaceRenameForSelectedItem()));
             }
 
             contextMenu.Items.Add(new Separator());
-            contextMenu.Items.Add(CreateMenuItem(Resources.Menu_Edit_Delete, (_, _) => Shell_Delete(GridSelection), fileObject?.IsDeleteAllowed == true));
+            contextMenu.Items.Add(CreateMenuItem(Properties.Resources.Menu_Edit_Delete, (_, _) => Shell_Delete(GridSelection), fileObject?.IsDeleteAllowed == true));
 
             if (withPaste && fileObject?.IsNewFolderAllowed == true)
             {
-                contextMenu.Items.Add(CreateMenuItem(Resources.Menu_Edit_NewFolder, (_, _) => Shell_NewFolder(), IsNewFolderAllowed));
+                contextMenu.Items.Add(CreateMenuItem(Properties.Resources.Menu_Edit_NewFolder, (_, _) => Shell_NewFolder(), IsNewFolderAllowed));
             }
 
             if (fileObject?.IsPropertiesAllowed == true)
             {
                 contextMenu.Items.Add(new Separator());
-                contextMenu.Items.Add(CreateMenuItem(Resources.Menu_Edit_Properties, (_, _) => Shell_Properties(GridSelection)));
+                contextMenu.Items.Add(CreateMenuItem(Properties.Resources.Menu_Edit_Properties, (_, _) => Shell_Properties(GridSelection)));
             }
 
             return contextMenu;
@@ -523,25 +523,25 @@ namespace MelsaRa.DiskStat.WinApp.Main
         private ContextMenu GetContextMenuForDuplicate(FileObject fileObject)
         {
             var contextMenu = new ContextMenu();
-            contextMenu.Items.Add(CreateMenuItem(Resources.Menu_Open, (_, _) => OpenFileOrFolderInList(fileObject, SelectedFolderSourceType.DataGrid), fileObject?.IsReadOnly == false));
-            contextMenu.Items.Add(CreateMenuItem(Resources.Menu_Explore, (_, _) => Explore(fileObject), fileObject?.IsReadOnly == false));
+            contextMenu.Items.Add(CreateMenuItem(Properties.Resources.Menu_Open, (_, _) => OpenFileOrFolderInList(fileObject, SelectedFolderSourceType.DataGrid), fileObject?.IsReadOnly == false));
+            contextMenu.Items.Add(CreateMenuItem(Properties.Resources.Menu_Explore, (_, _) => Explore(fileObject), fileObject?.IsReadOnly == false));
 
             contextMenu.Items.Add(new Separator());
             AddMarkItems(contextMenu, fileObject?.Marked, () => GridSelection);
 
             contextMenu.Items.Add(new Separator());
-            contextMenu.Items.Add(CreateMenuItem(Resources.Menu_BatchProcessing_MarkAllDuplicateFiles, Menu_MarkAllDuplicates_Click));
-            contextMenu.Items.Add(CreateMenuItem(Resources.Menu_BatchProcessing_MarkAllOriginalFiles, Menu_MarkAllOriginals_Click));
+            contextMenu.Items.Add(CreateMenuItem(Properties.Resources.Menu_BatchProcessing_MarkAllDuplicateFiles, Menu_MarkAllDuplicates_Click));
+            contextMenu.Items.Add(CreateMenuItem(Properties.Resources.Menu_BatchProcessing_MarkAllOriginalFiles, Menu_MarkAllOriginals_Click));
             if (FileObject.MarkedDeletableCount > 0)
             {
                 contextMenu.Items.Add(new Separator());
-                contextMenu.Items.Add(CreateMenuItem(Resources.Menu_BatchProcessing_Delete, Menu_BatchProcessing_Delete_OnClick));
+                contextMenu.Items.Add(CreateMenuItem(Properties.Resources.Menu_BatchProcessing_Delete, Menu_BatchProcessing_Delete_OnClick));
             }
 
             if (fileObject?.IsPropertiesAllowed == true)
             {
                 contextMenu.Items.Add(new Separator());
-                contextMenu.Items.Add(CreateMenuItem(Resources.Menu_Edit_Properties, (_, _) => Shell_Properties(Single(fileObject))));
+                contextMenu.Items.Add(CreateMenuItem(Properties.Resources.Menu_Edit_Properties, (_, _) => Shell_Properties(Single(fileObject))));
             }
 
             return contextMenu;
@@ -551,31 +551,31 @@ namespace MelsaRa.DiskStat.WinApp.Main
         {
             var contextMenu = new ContextMenu();
             bool isExpanded = DiskStatTree.IsSelectedItemExpanded == true;
-            contextMenu.Items.Add(CreateMenuItem(isExpanded ? Resources.Menu_Collapse : Resources.Menu_Expand,
+            contextMenu.Items.Add(CreateMenuItem(isExpanded ? Properties.Resources.Menu_Collapse : Properties.Resources.Menu_Expand,
                 (_, _) => DiskStatTree.IsSelectedItemExpanded = !isExpanded, fileObject?.HasSubFolders == true));
-            contextMenu.Items.Add(CreateMenuItem(Resources.Menu_Explore, (_, _) => Explore(fileObject), fileObject is { IsReadOnly: false } && (fileObject.IsFolder || fileObject.IsVolume)));
+            contextMenu.Items.Add(CreateMenuItem(Properties.Resources.Menu_Explore, (_, _) => Explore(fileObject), fileObject is { IsReadOnly: false } && (fileObject.IsFolder || fileObject.IsVolume)));
 
             if (fileObject is { IsFolder: true } or { IsVolume: true } || fileObject?.IsSubRoot == true)
             {
                 contextMenu.Items.Add(new Separator());
-                contextMenu.Items.Add(CreateMenuItem(Resources.Menu_Analyze, (_, _) => MainWindow.Instance?.StartScan(fileObject, true)));
+                contextMenu.Items.Add(CreateMenuItem(Properties.Resources.Menu_Analyze, (_, _) => MainWindow.Instance?.StartScan(fileObject, true)));
             }
 
             contextMenu.Items.Add(new Separator());
             AddMarkItems(contextMenu, fileObject?.Marked, () => Single(fileObject));
 
             contextMenu.Items.Add(new Separator());
-            contextMenu.Items.Add(CreateMenuItem(Resources.Menu_Copy, (_, _) => Shell_Copy(Single(fileObject)), fileObject?.IsCopyAllowed == true));
-            contextMenu.Items.Add(CreateMenuItem(Resources.Menu_Cut, (_, _) => Shell_Cut(Single(fileObject)), fileObject?.IsCutAllowed == true));
-            contextMenu.Items.Add(CreateMenuItem(Resources.Menu_Paste, (_, _) => Shell_Paste(), IsPasteAllowed));
+            contextMenu.Items.Add(CreateMenuItem(Properties.Resources.Menu_Copy, (_, _) => Shell_Copy(Single(fileObject)), fileObject?.IsCopyAllowed == true));
+            contextMenu.Items.Add(CreateMenuItem(Properties.Resources.Menu_Cut, (_, _) => Shell_Cut(Single(fileObject)), fileObject?.IsCutAllowed == true));
+            contextMenu.Items.Add(CreateMenuItem(Properties.Resources.Menu_Paste, (_, _) => Shell_Paste(), IsPasteAllowed));
             contextMenu.Items.Add(new Separator());
-            contextMenu.Items.Add(CreateMenuItem(Resources.Menu_Edit_Delete, (_, _) => Shell_Delete(Single(fileObject)), fileObject?.IsDeleteAllowed == true));
-            contextMenu.Items.Add(CreateMenuItem(Resources.Menu_Edit_NewFolder, (_, _) => Shell_NewFolder(), IsNewFolderAllowed));
+            contextMenu.Items.Add(CreateMenuItem(Properties.Resources.Menu_Edit_Delete, (_, _) => Shell_Delete(Single(fileObject)), fileObject?.IsDeleteAllowed == true));
+            contextMenu.Items.Add(CreateMenuItem(Properties.Resources.Menu_Edit_NewFolder, (_, _) => Shell_NewFolder(), IsNewFolderAllowed));
 
             if (fileObject?.IsPropertiesAllowed == true)
             {
                 contextMenu.Items.Add(new Separator());
-                contextMenu.Items.Add(CreateMenuItem(Resources.Menu_Edit_Properties, (_, _) => Shell_Properties(Single(fileObject))));
+                contextMenu.Items.Add(CreateMenuItem(Properties.Resources.Menu_Edit_Properties, (_, _) => Shell_Properties(Single(fileObject))));
             }
 
             return contextMenu;
@@ -584,18 +584,18 @@ namespace MelsaRa.DiskStat.WinApp.Main
         private ContextMenu GetContextMenuForTreeMapItem(FileObject fileObject)
         {
             var contextMenu = new ContextMenu();
-            contextMenu.Items.Add(CreateMenuItem(Resources.Menu_Open, (_, _) => OpenFileOrFolderInList(fileObject, SelectedFolderSourceType.TreeMap), fileObject != null));
-            contextMenu.Items.Add(CreateMenuItem(Resources.Menu_Explore, (_, _) => Explore(fileObject), fileObject?.IsReadOnly == false));
+            contextMenu.Items.Add(CreateMenuItem(Properties.Resources.Menu_Open, (_, _) => OpenFileOrFolderInList(fileObject, SelectedFolderSourceType.TreeMap), fileObject != null));
+            contextMenu.Items.Add(CreateMenuItem(Properties.Resources.Menu_Explore, (_, _) => Explore(fileObject), fileObject?.IsReadOnly == false));
             contextMenu.Items.Add(new Separator());
             AddMarkItems(contextMenu, fileObject?.Marked, () => Single(fileObject));
             contextMenu.Items.Add(new Separator());
-            contextMenu.Items.Add(CreateMenuItem(Resources.Menu_Copy, (_, _) => Shell_Copy(Single(fileObject)), fileObject?.IsCopyAllowed == true));
-            contextMenu.Items.Add(CreateMenuItem(Resources.Menu_Cut, (_, _) => Shell_Cut(Single(fileObject)), fileObject?.IsCutAllowed == true));
-            contextMenu.Items.Add(CreateMenuItem(Resources.Menu_Edit_Delete, (_, _) => Shell_Delete(Single(fileObject)), fileObject?.IsDeleteAllowed == true));
+            contextMenu.Items.Add(CreateMenuItem(Properties.Resources.Menu_Copy, (_, _) => Shell_Copy(Single(fileObject)), fileObject?.IsCopyAllowed == true));
+            contextMenu.Items.Add(CreateMenuItem(Properties.Resources.Menu_Cut, (_, _) => Shell_Cut(Single(fileObject)), fileObject?.IsCutAllowed == true));
+            contextMenu.Items.Add(CreateMenuItem(Properties.Resources.Menu_Edit_Delete, (_, _) => Shell_Delete(Single(fileObject)), fileObject?.IsDeleteAllowed == true));
             if (fileObject?.IsPropertiesAllowed == true)
             {
                 contextMenu.Items.Add(new Separator());
-                contextMenu.Items.Add(CreateMenuItem(Resources.Menu_Edit_Properties, (_, _) => Shell_Properties(Single(fileObject))));
+                contextMenu.Items.Add(CreateMenuItem(Properties.Resources.Menu_Edit_Properties, (_, _) => Shell_Properties(Single(fileObject))));
             }
 
             return contextMenu;

@@ -446,7 +446,8 @@ namespace MelsaRa.DiskStat.WinApp.Main
                     string.Format(
                         Properties.Resources.MainWindow_LoadDiskImageFile_Filter,
                         "omg", "obk"
-                    )
+                    ),
+                    "omg"
                 );
             if (!string.IsNullOrEmpty(diskImageFile))
             {
@@ -462,7 +463,7 @@ namespace MelsaRa.DiskStat.WinApp.Main
                     );
                     return;
                 }
-                else if (integrityCheck == DiskImageSupport.IntegrityStatusEnum.RequiresPassword)
+                else if (integrityCheck == DiskImageSupport.IntegrityStatusEnum.Encrypted)
                 {
                     // A password already stored for this path skips the prompt. Cancelling the
                     // prompt aborts the load.
@@ -698,7 +699,7 @@ namespace MelsaRa.DiskStat.WinApp.Main
             // state finish before the next begins.
             lock (_scanUpdateLock)
             {
-                if (stateType == FileObject.ScanProgressState.StateType.None)
+                if (stateType == FileObject.ScanProgressState.StateType.Start)
                 {
                     UpdateContent();
                 }
@@ -989,8 +990,8 @@ namespace MelsaRa.DiskStat.WinApp.Main
             if (!string.IsNullOrEmpty(SharedConfig.UserSettings.WindowPosition))
             {
                 // The saved placement is applied after the handle exists, with
-                // restoreMaximizedState set to false.
-                MainWindowEx.SetPlacement(this, SharedConfig.UserSettings.WindowPosition, restoreMaximizedState: false);
+                // minimizeWindow set to false.
+                MainWindowEx.SetPlacement(this, SharedConfig.UserSettings.WindowPosition, minimizeWindow: false);
             }
 
             // This will ensure the key F1 of the online help is always available

@@ -1693,6 +1693,42 @@ namespace MelsaRa.DiskStat.WinApp.Properties {
             }
         }
 
+        public static string TimeAgo_Hours {
+            get {
+                return ResourceManager.GetString("TimeAgo_Hours", resourceCulture);
+            }
+        }
+
+        public static string TimeAgo_JustNow {
+            get {
+                return ResourceManager.GetString("TimeAgo_JustNow", resourceCulture);
+            }
+        }
+
+        public static string TimeAgo_Minutes {
+            get {
+                return ResourceManager.GetString("TimeAgo_Minutes", resourceCulture);
+            }
+        }
+
+        public static string TimeAgo_OnDate {
+            get {
+                return ResourceManager.GetString("TimeAgo_OnDate", resourceCulture);
+            }
+        }
+
+        public static string TimeAgo_OneHour {
+            get {
+                return ResourceManager.GetString("TimeAgo_OneHour", resourceCulture);
+            }
+        }
+
+        public static string TimeAgo_OneMinute {
+            get {
+                return ResourceManager.GetString("TimeAgo_OneMinute", resourceCulture);
+            }
+        }
+
         public static string ToolbarPausePath {
             get {
                 return ResourceManager.GetString("ToolbarPausePath", resourceCulture);

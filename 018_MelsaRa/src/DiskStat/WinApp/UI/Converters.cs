@@ -265,9 +265,8 @@ namespace MelsaRa.DiskStat.WinApp.UI
                     return Visibility.Collapsed;
                 }
 
-                // NotKnown and NoCategory never show an icon
-                if (fileCategory.Category == FileCategory.CategoryType.NotKnown ||
-                    fileCategory.Category == FileCategory.CategoryType.NoCategory)
+                // None never shows an icon
+                if (fileCategory.Category == FileCategory.CategoryType.None)
                 {
                     return Visibility.Collapsed;
                 }

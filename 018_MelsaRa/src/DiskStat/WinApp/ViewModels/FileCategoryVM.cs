@@ -191,17 +191,17 @@ namespace MelsaRa.DiskStat.WinApp.ViewModels
             {
                 switch (FileType)
                 {
-                    case FileCategory.CategoryType.Unknown:
+                    case FileCategory.CategoryType.None:
                         return Resources.Category_AllFiles;   // Captions comes from the resource file
                     case FileCategory.CategoryType.Photo:
                         return Resources.Category_Photo;               // Captions comes from the resource file
-                    case FileCategory.CategoryType.RawPhoto:
+                    case FileCategory.CategoryType.PhotoRaw:
                         return Resources.Category_PhotoRaw;            // Captions comes from the resource file
-                    case FileCategory.CategoryType.Image:
+                    case FileCategory.CategoryType.Picture:
                         return Resources.Category_Picture;             // Captions comes from the resource file
                     case FileCategory.CategoryType.Video:
                         return Resources.Category_Video;               // Captions comes from the resource file
-                    case FileCategory.CategoryType.Audio:
+                    case FileCategory.CategoryType.Music:
                         return Resources.Category_Music;               // Captions comes from the resource file
                     case FileCategory.CategoryType.Document:
                         return Resources.Category_Document;            // Captions comes from the resource file
@@ -209,7 +209,7 @@ namespace MelsaRa.DiskStat.WinApp.ViewModels
                         return Resources.Category_File;                // Captions comes from the resource file
                     case FileCategory.CategoryType.Application:
                         return Resources.Category_Application;         // Captions comes from the resource file
-                    case FileCategory.CategoryType.OperatingSystem:
+                    case FileCategory.CategoryType.System:
                         return Resources.Category_System;              // Captions comes from the resource file
                     case FileCategory.CategoryType.StoreApp:
                         return Resources.Category_StoreApp;            // Captions comes from the resource file

@@ -55,7 +55,7 @@ public class FilterVM : ObservableObject
             // Separator between pattern and markers; the Trim below removes it again when no
             // marker adds text.
             result += " ";
-            result += this.Scope == FilterScopeEnum.AllFoldersUnder ? Properties.Resources.FilterVM_Filter_ScopeAllSubFolders:string.Empty;
+            result += this.Scope == FilterScopeEnum.AllSubFolders ? Properties.Resources.FilterVM_Filter_ScopeAllSubFolders:string.Empty;
 			result += this.Size != FilterSizeEnum.None ? Properties.Resources.FilterVM_Filter_HasSize : string.Empty;
 			result += this.DateModified != FilterDateModifiedEnum.None ? Properties.Resources.FilterVM_Filter_HasDateModified : string.Empty;
 			result += this.PathLength != FilterPathLengthEnum.None ? Properties.Resources.FilterVM_Filter_HasPathLength : string.Empty;

@@ -161,7 +161,7 @@ namespace MelsaRa.DiskStat.WinApp.UI.Charts
             // names the unit.
             var textAnnotation1 = new TextAnnotation()
             {
-                Text = string.Format(Resources.CategoryBarChartControl_YAxis, scale.Value),
+                Text = string.Format(Properties.Resources.CategoryBarChartControl_YAxis, scale.Value),
                 TextHorizontalAlignment = OxyPlot.HorizontalAlignment.Center,
                 TextVerticalAlignment = OxyPlot.VerticalAlignment.Top,
                 TextPosition = new DataPoint(max / 2, 0),

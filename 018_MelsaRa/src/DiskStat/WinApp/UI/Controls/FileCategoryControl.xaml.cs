@@ -164,7 +164,7 @@ public partial class FileCategoryControl : UserControl
             FileCategoryVM vm = (FileCategoryVM)obj;
                 
             // A null FileType is compared as the enum's default value.
-            if (vm.FileType.GetValueOrDefault() != FileCategory.CategoryType.Folder)
+            if (vm.FileType.GetValueOrDefault() != FileCategory.CategoryType.Custom)
             {
                 isBigGroupPresent = true;
                 break;

@@ -282,22 +282,22 @@ public partial class FileTypeUsageControl : BaseControl
         return category switch
         {
             // Images
-            FileCategory.CategoryType.Images => FileTypeGroupStats.GroupType.Images,
-            FileCategory.CategoryType.Photos => FileTypeGroupStats.GroupType.Images,
-            FileCategory.CategoryType.Graphics => FileTypeGroupStats.GroupType.Images,
+            FileCategory.CategoryType.Picture => FileTypeGroupStats.GroupType.Images,
+            FileCategory.CategoryType.Photo => FileTypeGroupStats.GroupType.Images,
+            FileCategory.CategoryType.PhotoRaw => FileTypeGroupStats.GroupType.Images,
 
             // Videos
-            FileCategory.CategoryType.Videos => FileTypeGroupStats.GroupType.Videos,
+            FileCategory.CategoryType.Video => FileTypeGroupStats.GroupType.Videos,
 
             // Audio
-            FileCategory.CategoryType.Audio => FileTypeGroupStats.GroupType.Audio,
+            FileCategory.CategoryType.Music => FileTypeGroupStats.GroupType.Audio,
 
             // Documents
-            FileCategory.CategoryType.Documents => FileTypeGroupStats.GroupType.Documents,
+            FileCategory.CategoryType.Document => FileTypeGroupStats.GroupType.Documents,
 
             // Apps/Executables
-            FileCategory.CategoryType.Apps => FileTypeGroupStats.GroupType.Apps,
-            FileCategory.CategoryType.Executables => FileTypeGroupStats.GroupType.Apps,
+            FileCategory.CategoryType.Application => FileTypeGroupStats.GroupType.Apps,
+            FileCategory.CategoryType.StoreApp => FileTypeGroupStats.GroupType.Apps,
 
             // System files
             FileCategory.CategoryType.System => FileTypeGroupStats.GroupType.System,

@@ -4,16 +4,19 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
+using System.Windows.Input;
 using MelsaRa.DiskStat.WinApp.Logic;
 
 namespace MelsaRa.DiskStat.WinApp.UI.Controls
 {
     /// <summary>
     /// DataGrid that remembers a sort order per listing and filters its rows by a callback.
-    /// Joined from DiskCommander's SortKeepingDataGrid, without its reused rows, overlay views and
-    /// column filters, which DiskStat does not have.
+    /// Outside the details view the rows are shown as tiles or icons in a list laid over the grid.
+    /// Joined from DiskCommander's SortKeepingDataGrid, without its reused rows, grouped overlays,
+    /// embedded preview and column filters, which DiskStat does not have.
     /// </summary>
     public class SortKeepingDataGrid : DataGrid
     {
@@ -144,6 +147,10 @@ namespace MelsaRa.DiskStat.WinApp.UI.Controls
         protected override void OnItemsSourceChanged(IEnumerable oldValue, IEnumerable newValue)
         {
             base.OnItemsSourceChanged(oldValue, newValue);
+            if (_overlayListView is { Visibility: Visibility.Visible })
+            {
+                _overlayListView.ItemsSource = newValue == null ? null : CollectionViewSource.GetDefaultView(newValue);
+            }
             if (newValue == null)
             {
                 return;
@@ -249,6 +256,150 @@ namespace MelsaRa.DiskStat.WinApp.UI.Controls
                 }
                 return clean;
             }
+        }
+
+        public static readonly DependencyProperty ViewModeProperty =
+            DependencyProperty.Register(nameof(ViewMode), typeof(ViewMode), typeof(SortKeepingDataGrid),
+                new PropertyMetadata(ViewMode.Details, (d, e) => ((SortKeepingDataGrid)d).SwitchViewMode((ViewMode)e.NewValue)));
+
+        /// <summary>Details shows the grid; the tile and icon modes show the overlay list.</summary>
+        public ViewMode ViewMode
+        {
+            get => (ViewMode)GetValue(ViewModeProperty);
+            set => SetValue(ViewModeProperty, value);
+        }
+
+        private ListView _overlayListView;
+        private bool _restoringOverlaySelection;
+
+        /// <summary>
+        /// Shows either the grid or the overlay list, carrying the selection across.
+        /// </summary>
+        private void SwitchViewMode(ViewMode newMode)
+        {
+            if (newMode == ViewMode.Details)
+            {
+                Visibility = Visibility.Visible;
+                if (_overlayListView != null)
+                {
+                    _overlayListView.Visibility = Visibility.Collapsed;
+                    _overlayListView.ItemsSource = null;
+                }
+                return;
+            }
+
+            if (_overlayListView == null && !InitializeOverlayView())
+            {
+                return;
+            }
+
+            var selected = SelectedItems.Cast<object>().ToList();
+            _overlayListView.ItemTemplate = CreateTileTemplate(newMode);
+            _overlayListView.ItemsSource = ItemsSource == null ? null : CollectionViewSource.GetDefaultView(ItemsSource);
+            _restoringOverlaySelection = true;
+            try
+            {
+                _overlayListView.SelectedItems.Clear();
+                foreach (var item in selected)
+                {
+                    _overlayListView.SelectedItems.Add(item);
+                }
+            }
+            finally
+            {
+                _restoringOverlaySelection = false;
+            }
+            Visibility = Visibility.Collapsed;
+            _overlayListView.Visibility = Visibility.Visible;
+        }
+
+        /// <summary>
+        /// The overlay list sits in the grid's own panel cell, above the grid; false while the grid
+        /// is not in a panel yet.
+        /// </summary>
+        private bool InitializeOverlayView()
+        {
+            if (System.Windows.Media.VisualTreeHelper.GetParent(this) is not Panel parent)
+            {
+                return false;
+            }
+
+            _overlayListView = new ListView
+            {
+                SelectionMode = System.Windows.Controls.SelectionMode.Extended,
+                Visibility = Visibility.Collapsed,
+            };
+            var panel = new FrameworkElementFactory(typeof(WrapPanel));
+            _overlayListView.ItemsPanel = new ItemsPanelTemplate(panel);
+            ScrollViewer.SetHorizontalScrollBarVisibility(_overlayListView, ScrollBarVisibility.Disabled);
+
+            if (parent is Grid)
+            {
+                Grid.SetRow(_overlayListView, Grid.GetRow(this));
+                Grid.SetColumn(_overlayListView, Grid.GetColumn(this));
+                Grid.SetRowSpan(_overlayListView, Grid.GetRowSpan(this));
+                Grid.SetColumnSpan(_overlayListView, Grid.GetColumnSpan(this));
+            }
+            else if (parent is DockPanel)
+            {
+                DockPanel.SetDock(_overlayListView, DockPanel.GetDock(this));
+            }
+            parent.Children.Insert(parent.Children.IndexOf(this) + 1, _overlayListView);
+
+            // The grid holds the selection that the commands read, so the overlay's selection is
+            // copied into it.
+            _overlayListView.SelectionChanged += (_, _) =>
+            {
+                if (_restoringOverlaySelection || ViewMode == ViewMode.Details)
+                    return;
+
+                SelectedItems.Clear();
+                foreach (var item in _overlayListView.SelectedItems)
+                {
+                    SelectedItems.Add(item);
+                }
+            };
+            _overlayListView.MouseDoubleClick += (_, e) =>
+            {
+                if (_overlayListView.SelectedItem is FileObject fileObject)
+                {
+                    Main.MainWindow.Instance?.DiskStatContent.OpenFileOrFolderInList(fileObject, Main.Content.SelectedFolderSourceType.DataGrid);
+                    e.Handled = true;
+                }
+            };
+            return true;
+        }
+
+        /// <summary>
+        /// A tile: the icon or thumbnail over the name; the sizes grow from small tiles to icons.
+        /// </summary>
+        private static DataTemplate CreateTileTemplate(ViewMode mode)
+        {
+            (double iconSize, double width, string iconPath) = mode switch
+            {
+                ViewMode.SmallTiles => (32d, 120d, nameof(FileObject.IconPathExtraLarge)),
+                ViewMode.MediumTiles => (64d, 140d, nameof(FileObject.IconPathExtraLarge)),
+                ViewMode.LargeTiles or ViewMode.LargePreview => (128d, 180d, nameof(FileObject.IconPathJumbo)),
+                _ => (48d, 100d, nameof(FileObject.IconPathExtraLarge)),
+            };
+
+            var stack = new FrameworkElementFactory(typeof(StackPanel));
+            stack.SetValue(FrameworkElement.WidthProperty, width);
+            stack.SetValue(FrameworkElement.MarginProperty, new Thickness(4));
+
+            var image = new FrameworkElementFactory(typeof(System.Windows.Controls.Image));
+            image.SetValue(FrameworkElement.WidthProperty, iconSize);
+            image.SetValue(FrameworkElement.HeightProperty, iconSize);
+            image.SetBinding(System.Windows.Controls.Image.SourceProperty, new Binding(iconPath));
+            stack.AppendChild(image);
+
+            var text = new FrameworkElementFactory(typeof(TextBlock));
+            text.SetValue(TextBlock.TextAlignmentProperty, TextAlignment.Center);
+            text.SetValue(TextBlock.TextTrimmingProperty, TextTrimming.CharacterEllipsis);
+            text.SetBinding(TextBlock.TextProperty, new Binding(nameof(FileObject.Name)));
+            stack.AppendChild(text);
+
+            return new DataTemplate { VisualTree = stack };
         }
     }
 }

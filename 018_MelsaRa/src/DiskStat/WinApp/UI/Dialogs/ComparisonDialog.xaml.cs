@@ -95,7 +95,7 @@ namespace MelsaRa.DiskStat.WinApp.UI.Dialogs
 
         private void LoadAnalysisButton_Click(object sender, RoutedEventArgs e)
         {
-            var filePath = LibUI.UI.FileDialogs.BrowseForFileToOpen(
+            var filePath = MelsaRa.DiskCommander.LibUI.UI.FileDialogs.BrowseForFileToOpen(
                 null,
                 Properties.Resources.MainWindow_LoadOneVirtualDrive_Title,
                 string.Format(Properties.Resources.MainWindow_LoadOneVirtualDrive_Filter, "oods"),

@@ -137,6 +137,42 @@ namespace MelsaRa.DiskStat.WinApp.UI.MainControls
             return aggregate;
         }
 
+        /// <summary>
+        /// The common mark state of the file type rows shown: true or false when all agree, null
+        /// when they differ.
+        /// </summary>
+        protected static bool? AreAllFileObjectTypeItemsChecked(IEnumerable rows) =>
+            AggregateMarkState(rows?.OfType<FileObjectType>());
+
+        /// <summary>
+        /// The mark check box of a row: the row's file, folder or file type takes the box's state.
+        /// </summary>
+        protected void SelectedCheckBox_Click(object sender, RoutedEventArgs e)
+        {
+            if (sender is not CheckBox checkBox)
+                return;
+
+            if (checkBox.DataContext is FileObject fileObject)
+                fileObject.Marked = checkBox.IsChecked == true;
+            else if (checkBox.DataContext is FileObjectType fileObjectType)
+                fileObjectType.Marked = checkBox.IsChecked == true;
+
+            MainWindow.Instance?.UpdateContent(UpdateContentFlags.StatusBar | UpdateContentFlags.MarkAllHeaders);
+        }
+
+        /// <summary>
+        /// A press on the mark check box of a row that is not selected selects that row alone, so
+        /// the status bar and the commands follow the row being marked.
+        /// </summary>
+        protected void SelectedCheckBox_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        {
+            if (sender is DependencyObject source && FindVisualParent<DataGridRow>(source) is { IsSelected: false } row)
+            {
+                SortKeepingDataGrid?.SelectedItems.Clear();
+                row.IsSelected = true;
+            }
+        }
+
         protected void MarkedHeader_Checked(object sender, System.Windows.RoutedEventArgs e)
         {
             // Only a real user toggle marks or unmarks the rows.

@@ -238,7 +238,7 @@ namespace MelsaRa.DiskStat.WinApp.UI.MainControls
                 CleanableItems.Clear();
 
                 // Enable cancel button
-                MainControlHeader.SetButtonState(isCancel: true, isExport: false);
+                MainControlHeader.SetButtonState(cancelVisible: true, isAnalyzed: false);
 
                 // Determine scan root - default to C:\ if no current folder selected
                 string rootPath = @"C:\";
@@ -309,7 +309,7 @@ namespace MelsaRa.DiskStat.WinApp.UI.MainControls
                 // Return UI buttons to default state
                 bool hasItems = CleanableItems.Count > 0;
                 // Export is enabled only when the scan left at least one item.
-                MainControlHeader.SetButtonState(isCancel: false, isExport: hasItems);
+                MainControlHeader.SetButtonState(cancelVisible: false, isAnalyzed: hasItems);
             }
         }
 

@@ -19,6 +19,8 @@ using MelsaRa.DiskStat.WinApp.Properties;
 using MelsaRa.DiskStat.WinApp.UI.Controls;
 using MelsaRa.Shared.Lib.Base;
 using MelsaRa.Shared.Lib.UI.Dialogs;
+using Logging = MelsaRa.Shared.Lib.Base.Logging;
+using ColumnCustomizationDialog = MelsaRa.DiskStat.WinApp.Dialogs.ColumnCustomizationDialog;
 using MouseEventArgs = System.Windows.Input.MouseEventArgs;
 using TreeView = System.Windows.Controls.TreeView;
 

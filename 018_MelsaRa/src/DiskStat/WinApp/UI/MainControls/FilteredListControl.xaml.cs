@@ -134,7 +134,7 @@ namespace MelsaRa.DiskStat.WinApp.UI.MainControls
             // Check marks are recomputed from the settings each time the menu opens. IsCheckable
             // lets a click toggle an item's own check state, so clicking an already-checked item
             // would otherwise show it unchecked while the filter still uses it.
-            MainControlHeader.SetChecked("Menu_FilterOptions_ScopeMenu_AllSubfolders", UserSettings.CurrentFilter.Scope == FilterScopeEnum.AllSubfolders);
+            MainControlHeader.SetChecked("Menu_FilterOptions_ScopeMenu_AllSubfolders", UserSettings.CurrentFilter.Scope == FilterScopeEnum.AllSubFolders);
             MainControlHeader.SetChecked("Menu_FilterOptions_ScopeMenu_CurrentFolder", UserSettings.CurrentFilter.Scope == FilterScopeEnum.CurrentFolder);
         }
 
@@ -147,7 +147,7 @@ namespace MelsaRa.DiskStat.WinApp.UI.MainControls
         {
             // The settings are updated first because ApplyCurrentFilter reads the filter from
             // them.
-            UserSettings.CurrentFilter.Scope = FilterScopeEnum.AllSubfolders;
+            UserSettings.CurrentFilter.Scope = FilterScopeEnum.AllSubFolders;
 
             ApplyCurrentFilter();
         }

@@ -380,7 +380,7 @@ namespace MelsaRa.DiskStat.WinApp.UI.MainControls
                 ClearOpenFilesData();
 
                 // Check if AutoStartAnalysis is enabled
-                if (LibEngine.Configuration.SharedConfig.UserSettings.AutoStartAnalysis == true)
+                if (MelsaRa.DiskCommander.LibEngine.Configuration.SharedConfig.UserSettings.AutoStartAnalysis == true)
                 {
                     await RefreshOpenFiles();
                 }

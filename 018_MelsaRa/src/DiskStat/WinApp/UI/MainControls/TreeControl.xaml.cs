@@ -458,7 +458,7 @@ namespace MelsaRa.DiskStat.WinApp.UI.MainControls
 
                 // External sources are always copied, never moved, whatever effect the drag
                 // reported.
-                FileSystem.Support.ShellFileOperation.Copy(filePaths, targetFolder.FullPath);
+                MelsaRa.Shared.FileSystem.Support.ShellFileOperation.Copy(filePaths, targetFolder.FullPath);
             }
             catch (Exception ex)
             {
