@@ -341,6 +341,9 @@ public partial class FileObject : ObservableObject {
         }
     }
 
+    // Nothing starts TriggerAnalysis: it queries a statistics database (name filters, largest
+    // files, grades) whose parts are not in this program.
+#if false
     /// <summary>
     /// Being async void, this method must catch every exception itself; an unhandled one here would
     /// crash the process.
@@ -423,5 +426,6 @@ public partial class FileObject : ObservableObject {
             // The window may have closed; the results remain available
         }
     }
+#endif
     #endregion
 }

@@ -421,7 +421,7 @@ namespace MelsaRa.DiskCommander.WinApp
                     return _FolderSize >= 0 ? _FolderSize : 0;
             }
         }
-        public string PrettySize => Size.ConvertBytes(2, true);
+        public string PrettySize => Converter.ConvertBytes(Size, 2, true);
         private long _SizeOnDisk = NotComputed;
         private long _Size = NotComputed;
 

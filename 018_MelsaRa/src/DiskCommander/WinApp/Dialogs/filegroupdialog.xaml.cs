@@ -51,7 +51,7 @@ namespace MelsaRa.DiskCommander.WinApp.Dialogs
             else
             {
                 this.OriginalFileGroup = null;
-                this.NewFileGroup = new FileCategory(FileCategory.CategoryType.UserDefined);
+                this.NewFileGroup = new FileCategory(FileCategory.CategoryType.Custom);
                 this.Title = Properties.Resources.FileGroupDialog_Title_Add;
             }
 
@@ -73,7 +73,7 @@ namespace MelsaRa.DiskCommander.WinApp.Dialogs
             this.Paths.Text = FileGroupVM?.PathsWithNL;
             // Only user-defined groups may be renamed; for the others the name box turns read-only
             // and focus moves to the extensions.
-            if (FileGroupVM?.FileType == FileCategory.CategoryType.UserDefined)
+            if (FileGroupVM?.FileType == FileCategory.CategoryType.Custom)
             {
                 this.FileGroupDialog_Name_ReadOnly.Visibility = Visibility.Collapsed;
                 FocusManager.SetFocusedElement(FocusManager.GetFocusScope(this.FileGroupDialog_Name), this.FileGroupDialog_Name);

@@ -188,7 +188,7 @@ namespace MelsaRa.DiskCommander.WinApp.Main
             // A running page that is cancelled or fails is dropped from the set here, but it does
             // not flash because its state is not one of the three listed.
             if (!_runningAnalyses.Remove(page) || page.State is not
-                (ResultState.Found or ResultState.EmptyResult or ResultState.MaybeIncomplete)) return;
+                ResultState.Finished) return;
             Helpers.TaskbarFlash.UntilActive(MainWindow.Instance);
         }
 

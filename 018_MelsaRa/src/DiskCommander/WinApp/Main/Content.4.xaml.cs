@@ -255,7 +255,7 @@ namespace MelsaRa.DiskCommander.WinApp.Main
     {
       // With a filter result as the destination, the rows come from the search control's selection
       // instead of SelectedDataGrid.
-      if (CommandDestination is ResultDestination { Kind: ResultKind.Filter })
+      if (CommandDestination is ResultDestination { Kind: ResultKind.Search })
       {
         MarkRows(SearchControl.GetSelectedFileObjects(), mark);
         return;

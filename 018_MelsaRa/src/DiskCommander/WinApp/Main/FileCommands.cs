@@ -24,6 +24,9 @@ namespace MelsaRa.DiskCommander.WinApp.Main;
 public sealed class FileCommands
 {
     private const string PreferredDropEffect = "Preferred DropEffect";
+
+    /// <summary>The new folder dialog's last choice of changing into the created folder (this session).</summary>
+    private static bool _changeIntoCreatedFolder;
     private readonly Content _content;
 
     public FileCommands(Content content)
@@ -226,7 +229,7 @@ public sealed class FileCommands
         FileObject? parent = _content.CommandFolder;
         if (parent == null || !parent.IsNewFolderAllowed)
             return;
-        bool changeInto = SharedConfig.UserSettings.ChangeIntoCreatedFolder;
+        bool changeInto = _changeIntoCreatedFolder;
         if (parent.IsRemote)
         {
             RemoteFileOperations.NewFolder(parent, changeInto, folder => _content.SelectFolder(folder));
@@ -235,7 +238,7 @@ public sealed class FileCommands
         var dialog = new NewFolderDialog(parent.FullPath, changeInto) { Owner = Window.GetWindow(_content) };
         if (dialog.ShowDialog() != true)
             return;
-        SharedConfig.UserSettings.ChangeIntoCreatedFolder = dialog.ChangeIntoCreatedFolder;
+        _changeIntoCreatedFolder = dialog.ChangeIntoCreatedFolder;
         try
         {
             Directory.CreateDirectory(dialog.NewFolderPath);

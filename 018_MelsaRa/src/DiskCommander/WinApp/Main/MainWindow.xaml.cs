@@ -1626,7 +1626,7 @@ namespace MelsaRa.DiskCommander.WinApp.Main
             // time.
             lock (_scanUpdateLock)
             {
-                if (stateType == FileObject.ScanProgressState.StateType.ScanStarted)
+                if (stateType == FileObject.ScanProgressState.StateType.Start)
                 {
                     UpdateContent(UpdateContentFlags.All);
                 }

@@ -137,7 +137,7 @@ public sealed class HomeFolderNode : HomeTreeNode
     /// <summary>
     /// Special folders count as pinned as well as Favorites, so both show as pinned.
     /// </summary>
-    public override bool IsPinned => Kind is HomeFolderKind.Favorite or HomeFolderKind.SpecialFolder;
+    public override bool IsPinned => Kind is HomeFolderKind.Pinned or HomeFolderKind.Special;
 
     public override bool CanPinFromRow => Kind == HomeFolderKind.Recent;
 

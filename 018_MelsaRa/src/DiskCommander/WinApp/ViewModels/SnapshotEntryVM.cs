@@ -91,7 +91,7 @@ public sealed class SnapshotEntryVM : ObservableObject
     /// drives is off. Turning that setting on hides the action and changes the row to "saved
     /// automatically".
     /// </summary>
-    public bool CanSave => Origin == SnapshotOrigin.AutoSaved
+    public bool CanSave => Origin == SnapshotOrigin.Live
                            && Source.IsFolderAnalyzed
                            && !SharedConfig.UserSettings.LoadedDrivesAutomaticSaveEnabled;
 

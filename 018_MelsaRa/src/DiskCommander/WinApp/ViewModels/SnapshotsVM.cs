@@ -69,7 +69,7 @@ namespace MelsaRa.DiskCommander.WinApp.ViewModels
 
         private SnapshotCompareStep _currentStep = SnapshotCompareStep.Library;
 
-        private SnapshotCompareStage _stage = SnapshotCompareStage.Idle;
+        private SnapshotCompareStage _stage = SnapshotCompareStage.LoadOlder;
 
         private double _progressPercent;
 
@@ -319,7 +319,7 @@ namespace MelsaRa.DiskCommander.WinApp.ViewModels
         private static SnapshotEntryVM CreateEntry(FileObject drive)
         {
             var driveName = CleanDriveName(drive.Name);
-            var origin = drive.IsVirtual ? SnapshotOrigin.Virtual : SnapshotOrigin.Drive;
+            var origin = drive.IsVirtual ? SnapshotOrigin.File : SnapshotOrigin.Live;
 
             // Network shares group by their remote connection id
             var remoteConnectionId = RemoteConnectionIdOf(drive);

@@ -24,6 +24,7 @@ public sealed class DuplicatePlace
     }
 
     public FileObject Root { get; }
+    public string Name => Root.Name ?? Root.FullPath ?? string.Empty;
     public bool IsReference { get; }
     public bool SkipCloudFiles { get; }
     public DuplicateRemoteMode RemoteMode { get; }

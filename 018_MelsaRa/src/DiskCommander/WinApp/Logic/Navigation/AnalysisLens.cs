@@ -35,6 +35,8 @@ public enum ResultKind
     Marked,
     Comparison,
     Security,
+    /// <summary>A kept run of a clean-up task.</summary>
+    Script,
 }
 
 /// <summary>Kind of a tool page.</summary>

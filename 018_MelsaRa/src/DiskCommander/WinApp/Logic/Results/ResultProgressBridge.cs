@@ -201,7 +201,7 @@ namespace MelsaRa.DiskCommander.WinApp.Logic.Results
             // the state maps to no kind.
             StopReadingWhereDone();
             // Walking is the resting state: it ends runs instead of reporting progress.
-            if (info.State == ApplicationState.Walking)
+            if (info.State == ApplicationState.Idle)
             {
                 FinishRunning(info);
                 return;
@@ -327,7 +327,7 @@ namespace MelsaRa.DiskCommander.WinApp.Logic.Results
         /// </summary>
         private static bool IsStillScanned(ResultPage page)
         {
-            if (ApplicationStateManager.Instance.CurrentState.State == ApplicationState.Walking)
+            if (ApplicationStateManager.Instance.CurrentState.State == ApplicationState.Idle)
             {
                 return false;
             }

@@ -110,10 +110,10 @@ namespace MelsaRa.DiskCommander.WinApp.UI.Controls
             FileObject resultTarget = result?.Target;
             // The restore commands also apply to duplicate results on an opened backup, and to
             // folder or file analyses of one, but not to other lenses.
-            bool isBackupDuplicates = result != null && result.Kind == ResultKind.Duplicates
+            bool isBackupDuplicates = result != null && (result.Kind == ResultKind.Analysis && result.Lens == AnalysisLens.Duplicates)
                 && resultTarget?.MountedImageVolume != null;
             bool isBackupAnalysis = result != null && result.Kind == ResultKind.Analysis
-                && (result.Lens == AnalysisLens.Folders || result.Lens == AnalysisLens.Files)
+                && (result.Lens == AnalysisLens.LargestFolders || result.Lens == AnalysisLens.LargestFiles)
                 && resultTarget?.MountedImageVolume != null;
             bool canRestore = isBackup || isBackupDuplicates || isBackupAnalysis;
             // Null unless restoring applies, so the checks below need no further guard.
@@ -162,7 +162,7 @@ namespace MelsaRa.DiskCommander.WinApp.UI.Controls
             bool isRunning = current?.IsRunning ?? false;
             (string runText, string runIcon) = current?.State switch
             {
-                ResultState.Ready => (Resources.Result_Start, "AnalyzeDiskPath"),
+                ResultState.Open => (Resources.Result_Start, "AnalyzeDiskPath"),
                 ResultState.Running => (Resources.Result_Cancel, "CmdStopPath"),
                 _ => (Resources.Result_RunAgain, "AnalyzeDiskPath")
             };
@@ -172,12 +172,12 @@ namespace MelsaRa.DiskCommander.WinApp.UI.Controls
             // Finished means any state past Ready and Running, which includes Cancelled and
             // Failed. Completed leaves those two out.
             bool isFinished = current != null
-                && current.State != ResultState.Ready && current.State != ResultState.Running;
+                && current.State != ResultState.Open && current.State != ResultState.Running;
             bool isCompleted = isFinished
                 && current.State != ResultState.Cancelled && current.State != ResultState.Failed;
             bool isSecurity = result != null && result.Kind == ResultKind.Security;
             bool keepInSeeMore = result != null
-                && (result.Kind == ResultKind.Duplicates || result.Kind == ResultKind.FilesInUse);
+                && ((result.Kind == ResultKind.Analysis && result.Lens == AnalysisLens.Duplicates) || result.Kind == ResultKind.FilesInUse);
             bool isSaved = current?.IsSaved == true;
 
             // Keep stays enabled after saving, so the Saved label still shows. Before that, it

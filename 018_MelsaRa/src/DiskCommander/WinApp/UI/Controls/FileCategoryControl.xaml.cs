@@ -35,12 +35,12 @@ namespace MelsaRa.DiskCommander.WinApp.UI.Controls
         {
             if (originalFileGroup == null && newFileGroup != null)
             {
-                Log.Internals.Log?.Debug("Add user FileGroup to FileGroup set");
+                Internals.Log?.Debug("Add user FileGroup to FileGroup set");
                 UserSettings?.FileCategories?.Add(newFileGroup);
             }
             else if (originalFileGroup != null && newFileGroup != null)
             {
-                Log.Internals.Log?.Debug("Edit user FileGroup in FileGroup set");
+                Internals.Log?.Debug("Edit user FileGroup in FileGroup set");
                 UserSettings?.FileCategories?.Remove(originalFileGroup);
                 UserSettings?.FileCategories?.Add(newFileGroup);
             }
@@ -113,7 +113,7 @@ namespace MelsaRa.DiskCommander.WinApp.UI.Controls
             bool predefinedSelected = false;
             foreach (var value in DataGrid.SelectedItems)
             {
-                if (((FileCategoryVM)value).FileType != FileCategory.CategoryType.Normal)
+                if (((FileCategoryVM)value).FileType != FileCategory.CategoryType.Custom)
                 {
                     predefinedSelected = true;
                     break;

@@ -1050,7 +1050,7 @@ namespace MelsaRa.DiskCommander.WinApp.UI.Controls {
             var resultDestination = DiskCommanderContent?.CommandDestination as ResultDestination;
             bool isSearch = resultDestination is { Kind: ResultKind.Search };
             bool isChart = resultDestination is { Kind: ResultKind.Analysis } and
-                           { Lens: AnalysisLens.Placement or AnalysisLens.Slices };
+                           { Lens: AnalysisLens.TreeMap or AnalysisLens.Sunburst };
             bool placementFixed = isSearch || isChart;
             var nameVisibility = placementFixed ? Visibility.Collapsed : Visibility.Visible;
             NewFolderButton.Visibility = nameVisibility;

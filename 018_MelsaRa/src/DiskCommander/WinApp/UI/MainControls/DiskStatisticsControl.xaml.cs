@@ -538,8 +538,8 @@ namespace MelsaRa.DiskCommander.WinApp.UI.MainControls
             // Only the two oldest age buckets count as unchanged. With no age statistics the sum
             // is 0.
             long unchangedSize = ageStats?
-                .Where(bucket => bucket.Bucket is FileAgeBucket.OlderThanOneYear
-                    or FileAgeBucket.OlderThanTenYears)
+                .Where(bucket => bucket.Bucket is FileAgeBucket.TwoToFiveYears
+                    or FileAgeBucket.OverFiveYears)
                 .Sum(bucket => bucket.SizeOnDisk) ?? 0;
             // The dash appears only when there are no buckets at all. Buckets that sum to 0 show
             // "0" as their amount.

@@ -1170,11 +1170,11 @@ private void SearchAgainButton_Click(object sender, RoutedEventArgs e)
         CleanUpTitle.Text = string.Format(Properties.Resources.DuplicatesWizard_CleanUp_Title, fileText, byteText);
 
         var state = ViewModel.CleanUpState;
-        CleanUpChoosePanel.Visibility = state == DuplicatesCleanUpState.Choosing ? Visibility.Visible : Visibility.Collapsed;
+        CleanUpChoosePanel.Visibility = state == DuplicatesCleanUpState.Choose ? Visibility.Visible : Visibility.Collapsed;
         CleanUpRunningPanel.Visibility = state == DuplicatesCleanUpState.Running ? Visibility.Visible : Visibility.Collapsed;
         CleanUpDonePanel.Visibility = state == DuplicatesCleanUpState.Completed ? Visibility.Visible : Visibility.Collapsed;
 
-        if (state == DuplicatesCleanUpState.Choosing)
+        if (state == DuplicatesCleanUpState.Choose)
         {
             // Hard links cannot cross disk volumes, so the choice — and its
             // tooltip — says how many copies it would skip.

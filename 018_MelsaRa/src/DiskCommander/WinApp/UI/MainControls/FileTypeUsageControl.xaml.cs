@@ -280,15 +280,15 @@ namespace MelsaRa.DiskCommander.WinApp.UI.MainControls
         {
             return category switch
             {
-                FileCategoryType.Graphics => FileTypeGroupStats.GroupType.Images,
-                FileCategoryType.Images => FileTypeGroupStats.GroupType.Images,
-                FileCategoryType.ImagesRAW => FileTypeGroupStats.GroupType.Images,
-                FileCategoryType.Videos => FileTypeGroupStats.GroupType.Videos,
-                FileCategoryType.Audio => FileTypeGroupStats.GroupType.Audio,
-                FileCategoryType.Documents => FileTypeGroupStats.GroupType.Documents,
-                FileCategoryType.Applications => FileTypeGroupStats.GroupType.Apps,
-                FileCategoryType.DownloadedWebsiteFiles => FileTypeGroupStats.GroupType.Apps,
-                FileCategoryType.ObjectsAndLibraries => FileTypeGroupStats.GroupType.System,
+                FileCategoryType.Picture => FileTypeGroupStats.GroupType.Images,
+                FileCategoryType.Photo => FileTypeGroupStats.GroupType.Images,
+                FileCategoryType.PhotoRaw => FileTypeGroupStats.GroupType.Images,
+                FileCategoryType.Video => FileTypeGroupStats.GroupType.Videos,
+                FileCategoryType.Music => FileTypeGroupStats.GroupType.Audio,
+                FileCategoryType.Document => FileTypeGroupStats.GroupType.Documents,
+                FileCategoryType.Application => FileTypeGroupStats.GroupType.Apps,
+                FileCategoryType.StoreApp => FileTypeGroupStats.GroupType.Apps,
+                FileCategoryType.System => FileTypeGroupStats.GroupType.System,
                 _ => FileTypeGroupStats.GroupType.UserData,
             };
         }
