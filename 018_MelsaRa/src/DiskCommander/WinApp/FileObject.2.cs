@@ -656,16 +656,16 @@ public partial class FileObject : ObservableObject
 
    public FileObject? AnchorForDuplicatesOfThisFile
    {
-      get => this.DuplicateAnchors.TryGetValue(this, out var anchor) ? anchor : null;
+      get => DuplicateAnchors.TryGetValue(this, out var anchor) ? anchor : null;
       set
       {
          if (value == null)
          {
-            this.DuplicateAnchors.Remove(this);
+            DuplicateAnchors.Remove(this);
          }
          else
          {
-            this.DuplicateAnchors.AddOrUpdate(this, value);
+            DuplicateAnchors.AddOrUpdate(this, value);
          }
       }
    }
@@ -766,7 +766,7 @@ public partial class FileObject : ObservableObject
 
          ApplicationStateManager.Instance.SetSearchingDuplicates(names);
       }
-      else if (!this.IsAnyScanRunningOrScheduled && !IsAnyAnalysisRunning())
+      else if (!IsAnyScanRunningOrScheduled && !IsAnyAnalysisRunning())
       {
          ApplicationStateManager.Instance.SetIdle();
       }

@@ -703,7 +703,7 @@ namespace MelsaRa.DiskCommander.WinApp
 
             // Remote storages are updated after the drive groups exist, so they are placed
             // relative to those groups.
-            Root?.UpdateRemoteStorages(null);
+            UpdateRemoteStorages(null);
         }
 
         /// <summary>True while a drive enumeration has been started by BeginDriveEnumeration.</summary>

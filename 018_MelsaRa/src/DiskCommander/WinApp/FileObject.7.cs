@@ -271,7 +271,7 @@ namespace MelsaRa.DiskCommander.WinApp
 
                 // When several connection roots match, the longest name wins, so a nested root is
                 // preferred over its prefix. The Name length is used as the match length.
-                if (remoteConnection.Name.Length > length && remoteConnection.TryGetRelativePath(path, ref relative))
+                if (remoteConnection.Name.Length > length && remoteConnection.TryGetRelativePath(path, out relative))
                 {
                     found = fileObject;
                     length = remoteConnection.Name.Length;

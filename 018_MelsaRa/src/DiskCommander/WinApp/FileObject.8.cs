@@ -584,10 +584,10 @@ public partial class FileObject : ObservableObject
                 {
                     // Last scan was cancelled: back to idle.
                     ApplicationStateManager.Instance.SetIdle(
-                        updateLastAnalysisTime: true,
+                        afterAnalysis: true,
                         ApplicationStateManager.Instance.CurrentState.Drives,
-                        informationInterrupted: true,
-                        scanElapsed: null);
+                        wasCancelled: true,
+                        duration: null);
                     ResultReporter.Finished(ResultKind.Analysis,
                         ApplicationStateManager.Instance.CurrentState.Drives,
                         string.Empty);
@@ -616,10 +616,10 @@ public partial class FileObject : ObservableObject
                     ScanStopwatch.Stop();
                     var drives = ApplicationStateManager.Instance.CurrentState.Drives;
                     ApplicationStateManager.Instance.SetIdle(
-                        updateLastAnalysisTime: !IsReadFromFile,
+                        afterAnalysis: !IsReadFromFile,
                         drives,
-                        informationInterrupted: false,
-                        scanElapsed: ScanStopwatch.Elapsed);
+                        wasCancelled: false,
+                        duration: ScanStopwatch.Elapsed);
                     ResultReporter.Finished(ResultKind.Analysis, drives, Helpers.ScanReport.BuildDetails(
                         ApplicationStateManager.Instance.CurrentState,
                         GetScanTotals(drives),

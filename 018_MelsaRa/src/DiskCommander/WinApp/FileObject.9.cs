@@ -121,7 +121,7 @@ namespace MelsaRa.DiskCommander.WinApp
             ApplicationStateManager.Instance.SetIdle();
             // Here the list is always empty, because the branch above returned whenever it held
             // any names.
-            ResultReporter.Finished(ResultKind.Analysis, analyzingDrives);
+            ResultReporter.Finished(ResultKind.Analysis, analyzingDrives, string.Empty);
         }
 
         /// <summary>

@@ -419,7 +419,10 @@ namespace MelsaRa.DiskCommander.WinApp.Main
             var states = CommandBarModel.For(new ResultDestination(page.Kind,
                                                                    page.Location,
                                                                    AnalysisLens.Overview),
-                                             page);
+                                             page)
+                .Where(state => state.IsVisible)
+                .GroupBy(state => state.Command)
+                .ToDictionary(group => group.Key, group => group.First());
 
             void AddResultCommand(string header,
                                   bool isEnabled,

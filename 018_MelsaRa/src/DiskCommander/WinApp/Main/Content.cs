@@ -262,7 +262,7 @@ namespace MelsaRa.DiskCommander.WinApp.Main
 
             //Set focus in the right part of the current view
             var focus = Keyboard.FocusedElement as DependencyObject;
-            var dataGrid = GetParent<SortKeepingDataGrid>(focus);
+            var dataGrid = GetParent<UI.Controls.SortKeepingDataGrid>(focus);
             dataGrid?.Focus();
         }
 
@@ -356,12 +356,12 @@ namespace MelsaRa.DiskCommander.WinApp.Main
                     {
                         if (selectedItem.IsFile)
                         {
-                            _ = RemoteFileOpener.Open(selectedItem);
+                            RemoteFileOpener.Open(selectedItem);
                         }
                     }
                     else if (selectedItem.IsArchiveEntry)
                     {
-                        _ = ArchiveExtraction.Open(selectedItem);
+                        ArchiveExtraction.Open(selectedItem);
                     }
                     else if (!(selectedItem.IsFile && selectedItem.IsNativeNode && (MainWindow.Instance?.OpenFileInApp(selectedItem.FullPath) ?? false))
                         && !LongPathLauncher.OpenFile(selectedItem))

@@ -42,7 +42,7 @@ public sealed class HomeTreeVM : ObservableObject
 
 		// Page handlers are moved before rebuilding so a removed page stops triggering rebuilds
 		// and an added one starts.
-		ResultsSource.CollectionChanged += (_, e) =>
+		((System.Collections.Specialized.INotifyCollectionChanged)ResultsSource).CollectionChanged += (_, e) =>
 		{
 			WatchSaved(e.OldItems, false);
 			WatchSaved(e.NewItems, true);

@@ -132,7 +132,7 @@ namespace MelsaRa.DiskCommander.WinApp.Logic.Cli
 
             // Reparse points are left out of folder totals to keep them consistent with TotalSize
             // above.
-            Dictionary<ulong, MftFolderTotals> folderTotals = mft.ComputeFolderTotals(includeReparsePoints: false);
+            Dictionary<ulong, MftFolderTotals> folderTotals = mft.ComputeFolderTotals();
             result.LargestFolders = folderTotals
                 .Where(kv => kv.Key != RootDirectoryFrn && mft.FromFrn(kv.Key).IsValid)
                 .OrderByDescending(kv => kv.Value.Size)

@@ -402,7 +402,7 @@ public static class ResultReportWriter
 
             // The column weights are measured on the same rows that get printed, so rows the PDF
             // drops do not widen any column.
-            pdf.Table(report.Columns, rows, report.NumericColumns, ColumnWeights(report.Columns, rows), repeatHeader: true);
+            pdf.Table(report.Columns, rows, report.NumericColumns, ColumnWeights(report.Columns, rows), showHeader: true);
             if (truncatedLine != null)
             {
                 pdf.Text(truncatedLine, muted: true, size: 9.5);

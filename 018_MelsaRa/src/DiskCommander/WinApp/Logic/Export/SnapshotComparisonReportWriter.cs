@@ -77,13 +77,15 @@ public static class SnapshotComparisonReportWriter
         // The CSV takes every item with no row limit, unlike the HTML page.
         foreach (ComparisonItemVM item in report.Items)
         {
-            csv.WriteValueRow(
+            csv.WriteValueRow(new object?[]
+            {
                 item.ChangeStatusText,
                 item.Name,
                 Path.GetDirectoryName(item.Path) ?? string.Empty,
                 item.SizeAnalysis1,
                 item.SizeAnalysis2,
-                item.SizeDifference);
+                item.SizeDifference,
+            });
         }
     }
 

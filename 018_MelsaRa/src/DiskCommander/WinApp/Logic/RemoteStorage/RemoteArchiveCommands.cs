@@ -140,7 +140,7 @@ internal static class RemoteArchiveCommands
 
             // ToList inside Use finishes the enumeration while the connection is held, rather than
             // after Use returns.
-            var entries = connection.Use(store => store.Enumerate(relativePath, recursively: true).ToList());
+            var entries = connection.Use(store => store.Enumerate(relativePath, recurse: true).ToList());
             // Only archived entries are kept; a folder with none contributes nothing.
             items.AddRange(entries.Where(e => e.IsArchived).Select(e => RestoreItem.Of(connection, e)));
         }

@@ -309,7 +309,7 @@ namespace MelsaRa.DiskCommander.WinApp.Logic.RemoteStorage
                     {
                         // The upload is retried without waiting; its result comes back later
                         // through StateChanged.
-                        RemoteFileEditor.Instance.WriteBackIfChangedAsync(file, alreadyCloned: false);
+                        RemoteFileEditor.Instance.WriteBackIfChangedAsync(file);
                     }
                     break;
             }

@@ -35,7 +35,7 @@ public sealed class MftVolumeIndex {
     ulong frn;
     if (parent.IsVolume) {
       frn = 5;
-    } else if (!FolderFrns.TryRemove(parent, out frn) && !Result.TryGetDirectoryFrn(parent.FullPath, ref frn)) {
+    } else if (!FolderFrns.TryRemove(parent, out frn) && !Result.TryGetDirectoryFrn(parent.FullPath, out frn)) {
       return false;
     }
 

@@ -1268,8 +1268,8 @@ namespace MelsaRa.DiskCommander.WinApp.UI.Controls {
 
             // The existing answer is checked before Start, because Start may create or reset the
             // page.
-            bool keptAnswer = registry.Find(kind, focusObject) is { HasAnswer: true };
-            var page = registry.Start(kind, focusObject);
+            bool keptAnswer = registry.Find(kind, focusObject, ResultParameters.None) is { HasAnswer: true };
+            var page = registry.Start(kind, focusObject, ResultParameters.None);
             // A kept answer opens in the secondary pane when possible. Otherwise the page is
             // navigated to, and only a page with no answer runs again.
             if (keptAnswer && SecondaryFilePane.CanShow(page.Destination)) {

@@ -1058,7 +1058,7 @@ namespace MelsaRa.DiskCommander.WinApp.UI.Controls
     /// </summary>
     private void DuplicatesStatusText_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
     {
-      DuplicatesWindow.ShowFor(null);
+      DuplicatesWindow.ShowFor((FileObject?)null);
     }
 
     /// <summary>

@@ -165,7 +165,7 @@ namespace MelsaRa.DiskCommander.WinApp.UI.MainControls
         {
             if (sender is not DataGrid dataGrid) return;
             // The menu is rebuilt on every right-click, so it reflects the current selection.
-            dataGrid.ContextMenu = MainWindow.Instance?.DiskCommanderContent.Menus.GetContextMenu(ContextMenuType.DataGrid);
+            dataGrid.ContextMenu = MainWindow.Instance?.DiskCommanderContent.Menus.GetContextMenu(ContextMenuType.DataGrid, null);
         }
         
         protected void SetItemSource(IEnumerable? fileObjectCollection, int columnIndexFirst = 0, ListSortDirection listSortDirectionFirst = ListSortDirection.Ascending, int columnIndexSecond = -1, ListSortDirection listSortDirectionSecond = ListSortDirection.Ascending, bool fillGradually = false)

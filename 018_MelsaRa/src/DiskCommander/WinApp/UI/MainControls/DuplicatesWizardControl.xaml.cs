@@ -251,7 +251,7 @@ private void SearchAgainButton_Click(object sender, RoutedEventArgs e)
         if (string.IsNullOrEmpty(path))
             return;
         // A path that the file system model cannot find adds nothing, and no message is shown.
-        var root = MelsaRa.Shared.FileSystem.FileObject.Computer?.Find(path);
+        var root = FileObject.Computer?.Find(path);
         if (root != null)
             ViewModel.Places.AddFolder(root);
     }
@@ -559,7 +559,7 @@ private void SearchAgainButton_Click(object sender, RoutedEventArgs e)
             var path = FileDialogs.BrowseForFolder("");
             if (string.IsNullOrEmpty(path))
                 return;
-            var root = MelsaRa.Shared.FileSystem.FileObject.Computer?.Find(path);
+            var root = FileObject.Computer?.Find(path);
             if (root != null)
                 CompareWith(root);
         });

@@ -12,7 +12,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
-using MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.Shared.Lib.Base.Support;
 using MelsaRa.Shared.Lib.UI.Controls;
 using MelsaRa.Shared.Lib.UI.Dialogs;
@@ -132,7 +131,7 @@ public partial class SearchControl : UserControl
             var content = MainWindow.Instance?.DiskCommanderContent;
             // For any target but Shell, Escape only clears the text and is consumed, so it never
             // cancels a run or resets options here.
-            if (content is not null && content.CurrentSearchTarget != Shared.TextSearch.SearchTarget.Shell)
+            if (content is not null && content.CurrentSearchTarget != MelsaRa.DiskCommander.WinApp.Main.Content.SearchTarget.Disk)
             {
                 if (QueryField?.FilterText?.Length > 0)
                 {

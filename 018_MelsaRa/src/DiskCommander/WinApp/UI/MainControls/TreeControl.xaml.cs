@@ -517,7 +517,7 @@ namespace MelsaRa.DiskCommander.WinApp.UI.MainControls
 				return;
 
 			if (item.DataContext is FileObject fo)
-				item.ContextMenu = MainWindow.Instance?.DiskCommanderContent.Menus.GetContextMenu(ContextMenuType.TreeView, [fo]);
+				item.ContextMenu = MainWindow.Instance?.DiskCommanderContent.Menus.GetContextMenu(ContextMenuType.TreeView, new[] { fo });
 		}
 
 		/// <summary>
