@@ -969,7 +969,7 @@ namespace MelsaRa.DiskStat.WinApp.Main
                 {
                     // The URI points to the folder of colour dictionaries that the switch chooses
                     // from.
-                    ResDictSwitch = new ResDictSwitch(this, "pack://application:,,,/MelsaRa.DiskCommander.LibUI;component/ResourceDictionaries/Colors/");
+                    ResDictSwitch = new ResDictSwitch(this, "pack://application:,,,/MelsaRa.DiskCommander.LibUI;component/ResourceDictionaries/");
                 }
                 // Applied on every call, including each system parameter change, so the theme
                 // follows AppViewMode.

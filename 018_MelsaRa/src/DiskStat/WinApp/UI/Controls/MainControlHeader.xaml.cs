@@ -12,6 +12,7 @@ namespace MelsaRa.DiskStat.WinApp.UI.Controls
     /// <summary>
     /// Interaction logic for MainControlHeader.xaml
     /// </summary>
+    [System.Windows.Markup.ContentProperty(nameof(ContextualMenu))]
     public partial class MainControlHeader : UserControl
     {
         #region Fields ********************************************************
@@ -166,6 +167,12 @@ namespace MelsaRa.DiskStat.WinApp.UI.Controls
             if (ContextualMenu is Menu directMenu)
             {
                 menu = directMenu;
+            }
+            else if (ContextualMenu is DropDownMenuButton { ContextMenu: { } dropDownItems })
+            {
+                // A drop-down button carries its items in its context menu.
+                CollectMenuItems(dropDownItems.Items);
+                _menuItemsInitialized = true;
             }
             
             if (menu != null)
