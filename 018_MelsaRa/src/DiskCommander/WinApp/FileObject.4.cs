@@ -202,7 +202,7 @@ namespace MelsaRa.DiskCommander.WinApp
 				// The read tree is registered before reading so ReadChildrenInBackground can see
 				// the sweep in flight and wait for it rather than reading the same directories
 				// twice.
-				DirectoryReadTree tree = DirectoryReadTree.Create(Path);
+				DirectoryReadTree tree = DirectoryReadTree.Create(FullPath);
 				AddReadTreeBuild(this, tree);
 				try
 				{

@@ -368,7 +368,7 @@ public partial class FileObject : ObservableObject
   /// <remarks>Will be executed on UI thread, but asynchronously.</remarks>
   public async Task ReadFolderAgainAsync()
   {
-    var path = AbstractObject.FullName;
+    var path = AbstractObject.FullPath;
     if (!Directory.Exists(path)) return;
 
     List<FileObject> entries;

@@ -111,6 +111,26 @@ public class FileObjectCollection : SynchronizedObservableCollection<FileObject>
         }
     }
 
+    /// <summary>
+    /// Takes a fresh listing of the folder. With <paramref name="keepSizes"/> (the listing only has
+    /// placeholders without sizes) the items there stay as they are and only entries not there yet
+    /// are added; otherwise the listing replaces the items.
+    /// </summary>
+    public void SetDirectory(List<FileObject> entries, bool keepSizes)
+    {
+        if (!keepSizes)
+        {
+            ReplaceAll(entries);
+            return;
+        }
+        var present = new HashSet<string>(this.Select(p => p.Name ?? string.Empty), StringComparer.OrdinalIgnoreCase);
+        foreach (FileObject entry in entries)
+        {
+            if (present.Add(entry.Name ?? string.Empty))
+                Add(entry);
+        }
+    }
+
     public long FileCount => this.Sum(p => p.FileCount);
 
     public long Size => this.Sum(p => p.Size);

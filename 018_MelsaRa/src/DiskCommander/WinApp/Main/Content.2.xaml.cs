@@ -639,7 +639,7 @@ namespace MelsaRa.DiskCommander.WinApp.Main
 
             // The result is shown first and is made non-transient, so the rerun shows in a page
             // that stays open.
-            ShowResult(page, transient: false);
+            ShowResult(page);
 
             switch (page.Kind)
             {

@@ -1,3 +1,6 @@
+using System.Windows;
+using System.Windows.Threading;
+
 namespace MelsaRa.DiskCommander.WinApp.Logic.Marking;
 
 /// <summary>

@@ -206,7 +206,7 @@ internal static class RemoteStorageAccess
     /// <summary>
     /// The error of a destination whose access failed, as shown to the user.
     /// </summary>
-    public static string MessageOf(Exception exception, bool s3)
+    public static string MessageOf(Exception exception, bool s3 = false)
     {
         // These app-specific failures get their own text before the generic classification is
         // used.

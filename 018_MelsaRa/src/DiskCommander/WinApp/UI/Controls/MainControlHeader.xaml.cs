@@ -398,7 +398,7 @@ public partial class MainControlHeader : System.Windows.Controls.UserControl
 
 			default:
 				// No-op while MainWindow.Instance is null.
-				MainWindow.Instance?.StartScan(forceDriveSelection: null, forceAnalysis: forceAnalysis, useVolumeOrSubRoot: UseVolumeOrSubRoot, changeRequestor: true);
+				MainWindow.Instance?.StartScan(selectedFolder: null, forceAnalysis: forceAnalysis, useVolumeOrSubRoot: UseVolumeOrSubRoot);
 				break;
 		}
 	}

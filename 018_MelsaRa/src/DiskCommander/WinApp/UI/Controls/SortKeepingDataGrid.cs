@@ -1711,7 +1711,7 @@ namespace MelsaRa.DiskCommander.WinApp.UI.Controls
             if (ShowsReusedRows(out var rows))
             {
                 LeaveRows();
-                rows.Show(null, null, fillGradually: false);
+                rows.Show(null, null, gradually: false);
                 return;
             }
 

@@ -254,7 +254,7 @@ namespace MelsaRa.DiskCommander.WinApp.UI.MainControls
             {
                 // The fade-out is only wanted when the progress display was actually shown, that
                 // is, when the read was not quick.
-                SetItemSource(folder.ChildrenWithoutSubRoots, animateProcessingOut: !quick);
+                SetItemSource(folder.ChildrenWithoutSubRoots);
                 UpdateMarkAllCheckBox();
                 SelectPendingEntry();
                 MainWindow.Instance?.UpdateContent(UpdateContentFlags.StatusBar);
