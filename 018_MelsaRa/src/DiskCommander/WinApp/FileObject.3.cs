@@ -100,7 +100,7 @@ namespace MelsaRa.DiskCommander.WinApp
                     var groups = startFolder?.GetVolume?.Duplicates;
                     if (groups != null && (startFolder.IsFolder || startFolder.IsVolume))
                     {
-                        var scanRootPath = FileEx.FileOps.RemoveLastDirectorySeparator(startFolder.FullName) ?? string.Empty;
+                        var scanRootPath = MelsaRa.Shared.Lib.Base.FileEx.FileOps.RemoveLastDirectorySeparator(startFolder.FullName) ?? string.Empty;
                         for (int i = 0; i < groups.Count; i++)
                         {
                             var anchor = groups[i];

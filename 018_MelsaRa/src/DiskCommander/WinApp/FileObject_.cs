@@ -542,7 +542,7 @@ namespace MelsaRa.DiskCommander.WinApp
             set
             {
                 _Ignored = value;
-                RaisePropertyChanged(nameof(Color));
+                RaisePropertyChanged(nameof(System.Windows.Media.Color));
             }
         }
 

@@ -6,6 +6,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Windows;
+using MelsaRa.Shared.Lib.UI.Support;
 using System.Windows.Controls;
 using Microsoft.Win32;
 using MelsaRa.DiskCommander.LibEngine;

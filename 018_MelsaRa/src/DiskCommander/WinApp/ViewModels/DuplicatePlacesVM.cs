@@ -171,7 +171,7 @@ public sealed class DuplicatePlacesVM : ObservableObject
                 Add(network, node, PathOf(node));
         }
 
-        foreach (string root in Engine.CloudFolders.SyncRootPaths())
+        foreach (string root in MelsaRa.DiskCommander.LibEngine.Engine.CloudFolders.SyncRootPaths())
         {
             if (!Directory.Exists(root))
                 continue;

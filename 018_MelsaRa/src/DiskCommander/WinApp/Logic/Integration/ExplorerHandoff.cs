@@ -99,7 +99,7 @@ public static class ExplorerHandoff
 			};
 
 			void OnHandoffEvent(object sender, FileSystemEventArgs e)
-				=> Application.Current?.Dispatcher.BeginInvoke(() =>
+				=> System.Windows.Application.Current?.Dispatcher.BeginInvoke(() =>
 				{
 					string? path = TakePendingPath();
 					if (path is not null)

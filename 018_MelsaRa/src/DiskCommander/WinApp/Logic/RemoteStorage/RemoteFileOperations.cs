@@ -11,6 +11,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
+using MelsaRa.Shared.Lib.UI.Support;
 using System.Windows.Input;
 
 namespace MelsaRa.DiskCommander.WinApp.Logic.RemoteStorage

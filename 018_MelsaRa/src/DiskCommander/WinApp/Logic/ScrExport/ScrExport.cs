@@ -9,6 +9,7 @@ using System.IO;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
+using MelsaRa.Shared.Lib.UI.Support;
 using Logging = MelsaRa.Shared.Lib.Base.Logging;
 
 // Exports the marked files to a .scr file.

@@ -298,7 +298,7 @@ public static class SystemFileLocations
         {
             // Negative values from the bin query are clamped to zero so they cannot lower the
             // total.
-            var binBytes = FileEx.RecycleBin.Query(rootPath).Item1;
+            var binBytes = MelsaRa.Shared.Lib.Base.FileEx.RecycleBin.Query(rootPath).Item1;
             total += Math.Max(0, binBytes);
         }
         catch (Exception)

@@ -42,7 +42,7 @@ public static class ToolHost
             {
                 HostId = HostId,
                 HostDisplayName = "O&O DiskCommander",
-                HostVersion = Config.Product.VersionWithoutRevision ?? new Version(),
+                HostVersion = MelsaRa.Shared.Lib.Base.Config.Product.VersionWithoutRevision ?? new Version(),
                 HostUserSettingsFile = HostUserSettingsFile,
                 StagingPath = SharedConfig.DownloadPath,
                 GetProductDirectory = null,

@@ -17,6 +17,7 @@ using MelsaRa.DiskCommander.WinApp.Logic.Navigation;
 using MelsaRa.DiskCommander.WinApp.Dialogs;
 using MelsaRa.DiskCommander.WinApp.Logic.RemoteStorage;
 using System.Windows;
+using MelsaRa.Shared.Lib.UI.Support;
 using System.Windows.Controls;
 using System.Windows.Input;
 using ContextMenu = System.Windows.Controls.ContextMenu;

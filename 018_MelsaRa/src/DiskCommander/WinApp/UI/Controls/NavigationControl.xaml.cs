@@ -2063,7 +2063,7 @@ namespace MelsaRa.DiskCommander.WinApp.UI.Controls {
                 // Each element is subscribed once. Without the set, every layout pass would add
                 // another handler, and each change would queue once per handler.
                 if (_visibilityWatched.Add(element)) {
-                    DependencyPropertyDescriptor
+                    System.ComponentModel.DependencyPropertyDescriptor
                         .FromProperty(UIElement.VisibilityProperty, element.GetType())
                         .AddValueChanged(element, (_, _) => QueueOverflow());
                 }

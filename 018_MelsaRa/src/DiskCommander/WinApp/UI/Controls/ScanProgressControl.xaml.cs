@@ -234,7 +234,7 @@ namespace MelsaRa.DiskCommander.WinApp.UI.Controls
 
             // ValnoLio: the direct reclaiming actions have no place here —
             // hide the "Go to (Direct) Reclaiming" buttons on empty states.
-            if (Configuration.Edition.IsValnoLio)
+            if (MelsaRa.DiskCommander.LibEngine.Configuration.Edition.IsValnoLio)
             {
                 NoDataActionButton.Visibility = Visibility.Collapsed;
                 NotAnalyzedActionButton.Visibility = Visibility.Collapsed;
