@@ -573,11 +573,11 @@ public partial class Content : UserControl, INotifyPropertyChanged
         {
             if (Dispatcher.CheckAccess())
             {
-                FindDuplicatesAfterRender();
+                FindDuplicates();
             }
             else
             {
-                Dispatcher.Invoke(FindDuplicatesAfterRender);
+                Dispatcher.Invoke(FindDuplicates);
             }
             return;
         }

@@ -144,8 +144,8 @@ namespace MelsaRa.DiskCommander.WinApp.Main
             if (results == null || _watchingResults) return;
             _watchingResults = true;
             WatchResultEvictions(results);
-            foreach (var page in results.Results) Watch(page);
-            results.Added += (_, page) => Watch(page);
+            foreach (var page in results.Results) ObserveResult(page);
+            results.Added += (_, page) => ObserveResult(page);
             // When a page is closed, its handler is detached and its host is released before the
             // second pane is moved. Otherwise a pane still showing the page would keep pointing at
             // a released host.

@@ -435,7 +435,7 @@ partial class Content
     {
         // A leading counter such as "[2] " is stripped, so "[2] C:" gives "C:".
         var label = Regex.Replace( newer.Location?.Name ?? string.Empty, @"^\[\d+\]\s*", string.Empty );
-        return $"{label} · {adr( older )} → {adr( newer )}";
+        return $"{label} · {ResultTimeText( older )} → {ResultTimeText( newer )}";
     }
 
     /// <summary>

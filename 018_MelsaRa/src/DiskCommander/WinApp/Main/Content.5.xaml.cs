@@ -277,7 +277,7 @@ public partial class Content
 	{
 		// Popup content has no visual parent across the popup boundary, so the walk falls back to
 		// the logical parent to reach the drawer from inside the popup.
-		for (; node != null; node = VisualAncestor(node) ?? LogicalAncestor(node))
+		for (; node != null; node = VisualParentOf(node) ?? LogicalParentOf(node))
 			if (ReferenceEquals(node, root))
 				return true;
 		return false;
