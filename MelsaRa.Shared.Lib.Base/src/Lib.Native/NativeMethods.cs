@@ -1,10 +1,10 @@
 using System.Runtime.InteropServices;
 
-// The window message filter call that MainWindow names by its full name; the shared native
-// library of that name is not part of this build, so the one call it needs stands here.
+// Native calls of the shared library namespace MelsaRa.Shared.Lib.Native, with only the members
+// the programs call (013's MainWindow names it by its full name).
 namespace MelsaRa.Shared.Lib.Native
 {
-    internal static class NativeMethods
+    public static class NativeMethods
     {
         [DllImport("user32.dll", SetLastError = true)]
         [return: MarshalAs(UnmanagedType.Bool)]
