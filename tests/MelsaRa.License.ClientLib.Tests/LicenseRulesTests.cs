@@ -51,7 +51,6 @@ public sealed class LicenseRulesTests : IDisposable
             serialNo = serial,
             productId = product ?? Product,
             licenseType = type,
-            issuedUtc = DateTime.UtcNow.AddDays(-1),
             endTimeUtc = endUtc
         });
         byte[] signature = key.SignData(fields, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);

@@ -33,22 +33,17 @@ public class ClientLicense
     public ClientLicense(Guid productId, bool fortress, bool valnoLio)
     {
         ProductId = productId;
-        IsFortressMode = fortress;
-        IsValnoLio = valnoLio;
+        IsPortable = fortress || valnoLio;
     }
 
     public Guid ProductId { get; }
 
-    public bool IsFortressMode { get; }
-
-    public bool IsValnoLio { get; }
-
-    private bool IsPortable => IsFortressMode || IsValnoLio;
+    private bool IsPortable { get; }
 
     #region Storage
 
     /// <summary>The file that keeps the encrypted licence when the program does not keep it itself.</summary>
-    public string DefaultLicenseFile =>
+    private string DefaultLicenseFile =>
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MelsaRa", "License", ProductId.ToString("D") + ".lic");
 
     /// <summary>Stores the encrypted licence (empty: none).</summary>
@@ -139,10 +134,6 @@ public class ClientLicense
         }
 
         var validity = license?.GetValidity(ProductId, revoked, DateTime.UtcNow) ?? OOLicenseResult.LicenseValidityEnum.FeatureNotAvailable;
-        if (license is not null)
-        {
-            license.Validity = validity;
-        }
         _state = new State(license, license is not null && revoked, validity);
     }
 

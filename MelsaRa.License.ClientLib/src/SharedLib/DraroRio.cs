@@ -24,7 +24,6 @@ public sealed class DraroRio : OOLicenseResult
         [property: JsonPropertyName("serialNo")] string SerialNo,
         [property: JsonPropertyName("productId")] Guid ProductId,
         [property: JsonPropertyName("licenseType")] LicenseTypeEnum LicenseType,
-        [property: JsonPropertyName("issuedUtc")] DateTime IssuedUtc,
         [property: JsonPropertyName("endTimeUtc")] DateTime? EndTimeUtc);
 
     private static readonly JsonSerializerOptions JsonOptions = new() { Converters = { new JsonStringEnumConverter() } };
@@ -34,7 +33,6 @@ public sealed class DraroRio : OOLicenseResult
         SerialNo = fields.SerialNo;
         ProductId = fields.ProductId;
         LicenseType = fields.LicenseType;
-        IssuedUtc = DateTime.SpecifyKind(fields.IssuedUtc, DateTimeKind.Utc);
         EndTimeUtc = fields.EndTimeUtc is { } end ? DateTime.SpecifyKind(end, DateTimeKind.Utc) : null;
         SignedText = signedText;
     }
@@ -45,8 +43,6 @@ public sealed class DraroRio : OOLicenseResult
     public Guid ProductId { get; }
 
     public LicenseTypeEnum LicenseType { get; }
-
-    public DateTime IssuedUtc { get; }
 
     /// <summary>When the licence ends; null for a full licence without end.</summary>
     public DateTime? EndTimeUtc { get; }

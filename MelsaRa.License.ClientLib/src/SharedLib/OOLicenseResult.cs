@@ -28,7 +28,4 @@ public class OOLicenseResult
 
     /// <summary>Days before its end from which a valid licence counts as about to expire.</summary>
     public const int AboutToExpireDays = 30;
-
-    /// <summary>The validity found by the last check.</summary>
-    public LicenseValidityEnum Validity { get; internal set; } = LicenseValidityEnum.FeatureNotAvailable;
 }

@@ -40,8 +40,7 @@ public class LiveUpdate
 
         // The check only counts when the server answers; a refusal leaves "no update known".
         Internals.Log?.Info("Update check: {0}", reply.Message);
-        var check = new UpdateCheck { LastCheckUtc = DateTime.UtcNow, IsProductCurrent = reply.Accepted };
-        LastCheck = check;
+        LastCheck = new UpdateCheck { IsProductCurrent = reply.Accepted };
     }
 
     /// <summary>

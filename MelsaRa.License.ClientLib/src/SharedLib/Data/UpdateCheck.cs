@@ -5,9 +5,6 @@ namespace MelsaRa.License.SharedLib.Data;
 /// </summary>
 public class UpdateCheck
 {
-    /// <summary>When the check ran (UTC); null before the first.</summary>
-    public DateTime? LastCheckUtc { get; set; }
-
     /// <summary>Whether a newer version than the running one is offered.</summary>
     public bool IsUpdateAvailable { get; set; }
 
