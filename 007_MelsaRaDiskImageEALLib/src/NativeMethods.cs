@@ -59,9 +59,9 @@ namespace MelsaRa.DiskImage.EAL.Lib
         [DllImport(EngineDll, CharSet = CharSet.Unicode)]
         internal static extern void GetErrorInformation(IntPtr engineInterface, StringBuilder text, int capacity);
         [DllImport(EngineDll, CharSet = CharSet.Unicode)]
-        internal static extern DiskImageEAL.EngineErrors GetEngineError();
+        public static extern DiskImageEAL.EngineErrors GetEngineError();
         [DllImport(EngineDll, CharSet = CharSet.Unicode)]
-        internal static extern DiskImageEAL.NtStatusErrors GetNTSTATUS();
+        public static extern DiskImageEAL.NtStatusErrors GetNTSTATUS();
         [DllImport(EngineDll, CharSet = CharSet.Unicode)]
         internal static extern IntPtr CreateList();
         [DllImport(EngineDll, CharSet = CharSet.Unicode)]
@@ -83,17 +83,17 @@ namespace MelsaRa.DiskImage.EAL.Lib
         [DllImport(EngineDll, CharSet = CharSet.Unicode)]
         internal static extern void FreeStringList(IntPtr stringList);
         [DllImport(EngineDll, CharSet = CharSet.Unicode)]
-        internal static extern void FreeEalPointer(IntPtr pointer);
+        public static extern void FreeEalPointer(IntPtr pointer);
         [DllImport(EngineDll, CharSet = CharSet.Unicode, EntryPoint = "FreeEalEntry")]
         internal static extern void FreeEalEntryNative(IntPtr entry);
         [DllImport(EngineDll, CharSet = CharSet.Unicode)]
-        internal static extern IntPtr GetFileSystemRootEntry(IntPtr fileSystem);
+        public static extern IntPtr GetFileSystemRootEntry(IntPtr fileSystem);
         [DllImport(EngineDll, CharSet = CharSet.Unicode)]
-        internal static extern IntPtr GetFirstChild(IntPtr fileSystem, long objectId);
+        public static extern IntPtr GetFirstChild(IntPtr fileSystem, long objectId);
         [DllImport(EngineDll, CharSet = CharSet.Unicode)]
-        internal static extern IntPtr GetSibling(IntPtr fileSystem, long objectId);
+        public static extern IntPtr GetSibling(IntPtr fileSystem, long objectId);
         [DllImport(EngineDll, CharSet = CharSet.Unicode)]
-        internal static extern bool HasChildren(IntPtr fileSystem, long objectId);
+        public static extern bool HasChildren(IntPtr fileSystem, long objectId);
         #endregion
 
         #region Storage engine: drives, volumes, regions
@@ -624,7 +624,7 @@ namespace MelsaRa.DiskImage.EAL.Lib
         [DllImport(EngineDll, CharSet = CharSet.Unicode)]
         internal static extern IntPtr GetBackupContents(IntPtr fileSystem);
         [DllImport(EngineDll, CharSet = CharSet.Unicode)]
-        internal static extern IntPtr GetBackupFileTreeRootEntry(IntPtr fileSystem);
+        public static extern IntPtr GetBackupFileTreeRootEntry(IntPtr fileSystem);
         [DllImport(EngineDll, CharSet = CharSet.Unicode)]
         internal static extern ulong GetFileAndFolderCount(IntPtr fileSystem);
         [DllImport(EngineDll, CharSet = CharSet.Unicode)]
