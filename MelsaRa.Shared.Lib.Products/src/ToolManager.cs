@@ -66,8 +66,6 @@ public sealed class ToolManager
     /// <summary>Raised (on any thread) when a tool was installed or updated; the argument is its id.</summary>
     public event EventHandler<string>? ToolChanged;
 
-    public IReadOnlyCollection<ToolDefinition> Tools => _tools.Values;
-
     private Uri FeedBaseUri => _context.DownloadBaseUri ?? AppUpdater.DefaultFeedBaseUri;
 
     private bool Suppressed => _context.UpdatesSuppressed?.Invoke() == true;
@@ -75,7 +73,7 @@ public sealed class ToolManager
     private ToolDefinition Find(string toolId) =>
         _tools.TryGetValue(toolId, out var tool) ? tool : throw new ArgumentException($"The tool {toolId} is not offered.", nameof(toolId));
 
-    public string GetProductDirectory(string toolId) =>
+    private string GetProductDirectory(string toolId) =>
         _context.GetProductDirectory?.Invoke(toolId)
         ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MelsaRa", "Tools", toolId);
 

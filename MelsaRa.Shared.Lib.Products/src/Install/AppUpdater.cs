@@ -36,7 +36,7 @@ public sealed class AppUpdater
     /// The feed address used when the context names none: <see cref="FeedVariable"/> when set,
     /// else the vendor's feed.
     /// </summary>
-    public static Uri DefaultFeedBaseUri { get; set; } =
+    public static Uri DefaultFeedBaseUri { get; } =
         Uri.TryCreate(Environment.GetEnvironmentVariable(FeedVariable), UriKind.Absolute, out Uri? fromEnvironment)
             ? fromEnvironment
             : new Uri("https://www.melsara.com/update/");

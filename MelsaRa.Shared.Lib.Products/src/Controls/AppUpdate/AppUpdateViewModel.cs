@@ -36,11 +36,7 @@ public sealed class AppUpdateViewModel : ObservableObject
     public bool CanInstall => Updater.LastOutcome == AppUpdateOutcome.ReadyToInstall && Updater.State == AppUpdateState.Staged;
 
     /// <summary>Checks now and shows the result.</summary>
-    public async Task CheckNowAsync()
-    {
-        await Updater.CheckNowAsync().ConfigureAwait(false);
-        Refresh();
-    }
+    public Task CheckNowAsync() => Updater.CheckNowAsync();
 
     /// <summary>The update state for the settings page; <paramref name="lastCheck"/> when no check ran in this session.</summary>
     public string? DescribeStatus(Func<string> lastCheck) => Describe() ?? lastCheck?.Invoke();

@@ -68,7 +68,7 @@ public class ProductCardsControl : UserControl
 
     public ProductCardsControl(ProductCardsData data)
     {
-        Data = data ?? throw new ArgumentNullException(nameof(data));
+        ArgumentNullException.ThrowIfNull(data);
 
         var body = new StackPanel { Margin = new Thickness(20) };
         body.Children.Add(new TextBlock { Text = data.Title, FontSize = 18, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 6) });
@@ -105,8 +105,6 @@ public class ProductCardsControl : UserControl
 
         Content = body;
     }
-
-    public ProductCardsData Data { get; }
 
     private static void Open(Uri page)
     {
