@@ -85,6 +85,11 @@ public class SearchQueryParserTests
         Assert.True(lastWeek.MatchesMetadata(false, 0, 0, 0, Filetime(2024, 5, 12, 23), 0));
         Assert.False(lastWeek.MatchesMetadata(false, 0, 0, 0, Filetime(2024, 5, 13), 0));
 
+        // The search options write "last7days".
+        SearchQuery recent = Parse("modified:last7days");
+        Assert.True(recent.MatchesMetadata(false, 0, 0, 0, Filetime(2024, 5, 9), 0));
+        Assert.False(recent.MatchesMetadata(false, 0, 0, 0, Filetime(2024, 5, 8), 0));
+
         SearchQuery old = Parse("olderthan:30d");
         Assert.True(old.MatchesMetadata(false, 0, 0, 0, Filetime(2024, 4, 1), 0));
         Assert.False(old.MatchesMetadata(false, 0, 0, 0, Filetime(2024, 5, 1), 0));

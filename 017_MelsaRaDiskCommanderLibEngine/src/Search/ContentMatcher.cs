@@ -9,15 +9,13 @@ namespace MelsaRa.DiskCommander.LibEngine.Search
     /// </summary>
     public sealed class ContentResult
     {
-        public static readonly IReadOnlyList<string> NoLines = Array.Empty<string>();
-
         /// <summary>Matches in the whole file; the lines listed may be fewer.</summary>
         public int TotalMatches { get; init; }
 
         public bool HasMatch => TotalMatches > 0;
 
         /// <summary>The first matched lines, as "line number: text".</summary>
-        public IReadOnlyList<string> Matches { get; init; } = NoLines;
+        public IReadOnlyList<string> Matches { get; init; } = Array.Empty<string>();
 
         /// <summary>Bytes read from the file.</summary>
         public long BytesRead { get; init; }
@@ -168,7 +166,7 @@ namespace MelsaRa.DiskCommander.LibEngine.Search
             return new ContentResult
             {
                 TotalMatches = total,
-                Matches = lines.Count > 0 ? lines : ContentResult.NoLines,
+                Matches = lines,
                 BytesRead = stream.Position,
                 EncodingName = reader.CurrentEncoding.WebName
             };

@@ -18,17 +18,6 @@ internal sealed class EnumerationHitSource : ISearchHitSource
 
 	public string VolumeRoot { get; }
 
-	public int Count
-	{
-		get
-		{
-			lock (Entries)
-			{
-				return Entries.Count;
-			}
-		}
-	}
-
 	/// <summary>Appends an entry and returns its index.</summary>
 	public int Add(string name, string fullPath, long size, long creationFiletime, long lastWriteFiletime, uint attributes, bool isDirectory)
 	{

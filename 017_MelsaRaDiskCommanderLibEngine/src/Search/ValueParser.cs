@@ -122,7 +122,7 @@ internal static class ValueParser
     /// <summary>
     /// Reads a date field. Words (today, yesterday, thisweek, lastweek, thismonth, lastmonth,
     /// thisyear, lastyear) count back from <paramref name="nowUtc"/>; a date names the whole day,
-    /// month or year it writes (yyyy-MM-dd, yyyy-MM, yyyy); an age such as 7d means since then.
+    /// month or year it writes (yyyy-MM-dd, yyyy-MM, yyyy); an age such as 7d or last7days means since then.
     /// </summary>
     public static bool TryParseDate(string value, DateTime nowUtc, out SearchDateRange range, out string error)
     {
@@ -168,8 +168,9 @@ internal static class ValueParser
             return true;
         }
 
-        // An age alone: "modified:7d" is the last seven days, "<7d" as well, ">7d" older than that.
-        if (TryParseDuration(text, out TimeSpan age, out _))
+        // An age alone: "modified:7d" is the last seven days, "<7d" and "last7days" (the search
+        // options' choice) as well, ">7d" older than that.
+        if (TryParseDuration(text.StartsWith("last", StringComparison.OrdinalIgnoreCase) ? text[4..] : text, out TimeSpan age, out _))
         {
             range = comparison is Comparison.Greater or Comparison.GreaterOrEqual
                 ? SearchDateRange.OlderThan(age, nowUtc)
