@@ -15,14 +15,6 @@ public interface IFileStore : IDisposable
     /// <summary>Where the store's files live, for display.</summary>
     string Root { get; }
 
-    bool IsLocalFileSystem { get; }
-
-    /// <summary>Whether a file's modification time can be set (see <see cref="SetLastWriteTimeUtc" />).</summary>
-    bool PreservesTimestamps { get; }
-
-    /// <summary>Whether folders exist on their own, rather than only as part of the names of the files in them.</summary>
-    bool HasRealDirectories { get; }
-
     /// <summary>Throws when the destination cannot be reached, refuses the credentials or does not exist.</summary>
     void EnsureAvailable(CancellationToken cancellationToken = default);
 
@@ -58,9 +50,6 @@ public interface IFileStore : IDisposable
     void Move(string relativeSourcePath, string relativeTargetPath, CancellationToken cancellationToken = default);
 
     void SetLastWriteTimeUtc(string relativePath, DateTime lastWriteTimeUtc, CancellationToken cancellationToken = default);
-
-    /// <summary>The destination's size and free space, or <c>null</c> when it reports none.</summary>
-    (long TotalBytes, long FreeBytes)? GetCapacity(CancellationToken cancellationToken = default);
 }
 
 /// <summary>A store that keeps each uploaded file's SHA-256 with it, so a later transfer can compare without reading the file back.</summary>

@@ -21,12 +21,6 @@ public sealed class S3ServiceFileStore : IFileStore, IFolderOperations, IChecksu
 
     public string Root => _service.Root;
 
-    public bool IsLocalFileSystem => false;
-
-    public bool PreservesTimestamps => false;
-
-    public bool HasRealDirectories => false;
-
     /// <summary>Lists the buckets: a dead endpoint or refused keys fail here.</summary>
     public void EnsureAvailable(CancellationToken cancellationToken = default) => ListBuckets(cancellationToken);
 
@@ -157,8 +151,6 @@ public sealed class S3ServiceFileStore : IFileStore, IFolderOperations, IChecksu
     public void SetLastWriteTimeUtc(string relativePath, DateTime lastWriteTimeUtc, CancellationToken cancellationToken = default)
     {
     }
-
-    public (long TotalBytes, long FreeBytes)? GetCapacity(CancellationToken cancellationToken = default) => null;
 
     public void CreateFolder(string relativePath, CancellationToken cancellationToken = default)
     {

@@ -27,11 +27,6 @@ public sealed class WebDavFileStore : IFileStore, IFolderOperations
         "<?xml version=\"1.0\" encoding=\"utf-8\"?><D:propfind xmlns:D=\"DAV:\"><D:prop>" +
         "<D:resourcetype/><D:getcontentlength/><D:getlastmodified/><D:getetag/></D:prop></D:propfind>";
 
-    /// <summary>The RFC 4331 quota properties; servers may leave them out, and then no capacity is reported.</summary>
-    private const string QuotaProperties =
-        "<?xml version=\"1.0\" encoding=\"utf-8\"?><D:propfind xmlns:D=\"DAV:\"><D:prop>" +
-        "<D:quota-available-bytes/><D:quota-used-bytes/></D:prop></D:propfind>";
-
     private readonly StorageEndpoint _endpoint;
     private readonly HttpClient _client;
     private readonly Uri _baseUri;
@@ -60,13 +55,6 @@ public sealed class WebDavFileStore : IFileStore, IFolderOperations
     }
 
     public string Root => _baseUri.ToString();
-
-    public bool IsLocalFileSystem => false;
-
-    /// <summary>The server stamps a file with the time of its upload; the stamp cannot be set.</summary>
-    public bool PreservesTimestamps => false;
-
-    public bool HasRealDirectories => true;
 
     /// <summary>Reads the root folder's own entry: a dead server, refused credentials or a missing folder fail here.</summary>
     public void EnsureAvailable(CancellationToken cancellationToken = default)
@@ -211,26 +199,9 @@ public sealed class WebDavFileStore : IFileStore, IFolderOperations
         WriteAt(target, "MOVE " + source, _ => MoveRequest(source, target, folder: false, overwrite: true), cancellationToken);
     }
 
+    /// <summary>The server stamps a file with the time of its upload; the stamp cannot be set.</summary>
     public void SetLastWriteTimeUtc(string relativePath, DateTime lastWriteTimeUtc, CancellationToken cancellationToken = default)
     {
-    }
-
-    /// <summary>The root folder's quota (RFC 4331), or <c>null</c> when the server reports none.</summary>
-    public (long TotalBytes, long FreeBytes)? GetCapacity(CancellationToken cancellationToken = default)
-    {
-        const string what = "PROPFIND quota";
-        using var deadline = Deadline(cancellationToken);
-        using var request = PropFindRequest(string.Empty, "0", QuotaProperties, folder: true);
-        using var response = Send(request, deadline, what);
-        if (response.StatusCode != HttpStatusCode.MultiStatus)
-            return null;
-        var document = ParseDocument(ReadBody(response, deadline, what), what);
-        var available = QuotaValue(document, "quota-available-bytes");
-        var used = QuotaValue(document, "quota-used-bytes");
-        // Both values must be there; a sum that wraps negative is no reading either.
-        if (available is null or < 0 || used is null or < 0 || used.Value + available.Value <= 0)
-            return null;
-        return (used.Value + available.Value, available.Value);
     }
 
     public void CreateFolder(string relativePath, CancellationToken cancellationToken = default) =>
@@ -387,16 +358,6 @@ public sealed class WebDavFileStore : IFileStore, IFolderOperations
         if (path.StartsWith(root, StringComparison.Ordinal))
             path = path.Substring(root.Length);
         return path.Trim('/').Replace('/', '\\');
-    }
-
-    private static long? QuotaValue(XDocument document, string localName)
-    {
-        foreach (var element in document.Descendants(Dav + localName))
-        {
-            if (long.TryParse(element.Value.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var value))
-                return value;
-        }
-        return null;
     }
 
     private static XDocument ParseDocument(string body, string what)
