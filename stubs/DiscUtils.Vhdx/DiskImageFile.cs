@@ -52,7 +52,6 @@ namespace DiscUtils.Vhdx
         private long VirtualSize { get; set; }
         public long BlockSize { get; private set; }
         public int LogicalSectorSize { get; private set; }
-        public int PhysicalSectorSize { get; private set; }
         public Guid DataWriteGuid { get; }
         public override Geometry Geometry => Geometry.FromCapacity(Capacity, LogicalSectorSize);
         public override bool IsSparse => !_leaveBlocksAllocated;
@@ -137,7 +136,6 @@ namespace DiscUtils.Vhdx
                 }
                 else if (id == VirtualDiskSize) VirtualSize = (long)BinaryPrimitives.ReadUInt64LittleEndian(item);
                 else if (id == LogicalSectorSizeItem) LogicalSectorSize = BinaryPrimitives.ReadInt32LittleEndian(item);
-                else if (id == PhysicalSectorSizeItem) PhysicalSectorSize = BinaryPrimitives.ReadInt32LittleEndian(item);
                 else if (id == ParentLocator) ReadParentLocator(item);
             }
             if (BlockSize == 0 || VirtualSize == 0 || LogicalSectorSize == 0)
