@@ -1,6 +1,7 @@
 // Stand-in for the AutoCompleteBox of the package "DotNetProjects.Input.Toolkit": a text box with a
 // drop-down of suggestions. Typing raises Populating; the handler fills ItemsSource and calls
-// PopulateComplete, which opens the drop-down with the entries that start with the typed text.
+// PopulateComplete, which opens the drop-down with the entries that start with the typed text
+// (the box does so itself after the handler too, with the list it has).
 using System.Collections;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
@@ -8,16 +9,12 @@ using System.Windows.Media;
 
 namespace System.Windows.Controls;
 
-/// <summary>Arguments of <see cref="AutoCompleteBox.Populating"/>: the typed text.</summary>
+/// <summary>Arguments of <see cref="AutoCompleteBox.Populating"/>.</summary>
 public class PopulatingEventArgs : RoutedEventArgs
 {
-    public PopulatingEventArgs(string parameter, RoutedEvent routedEvent) : base(routedEvent) => Parameter = parameter;
-
-    /// <summary>The text the suggestions are asked for.</summary>
-    public string Parameter { get; }
-
-    /// <summary>Set by a handler that fills the list itself later and calls PopulateComplete.</summary>
-    public bool Cancel { get; set; }
+    public PopulatingEventArgs(RoutedEvent routedEvent) : base(routedEvent)
+    {
+    }
 }
 
 public delegate void PopulatingEventHandler(object sender, PopulatingEventArgs e);
@@ -86,12 +83,6 @@ public class AutoCompleteBox : Control
         set => SetValue(ItemsSourceProperty, value);
     }
 
-    public bool IsDropDownOpen
-    {
-        get => _popup.IsOpen;
-        set => _popup.IsOpen = value;
-    }
-
     /// <summary>The inner text box (for focus and caret handling of derived boxes).</summary>
     protected TextBox TextBox => _textBox;
 
@@ -137,12 +128,8 @@ public class AutoCompleteBox : Control
         {
             return;
         }
-        var args = new PopulatingEventArgs(Text, PopulatingEvent);
-        RaiseEvent(args);
-        if (!args.Cancel)
-        {
-            PopulateComplete();
-        }
+        RaiseEvent(new PopulatingEventArgs(PopulatingEvent));
+        PopulateComplete();
     }
 
     private void TextBoxPreviewKeyDown(object sender, KeyEventArgs e)

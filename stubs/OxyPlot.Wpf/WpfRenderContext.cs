@@ -7,7 +7,7 @@ using System.Windows.Media;
 namespace OxyPlot.Wpf;
 
 /// <summary>An OxyPlot render context over a WPF <see cref="DrawingContext"/>.</summary>
-public class WpfRenderContext : RenderContextBase
+internal class WpfRenderContext : RenderContextBase
 {
     private readonly DrawingContext _dc;
     private readonly double _pixelsPerDip;
