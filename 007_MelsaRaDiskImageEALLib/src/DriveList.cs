@@ -7,11 +7,5 @@ namespace MelsaRa.DiskImage.EAL.Lib
         {
             diskImageObject = list;
         }
-
-        public Drive Get(uint index)
-        { return new Drive(NativeMethods.GetItemFromList(diskImageObject, index)); }
-
-        public uint GetCount()
-        { return NativeMethods.GetListCount(diskImageObject); }
     }
 }

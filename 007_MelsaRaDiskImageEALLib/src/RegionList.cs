@@ -7,11 +7,5 @@ namespace MelsaRa.DiskImage.EAL.Lib
         {
             diskImageObject = list;
         }
-
-        public Region Get(uint index)
-        { return new Region(NativeMethods.GetItemFromList(diskImageObject, index)); }
-
-        public uint GetCount()
-        { return NativeMethods.GetListCount(diskImageObject); }
     }
 }

@@ -17,7 +17,5 @@ namespace MelsaRa.DiskImage.EAL.Lib
         public string Message { get; }
         public DiskImageEAL.EngineErrors EngineError { get; }
         public DiskImageEAL.NtStatusErrors NtStatus { get; }
-
-        public override string ToString() => $"{Operation}: {EngineError}/{NtStatus} {Message}";
     }
 }

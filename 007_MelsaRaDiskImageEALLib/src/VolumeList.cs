@@ -19,11 +19,5 @@ namespace MelsaRa.DiskImage.EAL.Lib
         {
             if (ownsList) DiskImageEAL.TryFreeList(diskImageObject);
         }
-
-        public Volume Get(uint index)
-        { return new Volume(NativeMethods.GetItemFromList(diskImageObject, index)); }
-
-        public uint GetCount()
-        { return NativeMethods.GetListCount(diskImageObject); }
     }
 }
