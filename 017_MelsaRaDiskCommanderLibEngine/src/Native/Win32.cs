@@ -20,12 +20,6 @@ namespace MelsaRa.DiskCommander.LibEngine.Native
 		{
 			public int x;
 			public int y;
-
-			public Point(int x, int y)
-			{
-				this.x = x;
-				this.y = y;
-			}
 		}
 
 		/// <summary>SIZE.</summary>
@@ -34,12 +28,6 @@ namespace MelsaRa.DiskCommander.LibEngine.Native
 		{
 			public int cx;
 			public int cy;
-
-			public Size(int cx, int cy)
-			{
-				this.cx = cx;
-				this.cy = cy;
-			}
 		}
 
 		/// <summary>BLENDFUNCTION of UpdateLayeredWindow.</summary>
