@@ -483,7 +483,7 @@ namespace MelsaRa.DiskStat.WinApp
         {
             get
             {
-                return Converter.ConvertBytes(Size, 2, true);
+                return Converter.ConvertBytes(Size);
             }
         }
 
@@ -909,9 +909,9 @@ namespace MelsaRa.DiskStat.WinApp
 
         public FileObject()
         {
-            // The parameterless constructor creates the root object, which builds the computer
-            // node, its drive groups and the drives below it.
-            Init(new AbstractFile(AbstractObjectType.Root, null), null);
+            // The parameterless constructor creates an empty object of type Nothing with no
+            // parent.
+            Init(new AbstractFile(AbstractObjectType.None, null), null);
         }
 
         public FileObject(AbstractObject abstractObject, FileObject parent)

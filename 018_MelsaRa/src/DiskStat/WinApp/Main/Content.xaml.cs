@@ -6,13 +6,13 @@ using MelsaRa.DiskStat.WinApp.Logic.Navigation;
 using MelsaRa.DiskStat.WinApp.UI.Controls;
 using MelsaRa.DiskStat.WinApp.UI.MainControls;
 using MelsaRa.DiskStat.WinApp.ViewModels;
+using MelsaRa.Shared.FileSystem;
 using MelsaRa.Shared.Lib.UI.Dialogs;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Media;
 
 namespace MelsaRa.DiskStat.WinApp.Main
 {
@@ -41,7 +41,6 @@ namespace MelsaRa.DiskStat.WinApp.Main
 
         private bool IsNavigatingTree;
         private FileObject LastSelectedFolder;
-        private ViewMode _viewMode = ViewMode.Details;
 
         public event PropertyChangedEventHandler PropertyChanged;
 
@@ -56,7 +55,7 @@ namespace MelsaRa.DiskStat.WinApp.Main
 
             // The root object builds the computer, its drive groups and the drives; its children
             // are the top of the tree.
-            DiskStatTree.DataContext = FileObject.Root ?? new FileObject();
+            DiskStatTree.DataContext = FileObject.Root ?? new FileObject(new AbstractFile(AbstractObjectType.Root, null), null);
 
             FolderNavigation.UpdateNavigationButtonsCallback = NavigationBar.UpdateNavigationButtons;
             FolderNavigation.UpdatePathEventCallback = NavigationBar_UpdatePathEventCallback;
@@ -341,7 +340,6 @@ namespace MelsaRa.DiskStat.WinApp.Main
 
         public void SetViewMode(ViewMode viewMode)
         {
-            _viewMode = viewMode;
             FileListControl.DataGrid.ViewMode = viewMode;
             SharedConfig.UserSettings.LastSelectedViewMode = viewMode.ToString();
         }
@@ -440,10 +438,6 @@ namespace MelsaRa.DiskStat.WinApp.Main
                 }
                 SetFilter(UserSettings.CurrentFilter);
             }
-        }
-
-        private void FilterOptionsPopup_Closed(object sender, EventArgs e)
-        {
         }
 
         #endregion
@@ -667,17 +661,6 @@ namespace MelsaRa.DiskStat.WinApp.Main
         }
 
         #endregion
-
-        /// <summary>Gets ancestor parent container (shallow not deep)</summary>
-        internal T GetParent<T>(DependencyObject d) where T : class
-        {
-            while (d != null && d is not T)
-            {
-                d = VisualTreeHelper.GetParent(d);
-            }
-
-            return d as T;
-        }
     }
 
     public static class TreeViewEx
