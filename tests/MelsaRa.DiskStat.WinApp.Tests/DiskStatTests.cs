@@ -19,11 +19,10 @@ public sealed class DiskStatTests : IDisposable
     [Fact]
     public void TheUsedSpaceForecastFollowsTheLineThroughTheDailyValuesAndRefusesUnpairedData()
     {
-        // Used space of 10, 12, 14 and 16 GB on days 0 to 3: 20 GB on day 5, full (30 GB) on day 10.
+        // Used space of 10, 12, 14 and 16 GB on days 0 to 3: 20 GB on day 5.
         double[] days = [0, 10, 1, 12, 2, 14, 3, 16];
 
         Assert.Equal(20, Extrapolation.calculateLinearRegression(days, 5), 6);
-        Assert.Equal(10, Extrapolation.calculateLinearRegressionInv(days, 30), 6);
         Assert.ThrowsAny<Exception>(() => Extrapolation.calculateLinearRegression([1, 2, 3], 1));
         Assert.ThrowsAny<Exception>(() => Extrapolation.calculateLinearRegression(null!, 1));
     }

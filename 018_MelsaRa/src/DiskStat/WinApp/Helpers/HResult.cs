@@ -1,5 +1,3 @@
-using System.Runtime.InteropServices;
-
 namespace MelsaRa.DiskStat.WinApp.Helpers;
 
 /// <summary>
@@ -9,29 +7,6 @@ namespace MelsaRa.DiskStat.WinApp.Helpers;
 public struct HResult
 {
     int _value;
-    public int Value
-    {
-        get
-        {
-            return _value;
-        }
-    }
-
-    public Exception Exception
-    {
-	    get
-        {
-            return Marshal.GetExceptionForHR(_value);
-        }
-    }
-
-    public bool IsSuccess
-    {
-        get
-        {
-            return _value >= 0;
-        }
-    }
 
     public bool IsFailure
     {

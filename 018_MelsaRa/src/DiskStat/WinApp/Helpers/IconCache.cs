@@ -246,27 +246,6 @@ public static class IconCache
         };
     }
 
-    /// <summary>
-    /// Clears all caches.
-    /// </summary>
-    public static void Clear()
-    {
-        // Entries are only dropped; callers still holding returned icons or images keep using
-        // them.
-        _iconCache.Clear();
-        _imageSourceCache.Clear();
-        _iconIndexCache.Clear();
-        _fileTypeNameCache.Clear();
-    }
-
-    /// <summary>
-    /// Gets the current cache size.
-    /// </summary>
-    public static int IconCacheCount => _iconCache.Count;
-    public static int ImageSourceCacheCount => _imageSourceCache.Count;
-    public static int IconIndexCacheCount => _iconIndexCache.Count;
-    public static int FileTypeNameCacheCount => _fileTypeNameCache.Count;
-
     #region Private Eviction Methods
 
     /// <summary>

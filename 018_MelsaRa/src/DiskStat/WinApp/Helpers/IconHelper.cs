@@ -27,8 +27,6 @@ public static class IconHelper
 
     static public ImageSource? FindIconForFilename(string fileName, IconReader.IconSize size)
     {
-        // This is the same key IconHelperEx.FindIconForFilename builds, so both share one cached
-        // image.
         var cacheKey = IconCache.CreateFileIconKey(fileName, size, false) + ":imgsrc";
         
         return IconCache.GetOrAddImageSource(cacheKey, () =>
@@ -36,26 +34,6 @@ public static class IconHelper
             var icon = IconReader.GetFileIcon(fileName, size, false);
             return icon == null ? null : ToImageSource(icon);
         });
-    }
-
-    /// <summary>
-    /// Finds file-type icon by extension. Names without an extension and executables
-    /// get the default file icon, as does any extension the shell has no icon for.
-    /// </summary>
-    static public ImageSource FindIconForFileType(string fileName, IconReader.IconSize size)
-    {
-        var extension = System.IO.Path.GetExtension(fileName ?? string.Empty);
-        // An empty or bare "." extension means there is no usable type. For example, "readme" gets
-        // the default icon.
-        if (extension.Length < 2)
-            return GetDefaultFileIcon();
-
-        if (IconCache.IsExecutableExtension(extension.ToLowerInvariant()))
-            return GetDefaultFileIcon();
-
-        // A made-up name such as "file.pdf" makes every file of that type hit one cache key. For a
-        // non-executable, the shell resolves the icon from the extension alone.
-        return FindIconForFilename("file" + extension, size) ?? GetDefaultFileIcon();
     }
 
     static public ImageSource GetComputerIcon()
@@ -66,11 +44,6 @@ public static class IconHelper
             var icon = IconReader.GetComputerIcon();
             return icon == null ? null : ToImageSource(icon);
         })!;
-    }
-
-    static public ImageSource GetDrivesIcon()
-    {
-        return new BitmapImage(new Uri("pack://application:,,,/Resources/icons/drives16.png"));
     }
 
     static public ImageSource GetNetworkIcon()
@@ -124,15 +97,6 @@ public static class IconHelper
             System.Windows.Int32Rect.Empty,
             BitmapSizeOptions.FromEmptyOptions());
         // Frozen so the image can be cached and used from any thread.
-        imageSource.Freeze();
-        return imageSource;
-    }
-    static public ImageSource ToImageSource(this Bitmap bitmap)
-    {
-        ImageSource imageSource = Imaging.CreateBitmapSourceFromHIcon(
-            bitmap.GetHicon(),
-            System.Windows.Int32Rect.Empty,
-            BitmapSizeOptions.FromEmptyOptions());
         imageSource.Freeze();
         return imageSource;
     }

@@ -45,27 +45,6 @@ public static class IconHelperEx
         return $"folder:{sizeLabel}:imgsrc";
     }
 
-    static public ImageSource? FindIconForFilename(string fileName, IconReader.IconSize size)
-    {
-        var cacheKey = IconCache.CreateFileIconKey(fileName, size, false) + ":imgsrc";
-        
-        return IconCache.GetOrAddImageSource(cacheKey, () =>
-        {
-            var icon = IconReader.GetFileIcon(fileName, size, false);
-            return icon == null ? null : ToImageSource(icon);
-        });
-    }
-
-    static public ImageSource GetComputerIcon()
-    {
-        // The key differs from IconHelper's "special:computer:imgsrc", so the two computer images
-        // are cached separately.
-        return IconCache.GetOrAddImageSource("special:computerex:imgsrc", () =>
-        {
-            return ToImageSource(IconReader.GetComputerIcon()!);
-        })!;
-    }
-
     static public ImageSource? FindJumboIconForFolder(string folderName)
     {
         if (IconReader.IsShellIconLookupUnsafe(folderName))

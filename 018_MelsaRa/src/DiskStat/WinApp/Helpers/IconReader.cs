@@ -2,8 +2,8 @@ using System.Runtime.InteropServices;
 using MelsaRa.Shared.Lib.Base.Support;
 using MelsaRa.Shared.Lib.UI.Support.Icons;
 
-using Shell32Ref = MelsaRa.Shared.Lib.UI.Support.Icons.Shell32;
-using User32Ref = MelsaRa.Shared.Lib.UI.Support.Icons.User32;
+using Shell32Ref = MelsaRa.DiskStat.WinApp.Helpers.Shell32;
+using User32Ref = MelsaRa.DiskStat.WinApp.Helpers.User32;
 
 namespace MelsaRa.DiskStat.WinApp.Helpers;
 /// <summary>
@@ -144,16 +144,6 @@ public static class IconReader
     public static System.Drawing.Icon? GetComputerIcon()
     {
         return GetSpecialFolderIcon(Environment.SpecialFolder.MyComputer, IconSize.Small);
-    }
-
-    public static System.Drawing.Icon? GetDriveIcon()
-    {
-        return GetSpecialFolderIcon(Environment.SpecialFolder.CDBurning, IconSize.Small);
-    }
-
-    public static System.Drawing.Icon? GetNetworkIcon()
-    {
-        return GetSpecialFolderIcon(Environment.SpecialFolder.NetworkShortcuts, IconSize.Small);
     }
 
     public static System.Drawing.Icon? GetSpecialFolderIcon(Environment.SpecialFolder specialFolder, IconSize size)

@@ -10,9 +10,6 @@ namespace MelsaRa.DiskStat.WinApp.Helpers;
 /// <summary>A file handle that a process holds open.</summary>
 public sealed record OpenFileInfo(string FilePath, int ProcessId, string ProcessName, string? ProcessExecutablePath);
 
-/// <summary>A process whose handles could not be read (it runs with higher rights than this one).</summary>
-public sealed record UninspectedProcess(int ProcessId, string ProcessName);
-
 /// <summary>
 /// Lists the files that processes hold open: the system handle table is read with
 /// NtQuerySystemInformation, each file handle is copied into this process and its path read back.

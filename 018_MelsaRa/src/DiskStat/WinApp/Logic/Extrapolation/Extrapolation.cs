@@ -10,36 +10,6 @@ namespace MelsaRa.DiskStat.WinApp.Logic.Extrapolation
     {
 
         /// <summary>
-        /// Rounds significant numbers with a given precision (significantPrecision)
-        /// </summary>
-        /// <param name="d">The number which is to be rounded</param>
-        /// <param name="significantPrecision">The significant precision - can range from 1 - 14 - as we only support double values it has a max value of 14</param>
-        /// <returns></returns>
-        private static double roundSignificant(double d, int significantPrecision)
-        {
-            //Idea is from: http://www.codeproject.com/KB/cs/significantfiguredotnet.aspx
-
-            //Edge case: 0 returns 0
-            if ((d == 0) || (significantPrecision < 1) || (significantPrecision > 14))
-            {
-                // Zero and precisions outside 1..14 return the input unchanged.
-                return d;
-            }
-            else
-            {
-                double scale = 1.0;
-                // Scales |d| up until it has at least significantPrecision integer digits; e.g.
-                // d=0.01234, precision 3: d becomes 123.4 with scale 10000, giving 123/10000 =
-                // 0.0123. Values already at or above 10^(p-1) are rounded to an integer with no
-                // scaling.
-                for (double i = Math.Pow(10, significantPrecision - 1); Math.Abs(d) < i; d *= 10)
-                    scale *= 10;
-
-                return Math.Round(d) / scale;
-            }
-        }
-
-        /// <summary>
         /// Implements the linear regression method to calculate the y value for a given x value based on an array which holds x and y values as its key value pairs e.g.
         /// Arr[ Xi, Yi, Xi+1, Yi+1, ...]
         /// </summary>
@@ -91,55 +61,6 @@ namespace MelsaRa.DiskStat.WinApp.Logic.Extrapolation
             double yAchsenabschnitt = yi - (steigung * xi);
 
             return yAchsenabschnitt + (steigung * x);
-        }
-
-        /// <summary>
-        /// Implements the inverse linear regression method to calculate the x value for a given y value based on an array which holds x and y values as its key value pairs e.g.
-        /// Arr[ Xi, Yi, Xi+1, Yi+1, ...]
-        /// </summary>
-        /// <param name="xyArr">The array with key value pairs</param>
-        /// <param name="y">The y value</param>
-        /// <returns></returns>
-        public static double calculateLinearRegressionInv(double[] xyArr, double y)
-        {
-            // Same pair layout and validation as calculateLinearRegression.
-            if (xyArr == null || (xyArr.Length < 2) || (xyArr.Length % 2 != 0))
-            {
-                throw new Exception("Ungültiges Array übergeben");
-            }
-
-            int nMessungen = xyArr.Length / 2;
-
-            double summeXi = 0;
-            double summeYi = 0;
-            double tmpSummeXiQuadrat = 0;
-            double tmpSummeYiQuadrat = 0;
-            double tmpSummeXiYi = 0;
-
-            for (int i = 0; i < xyArr.Length; i += 2)
-            {
-                summeXi += xyArr[i];
-                summeYi += xyArr[i + 1];
-                tmpSummeXiQuadrat += (xyArr[i] * xyArr[i]);
-                tmpSummeYiQuadrat += (xyArr[i + 1] * xyArr[i + 1]);
-                tmpSummeXiYi += (xyArr[i] * xyArr[i + 1]);
-            }
-
-            double xi = summeXi / nMessungen;
-            double yi = summeYi / nMessungen;
-
-            double varianzQuadratSummeX = (tmpSummeXiQuadrat / nMessungen) - (xi * xi);
-            double varianzQuadratSummeY = (tmpSummeYiQuadrat / nMessungen) - (yi * yi);
-            double varianzProduktSummeXY = (tmpSummeXiYi / nMessungen) - (xi * yi);
-
-            double korrelationQuadrat = Math.Min((varianzProduktSummeXY * varianzProduktSummeXY) / (varianzQuadratSummeX * varianzQuadratSummeY), 1);
-            double steigung = (varianzProduktSummeXY / varianzQuadratSummeX);
-
-            double yAchsenabschnitt = yi - (steigung * xi);
-
-            // Solves y = a + b*x for x; a zero slope (flat data) makes this divide by zero and
-            // yields infinity or NaN.
-            return (y - yAchsenabschnitt) / steigung;
         }
     }
 }

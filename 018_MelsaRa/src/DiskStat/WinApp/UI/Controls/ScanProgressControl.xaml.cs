@@ -54,14 +54,6 @@ namespace MelsaRa.DiskStat.WinApp.UI.Controls
             }, DispatcherPriority.Background);
         }
 
-        public void End()
-        {
-            Dispatcher.BeginInvoke(() =>
-            {
-                Visibility = Visibility.Collapsed;
-            }, DispatcherPriority.Background);
-        }
-
         /// <summary>
         /// Highest percent shown so far; only touched on the dispatcher thread.
         /// </summary>

@@ -215,16 +215,5 @@ namespace MelsaRa.DiskStat.WinApp.UI.MainControls
                 return FindVisualParent<T>(parentObject);
             }
         }
-
-        protected T? GetParent<T>(DependencyObject d) where T : class {
-            // Unlike FindVisualParent, this checks d itself first.
-            while (d != null) {
-                if (d is T)
-                    return d as T;
-                d = VisualTreeHelper.GetParent(d);
-            }
-            return null;
-        }
-
     }
 }

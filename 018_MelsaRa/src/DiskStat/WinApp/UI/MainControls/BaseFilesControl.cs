@@ -25,9 +25,6 @@ namespace MelsaRa.DiskStat.WinApp.UI.MainControls
         protected CheckBox? MarkAllCheckBox;
         private bool _isUpdatingHeader;
 
-        public IEnumerable? GetItemsSource => SortKeepingDataGrid?.ItemsSource;
-        public int ItemsCount => SortKeepingDataGrid?.Items.Count ?? 0;
-
         // Internal accessor to the grid holding the rows of this page.
         internal SortKeepingDataGrid? ListGrid => SortKeepingDataGrid;
 
