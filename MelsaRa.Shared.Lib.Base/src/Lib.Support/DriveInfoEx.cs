@@ -19,11 +19,8 @@ public class DriveInfoEx
 
     public DriveInfoEx(string path)
     {
-        Path = path;
         FSProperties = Query(path);
     }
-
-    public string Path { get; }
 
     /// <summary>The volume's sizes; null when the volume cannot be asked.</summary>
     public FileSystemProperties? FSProperties { get; }
@@ -37,7 +34,7 @@ public class DriveInfoEx
         string? folder;
         try
         {
-            folder = System.IO.Path.GetFullPath(path);
+            folder = Path.GetFullPath(path);
         }
         catch (Exception ex) when (ex is ArgumentException or NotSupportedException or PathTooLongException or System.Security.SecurityException)
         {
@@ -45,7 +42,7 @@ public class DriveInfoEx
         }
         while (folder != null && !Directory.Exists(folder))
         {
-            folder = System.IO.Path.GetDirectoryName(folder);
+            folder = Path.GetDirectoryName(folder);
         }
         if (folder == null)
         {

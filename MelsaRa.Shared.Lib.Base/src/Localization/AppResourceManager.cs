@@ -72,8 +72,6 @@ public class AppResourceManager
             _finished = resolved.OrderByDescending(p => p.Key.Length).ToArray();
         }
 
-        public bool IsFinished => _finished != null;
-
         internal string? Apply(string? text) => text == null || _finished == null ? text : Replace(text, _finished);
 
         private static string Replace(string text, IEnumerable<KeyValuePair<string, string>> pairs)

@@ -22,16 +22,8 @@ public partial class Log
     private StreamWriter? _writer;
     private EventHandler? _processExitHandler;
 
-    /// <summary>The file that is written, or null while the log is closed.</summary>
-    public string? FileName { get; private set; }
-
     /// <summary>The lowest level that is written.</summary>
     public int Level { get; set; } = LevelInfo;
-
-    public bool IsInitialized
-    {
-        get { lock (_sync) { return _writer != null; } }
-    }
 
     /// <summary>
     /// Opens (appends to) the log file and writes a start line. With
@@ -65,7 +57,6 @@ public partial class Log
                 return false;
             }
 
-            FileName = fileName;
             Level = level;
 
             if (appCanBeShutDown && _processExitHandler == null)
@@ -87,7 +78,6 @@ public partial class Log
         lock (_sync)
         {
             CloseWriter();
-            FileName = null;
             if (_processExitHandler != null)
             {
                 AppDomain.CurrentDomain.ProcessExit -= _processExitHandler;
@@ -104,14 +94,9 @@ public partial class Log
 
     public void Info(string message) => Write(LevelInfo, message, null);
     public void Info(string format, params object?[]? args) => Write(LevelInfo, Format(format, args), null);
-    public void Info(string message, Exception? exception) => Write(LevelInfo, message, exception);
-    public void Info(Exception exception) => Write(LevelInfo, null, exception);
-    public void Info(Exception? exception, string format, params object?[]? args) => Write(LevelInfo, Format(format, args), exception);
 
     public void Warning(string message) => Write(LevelWarning, message, null);
     public void Warning(string format, params object?[]? args) => Write(LevelWarning, Format(format, args), null);
-    public void Warning(string message, Exception? exception) => Write(LevelWarning, message, exception);
-    public void Warning(Exception exception) => Write(LevelWarning, null, exception);
     public void Warning(Exception? exception, string format, params object?[]? args) => Write(LevelWarning, Format(format, args), exception);
 
     public void Error(string message) => Write(LevelError, message, null);

@@ -28,14 +28,11 @@ public sealed class SharedToolHosting
 
     private readonly Lazy<(string? Language, SettingsBase.AppViewModeEnum? ViewMode)> _hostDefaults;
 
-    internal SharedToolHosting(string toolId, IEnumerable<Host> hosts)
+    internal SharedToolHosting(IEnumerable<Host> hosts)
     {
-        ToolId = toolId;
         Hosts = hosts.ToArray();
         _hostDefaults = new(ReadHostDefaults);
     }
-
-    public string ToolId { get; }
 
     public IReadOnlyList<Host> Hosts { get; }
 
@@ -74,7 +71,7 @@ public sealed class SharedToolHosting
                 Internals.Log?.Warning(ex, "The hosts of {0} could not be read", toolId);
             }
         }
-        return new SharedToolHosting(toolId, hosts);
+        return new SharedToolHosting(hosts);
     }
 
     /// <summary>Registers (or updates) a host product for the tool; done by the host when it offers the tool.</summary>
