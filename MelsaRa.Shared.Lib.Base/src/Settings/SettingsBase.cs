@@ -99,13 +99,10 @@ public abstract class SettingsBase
                 Directory.CreateDirectory(directory);
             }
 
-            // Written beside the file and moved over it, so a failed write never leaves half a file.
-            string temporary = filename + ".tmp";
-            using (var writer = XmlWriter.Create(temporary, new XmlWriterSettings { Indent = true }))
+            using (var writer = XmlWriter.Create(filename, new XmlWriterSettings { Indent = true }))
             {
                 document.Save(writer);
             }
-            File.Move(temporary, filename, true);
             _savedState = state;
             return true;
         }
