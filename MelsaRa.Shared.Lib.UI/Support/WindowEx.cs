@@ -2,6 +2,7 @@ using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Media;
+using MelsaRa.Shared.Lib.Base.Support;
 
 namespace MelsaRa.Shared.Lib.UI.Support;
 
@@ -68,27 +69,14 @@ public static class WindowEx
     }
 
     /// <summary>
-    /// Lets a second start of the application bring this window back: the window answers the
-    /// message that <see cref="RestoreToForeground"/> broadcasts. Returns whether the hook is set.
+    /// Lets a second start of the application bring this window back: when a later instance asks
+    /// the running one to come to the front (<see cref="SingleInstance.ActivationRequested"/>), the
+    /// window is restored to the foreground. Returns whether the window listens.
     /// </summary>
     public static bool InitSingleInstance(this Window window)
     {
         ArgumentNullException.ThrowIfNull(window);
-        if (PresentationSource.FromVisual(window) is not HwndSource source)
-        {
-            return false;
-        }
-
-        source.AddHook((IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled) =>
-        {
-            if (msg == ShowMeMessage)
-            {
-                window.RestoreToForeground();
-                handled = true;
-            }
-
-            return IntPtr.Zero;
-        });
+        SingleInstance.ActivationRequested += (_, _) => window.Dispatcher.BeginInvoke(() => window.RestoreToForeground());
         return true;
     }
 
@@ -117,12 +105,6 @@ public static class WindowEx
             _ = SetForegroundWindow(handle);
         }
     }
-
-    /// <summary>The message a second instance broadcasts to bring the first one forward.</summary>
-    public static int ShowMeMessage => _showMeMessage.Value;
-
-    private static readonly Lazy<int> _showMeMessage = new(() =>
-        RegisterWindowMessage("WM_SHOWME_" + (System.Reflection.Assembly.GetEntryAssembly()?.GetName().Name ?? "App")));
 
     private static Window? TryGetActiveOwner(Window window)
     {
@@ -154,9 +136,6 @@ public static class WindowEx
             return false;
         }
     }
-
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-    private static extern int RegisterWindowMessage(string message);
 
     [DllImport("user32.dll")]
     private static extern bool SetForegroundWindow(IntPtr hWnd);
