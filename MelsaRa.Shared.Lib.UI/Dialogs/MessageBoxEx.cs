@@ -51,9 +51,6 @@ public static class MessageBoxEx
         /// <summary>Text of the check box below the message; no check box when empty.</summary>
         public string? CheckBoxText { get; set; }
 
-        /// <summary>Whether the check box starts ticked.</summary>
-        public bool CheckBoxChecked { get; set; }
-
         /// <summary>The text of a slot.</summary>
         public string? TextOf(Button button) => button switch
         {

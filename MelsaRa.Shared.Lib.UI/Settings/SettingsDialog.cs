@@ -50,16 +50,15 @@ public sealed class SettingsDialog : BaseHelpWindow, ISettingsDialogHost
         _pageList.SelectionChanged += (_, _) => ShowPage((_pageList.SelectedItem as ListBoxItem)?.Tag as SettingsPage);
         int initial = Math.Max(0, model.Pages.FindIndex(p => string.Equals(p.Key, model.InitialPageKey, StringComparison.OrdinalIgnoreCase)));
 
-        var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(12) };
+        var buttons = new List<UIElement>();
         if (model.HelpID != 0)
         {
-            buttons.Children.Add(Dialogs.DialogParts.Button(R.Settings_Help, (_, _) => BaseHelp.ShowOnlineHelp(HelpID)));
+            buttons.Add(Dialogs.DialogParts.Button(R.Settings_Help, (_, _) => BaseHelp.ShowOnlineHelp(HelpID)));
         }
 
-        buttons.Children.Add(Dialogs.DialogParts.Button(R.Button_OK, (_, _) => Confirm(), true));
-        buttons.Children.Add(Dialogs.DialogParts.Button(R.Button_Cancel, (_, _) => DialogResult = false, false, true));
-        var footer = new Border { Child = buttons };
-        footer.SetResourceReference(Border.BackgroundProperty, SystemColors.ControlBrushKey);
+        buttons.Add(Dialogs.DialogParts.Button(R.Button_OK, (_, _) => Confirm(), true));
+        buttons.Add(Dialogs.DialogParts.Button(R.Button_Cancel, (_, _) => DialogResult = false, false, true));
+        Border footer = Dialogs.DialogParts.ButtonRow(buttons.ToArray());
 
         var grid = new Grid();
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
@@ -69,11 +68,7 @@ public sealed class SettingsDialog : BaseHelpWindow, ISettingsDialogHost
         _pageHost.Margin = new Thickness(20, 12, 20, 0);
         grid.Children.Add(_pageHost);
 
-        var root = new DockPanel();
-        DockPanel.SetDock(footer, Dock.Bottom);
-        root.Children.Add(footer);
-        root.Children.Add(grid);
-        Content = root;
+        Content = Dialogs.DialogParts.Frame(grid, footer);
 
         if (_pageList.Items.Count > 0)
         {
