@@ -142,7 +142,6 @@ public class FilterControl : UserControl
         UpdateParts();
     }
 
-    /// <summary>Raised when the filter text is to be applied.</summary>
     /// <summary>Puts the keyboard focus into the filter text, with all of it selected.</summary>
     public void FocusFilterTextBox()
     {
@@ -150,6 +149,7 @@ public class FilterControl : UserControl
         _box.SelectAll();
     }
 
+    /// <summary>Raised when the filter text is to be applied.</summary>
     public event RoutedEventHandler ApplyFilter
     {
         add => AddHandler(ApplyFilterEvent, value);

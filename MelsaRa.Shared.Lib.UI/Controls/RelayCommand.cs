@@ -2,16 +2,14 @@ using System.Windows.Input;
 
 namespace MelsaRa.Shared.Lib.UI.Controls;
 
-/// <summary>A command that runs an action; optionally only while a condition holds.</summary>
+/// <summary>A command that runs an action; it can always run.</summary>
 public class RelayCommand : ICommand
 {
     private readonly Action _execute;
-    private readonly Func<bool>? _canExecute;
 
-    public RelayCommand(Action execute, Func<bool>? canExecute = null)
+    public RelayCommand(Action execute)
     {
         _execute = execute ?? throw new ArgumentNullException(nameof(execute));
-        _canExecute = canExecute;
     }
 
     public event EventHandler? CanExecuteChanged
@@ -20,13 +18,7 @@ public class RelayCommand : ICommand
         remove => CommandManager.RequerySuggested -= value;
     }
 
-    public bool CanExecute(object? parameter) => _canExecute?.Invoke() ?? true;
+    public bool CanExecute(object? parameter) => true;
 
-    public void Execute(object? parameter)
-    {
-        if (CanExecute(parameter))
-        {
-            _execute();
-        }
-    }
+    public void Execute(object? parameter) => _execute();
 }

@@ -25,28 +25,6 @@ public class SortKeepingDataGrid : DataGrid
         Restore();
     }
 
-    /// <summary>Sorts by one or two columns (index -1 for none); with <paramref name="remember"/> the sort stays for later rows.</summary>
-    public void Sort(int columnIndexFirst = 0, ListSortDirection directionFirst = ListSortDirection.Ascending,
-        int columnIndexSecond = -1, ListSortDirection directionSecond = ListSortDirection.Ascending, bool remember = true)
-    {
-        var sort = new List<SortDescription>();
-        AddSort(sort, columnIndexFirst, directionFirst);
-        AddSort(sort, columnIndexSecond, directionSecond);
-        Apply(sort);
-        if (remember)
-        {
-            _sort = sort;
-        }
-    }
-
-    private void AddSort(List<SortDescription> sort, int index, ListSortDirection direction)
-    {
-        if (index >= 0 && index < Columns.Count && SortPathOf(Columns[index]) is { Length: > 0 } path)
-        {
-            sort.Add(new SortDescription(path, direction));
-        }
-    }
-
     private void Remember()
     {
         // The grid updates its sort descriptions after OnSorting; they are read once it has.

@@ -141,9 +141,4 @@ public class SettingsPage
     public void AddGroup(params SettingsItem[] items) => Blocks.Add(items.ToList());
 
     public void Add(SettingsContentBlock block) => Blocks.Add(block);
-
-    public void Add(SettingsItem item) => AddGroup(item);
-
-    /// <summary>All rows of the page.</summary>
-    public IEnumerable<SettingsItem> Items => Blocks.OfType<List<SettingsItem>>().SelectMany(g => g);
 }

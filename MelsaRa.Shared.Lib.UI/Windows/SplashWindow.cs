@@ -89,18 +89,6 @@ public class SplashWindow
         ready.Wait(TimeSpan.FromSeconds(5));
     }
 
-    /// <summary>Changes the status text.</summary>
-    public void SetText(string? text)
-    {
-        Invoke(window =>
-        {
-            if (window.Tag is TextBlock textBlock)
-            {
-                textBlock.Text = text ?? string.Empty;
-            }
-        });
-    }
-
     /// <summary>Closes the splash and brings <paramref name="activate"/> (the main window) to the front, when given.</summary>
     public void Close(Window? activate = null)
     {
@@ -142,15 +130,14 @@ public class SplashWindow
         }
 
         Brush foreground = _foreground ?? SystemColors.WindowTextBrush;
-        var text = new TextBlock
+        grid.Children.Add(new TextBlock
         {
             Text = _settings.Text ?? string.Empty,
             Foreground = foreground,
             Margin = _settings.Margin,
             HorizontalAlignment = HorizontalAlignment.Left,
             VerticalAlignment = VerticalAlignment.Top
-        };
-        grid.Children.Add(text);
+        });
 
         var window = new Window
         {
@@ -164,7 +151,6 @@ public class SplashWindow
             ShowActivated = false,
             Topmost = topMost,
             Content = grid,
-            Tag = text,
             WindowStartupLocation = WindowStartupLocation.Manual
         };
         Point position = StartPosition(_windowPosition, new Size(_settings.Width, _settings.Height));

@@ -29,11 +29,7 @@ public static class Shell32
 
         public int Value { get; }
 
-        public bool IsSuccess => Value >= 0;
-
         public bool IsFailure => Value < 0;
-
-        public Exception? Exception => IsFailure ? Marshal.GetExceptionForHR(Value) : null;
     }
 
     [DllImport("shell32.dll", CharSet = CharSet.Unicode)]

@@ -29,38 +29,6 @@ public static class Shell32Ex
         public string szTypeName;
     }
 
-    [StructLayout(LayoutKind.Sequential)]
-    public struct RECT
-    {
-        public int left, top, right, bottom;
-    }
-
-    [StructLayout(LayoutKind.Sequential)]
-    public struct POINT
-    {
-        public int x, y;
-    }
-
-    [StructLayout(LayoutKind.Sequential)]
-    public struct IMAGELISTDRAWPARAMS
-    {
-        public int cbSize;
-        public IntPtr himl;
-        public int i;
-        public IntPtr hdcDst;
-        public int x, y, cx, cy, xBitmap, yBitmap;
-        public int rgbBk, rgbFg, fStyle, dwRop, fState, Frame, crEffect;
-    }
-
-    [StructLayout(LayoutKind.Sequential)]
-    public struct IMAGEINFO
-    {
-        public IntPtr hbmImage;
-        public IntPtr hbmMask;
-        public int Unused1, Unused2;
-        public RECT rcImage;
-    }
-
     /// <summary>The COM interface of a system image list (only GetIcon is used; the slots before it keep the vtable order).</summary>
     [ComImport]
     [Guid("46EB5926-582E-4017-9FDF-E8998DAA0950")]
@@ -72,10 +40,9 @@ public static class Shell32Ex
         [PreserveSig] int SetOverlayImage(int iImage, int iOverlay);
         [PreserveSig] int Replace(int i, IntPtr hbmImage, IntPtr hbmMask);
         [PreserveSig] int AddMasked(IntPtr hbmImage, int crMask, ref int pi);
-        [PreserveSig] int Draw(ref IMAGELISTDRAWPARAMS pimldp);
+        [PreserveSig] int Draw(IntPtr pimldp);
         [PreserveSig] int Remove(int i);
         [PreserveSig] int GetIcon(int i, int flags, ref IntPtr picon);
-        [PreserveSig] int GetImageInfo(int i, ref IMAGEINFO pImageInfo);
     }
 
     [DllImport("shell32.dll", EntryPoint = "#727")]
