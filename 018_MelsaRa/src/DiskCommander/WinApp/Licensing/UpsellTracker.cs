@@ -37,15 +37,13 @@ internal static class UpsellTracker
         }
     }
 
-    /// <summary>The features reached for, most hits first; equal counts in the order first reached.</summary>
+    /// <summary>The features reached for, most hits first; equal counts in the order first reached (the sort is stable).</summary>
     public static IReadOnlyList<PremiumFeature> Ranked
     {
         get
         {
             lock (Lock)
-                return Hits.Select((hit, order) => (hit, order))
-                    .OrderByDescending(entry => entry.hit.Hits).ThenBy(entry => entry.order)
-                    .Select(entry => entry.hit.Feature).ToList();
+                return Hits.OrderByDescending(hit => hit.Hits).Select(hit => hit.Feature).ToList();
         }
     }
 }

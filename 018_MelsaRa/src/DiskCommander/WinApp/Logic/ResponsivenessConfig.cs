@@ -89,21 +89,6 @@ public static class ResponsivenessConfig
 	}
 
 	/// <summary>
-	/// Gets a human-readable description of the current throttling mode.
-	/// </summary>
-	public static string GetModeDescription()
-	{
-		return Mode switch
-		{
-			ThrottlingMode.MaxResponsiveness => "Maximum UI responsiveness - slower analysis but UI stays responsive",
-			ThrottlingMode.Balanced => "Balanced performance - good balance between speed and responsiveness",
-			ThrottlingMode.MaxSpeed => "Maximum analysis speed - faster analysis but less responsive UI",
-			ThrottlingMode.Disabled => "Legacy mode - no throttling (may cause UI freezing on slow drives)",
-			_ => "Unknown mode",
-		};
-	}
-
-	/// <summary>
 	/// Throttling mode that controls the balance between analysis speed and UI responsiveness.
 	/// </summary>
 	public enum ThrottlingMode

@@ -421,8 +421,7 @@ namespace MelsaRa.DiskCommander.WinApp.Main
                                                                    AnalysisLens.Overview),
                                              page)
                 .Where(state => state.IsVisible)
-                .GroupBy(state => state.Command)
-                .ToDictionary(group => group.Key, group => group.First());
+                .ToDictionary(state => state.Command);
 
             void AddResultCommand(string header,
                                   bool isEnabled,

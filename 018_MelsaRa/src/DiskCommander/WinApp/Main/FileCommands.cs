@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows;
-using System.Windows.Controls;
 using MelsaRa.DiskCommander.LibEngine.Configuration;
 using MelsaRa.DiskCommander.WinApp.Dialogs;
 using MelsaRa.DiskCommander.WinApp.Logic;
@@ -169,9 +168,10 @@ public sealed class FileCommands
     {
         if (item == null || !item.IsRenameAllowed)
             return;
-        string? newName = AskName(item.IsFile ? Resources.RenameDialog_File_Title : Resources.RenameDialog_Folder_Title,
-            string.Format(item.IsFile ? Resources.RenameDialog_File_Info : Resources.RenameDialog_Folder_Info, ValidPaths.ForbiddenCharacters),
-            item.Name ?? string.Empty);
+        string? newName = ResultGroupNameDialog.Ask(Application.Current?.MainWindow,
+            item.IsFile ? Resources.RenameDialog_File_Title : Resources.RenameDialog_Folder_Title,
+            item.Name ?? string.Empty,
+            string.Format(item.IsFile ? Resources.RenameDialog_File_Info : Resources.RenameDialog_Folder_Info, ValidPaths.ForbiddenCharacters));
         if (newName != null && newName != item.Name)
             RenameTo(item, newName);
     }
@@ -286,33 +286,4 @@ public sealed class FileCommands
 
     [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
     private static extern bool SHObjectProperties(IntPtr hwnd, uint shopObjectType, string objectName, string? propertyPage);
-
-    /// <summary>A small prompt for a name; null when cancelled.</summary>
-    private static string? AskName(string title, string info, string initial)
-    {
-        var box = new TextBox { Text = initial, Margin = new Thickness(0, 8, 0, 0) };
-        var ok = new Button { Content = "OK", IsDefault = true, MinWidth = 80, Margin = new Thickness(0, 0, 8, 0) };
-        var cancel = new Button { Content = Resources.Dialog_Cancel, IsCancel = true, MinWidth = 80 };
-        var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 12, 0, 0) };
-        buttons.Children.Add(ok);
-        buttons.Children.Add(cancel);
-        var panel = new StackPanel { Margin = new Thickness(12) };
-        panel.Children.Add(new TextBlock { Text = info, TextWrapping = TextWrapping.Wrap });
-        panel.Children.Add(box);
-        panel.Children.Add(buttons);
-        var window = new Window
-        {
-            Title = title, Content = panel, Width = 420, SizeToContent = SizeToContent.Height, ResizeMode = ResizeMode.NoResize,
-            WindowStartupLocation = WindowStartupLocation.CenterOwner, Owner = Application.Current?.MainWindow,
-        };
-        ok.Click += (_, _) => window.DialogResult = true;
-        window.Loaded += (_, _) =>
-        {
-            box.Focus();
-            // The name is selected without its extension, as in Explorer.
-            int stem = Path.GetFileNameWithoutExtension(initial).Length;
-            box.Select(0, stem > 0 ? stem : initial.Length);
-        };
-        return window.ShowDialog() == true ? box.Text.Trim() : null;
-    }
 }
