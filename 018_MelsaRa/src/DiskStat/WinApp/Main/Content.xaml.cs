@@ -8,8 +8,6 @@ using MelsaRa.DiskStat.WinApp.UI.MainControls;
 using MelsaRa.DiskStat.WinApp.ViewModels;
 using MelsaRa.Shared.FileSystem;
 using MelsaRa.Shared.Lib.UI.Dialogs;
-using System.ComponentModel;
-using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -22,7 +20,7 @@ namespace MelsaRa.DiskStat.WinApp.Main
     /// down to DiskStat's tabbed pages: the selected folder, the tree, the folder history, the
     /// page switching and the page updates.
     /// </summary>
-    public partial class Content : UserControl, INotifyPropertyChanged
+    public partial class Content : UserControl
     {
         /// <summary>
         /// Where the current folder selection came from.
@@ -41,13 +39,6 @@ namespace MelsaRa.DiskStat.WinApp.Main
 
         private bool IsNavigatingTree;
         private FileObject LastSelectedFolder;
-
-        public event PropertyChangedEventHandler PropertyChanged;
-
-        protected void OnPropertyChanged([CallerMemberName] string propertyName = null)
-        {
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
-        }
 
         public Content()
         {

@@ -25,10 +25,6 @@ public class FileTypeGroupStats : ObservableObject
     public long FileCount { get; set; }
     public double PercentageOfTotal { get; set; }
 
-    public FileTypeGroupStats()
-    {
-    }
-
     public FileTypeGroupStats(GroupType group, string groupName)
     {
         Group = group;
