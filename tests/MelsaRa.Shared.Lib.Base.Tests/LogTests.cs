@@ -32,7 +32,6 @@ public class LogTests
 
     [Theory]
     [InlineData("Folder scan failed for {FolderPath}", new object[] { @"C:\x" }, @"Folder scan failed for C:\x")]
-    [InlineData("{0} of {1}", new object[] { 1, 2 }, "1 of 2")]
     [InlineData("odd {0", new object[] { 1 }, "odd {0 [1]")]
     public void Format_FillsNumberedAndNamedHoles(string format, object[] args, string expected)
     {

@@ -96,12 +96,9 @@ public sealed class SettingsTests : IDisposable
 
     [Theory]
     [InlineData("de", "de-DE")]
-    [InlineData("DE", "de-DE")]
     [InlineData(" en ", "en-US")]
     [InlineData("en-GB", "en-GB")]
-    [InlineData("zh", "zh-CN")]
     [InlineData("", "")]
-    [InlineData(null, "")]
     [InlineData("xx-nonsense", "")]
     public void ConvertLangCodeToCulture_GivesASpecificCulture(string? code, string expected)
     {

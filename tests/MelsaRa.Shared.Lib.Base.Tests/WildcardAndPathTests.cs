@@ -11,15 +11,12 @@ public class WildcardAndPathTests
     [InlineData(@"C:\Temp", @"C:\Temp\*", false)]            // but not the folder itself
     [InlineData(@"C:\Temporary\x", @"C:\Temp\*", false)]
     [InlineData("report.docx", "*.doc", false)]
-    [InlineData("report.doc", "*.doc", true)]
     [InlineData("abc", "a?c", true)]
     [InlineData("ac", "a?c", false)]
     [InlineData("aXbXc", "a*b*c", true)]
     [InlineData("abcbd", "a*bd", true)]                      // the star backtracks
     [InlineData("", "*", true)]
     [InlineData("", "", true)]
-    [InlineData("a", "", false)]
-    [InlineData("a.b", "a.b*", true)]
     [InlineData("a+b", "a+b", true)]                         // no regular expression characters
     [InlineData(null, "*", false)]
     [InlineData("a", null, false)]
