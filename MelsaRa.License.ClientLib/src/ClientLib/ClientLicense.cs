@@ -20,7 +20,7 @@ namespace MelsaRa.License.ClientLib;
 public class ClientLicense
 {
     /// <summary>What is stored (encrypted): the signed licence, and when it was given up here.</summary>
-    private sealed record StoredLicense(string License, DateTime? RevokedUtc);
+    internal sealed record StoredLicense(string License, DateTime? RevokedUtc);
 
     /// <summary>The state found by the last check; replaced as a whole, so readers on other threads see one check.</summary>
     private sealed record State(DraroRio? License, bool Revoked, OOLicenseResult.LicenseValidityEnum Validity);
@@ -61,7 +61,7 @@ public class ClientLicense
         return File.Exists(file) ? File.ReadAllText(file) : null;
     }
 
-    private StoredLicense? ReadStored()
+    internal StoredLicense? ReadStored()
     {
         string? encrypted = LoadEncryptedLicense();
         if (string.IsNullOrWhiteSpace(encrypted))
@@ -87,7 +87,7 @@ public class ClientLicense
         }
     }
 
-    private void WriteStored(StoredLicense stored)
+    internal void WriteStored(StoredLicense stored)
     {
         SaveEncryptedLicense(CryptoClient.Encrypt(JsonSerializer.Serialize(stored), CryptoClient.StorageKey(ProductId, IsPortable)));
     }
@@ -154,7 +154,10 @@ public class ClientLicense
     public bool HasLicense => Current.License is not null;
 
     /// <summary>Whether the licence may be used now: a licence or a trial with days left, neither ended nor revoked.</summary>
-    public bool IsLicenseValid => Current.Validity is OOLicenseResult.LicenseValidityEnum.Okay
+    public bool IsLicenseValid => IsUsable(Current.Validity);
+
+    /// <summary>Whether a licence of this validity may be used.</summary>
+    internal static bool IsUsable(OOLicenseResult.LicenseValidityEnum validity) => validity is OOLicenseResult.LicenseValidityEnum.Okay
         or OOLicenseResult.LicenseValidityEnum.LicenseAboutToExpire
         or OOLicenseResult.LicenseValidityEnum.FeatureAvailable;
 
@@ -165,7 +168,13 @@ public class ClientLicense
     public int GetTrialDaysLeft()
     {
         State state = Current;
-        return state.License is { IsTrial: true } trial && !state.Revoked ? trial.DaysLeft(DateTime.UtcNow) : 0;
+        return state.License is { } license ? TrialDaysLeft(license.LicenseType, license.EndTimeUtc, state.Revoked, DateTime.UtcNow) : 0;
+    }
+
+    /// <summary><see cref="GetTrialDaysLeft"/> over the type and end date of a licence whose signature passed.</summary>
+    internal static int TrialDaysLeft(DraroRio.LicenseTypeEnum licenseType, DateTime? endTimeUtc, bool revoked, DateTime nowUtc)
+    {
+        return licenseType == DraroRio.LicenseTypeEnum.Trial && !revoked ? DraroRio.DaysLeft(endTimeUtc, nowUtc) : 0;
     }
 
     public DraroRio.LicenseValidityEnum GetLicenseValidity() => Current.Validity;

@@ -91,9 +91,9 @@ public sealed class DraroRio : OOLicenseResult
     /// Whole days until the end, a started day counting as one; 0 when the licence has ended or
     /// has no end date.
     /// </summary>
-    public int DaysLeft(DateTime nowUtc)
+    internal static int DaysLeft(DateTime? endTimeUtc, DateTime nowUtc)
     {
-        if (EndTimeUtc is not { } end || end <= nowUtc)
+        if (endTimeUtc is not { } end || end <= nowUtc)
         {
             return 0;
         }
@@ -109,18 +109,27 @@ public sealed class DraroRio : OOLicenseResult
             return LicenseValidityEnum.FeatureNotAvailable;
         }
 
+        return GetValidity(LicenseType, EndTimeUtc, revoked, nowUtc);
+    }
+
+    /// <summary>
+    /// <see cref="GetValidity(Guid, bool, DateTime)"/> over the type and end date of a licence
+    /// whose signature passed and that is for the product.
+    /// </summary>
+    internal static LicenseValidityEnum GetValidity(LicenseTypeEnum licenseType, DateTime? endTimeUtc, bool revoked, DateTime nowUtc)
+    {
         if (revoked)
         {
             return LicenseValidityEnum.Revoked;
         }
 
-        if (IsTrial)
+        if (licenseType == LicenseTypeEnum.Trial)
         {
             // A trial without end date is not a usable trial.
-            return DaysLeft(nowUtc) > 0 ? LicenseValidityEnum.FeatureAvailable : LicenseValidityEnum.Expired;
+            return DaysLeft(endTimeUtc, nowUtc) > 0 ? LicenseValidityEnum.FeatureAvailable : LicenseValidityEnum.Expired;
         }
 
-        if (EndTimeUtc is { } end)
+        if (endTimeUtc is { } end)
         {
             if (end <= nowUtc)
             {
