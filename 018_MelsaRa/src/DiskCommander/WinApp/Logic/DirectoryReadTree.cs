@@ -11,35 +11,27 @@ namespace MelsaRa.DiskCommander.WinApp.Logic
     /// </summary>
     internal sealed class DirectoryReadTree
     {
+        private readonly string _path;
+
         private DirectoryReadTree(string path)
         {
-            Path = path;
+            _path = path;
         }
-
-        public string Path { get; }
-
-        /// <summary>The subfolders found by <see cref="ReadChildren"/> and whether each has subfolders.</summary>
-        public IReadOnlyList<(string Folder, bool HasSubFolders)> Folders { get; private set; } = Array.Empty<(string, bool)>();
 
         public static DirectoryReadTree Create(string path) => new(path);
 
         public void ReadChildren()
         {
-            var folders = new List<(string, bool)>();
-            foreach (string folder in Directory.EnumerateDirectories(Path))
+            foreach (string folder in Directory.EnumerateDirectories(_path))
             {
-                bool hasSubFolders;
                 try
                 {
-                    hasSubFolders = Directory.EnumerateDirectories(folder).Any();
+                    _ = Directory.EnumerateDirectories(folder).Any();
                 }
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
                 {
-                    hasSubFolders = false;
                 }
-                folders.Add((folder, hasSubFolders));
             }
-            Folders = folders;
         }
     }
 
