@@ -37,15 +37,16 @@ namespace MelsaRa.DiskCommander.WinApp.Logic
     /// <summary>Hands files to other programs.</summary>
     internal static class ExternalApplication
     {
-        /// <summary>Opens Explorer on the folder of <paramref name="path"/> with the file selected.</summary>
+        /// <summary>
+        /// Opens Explorer on the folder of <paramref name="path"/> with the file selected (as the result
+        /// bar does, which logs a failure); false for no path.
+        /// </summary>
         public static bool ShowInExplorer(string path)
         {
             if (string.IsNullOrEmpty(path))
                 return false;
-            var start = new System.Diagnostics.ProcessStartInfo("explorer.exe") { UseShellExecute = true };
-            start.ArgumentList.Add("/select," + path);
-            using var process = System.Diagnostics.Process.Start(start);
-            return process != null;
+            Main.Content.ShowFileInExplorer(path);
+            return true;
         }
     }
 }
