@@ -186,7 +186,7 @@ namespace MelsaRa.DiskCommander.WinApp.Main
             if (page.IsRunning) { _runningAnalyses.Add(page); return; }
             // Remove returns false for a page never recorded as running, and that stops the flash.
             // A running page that is cancelled or fails is dropped from the set here, but it does
-            // not flash because its state is not one of the three listed.
+            // not flash because its state is not Finished.
             if (!_runningAnalyses.Remove(page) || page.State is not
                 ResultState.Finished) return;
             Helpers.TaskbarFlash.UntilActive(MainWindow.Instance);

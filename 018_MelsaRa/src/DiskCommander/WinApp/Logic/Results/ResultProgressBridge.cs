@@ -200,7 +200,7 @@ namespace MelsaRa.DiskCommander.WinApp.Logic.Results
             // Runs on every state change before the state is looked at, so reading stops even when
             // the state maps to no kind.
             StopReadingWhereDone();
-            // Walking is the resting state: it ends runs instead of reporting progress.
+            // Idle is the resting state: it ends runs instead of reporting progress.
             if (info.State == ApplicationState.Idle)
             {
                 FinishRunning(info);

@@ -252,8 +252,6 @@ namespace MelsaRa.DiskCommander.WinApp.UI.MainControls
             // shown, but the progress display is stopped anyway.
             if (DataContext == folder)
             {
-                // The fade-out is only wanted when the progress display was actually shown, that
-                // is, when the read was not quick.
                 SetItemSource(folder.ChildrenWithoutSubRoots);
                 UpdateMarkAllCheckBox();
                 SelectPendingEntry();
