@@ -169,7 +169,7 @@ namespace MelsaRa.DiskCommander.WinApp.UI.Controls
             states.Add(new CommandState(ShellCommand.ResultRun, runText, isResult && !isMarked,
                 isDestructive: isRunning, iconKey: runIcon));
 
-            // Finished means any state past Ready and Running, which includes Cancelled and
+            // Finished means any state past Open and Running, which includes Cancelled and
             // Failed. Completed leaves those two out.
             bool isFinished = current != null
                 && current.State != ResultState.Open && current.State != ResultState.Running;
