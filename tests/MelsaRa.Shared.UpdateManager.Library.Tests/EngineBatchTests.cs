@@ -88,4 +88,17 @@ public sealed class EngineBatchTests
         Assert.Equal(OperationOutcome.NotElevated, install.Outcome);
         Assert.Empty(install.Items);
     }
+
+    [Fact]
+    public void ItemsThatNeedARestartCountAsDone()
+    {
+        var target = new OfflineWindowsTarget("offline");
+        OperationItemResult Item(string name, ItemOutcome outcome) => new() { Item = name, Outcome = outcome };
+
+        var pending = BatchResult.Completed("1", OperationType.Install, target, [Item("a", ItemOutcome.SucceededPendingReboot), Item("b", ItemOutcome.SucceededPendingReboot)], true, true, true, false, false, TimeSpan.Zero);
+        var mixed = BatchResult.Completed("2", OperationType.Install, target, [Item("a", ItemOutcome.SucceededPendingReboot), Item("b", ItemOutcome.Failed)], true, true, true, false, false, TimeSpan.Zero);
+
+        Assert.Equal(OperationOutcome.SucceededRebootRequired, pending.Outcome);
+        Assert.Equal(OperationOutcome.PartiallySucceeded, mixed.Outcome);
+    }
 }

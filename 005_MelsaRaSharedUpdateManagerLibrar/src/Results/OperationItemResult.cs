@@ -46,9 +46,9 @@ public sealed record OperationItemResult
 
     /// <summary>Gets a value indicating whether this kb succeeded.</summary>
     /// <remarks>
-    /// True for <see cref="ItemOutcome.Succeeded" /> and <see cref="ItemOutcome.AlreadyInstalled" />, which is a success that changed nothing.
+    /// True for <see cref="ItemOutcome.Succeeded" />, <see cref="ItemOutcome.SucceededPendingReboot" /> (changed, the change needs a restart) and <see cref="ItemOutcome.AlreadyInstalled" />, which is a success that changed nothing.
     /// </remarks>
-    public bool IsSuccess => Outcome is ItemOutcome.Succeeded or ItemOutcome.AlreadyInstalled;
+    public bool IsSuccess => Outcome is ItemOutcome.Succeeded or ItemOutcome.SucceededPendingReboot or ItemOutcome.AlreadyInstalled;
 
     /// <summary>Gets a value indicating whether this kb failed.</summary>
     /// <remarks>True for <see cref="ItemOutcome.NotRemovable" /> and <see cref="ItemOutcome.Failed" />.</remarks>
