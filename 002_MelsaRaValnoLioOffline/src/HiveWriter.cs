@@ -147,6 +147,9 @@ namespace MelsaRa.ValnoLio.Offline
 
             return found
                 .OrderByDescending(b => b.Taken)
+                // Backups of one second differ only in their suffix (none, -2, ... -9, -10): the
+                // longer name has the higher number.
+                .ThenByDescending(b => b.BackupFile.Length)
                 .ThenByDescending(b => b.BackupFile, StringComparer.Ordinal)
                 .ToList();
         }

@@ -142,6 +142,18 @@ public sealed class OfflineTests : IDisposable
     }
 
     [Fact]
+    public void Backups_OfOneSecond_AreListedNewestFirstByTheirNumber()
+    {
+        System(3).Save(Hive);
+        foreach (string suffix in new[] { "", "-2", "-9", "-10" })
+        {
+            File.Copy(Hive, Path.Combine(_dir, "oobc_fb_20240506-070805" + suffix + "_SYSTEM"));
+        }
+
+        Assert.Equal(["-10", "-9", "-2", ""], HiveWriter.Backups(Hive).Select(b => Path.GetFileName(b.BackupFile)[23..^7]));
+    }
+
+    [Fact]
     public void Load_ShowsAHiveThatWasNotClosedCleanlyAsLastSavedWithAWarning()
     {
         System(3).Save(Hive, 7, 6);
