@@ -23,7 +23,7 @@ public class FileObjectCollection : SynchronizedObservableCollection<FileObject>
 	/// </summary>
 	public void FindFiles(FileObject folder, FileObject.ScanTracker scanTracker)
 	{
-		using (var listFiles = new AbstractFiles(folder.AbstractObject, false, FileObject.IsAnyScanRunningOrScheduled))
+		using (var listFiles = new AbstractFilesDb(folder.AbstractObject, false, FileObject.IsAnyScanRunningOrScheduled))
 		{
 			AbstractFile abstrFile;
 			while ((abstrFile = listFiles.Find()) != null)
