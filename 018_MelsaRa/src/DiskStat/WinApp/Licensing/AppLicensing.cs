@@ -55,11 +55,7 @@ internal class AppLicensing
         // Initially assume no trial is being shown. This will be updated on license validation.
         TrialBarControl.Visibility = Visibility.Collapsed;
 
-        if (SharedConfig.IsValnoLio)
-        {
-            MainWindow.Title = ApplicationTitle;
-        }
-        else if (!string.IsNullOrEmpty(SharedConfig.GlobalSettings.License))
+        if (!string.IsNullOrEmpty(SharedConfig.GlobalSettings.License))
         {
             // A stored license is validated first; the wizard appears only if validation or the UI
             // update fails.
@@ -162,12 +158,6 @@ internal class AppLicensing
     // This should be called by the user from the main menu
     public void ShowRegWizardForced()
     {
-        if (SharedConfig.IsValnoLio)
-        {
-            // ValnoLio ships a pre-configured license; there is nothing to register
-            return;
-        }
-
         // A menu-triggered wizard also shuts the app down if no license comes out of it.
         LicenseUpdate(true, true, false);
     }
