@@ -1789,6 +1789,108 @@ namespace MelsaRa.DiskStat.WinApp.Properties {
             }
         }
 
+        public static string TabItem_FileList {
+            get {
+                return ResourceManager.GetString("TabItem_FileList", resourceCulture);
+            }
+        }
+
+        public static string TabItem_Volume {
+            get {
+                return ResourceManager.GetString("TabItem_Volume", resourceCulture);
+            }
+        }
+
+        public static string TabItem_FilteredFiles {
+            get {
+                return ResourceManager.GetString("TabItem_FilteredFiles", resourceCulture);
+            }
+        }
+
+        public static string TabItem_MarkedFiles {
+            get {
+                return ResourceManager.GetString("TabItem_MarkedFiles", resourceCulture);
+            }
+        }
+
+        public static string TabItem_DiskStatistics {
+            get {
+                return ResourceManager.GetString("TabItem_DiskStatistics", resourceCulture);
+            }
+        }
+
+        public static string TabItem_LargestFiles {
+            get {
+                return ResourceManager.GetString("TabItem_LargestFiles", resourceCulture);
+            }
+        }
+
+        public static string TabItem_LargestFolders {
+            get {
+                return ResourceManager.GetString("TabItem_LargestFolders", resourceCulture);
+            }
+        }
+
+        public static string TabItem_FileTypes {
+            get {
+                return ResourceManager.GetString("TabItem_FileTypes", resourceCulture);
+            }
+        }
+
+        public static string TabItem_FileTypeUsage {
+            get {
+                return ResourceManager.GetString("TabItem_FileTypeUsage", resourceCulture);
+            }
+        }
+
+        public static string TabItem_FileCategories {
+            get {
+                return ResourceManager.GetString("TabItem_FileCategories", resourceCulture);
+            }
+        }
+
+        public static string TabItem_UsedSpace {
+            get {
+                return ResourceManager.GetString("TabItem_UsedSpace", resourceCulture);
+            }
+        }
+
+        public static string TabItem_TreeMap {
+            get {
+                return ResourceManager.GetString("TabItem_TreeMap", resourceCulture);
+            }
+        }
+
+        public static string TabItem_Duplicates {
+            get {
+                return ResourceManager.GetString("TabItem_Duplicates", resourceCulture);
+            }
+        }
+
+        public static string TabItem_DiskInformation {
+            get {
+                return ResourceManager.GetString("TabItem_DiskInformation", resourceCulture);
+            }
+        }
+
+        public static string TabItem_OpenFiles {
+            get {
+                return ResourceManager.GetString("TabItem_OpenFiles", resourceCulture);
+            }
+        }
+
+        public static string TabItem_AnalysisComparison {
+            get {
+                return ResourceManager.GetString("TabItem_AnalysisComparison", resourceCulture);
+            }
+        }
+
+        public static string TabItem_FileChangeLog {
+            get {
+                return ResourceManager.GetString("TabItem_FileChangeLog", resourceCulture);
+            }
+        }
+
         public static string Yes {
             get {
                 return ResourceManager.GetString("Yes", resourceCulture);
