@@ -13,8 +13,6 @@ public static class AccessibilityHelper
     /// </summary>
     public static void NameExpanderHeader(Expander expander, string title, TextBlock summary)
     {
-        ArgumentNullException.ThrowIfNull(expander);
-        ArgumentNullException.ThrowIfNull(summary);
         void Apply() => AutomationProperties.SetName(expander, Compose(title, summary.Text));
         DependencyPropertyDescriptor.FromProperty(TextBlock.TextProperty, typeof(TextBlock))?.AddValueChanged(summary, (_, _) => Apply());
         Apply();

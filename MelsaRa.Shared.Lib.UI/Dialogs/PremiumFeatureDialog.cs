@@ -46,8 +46,6 @@ public class PremiumFeatureDialog : Window
     /// <param name="content">What the dialog shows.</param>
     public PremiumFeatureDialog(Action buyNow, PremiumFeatureContent content)
     {
-        ArgumentNullException.ThrowIfNull(buyNow);
-        ArgumentNullException.ThrowIfNull(content);
         DialogParts.Setup(this, content.Headline ?? R.Premium_Title);
         SizeToContent = SizeToContent.WidthAndHeight;
         MaxWidth = 620;

@@ -46,7 +46,6 @@ public class SettingsModel
     /// <summary>Adds the page with the log settings.</summary>
     public SettingsPage AddLogPage(ILogSettings settings, LogSettingsPageOptions? options = null)
     {
-        ArgumentNullException.ThrowIfNull(settings);
         options ??= new LogSettingsPageOptions();
         var page = new SettingsPage("log", options.Header ?? R.Settings_Log, "\uE9F9");
         var log = new SettingsToggle
@@ -103,7 +102,7 @@ public class GeneralSettingsPage : SettingsPage
     internal GeneralSettingsPage(IGeneralSettings settings, IEnumerable<string> languages, GeneralSettingsPageOptions options)
         : base("general", R.Settings_General, "\uE713")
     {
-        _settings = settings ?? throw new ArgumentNullException(nameof(settings));
+        _settings = settings;
         _initialLanguage = settings.Language ?? string.Empty;
         _initialViewMode = settings.AppViewMode;
         string? hosts = options.Hosting is { IsHosted: true } hosting ? hosting.HostDisplayNames : null;
@@ -197,7 +196,6 @@ public class UpdateSettingsPage : SettingsPage
     internal UpdateSettingsPage(IUpdateSettings settings, UpdateSettingsPageOptions options)
         : base("updates", options.Header ?? R.Settings_Updates, "\uE895")
     {
-        ArgumentNullException.ThrowIfNull(settings);
         options.Settings = settings;
         var enabled = new SettingsToggle
         {
@@ -221,7 +219,6 @@ public class UpdateSettingsPage : SettingsPage
     /// <summary>When the update check last ran and what it found, as a sentence.</summary>
     public static string DescribeLastCheck(UpdateSettingsPageOptions options)
     {
-        ArgumentNullException.ThrowIfNull(options);
         return DescribeLastCheck(options.Settings?.LastUpdateCheckUtc, options.Settings?.UpdateAvailableVersion);
     }
 

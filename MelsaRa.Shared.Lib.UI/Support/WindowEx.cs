@@ -15,7 +15,6 @@ public static class WindowEx
     /// </summary>
     public static void CenterWindow(this Window window)
     {
-        ArgumentNullException.ThrowIfNull(window);
         if (window.Owner != null || TryGetActiveOwner(window) is { } owner && SetOwner(window, owner))
         {
             window.WindowStartupLocation = WindowStartupLocation.CenterOwner;
@@ -32,7 +31,6 @@ public static class WindowEx
     /// </summary>
     public static void CenterOnOwner(this Window window, bool shadow = true)
     {
-        ArgumentNullException.ThrowIfNull(window);
         Window? owner = window.Owner ?? TryGetActiveOwner(window);
         if (owner == null || owner.WindowState == WindowState.Minimized)
         {
@@ -75,7 +73,6 @@ public static class WindowEx
     /// </summary>
     public static bool InitSingleInstance(this Window window)
     {
-        ArgumentNullException.ThrowIfNull(window);
         SingleInstance.ActivationRequested += (_, _) => window.Dispatcher.BeginInvoke(() => window.RestoreToForeground());
         return true;
     }
@@ -83,7 +80,6 @@ public static class WindowEx
     /// <summary>Restores the window from the task bar or tray and brings it to the front.</summary>
     public static void RestoreToForeground(this Window window)
     {
-        ArgumentNullException.ThrowIfNull(window);
         if (!window.IsVisible)
         {
             window.Show();

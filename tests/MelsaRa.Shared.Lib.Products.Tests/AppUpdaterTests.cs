@@ -57,7 +57,8 @@ public sealed class AppUpdaterTests : IDisposable
         Assert.Equal(AppUpdateOutcome.ReadyToInstall, await updater.CheckIfDueAsync());
         Assert.Equal(AppUpdateState.Staged, updater.State);
         Assert.Equal(new Version(2, 0, 1), updater.AvailableVersion);
-        Assert.Equal(build, File.ReadAllBytes(updater.StagedFile!));
+        string staged = Path.Combine(_dir, "staging", "2.0.1", "CheckAndRepair.exe");
+        Assert.Equal(build, File.ReadAllBytes(staged));
         Assert.Equal("2.0.1", _settings.UpdateAvailableVersion);
         Assert.NotNull(_settings.LastUpdateCheckUtc);
         Assert.Equal(1, _saved);
@@ -66,14 +67,13 @@ public sealed class AppUpdaterTests : IDisposable
         int requests = _feed.Requests;
         var nextStart = NewUpdater();
         Assert.Equal(AppUpdateOutcome.ReadyToInstall, await nextStart.CheckIfDueAsync());
-        Assert.Equal(updater.StagedFile, nextStart.StagedFile);
         Assert.Equal(requests, _feed.Requests);
 
         // The staged build, started as updater, replaces the program file and keeps the old one.
         var run = SingleFileUpdate.Parse(new SingleFileUpdate(ProgramFile, 4242).ToArguments().Concat(["--other"]).ToArray());
         Assert.NotNull(run);
         Assert.Equal(4242, run.WaitForProcessId);
-        Assert.True(run.Apply(nextStart.StagedFile!));
+        Assert.True(run.Apply(staged));
         Assert.Equal(build, File.ReadAllBytes(ProgramFile));
         Assert.Equal("build 1.0", File.ReadAllText(ProgramFile + ".old"));
         Assert.Null(SingleFileUpdate.Parse(["/offline"]));
@@ -98,7 +98,7 @@ public sealed class AppUpdaterTests : IDisposable
         (outcome, updater) = await Check("manual");
         Assert.Equal(AppUpdateOutcome.ManualUpdateRequired, outcome);
         Assert.Equal(new Version(2, 0), updater.AvailableVersion);
-        Assert.Null(updater.StagedFile);
+        Assert.False(Directory.Exists(Path.Combine(_dir, "manual")));
 
         _feed.Publish(Entry, "2.0", supersededBy: "ALRITRA Repair Suite");
         (outcome, updater) = await Check("superseded");
@@ -108,7 +108,6 @@ public sealed class AppUpdaterTests : IDisposable
         _feed.Publish(Entry, "2.0", sha256: new string('0', 64));
         (outcome, updater) = await Check("mismatch");
         Assert.Equal(AppUpdateOutcome.UpdateFailed, outcome);
-        Assert.Null(updater.StagedFile);
         Assert.False(Directory.Exists(Path.Combine(_dir, "mismatch")) && Directory.EnumerateFiles(Path.Combine(_dir, "mismatch"), "*", SearchOption.AllDirectories).Any());
 
         _feed.Publish(Entry, "2.0");

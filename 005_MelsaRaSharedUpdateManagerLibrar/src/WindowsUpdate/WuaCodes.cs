@@ -3,7 +3,6 @@ namespace MelsaRa.Shared.UpdateManager.Library.WindowsUpdate;
 /// <summary>The UpdateType values of the Windows Update Agent.</summary>
 internal static class WuaUpdateTypeCode
 {
-    internal const int Software = 1;
     internal const int Driver = 2;
 }
 
@@ -17,9 +16,6 @@ internal static class WuaOperationCode
 /// <summary>The OperationResultCode values of searches, downloads and installations.</summary>
 internal static class OpResultCode
 {
-    internal const int NotStarted = 0;
-    internal const int InProgress = 1;
-    internal const int Succeeded = 2;
     internal const int SucceededWithErrors = 3;
     internal const int Failed = 4;
     internal const int Aborted = 5;

@@ -53,9 +53,6 @@ public sealed class AppUpdater
     /// <summary>The product that replaces this one, when the feed says so.</summary>
     public string? SupersededBy { get; private set; }
 
-    /// <summary>The staged new program file, while one waits.</summary>
-    public string? StagedFile => _stage?.File;
-
     /// <summary>Raised (on any thread) when state or outcome change.</summary>
     public event EventHandler? StatusChanged;
 
