@@ -160,4 +160,38 @@ public sealed class ControllerTests : IDisposable
         Assert.Equal(written, File.GetLastWriteTimeUtc(file));
         Assert.Equal(["sub"], Directory.EnumerateFileSystemEntries(volume).Select(Path.GetFileName));
     }
+
+    [Fact]
+    public void FileRecordsAreWrittenIntoTheWorkFolder()
+    {
+        var volume = _tree.Folder("volume");
+        _tree.File("volume/doc.txt", Secret);
+        var work = Path.Combine(volume, "~SafeErase.tmp");
+        var settings = SharedConfig.UserSettings;
+        (settings.EraseClusterTips, settings.EraseFreeSpace, settings.EraseMFT) = (false, false, true);
+        var task = FreeSpaceWipingTask.Instance;
+        task.UserSelectedEraseTargets.Clear();
+        task.UserSelectedEraseTargets.Add(new PartitionTarget { RootPath = volume, DisplayName = "volume" });
+        TasksToExecute.Clear();
+        Assert.True(TasksToExecute.Add(task));
+
+        // The phase reports after its first thousand records: what the work folder holds then is
+        // looked at, and the run is stopped there (a volume here would take a million records).
+        string[]? records = null;
+        var (_, final) = Run(EraseMethod.Zeros, e =>
+        {
+            if (records is null && e.Progress is { CurrentObject: "volume", IsItemDone: false })
+            {
+                records = [.. Directory.EnumerateFileSystemEntries(work).Select(path => Path.GetFileName(path)).Order()];
+                Controller.CancelOperation(true);
+            }
+        });
+
+        Assert.NotNull(records);
+        Assert.Equal(1000, records.Length);
+        Assert.Equal("0000000.tmp", records[0]);
+        Assert.Equal("0000999.tmp", records[^1]);
+        Assert.False(final.Result);
+        Assert.Equal(["doc.txt"], Directory.EnumerateFileSystemEntries(volume).Select(Path.GetFileName));
+    }
 }

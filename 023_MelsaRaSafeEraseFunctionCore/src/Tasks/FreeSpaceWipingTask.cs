@@ -280,18 +280,18 @@ namespace MelsaRa.SafeErase.Function.Tasks
 
 			/// <summary>
 			/// Creates small fill files until the volume takes no more, so the free file records
-			/// (where small files keep their data) are overwritten.
+			/// (where small files keep their data) are overwritten. They go into the work folder,
+			/// which exists already: after the free space is filled a new folder finds no cluster.
 			/// </summary>
 			private bool FillFileRecords()
 			{
 				List<IFillMethod> passes = _context.CreateFillMethods();
-				string folder = Directory.CreateDirectory(Path.Combine(_workFolder, "records")).FullName;
 				for (int index = 0; index < MaxRecordFiles; index++)
 				{
 					try
 					{
 						passes[index % passes.Count].Fill(_buffer, 0, RecordFileSize);
-						using var stream = new FileStream(Path.Combine(folder, index.ToString("D7") + ".tmp"), FileMode.CreateNew, FileAccess.Write, FileShare.None, 1);
+						using var stream = new FileStream(Path.Combine(_workFolder, index.ToString("D7") + ".tmp"), FileMode.CreateNew, FileAccess.Write, FileShare.None, 1);
 						stream.Write(_buffer, 0, RecordFileSize);
 					}
 					catch (IOException)
