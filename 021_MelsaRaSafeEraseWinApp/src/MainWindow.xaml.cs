@@ -13,8 +13,10 @@ using MelsaRa.SafeErase.Resources.Properties;
 using MelsaRa.SafeErase.WinApp.UI;
 using MelsaRa.SafeErase.WinApp.UI.Controls;
 using MelsaRa.SafeErase.WinApp.UI.Drives;
+using MelsaRa.SafeErase.WinApp.UI.Files;
 using MelsaRa.SafeErase.WinApp.UI.Fortress;
 using MelsaRa.SafeErase.WinApp.UI.Operation;
+using MelsaRa.SafeErase.WinApp.UI.Privacy;
 using MelsaRa.SafeErase.WinApp.UI.Start;
 using MelsaRa.SafeErase.WinApp.UI.Tools;
 using MelsaRa.Shared.Lib.Base.Help;
@@ -42,17 +44,24 @@ public partial class MainWindow : Window, IEraseOperationHost
     {
         InitializeComponent();
         Instance = this;
-        Title = SharedGlobals.ApplicationName + (SharedConfig.IsFortressMode ? " (Fortress mode)" : string.Empty);
-        SettingsButton.Content = "Settings";
-        HelpButton.Content = "Help";
+        Title = SharedConfig.IsFortressMode ? string.Format(Strings.Window_FortressTitle, SharedGlobals.ApplicationName) : SharedGlobals.ApplicationName;
+        SettingsButton.Content = Strings.Nav_Settings;
+        HelpButton.Content = Strings.Nav_Help;
         AppTheme.Apply(this);
 
-        AddNavigation(NavTarget.Start, "Start", UiIcons.NavHome);
+        AddNavigation(NavTarget.Start, Strings.Nav_Start, UiIcons.NavHome);
+        AddNavigation(NavTarget.FilesFolders, Strings.Nav_FilesFolders, UiIcons.NavSecureDelete);
         AddNavigation(NavTarget.FreeSpace, Strings.Nav_FreeSpace, UiIcons.TileFreeSpace);
         AddNavigation(NavTarget.Drives, Strings.Nav_Drives, UiIcons.NavEraseEntirePC);
+        // Browser and Windows traces are locked in Fortress mode and ValnoLio, as on the start page.
+        if (!SharedConfig.IsFortressMode && !SharedConfig.IsValnoLio)
+        {
+            AddNavigation(NavTarget.Privacy, Strings.Nav_Privacy, UiIcons.NavPrivacy);
+        }
+
         if (ToolsView.HasTools)
         {
-            AddNavigation(NavTarget.Tools, "Tools", UiIcons.NavTools);
+            AddNavigation(NavTarget.Tools, Strings.Nav_Tools, UiIcons.NavTools);
         }
 
         // The trace groups look for installed browsers and folders; they are built while the
@@ -200,11 +209,11 @@ public partial class MainWindow : Window, IEraseOperationHost
     {
         var model = new SettingsModel { Title = SharedGlobals.ApplicationName };
 
-        var methods = new SettingsPage("ssd", "Methods", "\uE74D");
+        var methods = new SettingsPage("ssd", Strings.Settings_Methods, "\uE74D");
         var method = new SettingsChoice
         {
             Key = "method",
-            Title = "Standard method",
+            Title = Strings.Settings_StandardMethod,
             Getter = () => settings.StdMethod,
             Setter = value => settings.StdMethod = value is EraseMethod chosen ? chosen : EraseMethodInfo.Default,
         };
@@ -225,9 +234,9 @@ public partial class MainWindow : Window, IEraseOperationHost
 
         var freeSpace = new SettingsPage("freespace", Strings.Nav_FreeSpace, "\uEDA2");
         freeSpace.AddGroup(
-            new SettingsToggle { Key = "freespace.free", Title = "Erase free space", Getter = () => settings.EraseFreeSpace, Setter = value => settings.EraseFreeSpace = value },
-            new SettingsToggle { Key = "freespace.tips", Title = "Erase cluster tips", Getter = () => settings.EraseClusterTips, Setter = value => settings.EraseClusterTips = value },
-            new SettingsToggle { Key = "freespace.mft", Title = "Erase MFT", Getter = () => settings.EraseMFT, Setter = value => settings.EraseMFT = value });
+            new SettingsToggle { Key = "freespace.free", Title = Strings.Settings_EraseFreeSpace, Getter = () => settings.EraseFreeSpace, Setter = value => settings.EraseFreeSpace = value },
+            new SettingsToggle { Key = "freespace.tips", Title = Strings.Settings_EraseClusterTips, Getter = () => settings.EraseClusterTips, Setter = value => settings.EraseClusterTips = value },
+            new SettingsToggle { Key = "freespace.mft", Title = Strings.Settings_EraseMft, Getter = () => settings.EraseMFT, Setter = value => settings.EraseMFT = value });
         model.Pages.Add(freeSpace);
 
         var reminder = new SettingsPage("recommendation", Strings.Status_Action_ChangeInterval, "\uE823");
@@ -239,16 +248,16 @@ public partial class MainWindow : Window, IEraseOperationHost
             Setter = value => settings.RecommendationIntervalDays = value is int days ? days : 30,
             FallbackValue = 30,
         };
-        interval.Add(0, "Never");
+        interval.Add(0, Strings.Settings_Never);
         foreach (int days in new[] { 7, 14, 30, 60, 90 })
         {
-            interval.Add(days, $"{days} days");
+            interval.Add(days, string.Format(Strings.Settings_Days, days));
         }
 
         reminder.AddGroup(interval, new SettingsToggle
         {
             Key = "automatic.close",
-            Title = "Close the program after a run it was started for",
+            Title = Strings.Settings_AutomaticClose,
             Getter = () => settings.AutomaticClose,
             Setter = value => settings.AutomaticClose = value,
         });
@@ -266,8 +275,10 @@ public partial class MainWindow : Window, IEraseOperationHost
         page = target switch
         {
             NavTarget.Start => new StartView(),
+            NavTarget.FilesFolders => new FilesFoldersView(),
             NavTarget.FreeSpace => new DrivesView { IsFreeSpaceMode = true },
             NavTarget.Drives => new DrivesView(),
+            NavTarget.Privacy => new PrivacyView(),
             NavTarget.Tools => new ToolsView(),
             _ => null,
         };
@@ -281,9 +292,11 @@ public partial class MainWindow : Window, IEraseOperationHost
 
     private static string TitleOf(NavTarget target) => target switch
     {
+        NavTarget.FilesFolders => Strings.PageTitle_FilesFolders,
         NavTarget.FreeSpace => Strings.PageTitle_FreeSpace,
         NavTarget.Drives => Strings.PageTitle_Drives,
-        NavTarget.Tools => "Tools",
+        NavTarget.Privacy => Strings.PageTitle_Privacy,
+        NavTarget.Tools => Strings.Nav_Tools,
         _ => SharedGlobals.ApplicationName,
     };
 

@@ -83,7 +83,7 @@ public class StartStatusTests
     public async Task TheWholeBrowserGroupClosesEveryBrowser()
     {
         await TaskInstances.EnsureWindowsAndInternetTasksAsync();
-        Assert.Equal(["msedge", "chrome", "firefox"], PrivacyView.BrowserProcessesOf([DeleteInternetFilesTask.Instance!]));
-        Assert.Empty(PrivacyView.BrowserProcessesOf([DeleteRecyclerTask.Instance]));
+        Assert.Equal(["msedge", "chrome", "firefox"], PrivacySelection.BrowserProcessesOf([DeleteInternetFilesTask.Instance!]));
+        Assert.Empty(PrivacySelection.BrowserProcessesOf([DeleteRecyclerTask.Instance]));
     }
 }

@@ -48,14 +48,29 @@ namespace MelsaRa.SafeErase.Resources.Properties
         /// <summary>Erase drives</summary>
         public static string Confirm_Button_Drives => ResourceManager.GetString("Confirm_Button_Drives", resourceCulture) ?? "Confirm_Button_Drives";
 
+        /// <summary>disk {0}</summary>
+        public static string Confirm_DiskNumber => ResourceManager.GetString("Confirm_DiskNumber", resourceCulture) ?? "Confirm_DiskNumber";
+
+        /// <summary>The selected data will be overwritten and cannot be recovered. Start the erasure now?</summary>
+        public static string Confirm_Erase => ResourceManager.GetString("Confirm_Erase", resourceCulture) ?? "Confirm_Erase";
+
         /// <summary>After the erasure each disk gets a new NTFS partition.</summary>
         public static string Confirm_FormatAfterErase => ResourceManager.GetString("Confirm_FormatAfterErase", resourceCulture) ?? "Confirm_FormatAfterErase";
+
+        /// <summary>{0} holds a Windows installation. The computer may no longer start from it.</summary>
+        public static string Confirm_HoldsWindows => ResourceManager.GetString("Confirm_HoldsWindows", resourceCulture) ?? "Confirm_HoldsWindows";
 
         /// <summary>Last warning: all data on {0} will be destroyed and cannot be recovered.</summary>
         public static string Confirm_LastWarning => ResourceManager.GetString("Confirm_LastWarning", resourceCulture) ?? "Confirm_LastWarning";
 
         /// <summary>Erase drives</summary>
         public static string Confirm_Title_Drives => ResourceManager.GetString("Confirm_Title_Drives", resourceCulture) ?? "Confirm_Title_Drives";
+
+        /// <summary>Type the security code {0} to confirm:</summary>
+        public static string Confirm_TypeCode => ResourceManager.GetString("Confirm_TypeCode", resourceCulture) ?? "Confirm_TypeCode";
+
+        /// <summary>{0} also holds {1} partition(s) without a drive letter; they are erased too.</summary>
+        public static string Confirm_UnlistedPartitions => ResourceManager.GetString("Confirm_UnlistedPartitions", resourceCulture) ?? "Confirm_UnlistedPartitions";
 
         /// <summary>Finish current item, then stop</summary>
         public static string ContinueStop => ResourceManager.GetString("ContinueStop", resourceCulture) ?? "ContinueStop";
@@ -198,6 +213,27 @@ namespace MelsaRa.SafeErase.Resources.Properties
         /// <summary>This function needs administrator rights.</summary>
         public static string FeatureLocked_Admin => ResourceManager.GetString("FeatureLocked_Admin", resourceCulture) ?? "FeatureLocked_Admin";
 
+        /// <summary>The trial version does not erase drives or free space.</summary>
+        public static string FeatureLocked_Trial => ResourceManager.GetString("FeatureLocked_Trial", resourceCulture) ?? "FeatureLocked_Trial";
+
+        /// <summary>Erase files and folders</summary>
+        public static string Files_Action => ResourceManager.GetString("Files_Action", resourceCulture) ?? "Files_Action";
+
+        /// <summary>Add files…</summary>
+        public static string Files_AddFiles => ResourceManager.GetString("Files_AddFiles", resourceCulture) ?? "Files_AddFiles";
+
+        /// <summary>Add folder…</summary>
+        public static string Files_AddFolder => ResourceManager.GetString("Files_AddFolder", resourceCulture) ?? "Files_AddFolder";
+
+        /// <summary>Add the files and folders to erase. A folder is erased with everything it holds.</summary>
+        public static string Files_Explanation => ResourceManager.GetString("Files_Explanation", resourceCulture) ?? "Files_Explanation";
+
+        /// <summary>All files|*.*</summary>
+        public static string Files_Filter => ResourceManager.GetString("Files_Filter", resourceCulture) ?? "Files_Filter";
+
+        /// <summary>Remove</summary>
+        public static string Files_Remove => ResourceManager.GetString("Files_Remove", resourceCulture) ?? "Files_Remove";
+
         /// <summary>Copying the logs to {0}…</summary>
         public static string FortressLogs_CopyingToShare => ResourceManager.GetString("FortressLogs_CopyingToShare", resourceCulture) ?? "FortressLogs_CopyingToShare";
 
@@ -255,8 +291,20 @@ namespace MelsaRa.SafeErase.Resources.Properties
         /// <summary>Free space</summary>
         public static string Nav_FreeSpace => ResourceManager.GetString("Nav_FreeSpace", resourceCulture) ?? "Nav_FreeSpace";
 
+        /// <summary>Help</summary>
+        public static string Nav_Help => ResourceManager.GetString("Nav_Help", resourceCulture) ?? "Nav_Help";
+
         /// <summary>Privacy</summary>
         public static string Nav_Privacy => ResourceManager.GetString("Nav_Privacy", resourceCulture) ?? "Nav_Privacy";
+
+        /// <summary>Settings</summary>
+        public static string Nav_Settings => ResourceManager.GetString("Nav_Settings", resourceCulture) ?? "Nav_Settings";
+
+        /// <summary>Start</summary>
+        public static string Nav_Start => ResourceManager.GetString("Nav_Start", resourceCulture) ?? "Nav_Start";
+
+        /// <summary>Tools</summary>
+        public static string Nav_Tools => ResourceManager.GetString("Nav_Tools", resourceCulture) ?? "Nav_Tools";
 
         /// <summary>The erasure was stopped. Items that were not finished may still be recoverable.</summary>
         public static string Op_CancelledHint => ResourceManager.GetString("Op_CancelledHint", resourceCulture) ?? "Op_CancelledHint";
@@ -363,8 +411,26 @@ namespace MelsaRa.SafeErase.Resources.Properties
         /// <summary>Erase drives</summary>
         public static string PageTitle_Drives => ResourceManager.GetString("PageTitle_Drives", resourceCulture) ?? "PageTitle_Drives";
 
+        /// <summary>Erase files and folders</summary>
+        public static string PageTitle_FilesFolders => ResourceManager.GetString("PageTitle_FilesFolders", resourceCulture) ?? "PageTitle_FilesFolders";
+
         /// <summary>Erase free space</summary>
         public static string PageTitle_FreeSpace => ResourceManager.GetString("PageTitle_FreeSpace", resourceCulture) ?? "PageTitle_FreeSpace";
+
+        /// <summary>Erase traces</summary>
+        public static string PageTitle_Privacy => ResourceManager.GetString("PageTitle_Privacy", resourceCulture) ?? "PageTitle_Privacy";
+
+        /// <summary>Erase traces</summary>
+        public static string Privacy_Action => ResourceManager.GetString("Privacy_Action", resourceCulture) ?? "Privacy_Action";
+
+        /// <summary>These programs must be closed before their traces can be erased: {0}. Close them now? Unsaved data in them is lost.</summary>
+        public static string Privacy_CloseBrowsers => ResourceManager.GetString("Privacy_CloseBrowsers", resourceCulture) ?? "Privacy_CloseBrowsers";
+
+        /// <summary>Tick the traces to erase. Browsers that are open are closed first.</summary>
+        public static string Privacy_Explanation => ResourceManager.GetString("Privacy_Explanation", resourceCulture) ?? "Privacy_Explanation";
+
+        /// <summary>Nothing of this kind was found on this computer.</summary>
+        public static string Privacy_NoneFound => ResourceManager.GetString("Privacy_NoneFound", resourceCulture) ?? "Privacy_NoneFound";
 
         /// <summary>{0} items ({1})</summary>
         public static string Quick_RecycleBin_Content => ResourceManager.GetString("Quick_RecycleBin_Content", resourceCulture) ?? "Quick_RecycleBin_Content";
@@ -395,6 +461,30 @@ namespace MelsaRa.SafeErase.Resources.Properties
 
         /// <summary>Running tasks:</summary>
         public static string RunningTasks => ResourceManager.GetString("RunningTasks", resourceCulture) ?? "RunningTasks";
+
+        /// <summary>Close the program after a run it was started for</summary>
+        public static string Settings_AutomaticClose => ResourceManager.GetString("Settings_AutomaticClose", resourceCulture) ?? "Settings_AutomaticClose";
+
+        /// <summary>{0} days</summary>
+        public static string Settings_Days => ResourceManager.GetString("Settings_Days", resourceCulture) ?? "Settings_Days";
+
+        /// <summary>Erase cluster tips</summary>
+        public static string Settings_EraseClusterTips => ResourceManager.GetString("Settings_EraseClusterTips", resourceCulture) ?? "Settings_EraseClusterTips";
+
+        /// <summary>Erase free space</summary>
+        public static string Settings_EraseFreeSpace => ResourceManager.GetString("Settings_EraseFreeSpace", resourceCulture) ?? "Settings_EraseFreeSpace";
+
+        /// <summary>Erase MFT</summary>
+        public static string Settings_EraseMft => ResourceManager.GetString("Settings_EraseMft", resourceCulture) ?? "Settings_EraseMft";
+
+        /// <summary>Methods</summary>
+        public static string Settings_Methods => ResourceManager.GetString("Settings_Methods", resourceCulture) ?? "Settings_Methods";
+
+        /// <summary>Never</summary>
+        public static string Settings_Never => ResourceManager.GetString("Settings_Never", resourceCulture) ?? "Settings_Never";
+
+        /// <summary>Standard method</summary>
+        public static string Settings_StandardMethod => ResourceManager.GetString("Settings_StandardMethod", resourceCulture) ?? "Settings_StandardMethod";
 
         /// <summary>Shut down when finished (unsaved logs are lost)</summary>
         public static string ShutDownNoSave => ResourceManager.GetString("ShutDownNoSave", resourceCulture) ?? "ShutDownNoSave";
@@ -610,5 +700,8 @@ namespace MelsaRa.SafeErase.Resources.Properties
 
         /// <summary>Empty recycle bin</summary>
         public static string Tools_RecycleBin_MenuText => ResourceManager.GetString("Tools_RecycleBin_MenuText", resourceCulture) ?? "Tools_RecycleBin_MenuText";
+
+        /// <summary>{0} (Fortress mode)</summary>
+        public static string Window_FortressTitle => ResourceManager.GetString("Window_FortressTitle", resourceCulture) ?? "Window_FortressTitle";
     }
 }

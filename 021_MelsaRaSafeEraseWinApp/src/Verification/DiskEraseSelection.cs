@@ -1,4 +1,5 @@
 using MelsaRa.SafeErase.Function.Browser.Configuration.EraseTargets;
+using MelsaRa.SafeErase.Resources.Properties;
 using MelsaRa.SafeErase.WinApp.UI.Operation;
 
 namespace MelsaRa.SafeErase.WinApp.Verification;
@@ -39,7 +40,7 @@ public static class DiskEraseSelection
     /// <summary>The name of a target in the last warning: "System SSD (disk 1, 500 GB)" or "D: Data (disk 1)".</summary>
     public static string GetConfirmationName(EraseTarget target)
     {
-        string disk = target.DiskId >= 0 ? $"disk {target.DiskId}" : string.Empty;
+        string disk = target.DiskId >= 0 ? string.Format(Strings.Confirm_DiskNumber, target.DiskId) : string.Empty;
         return target switch
         {
             DiskTarget d => $"{(d.DiskName.Length > 0 ? d.DiskName : d.DisplayName)} ({string.Join(", ", new[] { disk, EraseJobInfo.FormatSize(d.Size) }.Where(part => part.Length > 0))})",
@@ -58,7 +59,7 @@ public static class DiskEraseSelection
             int hidden = disk.VolumePaths.Count(path => !IsDriveLetterRoot(path));
             if (hidden > 0)
             {
-                yield return $"{GetConfirmationName(disk)} also holds {hidden} partition(s) without a drive letter; they are erased too.";
+                yield return string.Format(Strings.Confirm_UnlistedPartitions, GetConfirmationName(disk), hidden);
             }
         }
     }

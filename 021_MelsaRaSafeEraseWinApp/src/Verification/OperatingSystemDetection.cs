@@ -1,4 +1,5 @@
 using MelsaRa.SafeErase.Function.Browser.Configuration.EraseTargets;
+using MelsaRa.SafeErase.Resources.Properties;
 
 namespace MelsaRa.SafeErase.WinApp.Verification;
 
@@ -19,7 +20,7 @@ public static class OperatingSystemDetection
             };
             if (roots.Any(HoldsWindows))
             {
-                warnings.Add($"{DiskEraseSelection.GetConfirmationName(target)} holds a Windows installation. The computer may no longer start from it.");
+                warnings.Add(string.Format(Strings.Confirm_HoldsWindows, DiskEraseSelection.GetConfirmationName(target)));
             }
         }
 

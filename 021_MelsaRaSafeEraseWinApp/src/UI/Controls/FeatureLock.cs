@@ -56,7 +56,7 @@ public static class EraseLocks
     /// <summary>What the lock means, for the user.</summary>
     public static string Describe(FeatureLock featureLock) => featureLock switch
     {
-        FeatureLock.Trial => "The trial version does not erase drives or free space.",
+        FeatureLock.Trial => Resources.Properties.Strings.FeatureLocked_Trial,
         FeatureLock.NotAdministrator => Resources.Properties.Strings.FeatureLocked_Admin,
         _ => string.Empty,
     };

@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using System.Windows;
 using System.Windows.Controls;
+using MelsaRa.SafeErase.Resources.Properties;
 using UiStrings = MelsaRa.Shared.Lib.UI.Properties.Resources;
 
 namespace MelsaRa.SafeErase.WinApp.UI.Dialogs;
@@ -21,7 +22,7 @@ public class SecurityCodeDialog : Window
         DialogLayout.Setup(this, title);
         var body = new StackPanel { Margin = new Thickness(20), MinWidth = 400, MaxWidth = 560 };
         body.Children.Add(DialogLayout.Text(message));
-        body.Children.Add(DialogLayout.Text($"Type the security code {_code} to confirm:", true));
+        body.Children.Add(DialogLayout.Text(string.Format(Strings.Confirm_TypeCode, _code), true));
         body.Children.Add(_input);
         body.Children.Add(_details);
 

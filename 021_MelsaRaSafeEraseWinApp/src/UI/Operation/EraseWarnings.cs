@@ -24,7 +24,7 @@ public static class EraseWarnings
     /// <summary>The last warning before the queued tasks run; true when the user goes on.</summary>
     public static bool Show()
     {
-        return MessageBoxEx.Show("The selected data will be overwritten and cannot be recovered. Start the erasure now?",
+        return MessageBoxEx.Show(Strings.Confirm_Erase,
             SharedGlobals.ApplicationName, MessageBoxButton.YesNo, MessageBoxImage.Warning, false) == MessageBoxResult.Yes;
     }
 }
