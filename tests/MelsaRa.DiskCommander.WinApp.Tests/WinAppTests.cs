@@ -1,10 +1,14 @@
 using System.Globalization;
+using System.IO.Compression;
+using System.Text;
+using System.Text.RegularExpressions;
 using MelsaRa.DiskCommander.LibEngine.Configuration;
 using MelsaRa.DiskCommander.WinApp.Licensing;
 using MelsaRa.DiskCommander.WinApp.Logic.Cli;
 using MelsaRa.DiskCommander.WinApp.Logic.Export;
 using MelsaRa.DiskCommander.WinApp.UI.Charts.Core;
 using MelsaRa.DiskCommander.WinApp.UI.Controls.ColumnFilter;
+using R = MelsaRa.DiskCommander.WinApp.Properties.Resources;
 
 namespace MelsaRa.DiskCommander.WinApp.Tests;
 
@@ -100,5 +104,48 @@ public sealed class WinAppTests : IDisposable
         Assert.False(UpgradeOffer.IsOutsideMinimumInterval(now.AddDays(-13), now));
         Assert.True(UpgradeOffer.IsOutsideMinimumInterval(now.AddDays(-14), now));
         Assert.True(UpgradeOffer.IsOutsideMinimumInterval(now.AddDays(1), now));
+    }
+
+    [Fact]
+    public void FileDialogFilters_AreDescriptionAndPatternPairs()
+    {
+        string[] filters =
+        [
+            R.CsvExport_FileDialog_Filter, R.Report_FileDialog_Filter, R.Report_Pdf_FileDialog_Filter, R.Png_FileDialog_Filter,
+            R.ScrExport_FileDialog_Filter, R.SnapshotsWizard_Report_CsvFilter, R.SnapshotsWizard_Report_HtmlFilter,
+            string.Format(R.MainWindow_LoadDiskImageFile_Filter, "omg", "obk"),
+            string.Format(R.MainWindow_LoadOneVirtualDrive_Filter, MelsaRa.Shared.FileSystem.Config.DatabaseFilterExtensions),
+        ];
+
+        Assert.All(filters, filter => Assert.True(filter.Split('|') is var parts && parts.Length % 2 == 0 && parts.All(part => part.Length > 0), filter));
+    }
+
+    [Fact]
+    public void PdfReport_FooterShowsThePageAndThePageCount()
+    {
+        var pdf = new PdfReportDocument("Space report", "footer");
+        for (int i = 0; i < 120; i++)
+        {
+            pdf.Text("Line " + i);
+        }
+        string file = Path.Combine(_folder, "report.pdf");
+
+        pdf.Save(file);
+
+        // The page contents are zlib streams; without an embedded font the text is plain WinAnsi.
+        byte[] bytes = File.ReadAllBytes(file);
+        string raw = Encoding.Latin1.GetString(bytes);
+        var content = new StringBuilder();
+        foreach (Match stream in Regex.Matches(raw, "stream\n(.*?)\nendstream", RegexOptions.Singleline))
+        {
+            using var flate = new ZLibStream(new MemoryStream(bytes, stream.Groups[1].Index, stream.Groups[1].Length), CompressionMode.Decompress);
+            content.Append(new StreamReader(flate, Encoding.Latin1).ReadToEnd());
+        }
+        int pages = int.Parse(Regex.Match(raw, @"/Type /Pages .*?/Count (\d+)").Groups[1].Value, CultureInfo.InvariantCulture);
+        string Footer(int page, int count) => string.Format(CultureInfo.CurrentCulture, R.Report_Pdf_Page, page, count);
+        Assert.True(pages > 1);
+        Assert.NotEqual(Footer(1, pages), Footer(2, pages));
+        Assert.NotEqual(Footer(1, pages), Footer(1, pages + 1));
+        Assert.All(Enumerable.Range(1, pages), page => Assert.Contains(Footer(page, pages), content.ToString()));
     }
 }
