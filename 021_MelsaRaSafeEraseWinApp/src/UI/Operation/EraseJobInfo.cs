@@ -3,6 +3,7 @@ using System.Runtime.InteropServices;
 using MelsaRa.SafeErase.Function.Core;
 using MelsaRa.SafeErase.Function.Utilities;
 using MelsaRa.Shared.Lib.UI.Converter;
+using MelsaRa.Shared.Lib.UI.Support;
 
 namespace MelsaRa.SafeErase.WinApp.UI.Operation;
 
@@ -64,6 +65,19 @@ public static class EraseJobInfo
         List<string> roots = [.. paths.Select(Path.GetPathRoot).OfType<string>().Where(root => root.Length >= 2 && root[1] == ':')
             .Select(root => root[..2].ToUpperInvariant()).Distinct()];
         return roots.Count > 0 && roots.All(NoSeekPenalty);
+    }
+
+    /// <summary>
+    /// Whether the folders that hold the traces (local application data and temp) lie on an SSD:
+    /// checked off the UI thread, under a wait cursor.
+    /// </summary>
+    public static async Task<bool> AreTraceFoldersOnSsdAsync()
+    {
+        string[] paths = [Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Path.GetTempPath()];
+        using (new WaitCursor())
+        {
+            return await Task.Run(() => ArePathsOnSsd(paths));
+        }
     }
 
     private static bool NoSeekPenalty(string volume)

@@ -8,7 +8,6 @@ using MelsaRa.SafeErase.Resources.Properties;
 using MelsaRa.SafeErase.WinApp.UI.Operation;
 using MelsaRa.Shared.Lib.UI.Controls;
 using MelsaRa.Shared.Lib.UI.Dialogs;
-using MelsaRa.Shared.Lib.UI.Support;
 
 namespace MelsaRa.SafeErase.WinApp.UI.Privacy;
 
@@ -119,14 +118,7 @@ public partial class PrivacyView : UserControl, INavigationPage
             return;
         }
 
-        string[] paths = [Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Path.GetTempPath()];
-        bool wipeOnSsd;
-        using (new WaitCursor())
-        {
-            wipeOnSsd = await Task.Run(() => EraseJobInfo.ArePathsOnSsd(paths));
-        }
-
-        MainWindow.Instance?.StartEraseOperation(new EraseOperationRequest(SharedConfig.UserSettings.StdMethod, wipeOnSsd));
+        MainWindow.Instance?.StartEraseOperation(new EraseOperationRequest(SharedConfig.UserSettings.StdMethod, await EraseJobInfo.AreTraceFoldersOnSsdAsync()));
     }
 
     /// <summary>

@@ -355,18 +355,7 @@ public partial class StartView : UserControl, INavigationPage
         }
 
         // With free space queued, the SSD check of the local data folders is skipped.
-        bool wipeOnSsd = false;
-        // The SSD check is done only when no free-space pass is queued.
-        if (!freeSpaceQueued)
-        {
-            string[] paths = [
-                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                Path.GetTempPath()];
-            using (new WaitCursor())
-            {
-                wipeOnSsd = await Task.Run(() => EraseJobInfo.ArePathsOnSsd(paths));
-            }
-        }
+        bool wipeOnSsd = !freeSpaceQueued && await EraseJobInfo.AreTraceFoldersOnSsdAsync();
 
         MainWindow.Instance?.StartEraseOperation(new(method, wipeOnSsd));
     }
@@ -455,17 +444,8 @@ public partial class StartView : UserControl, INavigationPage
             return;
         }
 
-        string[] paths = [
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            Path.GetTempPath()];
-        bool wipeOnSsd;
-        using (new WaitCursor())
-        {
-            wipeOnSsd = await Task.Run(() => EraseJobInfo.ArePathsOnSsd(paths));
-        }
-
         MainWindow.Instance?.StartEraseOperation(
-            new(method, wipeOnSsd));
+            new(method, await EraseJobInfo.AreTraceFoldersOnSsdAsync()));
     }
 
     /// <summary>
