@@ -520,10 +520,13 @@ public sealed partial class UpdateManagerEngine : IDisposable
             try
             {
                 var targets = new List<TargetInfo>();
-                // The live system is always the first entry; the call is assumed to return a value
-                // here.
-                TargetInfo live = _discovery.DescribeLive()!;
-                targets.Add(live);
+                // The live system is the first entry when it can be described; the call may return
+                // null, and then it is left out.
+                TargetInfo? live = _discovery.DescribeLive();
+                if (live != null)
+                {
+                    targets.Add(live);
+                }
 
                 // Failures while searching for offline installations only cut that list short; the
                 // live system and the mounted images are still returned.
@@ -534,7 +537,8 @@ public sealed partial class UpdateManagerEngine : IDisposable
                     {
                         OsVersionInfo? os = _discovery.DetectKernelVersion(found.RootPath, cancellationToken);
                         // Offline installations take over the live system's capabilities.
-                        targets.Add(new TargetInfo(found, found.RootPath, os, live.Capabilities, null, null));
+                        targets.Add(new TargetInfo(found, found.RootPath, os,
+                            live != null ? live.Capabilities : default, null, null));
                     }
                 }
                 catch (Exception error)
