@@ -42,8 +42,10 @@ public sealed partial class UpdateManagerEngine
             void ApplyServiceStacks(IDismHost host)
             {
                 var serviceStacks = EnumerateServiceStacks(host, options.IncludeServiceStackArtifacts);
-                packages.AddRange(ListedPackage.Wrap(InstalledUpdateResolver.ApplyServiceStacks(
-                    ListedPackage.ToSeeds(packages), serviceStacks)));
+                var resolved = ListedPackage.Wrap(InstalledUpdateResolver.ApplyServiceStacks(
+                    ListedPackage.ToSeeds(packages), serviceStacks)).ToList();
+                packages.Clear();
+                packages.AddRange(resolved);
             }
 
             return Target_ReadServicing(target, stopwatch, cancellationToken, scope =>
@@ -71,9 +73,14 @@ public sealed partial class UpdateManagerEngine
                         stopwatch.Elapsed);
                 }
 
-                // If bulk enumeration was skipped or failed, details are read per package. Only
-                // entries the callback added are in the list, so the detail pass works on those.
+                // If bulk enumeration was skipped or failed, details are read per package. The list
+                // is rebuilt from the fetched packages, so the detail pass works on those.
                 var packageInfos = scope.Session.GetPackages(useCache: true);
+                packages.Clear();
+                foreach (var packageInfo in packageInfos)
+                {
+                    Listed(packageInfo, null, null);
+                }
                 if (packageInfos.Count <= limit)
                 {
                     ReadMissingDetails(scope, packages, DetailCache, cancellationToken);
