@@ -464,13 +464,33 @@ internal sealed partial class WindowsUpdateOperations : IDisposable
 
         var handles = pending.Select(entry => entry.Handle).ToArray();
         Logging.Internals.Log?.Info($"Windows Update download: {handles.Length} update(s) in one job.");
-        IReadOnlyList<WuItemResult> transfer = CallAgent(() => agent.Download(handles, report =>
+        IReadOnlyList<WuItemResult> transfer;
+        try
         {
-            // The agent's index is clamped into the pending range so an out-of-range report cannot
-            // index past the started array.
-            StartThrough(Math.Clamp(report.CurrentIndex, 0, pending.Count - 1));
-            progress.ReportPhase(ToFraction(report.PercentComplete));
-        }, cancellationToken));
+            transfer = CallAgent(() => agent.Download(handles, report =>
+            {
+                // The agent's index is clamped into the pending range so an out-of-range report cannot
+                // index past the started array.
+                StartThrough(Math.Clamp(report.CurrentIndex, 0, pending.Count - 1));
+                progress.ReportPhase(ToFraction(report.PercentComplete));
+            }, cancellationToken));
+        }
+        catch (Exception exception) when (exception is not OperationCanceledException)
+        {
+            // A job that threw fails every pending update with the same exception.
+            for (var position = 0; position < pending.Count; position++)
+            {
+                var (index, handle) = pending[position];
+                OperationItemResult failed = Failure(batch, updateIds[index], handle.Data, exception).Result;
+                StartThrough(position);
+                results[index] = failed;
+                batch.RaiseItemCompleted(failed);
+                LogDownloadItem(failed);
+            }
+
+            progress.Complete();
+            return;
+        }
 
         // An aborted remainder under a cancel token means the caller cancelled. A failed
         // remainder becomes a failure row per update below.
