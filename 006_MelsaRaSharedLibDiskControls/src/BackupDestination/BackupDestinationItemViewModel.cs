@@ -434,6 +434,7 @@ namespace MelsaRa.Shared.Lib.DiskControls.BackupDestination
             OnPropertyChanged(nameof(PathOrUri));
             OnPropertyChanged(nameof(Subtitle));
             OnPropertyChanged(nameof(IsPrimary));
+            OnPropertyChanged(nameof(ShowPrimaryBadge));
             OnPropertyChanged(nameof(Priority));
             OnPropertyChanged(nameof(FreeSpaceDisplay));
             OnPropertyChanged(nameof(StatusDisplay));
