@@ -236,10 +236,11 @@ public partial class SelectTargetFileControl : UserControl
             {
                 try
                 {
-                    // GetDirectoryName returns null for a root or a bare file name. The folder is
-                    // then empty and the file name carries the value.
-                    folder = System.IO.Path.GetDirectoryName(fullPath) ?? string.Empty;
+                    // GetDirectoryName returns null for a root. The root then goes to the folder
+                    // and the file name stays empty.
+                    string? directory = System.IO.Path.GetDirectoryName(fullPath);
                     fileName = System.IO.Path.GetFileName(fullPath);
+                    folder = directory ?? (fileName.Length == 0 ? fullPath : string.Empty);
                 }
                 catch
                 {
@@ -264,6 +265,7 @@ public partial class SelectTargetFileControl : UserControl
         {
             string? directory = System.IO.Path.GetDirectoryName(path);
             string fileName = System.IO.Path.GetFileName(path);
+            if (string.IsNullOrEmpty(fileName)) return path;
             // For example, "backup .zip." becomes "backup.zip". The base name loses trailing
             // spaces and dots, and the extension loses leading and trailing ones.
             string baseName = System.IO.Path.GetFileNameWithoutExtension(fileName).TrimEnd(' ', '.');
