@@ -274,7 +274,13 @@ namespace MelsaRa.Shared.Lib.DiskControls.FileBackup
             if (hasFiles)
             {
                 StatsText.Text = FormatStats(bytes, count);
-                CloudLine.Visibility = Visibility.Collapsed;
+                var cloudCount = CloudFileCount.GetValueOrDefault();
+                var hasCloud = cloudCount > 0;
+                if (hasCloud)
+                {
+                    CloudText.Text = FormatStats(CloudFileSize.GetValueOrDefault(), cloudCount);
+                }
+                CloudLine.Visibility = hasCloud ? Visibility.Visible : Visibility.Collapsed;
             }
         }
 
