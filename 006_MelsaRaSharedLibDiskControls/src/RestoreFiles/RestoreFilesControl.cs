@@ -510,6 +510,8 @@ public partial class RestoreFilesControl : UserControl
     {
         // Retry can run after the source is gone; nothing is shown then.
         if (_source == null) return;
+        // A build still running belongs to the previous request, so its continuation must skip.
+        _cts?.Cancel();
 
         // A source that is already prepared in memory renders instantly, without the
         // extraction/progress panel.
@@ -624,10 +626,12 @@ public partial class RestoreFilesControl : UserControl
         MainContentGrid.Visibility = showContent ? Visibility.Visible : Visibility.Collapsed;
         ScanErrorPanel.Visibility = Visibility.Collapsed;
 
-        // Disposed once loading stops; while still loading, the flat walk is cancelled as it works
-        // on old content.
+        // Cancelled and disposed once loading stops, so a build still running cannot render over
+        // what is shown now; while still loading, the flat walk is cancelled as it works on old
+        // content.
         if (!isLoading)
         {
+            _cts?.Cancel();
             _cts?.Dispose();
             _cts = null;
         }
@@ -764,6 +768,7 @@ public partial class RestoreFilesControl : UserControl
         UpdateButtons();
         // Re-listing the grid rebinds its rows so their one-way checkboxes show the new state.
         ListFiles(CurrentFolder);
+        RefreshFlatViewCheckedState();
     }
     /// <summary>
     /// Syncs the CheckBoxes inside every tree view node with the shared
@@ -935,6 +940,7 @@ public partial class RestoreFilesControl : UserControl
             RefreshTreeViewCheckBoxes(FolderTreeView.Items);
         }
         UpdateButtons();
+        RefreshFlatViewCheckedState();
     }
     /// <summary>
     /// Toggles the backup source mode between the volume tree (Tree/List) and a flat list of all
@@ -1114,7 +1120,11 @@ public partial class RestoreFilesControl : UserControl
             row.IsSelected = checkBox.IsChecked == true;
         }
         UpdateButtons();
-        // No need to refresh other views, as they are decoupled.
+        // The tree checkboxes have no bindings, so they are re-read from their shared nodes; the
+        // grid rows are told in place, which keeps a filtered listing.
+        RefreshTreeViewCheckBoxes(FolderTreeView.Items);
+        if (BackupFileObjectsDataGrid.DataContext is ObservableCollection<RestoreFileRowViewModel> gridRows)
+            foreach (var gridRow in gridRows) gridRow.RaiseIsSelectedChanged();
     }
     #endregion
     private void SelectAllButton_Click(object sender, RoutedEventArgs e) => SelectAll();
