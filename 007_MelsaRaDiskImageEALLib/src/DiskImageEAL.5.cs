@@ -214,7 +214,7 @@ namespace MelsaRa.DiskImage.EAL.Lib
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
         public delegate int TFPCommunicateStatus(IntPtr param);
         // Settings
-        [StructLayout(LayoutKind.Sequential)]
+        [StructLayout(LayoutKind.Sequential, Pack = 1)]
         public struct SMARTIDENTIFY
         {
             public ushort GenConfig;
