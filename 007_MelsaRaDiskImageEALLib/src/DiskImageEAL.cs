@@ -212,6 +212,7 @@ public partial class DiskImageEAL
         catch {}
         finally
         {
+            RescanDisks();
             ProcessStatus(99002, 0, 0 , string.Empty, true);  
         }
         return -1;
@@ -806,12 +807,12 @@ public partial class DiskImageEAL
     }
     public string GetBackupErrorInformation()
     {
-        // The capacity passed to the engine is builder.MaxCapacity, not the initial capacity given
-        // in the constructor.
+        // The capacity passed to the engine is builder.Capacity, the size of the buffer that was
+        // actually allocated.
         var builder = new StringBuilder(SilentErrorTextCapacity);
         GetErrorInformation(backupInterface,
                             builder,
-                            builder.MaxCapacity);
+                            builder.Capacity);
         return builder.ToString();
     }
 
