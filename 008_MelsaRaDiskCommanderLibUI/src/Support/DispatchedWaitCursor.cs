@@ -74,11 +74,15 @@ public class DispatchedWaitCursor : IDisposable
                         {
                             try
                             {
-                                // When no override was active before, the wait cursor is left in
-                                // place; only a non-null previous cursor is reapplied.
+                                // When no override was active before, the override is cleared;
+                                // otherwise the previous cursor is reapplied.
                                 if (_previousCursor != null)
                                 {
                                     Mouse.OverrideCursor = _previousCursor;
+                                }
+                                else
+                                {
+                                    Mouse.OverrideCursor = null;
                                 }
                             }
                             catch
