@@ -24,17 +24,17 @@ public enum DeviceEncryptionSupport
 public enum DeviceEncryptionBlocker
 {
     /// <summary>No TPM 2.0 detected.</summary>
-    NoTpm20,
+    NoTpm20 = 1,
 
     /// <summary>Firmware is not UEFI (legacy BIOS).</summary>
-    NotUefi,
+    NotUefi = 2,
 
     /// <summary>Secure Boot is off.</summary>
-    SecureBootOff,
+    SecureBootOff = 4,
 
     /// <summary>PCR7 binding is unavailable.</summary>
-    Pcr7BindingNotPossible,
+    Pcr7BindingNotPossible = 8,
 
     /// <summary>Disabled by local or group policy.</summary>
-    DisabledByPolicy,
+    DisabledByPolicy = 16,
 }
