@@ -450,12 +450,19 @@ namespace MelsaRa.DeskInfo.Lib.Engine
                     Log.Debug("ActivitySamplerLoop: sampling failed: " + e.Message);
                 }
 
-                // Reset comes before Wait, so a Set that arrives during sampling is lost and the
-                // full interval is waited, but a Set during the wait ends it at once.
-                _activitySamplerWake.Reset();
-                // When measurement is switched off in the options, the thread sleeps until a
-                // resume or stop signals it.
-                _activitySamplerWake.Wait(sampling ? _options.DiskActivitySampleIntervalMs : Timeout.Infinite);
+                // Reset comes after Wait, so a Set that arrives during sampling ends the next wait
+                // at once, and the flags are read again after every Reset.
+                try
+                {
+                    // When measurement is switched off in the options, the thread sleeps until a
+                    // resume or stop signals it.
+                    _activitySamplerWake.Wait(sampling ? _options.DiskActivitySampleIntervalMs : Timeout.Infinite);
+                    _activitySamplerWake.Reset();
+                }
+                catch (ObjectDisposedException)
+                {
+                    return;
+                }
             }
         }
 
@@ -511,7 +518,7 @@ namespace MelsaRa.DeskInfo.Lib.Engine
             try
             {
                 // The wake handle is disposed last, after StopActivitySampler has signalled it; a
-                // sampler thread still waiting on it may then fail on the disposed handle.
+                // sampler thread that touches it afterwards exits.
                 _activitySamplerWake.Dispose();
             }
             catch (Exception e)
