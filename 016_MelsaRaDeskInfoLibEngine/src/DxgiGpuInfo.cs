@@ -45,10 +45,11 @@ namespace MelsaRa.DeskInfo.Lib.Engine
             public nuint DedicatedSystemMemory;
             public nuint SharedSystemMemory;
             /// <summary>
-            /// LUID is two 32-bit halves; reading it as one long keeps the value usable as-is for
-            /// D3DKMT calls that take the same LUID.
+            /// LUID is two 32-bit halves with 4-byte alignment; combining them into one long keeps
+            /// the value usable as-is for D3DKMT calls that take the same LUID.
             /// </summary>
-            public long AdapterLuid;
+            public uint AdapterLuidLow;
+            public int AdapterLuidHigh;
             public uint Flags;
         }
 
@@ -156,7 +157,7 @@ namespace MelsaRa.DeskInfo.Lib.Engine
                                     DedicatedVideoMemory    = desc.DedicatedVideoMemory.ToUInt64(),
                                     SharedSystemMemory      = desc.SharedSystemMemory.ToUInt64(),
                                     VendorId                = desc.VendorId,
-                                    AdapterLuid             = desc.AdapterLuid
+                                    AdapterLuid             = ((long)desc.AdapterLuidHigh << 32) | desc.AdapterLuidLow
                                 });
                             }
                         }
