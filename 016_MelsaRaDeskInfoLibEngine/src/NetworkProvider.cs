@@ -241,10 +241,10 @@ public sealed class NetworkProvider
                             {
                                 if (addressInfo.Address.AddressFamily == AddressFamily.InterNetworkV6)
                                 {
-                                    // An address whose suffix comes from the link-layer address is
-                                    // treated as link-local. Any other IPv6 address counts as
+                                    // An address in the link-local range is treated as
+                                    // link-local. Any other IPv6 address counts as
                                     // local, and the last one seen wins.
-                                    if (addressInfo.SuffixOrigin == SuffixOrigin.LinkLayerAddress)
+                                    if (addressInfo.Address.IsIPv6LinkLocal)
                                         _ipv6AddressLinkLocal = addressInfo.Address;
                                     else if (!addressInfo.Address.Equals(_ipv6AddressLocal))
                                         _ipv6AddressLocal = addressInfo.Address;
@@ -469,7 +469,8 @@ public sealed class NetworkProvider
         {
             // Matches the native interface index against the IPv4 index, so only adapters that
             // expose IPv4 properties can be chosen here.
-            if (adapter.GetIPProperties().GetIPv4Properties().Index == interfaceIndex)
+            if (adapter.Supports(NetworkInterfaceComponent.IPv4) &&
+                adapter.GetIPProperties().GetIPv4Properties().Index == interfaceIndex)
             {
                 bestNetworkInterface = adapter;
                 break;
