@@ -871,7 +871,7 @@ namespace MelsaRa.DeskInfo.Lib.Engine {
                 // Empty values and, when masking is on, sensitive values expose no raw payload.
                 // The JSON then writes "raw": null, and the XML omits the raw attribute.
                 if (value.IsEmpty || (Options.MaskSensitive && value.IsSensitive)) return null;
-                return value.Raw switch {
+                Object? raw = value.Raw switch {
                     Enum e => e.ToString(),
                     IEnumerable list and not String => list.Cast<Object?>().Select(i => i is Enum enumeration ? enumeration.ToString() : i?.ToString()).ToList(),
                     DateTime dt => dt.ToUniversalTime().ToString("o", CultureInfo.InvariantCulture),
@@ -879,6 +879,14 @@ namespace MelsaRa.DeskInfo.Lib.Engine {
                     Version v => v.ToString(),
                     null => null,
                     _ => value.Raw
+                };
+                // The identity pattern also applies to the raw payload's text, so the machine or
+                // user name does not reappear in the JSON or XML raw data.
+                if (_identity is null) return raw;
+                return raw switch {
+                    String s => _identity.Replace(s, Formatter.MaskedText),
+                    List<String?> items => items.Select(i => i is null ? null : _identity.Replace(i, Formatter.MaskedText)).ToList(),
+                    _ => raw
                 };
             }
 
