@@ -135,11 +135,22 @@ internal sealed class SystemReportSectionBuilder
         private readonly int _column;
         private readonly Dictionary<IReadOnlyList<SystemReportValue>, int> _originalIndex =
             new(ReferenceEqualityComparer.Instance);
+        // Chosen once for the whole column: typed only when every non-empty cell holds the same
+        // comparable, non-string type; otherwise every pair compares as text.
+        private readonly bool _typed;
 
         public RowComparer(int column, List<IReadOnlyList<SystemReportValue>> rows)
         {
             _column = column;
             for (var index = 0; index < rows.Count; index++) _originalIndex[rows[index]] = index;
+            _typed = rows.Count > 1;
+            Type? type = null;
+            for (var index = 0; _typed && index < rows.Count; index++)
+            {
+                var raw = rows[index][column].Raw;
+                if (raw is not null && (raw is not IComparable || raw is string || (type ??= raw.GetType()) != raw.GetType()))
+                    _typed = false;
+            }
         }
 
         public int Compare(IReadOnlyList<SystemReportValue>? x, IReadOnlyList<SystemReportValue>? y)
@@ -148,7 +159,11 @@ internal sealed class SystemReportSectionBuilder
 
             // Null rows and a column index past the row's cell count are not handled; the row
             // cell-count check in Row is what keeps the index in range.
-            var result = CompareCell(x![_column], y![_column]);
+            var a = x![_column];
+            var b = y![_column];
+            var result = _typed
+                ? CompareCell(a, b)
+                : string.Compare(a.Raw?.ToString(), b.Raw?.ToString(), StringComparison.CurrentCultureIgnoreCase);
             if (result == 0) result = _originalIndex[x].CompareTo(_originalIndex[y]);
             return result;
         }
