@@ -21,7 +21,7 @@ namespace MelsaRa.DiskCommander.LibEngine.Checksum
         public long Size { get; set; }
 
         [System.Xml.Serialization.XmlAttribute]
-        public string Hash { get; private set; }
+        public string Hash { get; set; }
 
         [System.Xml.Serialization.XmlAttribute]
         public long Index { get; set; }
