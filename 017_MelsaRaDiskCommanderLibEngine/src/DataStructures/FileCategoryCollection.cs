@@ -182,8 +182,8 @@ namespace MelsaRa.DiskCommander.LibEngine.DataStructures
             }
             else
             {
-                // Categories are matched by Name, not by the Category value that Equals uses.
-                return FindIndex(p => p.Name == fileCategory.Name);
+                // Categories are matched by both Category and Name, since default categories share an empty Name.
+                return FindIndex(p => p.Category == fileCategory.Category && p.Name == fileCategory.Name);
             }
         }
 
