@@ -1,3 +1,4 @@
+using System;
 using System.Runtime.InteropServices;
 
 namespace MelsaRa.DiskCommander.LibEngine.Native
@@ -167,8 +168,33 @@ namespace MelsaRa.DiskCommander.LibEngine.Native
 		/// This overload marshals the result into a struct. The IntPtr overload below lets the
 		/// caller supply a raw buffer and learn the required size through lpBufferSize.
 		/// </summary>
-		[DllImport("mpr.dll", EntryPoint = "WNetGetUniversalName", CharSet = CharSet.Auto)]
-		public static extern int WNetGetUniversalName(string lpLocalPath, InfoLevel dwInfoLevel, ref UNIVERSAL_NAME_INFO lpBuffer, ref int lpBufferSize);
+		public static int WNetGetUniversalName(string lpLocalPath, InfoLevel dwInfoLevel, ref UNIVERSAL_NAME_INFO lpBuffer, ref int lpBufferSize)
+		{
+			const int ErrorMoreData = 234;
+			int size = Math.Max(lpBufferSize, Marshal.SizeOf<UNIVERSAL_NAME_INFO>());
+			nint buffer = Marshal.AllocHGlobal(size);
+			try
+			{
+				int result = WNetGetUniversalName(lpLocalPath, dwInfoLevel, buffer, ref size);
+				if (result == ErrorMoreData)
+				{
+					Marshal.FreeHGlobal(buffer);
+					buffer = 0;
+					buffer = Marshal.AllocHGlobal(size);
+					result = WNetGetUniversalName(lpLocalPath, dwInfoLevel, buffer, ref size);
+				}
+				if (result == 0)
+				{
+					lpBuffer = Marshal.PtrToStructure<UNIVERSAL_NAME_INFO>(buffer);
+				}
+				lpBufferSize = size;
+				return result;
+			}
+			finally
+			{
+				Marshal.FreeHGlobal(buffer);
+			}
+		}
 
 		[DllImport("mpr.dll", EntryPoint = "WNetGetUniversalName", CharSet = CharSet.Auto)]
 		public static extern int WNetGetUniversalName([MarshalAs(UnmanagedType.LPTStr)] string lpLocalPath, InfoLevel dwInfoLevel, nint lpBuffer, ref int lpBufferSize);
