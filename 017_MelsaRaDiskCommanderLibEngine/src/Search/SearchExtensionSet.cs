@@ -71,7 +71,9 @@ namespace MelsaRa.DiskCommander.LibEngine.Search
                 // " *.TXT " becomes "TXT". The asterisk is trimmed before the dot, so "*.txt" and
                 // ".txt" both reduce to the bare extension. Case is kept here and ignored when
                 // comparing.
-                cleaned[count++] = raw.Trim().TrimStart('*').TrimStart('.');
+                var ext = raw.Trim().TrimStart('*').TrimStart('.');
+                if (ext.Length == 0 || ext == "*") continue;
+                cleaned[count++] = ext;
             }
             // Shrinks the array to the kept entries so that Count, IsSet and equality see only
             // real extensions.
