@@ -180,7 +180,7 @@ public sealed class SearchIndexService
 		}
 		lock (entry.Gate)
 		{
-			if (entry.Result == null)
+			if (entry.Result == null || entry.Stale)
 			{
 				return null;
 			}
@@ -265,6 +265,7 @@ public sealed class SearchIndexService
 			entry.EntryCount = result.Count;
 			entry.Progress = 1;
 			entry.State = VolumeIndexState.Ready;
+			entry.Stale = false;
 			entry.UnavailableReason = null;
 			entry.LastUsedUtc = DateTime.UtcNow;
 		}
@@ -287,6 +288,7 @@ public sealed class SearchIndexService
 			// Forgetting the build task makes the next acquire start a fresh build instead of
 			// joining the outdated one.
 			entry.Build = null;
+			entry.Generation++;
 			if (entry.Leases > 0)
 			{
 				// With leases out the result stays; Release drops it when the last lease returns.
@@ -413,6 +415,7 @@ public sealed class SearchIndexService
 		entry.Progress = 0;
 		entry.UnavailableReason = null;
 		DateTime startedUtc = DateTime.UtcNow;
+		int generation = entry.Generation;
 		RaiseStatusChanged(entry);
 		return Task.Run(delegate()
 		{
@@ -425,7 +428,7 @@ public sealed class SearchIndexService
 				{
 					// An index adopted or built later than this build started is kept; only a
 					// missing or older one is replaced.
-					if (entry.Result == null || startedUtc >= entry.BuiltUtc)
+					if (generation == entry.Generation && (entry.Result == null || startedUtc >= entry.BuiltUtc))
 					{
 						entry.Result = result;
 						// The start time, not the end, is recorded, so changes made during the
@@ -435,6 +438,13 @@ public sealed class SearchIndexService
 						entry.Progress = 1;
 						entry.State = VolumeIndexState.Ready;
 						entry.Stale = false;
+					}
+					else if (entry.Result == null && entry.Build == null)
+					{
+						// A build outdated by Invalidate leaves no index, and no newer build runs.
+						entry.State = VolumeIndexState.NotStarted;
+						entry.Progress = 0;
+						entry.EntryCount = 0;
 					}
 					entry.LastUsedUtc = DateTime.UtcNow;
 				}
@@ -548,6 +558,7 @@ public sealed class SearchIndexService
 		public DateTime LastUsedUtc = DateTime.UtcNow;
 		public int Leases;
 		public bool Stale;
+		public int Generation;
 		public Task<MftScanResult> Build;
 		public double Progress;
 		public int EntryCount;
