@@ -696,6 +696,15 @@ static class Tokenizer
                 }
             }
 
+            // A word after a plain word ending in ';', or starting with ';' itself, joins that word,
+            // so "a; b" and "a ; b" mean the same as "a;b".
+            if (tokens.Count > 0 && tokens[^1].Kind == SearchQueryParser.TokenKind.Word && (tokens[^1].Value[^1] == ';' || word[0] == ';'))
+            {
+                SearchQueryParser.Token previous = tokens[^1];
+                tokens[^1] = new SearchQueryParser.Token(SearchQueryParser.TokenKind.Word, previous.Value + " " + word, previous.Start, i - previous.Start);
+                continue;
+            }
+
             tokens.Add(new SearchQueryParser.Token(SearchQueryParser.TokenKind.Word, word, start, length));
         }
 
