@@ -95,7 +95,7 @@ namespace MelsaRa.DiskCommander.WinApp.Dialogs
         }
 
         /// <summary>
-        /// Mark has no entry here, so it shows the recycle consequence text.
+        /// Mark shows no consequence text, since it leaves the files in place.
         /// </summary>
         private static string ConsequenceFor(DuplicatesCleanUpAction action)
         {
@@ -104,6 +104,7 @@ namespace MelsaRa.DiskCommander.WinApp.Dialogs
                 DuplicatesCleanUpAction.ReplaceWithHardlinks => Properties.Resources.DuplicatesWizard_Action_Hardlink_Desc,
                 DuplicatesCleanUpAction.MoveToFolder => Properties.Resources.DuplicatesWizard_Action_Move_Desc,
                 DuplicatesCleanUpAction.DeletePermanently => Properties.Resources.DuplicatesWizard_Action_Permanent_Desc,
+                DuplicatesCleanUpAction.Mark => string.Empty,
                 _ => Properties.Resources.DuplicatesWizard_Action_Recycle_Desc
             };
         }
