@@ -279,8 +279,12 @@ public partial class FileObject : ObservableObject {
                 Task folderScan;
                 // Below the depth limit a child folder scan starts on this thread, so it runs
                 // synchronously up to its first real await; deeper levels go to the thread pool,
-                // so recursion down a deep tree never grows one stack without bound.
-                if (_scanInlineDepth < MaxScanInlineDepth) {
+                // so recursion down a deep tree never grows one stack without bound. In
+                // synchronous mode a child starts on this thread only when no synchronization
+                // context is present, because the blocking wait below would keep its continuations
+                // from running.
+                if (_scanInlineDepth < MaxScanInlineDepth &&
+                    (ScanProgressState.RunScanAsync || SynchronizationContext.Current == null)) {
                     // The depth counter is raised only around starting the child scan, and the
                     // finally lowers it even when starting throws, so later siblings are not
                     // forced onto the thread pool.
