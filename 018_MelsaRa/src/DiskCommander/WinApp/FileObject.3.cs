@@ -699,7 +699,10 @@ namespace MelsaRa.DiskCommander.WinApp
         public static async Task CompleteDriveEnumerationAsync()
         {
             if (DriveEnumeration is not null)
+            {
                 ApplyValidDrives(await DriveEnumeration);
+                AddValidDrives();
+            }
 
             // Remote storages are updated after the drive groups exist, so they are placed
             // relative to those groups.
