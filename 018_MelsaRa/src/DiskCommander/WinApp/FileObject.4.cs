@@ -199,6 +199,12 @@ namespace MelsaRa.DiskCommander.WinApp
 				//Let sibling folder reads start before digging into this folder
 				await Task.Yield();
 
+				//Mark the sweep started, or leave the read to the UI thread if it took over
+				if (Interlocked.CompareExchange(ref read.State, 1, 0) != 0)
+				{
+					return;
+				}
+
 				// The read tree is registered before reading so ReadChildrenInBackground can see
 				// the sweep in flight and wait for it rather than reading the same directories
 				// twice.
