@@ -524,11 +524,15 @@ public partial class FileObject : ObservableObject
         if (ResponsivenessConfig.IsThrottlingEnabled)
         {
             // Use throttler for frequent updates
+            lock (PendingProgressUpdates)
+            {
+                PendingProgressUpdates.Add(this);
+            }
             UIUpdateThrottler? throttler = _progressUpdateThrottler;
             if (throttler == null)
             {
                 var created = new UIUpdateThrottler(
-                    PerformProgressUpdate,
+                    PerformPendingProgressUpdates,
                     ResponsivenessConfig.GetUIUpdateInterval());
                 // Two threads can create a throttler at once; only the one that wins the
                 // compare-exchange is kept and the loser disposes its own instance, so every
@@ -549,6 +553,26 @@ public partial class FileObject : ObservableObject
         {
             // Direct update
             PerformProgressUpdate();
+        }
+    }
+
+
+    private static readonly HashSet<FileObject> PendingProgressUpdates = new();
+
+
+    private static void PerformPendingProgressUpdates()
+    {
+        List<FileObject> pending;
+        lock (PendingProgressUpdates)
+        {
+            pending = new List<FileObject>(PendingProgressUpdates);
+            PendingProgressUpdates.Clear();
+        }
+
+
+        foreach (FileObject node in pending)
+        {
+            node.PerformProgressUpdate();
         }
     }
 
