@@ -393,7 +393,7 @@ public partial class FileObject : ObservableObject
     // If the newly read filled in empty placeholder nodes (MFT or S3 background scan), the
     // saved tree knows nothing about these files until the background scan runs - so keep the
     // current sizes and just add new entries which are not there yet.
-    var keepSizes = entries.Exists(p => p.Size == 0 && p.IsFile);
+    var keepSizes = entries.Exists(p => p.IsFile) && entries.TrueForAll(p => !p.IsFile || p.Size == 0);
 
     (_Children ??= []).SetDirectory(entries, keepSizes);
 
