@@ -27,6 +27,8 @@ namespace MelsaRa.DiskCommander.WinApp
 {
     public partial class FileObject : ObservableObject
     {
+        private static readonly object _ParentTotalsLock = new object();
+
         #region Remote-storages snapshot operations
 
         private AbstractVolume CreateRemoteSnapshotVolume()
@@ -396,14 +398,17 @@ namespace MelsaRa.DiskCommander.WinApp
 
             for (FileObject ancestor = Parent; ancestor != null; ancestor = ancestor.Parent)
             {
-                if (sizeOnDiskDelta != 0)
-                    ancestor.FolderSizeOnDisk += sizeOnDiskDelta;
-                if (sizeDelta != 0)
-                    ancestor.FolderSize += sizeDelta;
-                if (fileCountDelta != 0)
-                    ancestor.FileCount += fileCountDelta;
-                if (folderCountDelta != 0)
-                    ancestor.FolderCount += folderCountDelta;
+                lock (_ParentTotalsLock)
+                {
+                    if (sizeOnDiskDelta != 0)
+                        ancestor.FolderSizeOnDisk += sizeOnDiskDelta;
+                    if (sizeDelta != 0)
+                        ancestor.FolderSize += sizeDelta;
+                    if (fileCountDelta != 0)
+                        ancestor.FileCount += fileCountDelta;
+                    if (folderCountDelta != 0)
+                        ancestor.FolderCount += folderCountDelta;
+                }
 
                 // After a cancelled scan the ancestors keep their sums but are not marked as
                 // analyzed.
@@ -573,10 +578,13 @@ namespace MelsaRa.DiskCommander.WinApp
                 // A non-root folder adds its full totals, because its parent's totals started from
                 // zero for this scan; a scan root adds only a delta, because its ancestors already
                 // hold its old totals.
-                Parent.FolderSizeOnDisk += FolderSizeOnDisk;
-                Parent.FolderSize += FolderSize;
-                Parent.FolderCount += FolderCount;
-                Parent.FileCount += FileCount;
+                lock (_ParentTotalsLock)
+                {
+                    Parent.FolderSizeOnDisk += FolderSizeOnDisk;
+                    Parent.FolderSize += FolderSize;
+                    Parent.FolderCount += FolderCount;
+                    Parent.FileCount += FileCount;
+                }
 
                 // the last finished child updates the progress (throttled) and goes up a level
                 if (Interlocked.Decrement(ref Parent.Folder.ScanCurrentFolderCount) <= 0)

@@ -603,8 +603,8 @@ namespace MelsaRa.DiskStat.WinApp
         /// <summary>
         /// Cached tri-state of the children. True or false means all children agree, and null means
         /// they are mixed. With no children or an empty list, the object's own flag is used. The
-        /// cache stays valid until a Marked setter on this object or one of its descendants clears
-        /// it.
+        /// cache stays valid until a Marked setter on this object or one of its descendants, or a
+        /// child added or removed below it, clears it.
         /// </summary>
         private bool? MarkedChildren
         {
