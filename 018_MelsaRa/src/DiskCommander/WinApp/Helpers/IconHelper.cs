@@ -1,4 +1,5 @@
 using System.Drawing;
+using System.Runtime.InteropServices;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
@@ -114,7 +115,8 @@ public static class IconHelper
 
     private static ImageSource GetStockIcon(uint type)
     {
-        return DefaultIcons.GetStockIconSmall(type).ToImageSource();
+        using Icon icon = DefaultIcons.GetStockIconSmall(type);
+        return icon.ToImageSource();
     }
 
     private static ImageSource ToImageSource(this Icon icon)
@@ -129,11 +131,23 @@ public static class IconHelper
     }
     static public ImageSource ToImageSource(this Bitmap bitmap)
     {
-        ImageSource imageSource = Imaging.CreateBitmapSourceFromHIcon(
-            bitmap.GetHicon(),
-            System.Windows.Int32Rect.Empty,
-            BitmapSizeOptions.FromEmptyOptions());
-        imageSource.Freeze();
-        return imageSource;
+        var hIcon = bitmap.GetHicon();
+        try
+        {
+            ImageSource imageSource = Imaging.CreateBitmapSourceFromHIcon(
+                hIcon,
+                System.Windows.Int32Rect.Empty,
+                BitmapSizeOptions.FromEmptyOptions());
+            imageSource.Freeze();
+            return imageSource;
+        }
+        finally
+        {
+            DestroyIcon(hIcon);
+        }
     }
+
+    [DllImport("user32.dll", SetLastError = true)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    private static extern bool DestroyIcon(IntPtr hIcon);
 }
