@@ -560,12 +560,13 @@ public class DiskHardwareInfo
         try
         {
             // Check if SMART is supported through capabilities
-            var capabilities = disk["Capabilities"] as string[];
+            var capabilities = disk["Capabilities"] as ushort[];
             if (capabilities != null)
             {
                 foreach (var cap in capabilities)
                 {
-                    if (cap.Contains("SMART", StringComparison.OrdinalIgnoreCase))
+                    // Win32_DiskDrive capability 10 is "SMART Notification".
+                    if (cap == 10)
                     {
                         info.SmartSupported = true;
                         info.SmartStatus = Resources.DiskInfo_Supported;
