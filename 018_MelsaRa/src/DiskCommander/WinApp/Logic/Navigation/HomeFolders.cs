@@ -324,7 +324,7 @@ namespace MelsaRa.DiskCommander.WinApp.Logic.Navigation
             var info = new ShFileInfo();
             return SHGetFileInfo(path, 0, ref info, (uint)Marshal.SizeOf<ShFileInfo>(), SHGFI_DISPLAYNAME) != IntPtr.Zero && !string.IsNullOrEmpty(info.szDisplayName)
                 ? info.szDisplayName!
-                : NameOf(path);
+                : (Path.GetFileName(Path.TrimEndingDirectorySeparator(path)) is { Length: > 0 } name ? name : path);
         }
 
         /// <summary>
