@@ -340,7 +340,11 @@ namespace MelsaRa.DiskCommander.WinApp.Logic.RemoteStorage
         {
             // With "C:\\A" the prefix is "C:\\A\\", so "C:\\AB\\x" is not inside, and "C:\\A"
             // itself is not inside either.
-            string prefix = Path.TrimEndingDirectorySeparator(Path.GetFullPath(folder)) + Path.DirectorySeparatorChar;
+            string prefix = Path.TrimEndingDirectorySeparator(Path.GetFullPath(folder));
+            if (!Path.EndsInDirectorySeparator(prefix))
+            {
+                prefix += Path.DirectorySeparatorChar;
+            }
             return Path.GetFullPath(path).StartsWith(prefix, StringComparison.OrdinalIgnoreCase);
         }
 
