@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;
 using System.Threading;
@@ -57,9 +58,13 @@ public class SHA256ComputationPipeline
     public Task<string> ComputeHashAsync(string filePath, Action<string>? onCompleted = null)
     {
         // Return existing computation if one is in progress
-        return _pendingComputations.GetOrAdd(filePath, _ =>
-            Task.Run(async () =>
+        var gate = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        Task<string>? created = null;
+        var task = _pendingComputations.GetOrAdd(filePath, _ =>
+            created = Task.Run(async () =>
             {
+                if (!await gate.Task)
+                    return string.Empty;
                 try
                 {
                     // Wait for semaphore to limit concurrent computations
@@ -111,10 +116,12 @@ public class SHA256ComputationPipeline
                 finally
                 {
                     // Remove completed task from pending computations
-                    _pendingComputations.TryRemove(filePath, out var _);
+                    _pendingComputations.TryRemove(new KeyValuePair<string, Task<string>>(filePath, created!));
                 }
             })
         );
+        gate.TrySetResult(task == created);
+        return task;
     }
         
     /// <summary>
