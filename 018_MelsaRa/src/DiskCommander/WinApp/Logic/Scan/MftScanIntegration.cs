@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using MelsaRa.DiskCommander.LibEngine;
 using MelsaRa.DiskCommander.LibEngine.Configuration;
 using MelsaRa.DiskCommander.LibEngine.MftScan;
@@ -44,6 +45,11 @@ public static class MftScanIntegration {
 
     var entry = Indexes.GetOrAdd(volumeKey, _ => new VolumeIndexEntry());
     lock (entry.Gate) {
+      if (!Indexes.TryGetValue(volumeKey, out var current) || !ReferenceEquals(current, entry)) {
+        // A last release dropped this entry after it was fetched; start over with a live entry.
+        return AcquireIndex(scanRoot, volumeKey, scanTracker);
+      }
+
       // Only the first holder of a volume leases and builds the index; later holders reuse it
       // under the same gate.
       if (entry.Index == null && !TryLeaseIndex(entry, volumeKey, scanTracker)) {
@@ -100,6 +106,8 @@ public static class MftScanIntegration {
     // itself keeps running.
     while (!acquire.Wait(CancellationPollInterval)) {
       if (scanTracker?.IsCancelled == true) {
+        // Nobody takes the lease once the wait is given up, so it is returned when it arrives.
+        acquire.ContinueWith(t => t.Result?.Dispose(), TaskContinuationOptions.OnlyOnRanToCompletion);
         return null;
       }
     }
