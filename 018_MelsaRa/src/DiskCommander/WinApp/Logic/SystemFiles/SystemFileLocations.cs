@@ -23,6 +23,7 @@ public static class SystemFileLocations
     {
         // Build is recomputed on every call, so the folder paths reflect the current environment
         // and user.
+        var emitted = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var loc in Build())
         {
             if (loc.Kind is not (SystemFileKind.Temp or SystemFileKind.Cache))
@@ -32,16 +33,29 @@ public static class SystemFileLocations
 
             if (loc.IsDirectory)
             {
-                yield return (loc.Kind, loc.Pattern);
-                continue;
+                if (loc.Pattern.IndexOfAny(['*', '?']) < 0)
+                {
+                    yield return (loc.Kind, loc.Pattern);
+                    continue;
+                }
+
+                if (Path.GetFileName(loc.Pattern).IndexOfAny(['*', '?']) < 0)
+                {
+                    foreach (var folder in ExpandWildcards(loc.Pattern, isDirectory: true))
+                    {
+                        yield return (loc.Kind, folder);
+                    }
+
+                    continue;
+                }
             }
 
-            // Non-directory entries are emitted as their parent only when the file part holds a
+            // Remaining entries are emitted as their parent only when the file part holds a
             // wildcard. A fixed file such as MEMORY.DMP or setupapi.dev.log is therefore never
             // listed.
             var fileName = Path.GetFileName(loc.Pattern);
             var dir = Path.GetDirectoryName(loc.Pattern);
-            if (dir is not null && (fileName.IndexOf('*') >= 0 || fileName.IndexOf('?') >= 0))
+            if (dir is not null && (fileName.IndexOf('*') >= 0 || fileName.IndexOf('?') >= 0) && emitted.Add(dir))
             {
                 yield return (loc.Kind, dir);
             }
