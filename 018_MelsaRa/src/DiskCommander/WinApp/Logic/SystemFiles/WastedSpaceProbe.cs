@@ -66,13 +66,13 @@ public static class WastedSpaceProbe
         int generation;
         lock (_lock)
         {
+            _generations.TryGetValue(rootPath, out generation);
             // Already measured or being measured: the caller waits for Completed instead.
-            if (_results.ContainsKey(rootPath) || _running.ContainsKey(rootPath))
+            if (_results.ContainsKey(rootPath) || (_running.TryGetValue(rootPath, out int runningGeneration) && runningGeneration == generation))
             {
                 return;
             }
 
-            _generations.TryGetValue(rootPath, out generation);
             _running[rootPath] = generation;
         }
 
@@ -144,7 +144,10 @@ public static class WastedSpaceProbe
         {
             // Released before the generation check, so an invalidated drive can be requested
             // again.
-            _running.Remove(rootPath);
+            if (_running.TryGetValue(rootPath, out int runningGeneration) && runningGeneration == generation)
+            {
+                _running.Remove(rootPath);
+            }
             _generations.TryGetValue(rootPath, out int current);
             if (generation != current)
             {
