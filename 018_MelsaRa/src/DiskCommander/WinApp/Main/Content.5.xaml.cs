@@ -75,6 +75,7 @@ public partial class Content
 			// WPF asserts when a popup adopts a child still logically owned by another parent, and
 			// the flyout is normally still in the visual tree of the view it was loaded into.
 			SearchOptionsPopup.Child = null;
+			DetachFromParent(flyout);
 			SearchOptionsPopup.Child = flyout;
 			flyout.ExpandedChanged += SearchOptions_ExpandedChanged;
 			flyout.CloseRequested += SearchOptions_CloseRequested;
@@ -271,6 +272,25 @@ public partial class Content
 		if (IsWithin(origin, DiskCommanderNavigation.SearchField) || IsWithin(origin, ShownSearchOptions))
 			return;
 		HideSearchOptions();
+	}
+
+	private static void DetachFromParent(DependencyObject child)
+	{
+		switch (LogicalTreeHelper.GetParent(child))
+		{
+			case System.Windows.Controls.Panel panel when child is UIElement element:
+				panel.Children.Remove(element);
+				break;
+			case System.Windows.Controls.ContentControl control:
+				control.Content = null;
+				break;
+			case System.Windows.Controls.Decorator decorator:
+				decorator.Child = null;
+				break;
+			case Popup popup:
+				popup.Child = null;
+				break;
+		}
 	}
 
 	private static bool IsWithin(DependencyObject node, DependencyObject root)
