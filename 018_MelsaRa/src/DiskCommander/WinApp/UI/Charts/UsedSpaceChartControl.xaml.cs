@@ -125,6 +125,7 @@ namespace MelsaRa.DiskCommander.WinApp.UI.Charts
             {
                 ExtrapolatedAnnotation.Text = extrapolationResult.AnnotationText.Replace(Environment.NewLine, " ");
                 ExtrapolatedAnnotation.Status = extrapolationResult.Status;
+                ExtrapolatedAnnotation.Visibility = Visibility.Visible;
             }
 
             double totalGigaBytes = maxValueBytes / div;
