@@ -232,11 +232,11 @@ public sealed class ColumnFilterState
                 string.Format(CultureInfo.CurrentCulture, "{0} - {1}", rangeFrom, rangeTo),
                 item => InAlphabeticalRange(RowName(item, sortMemberPath), rangeFrom, rangeTo));
         }
-        // Everything not starting with a letter, including null or empty names, lands here; its
-        // match is the exact complement of the letter test.
+        // Everything not starting with a letter from A to Z, including null or empty names, lands
+        // here; its match is the exact complement of the combined letter ranges.
         yield return new ColumnFilterBucket(
             Resources.ColumnFilter_Name_Other,
-            item => !StartsWithLetter(RowName(item, sortMemberPath)));
+            item => !InAlphabeticalRange(RowName(item, sortMemberPath), 'A', 'Z'));
     }
 
     private static bool StartsWithLetter(string name) => !string.IsNullOrEmpty(name) && char.IsLetter(name[0]);
@@ -248,7 +248,7 @@ public sealed class ColumnFilterState
             return false;
         }
         // Uppercased so 'b' falls in A - G. A non-Latin letter counts as a letter but lies outside
-        // every range, so it matches no bucket, not even Other.
+        // every range, so it matches only Other.
         char upper = char.ToUpperInvariant(name[0]);
         return upper >= from && upper <= to;
     }
