@@ -18,10 +18,12 @@ public partial class InitializationControl : UserControl
     public static readonly RoutedEvent AddClickEvent = EventManager.RegisterRoutedEvent("AddClick", RoutingStrategy.Bubble, typeof(RoutedEventHandler), typeof(InitializationControl));
 
     /// <summary>
-    /// Tracks whether the AddClick accessor has been used; removing any handler clears it even if
-    /// others remain.
+    /// Tracks whether the AddClick accessor has been used; it is cleared once no handler added
+    /// through the accessor remains.
     /// </summary>
     private bool addclick_subscribed = false;
+
+    private int addclick_count = 0;
 
     public bool IsBusy { get => (bool)GetValue(IsBusyProperty); set => SetValue(IsBusyProperty, value); }
     public string Title { get => (string)GetValue(TitleProperty); set => SetValue(TitleProperty, value); }
@@ -39,12 +41,15 @@ public partial class InitializationControl : UserControl
         add
         {
             AddHandler(AddClickEvent, value);
+            addclick_count++;
             addclick_subscribed = true;
         }
         remove
         {
             RemoveHandler(AddClickEvent, value);
-            addclick_subscribed = false;
+            if (addclick_count > 0)
+                addclick_count--;
+            addclick_subscribed = addclick_count > 0;
         }
     }
 
