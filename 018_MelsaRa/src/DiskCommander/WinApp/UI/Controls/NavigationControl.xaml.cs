@@ -1151,7 +1151,9 @@ namespace MelsaRa.DiskCommander.WinApp.UI.Controls {
         }
 
         internal void OpenCompareMenu() {
-            if (ResultCompareButton.IsVisible) ResultCompareButton_Click(ResultCompareButton, new RoutedEventArgs());
+            bool compareVisible = CommandBarModel.For(DiskCommanderContent?.CommandDestination, CurrentResult())
+                .Any(state => state.Command == ShellCommand.ResultCompare && state.IsVisible && state.IsEnabled);
+            if (compareVisible) ResultCompareButton_Click(ResultCompareButton, new RoutedEventArgs());
         }
 
         internal void OpenReportMenu() {
