@@ -76,7 +76,13 @@ internal sealed class RunsPopup : System.Windows.Controls.Primitives.Popup
         {
             Interval = RefreshInterval
         };
-        _refresh.Tick += (_, _) => Fill();
+        // A tick is skipped while a row button holds keyboard focus or a pressed mouse button, so
+        // rebuilding does not take focus away or drop a click in progress.
+        _refresh.Tick += (_, _) =>
+        {
+            if (!_rows.IsKeyboardFocusWithin && System.Windows.Input.Mouse.Captured is not System.Windows.Controls.Primitives.ButtonBase)
+                Fill();
+        };
         // The timer runs only while the popup is open; Closed stops it, so a hidden popup never
         // calls the runs callback.
         Opened += (_, _) => _refresh.Start();
