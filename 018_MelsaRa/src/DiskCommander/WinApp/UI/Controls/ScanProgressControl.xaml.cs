@@ -574,7 +574,7 @@ namespace MelsaRa.DiskCommander.WinApp.UI.Controls
                 {
                     ProgressBar.Visibility = Visibility.Collapsed;
                     ProgressText.Visibility = Visibility.Collapsed;
-                    WaitProgress.Visibility = Visibility.Collapsed;
+                    WaitProgress.Visibility = Visibility.Visible;
                 }
                 else
                 {
