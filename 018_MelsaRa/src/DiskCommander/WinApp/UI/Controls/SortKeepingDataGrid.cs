@@ -348,11 +348,11 @@ namespace MelsaRa.DiskCommander.WinApp.UI.Controls
             ApplyCellStyle();
             UpdateColumnFilterAdornments();
 
-            // Started in a non-detail mode: the overlay needs the parent panel, which exists only
-            // once loaded.
-            if (ViewMode != ViewMode.Details && _overlayListView == null)
+            // Started in a non-detail mode: the overlay or preview needs the parent panel, which
+            // exists only once loaded.
+            if (ViewMode != ViewMode.Details && (ViewMode == ViewMode.EmbeddedFullPreview ? _embeddedPreviewControl == null : _overlayListView == null))
             {
-                InitializeOverlayView();
+                SwitchViewMode(ViewMode);
             }
         }
 
