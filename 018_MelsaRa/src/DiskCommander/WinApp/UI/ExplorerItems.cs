@@ -98,7 +98,7 @@ namespace MelsaRa.DiskCommander.WinApp.UI
                 bool isEncrypted = values[3] is bool b3 && b3;
 
                 // Checked first, so the inaccessible brush overrides encryption and compression.
-                if (!isAccessDenied) {
+                if (isAccessDenied) {
                     return Application.Current.Resources["InaccessibleObjectBrush"] as Brush;
                 }
 
