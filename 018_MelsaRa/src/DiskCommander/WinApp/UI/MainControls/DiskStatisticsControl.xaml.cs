@@ -59,6 +59,7 @@ namespace MelsaRa.DiskCommander.WinApp.UI.MainControls
                 {
                     WatchPasses();
                     UpdateMap();
+                    UpdateChartTiles();
                 }
             };
         }
