@@ -114,7 +114,7 @@ namespace MelsaRa.DiskCommander.WinApp.UI.MainControls
                 && !IsCachedWastedSpaceStale())
             {
                 // The cache key is the object reference plus the category count; a change of sizes
-                // that keeps the count would reuse stale groups.
+                // that keeps the count clears the cache in OnFileObjectPropertyChanged.
                 UpdateProgressBar(_cachedGroupedStats);
                 UpdateLegend(_cachedGroupedStats);
                 return;
@@ -395,6 +395,8 @@ namespace MelsaRa.DiskCommander.WinApp.UI.MainControls
             if (e.PropertyName == nameof(FileObject.FileCategoryStats)
                 || e.PropertyName == nameof(FileObject.FileTypeStats))
             {
+                // The stats changed in place, so the cached groups no longer match.
+                _cachedGroupedStats = null;
                 // Hidden controls skip the update; UpdateData runs again when data context updates
                 // come in.
                 if (!IsControlVisibleForUpdate()) return;
