@@ -60,7 +60,7 @@ public partial class SecondaryFilePane
     internal IRowFilterablePage ShownFilterablePage => ShownFilesControl ?? (IRowFilterablePage)ShownOpenFiles;
     // The header of the pane.
     internal ResultHeaderControl Header => ResultHeader;
-    internal MainControlHeader ShownHeader => _shownPage != null && _headers.TryGetValue(_shownPage, out var h) ? h : null;
+    internal MainControlHeader ShownHeader => _shownPage == null ? null : _headers.FirstOrDefault(p => ReferenceEquals(PageOf(p.Key), _shownPage)).Value;
     // A click on a folder of a frozen page descends into its result — the one of the file
     // pane the click was in: both panes frozen on different searches each descend their own.
     internal Action<ResultDestination, FileObject> ResultEntryRequested { get; set; }
@@ -174,7 +174,7 @@ public partial class SecondaryFilePane
     {
         if (Destination is ResultDestination destination)
         {
-            ShowResult(destination, folder, ShownResult);
+            ShowResult(destination, folder, ShownResult, ShownSearch);
             return;
         }
         NavigateTo(folder);
