@@ -403,7 +403,7 @@ public partial class SnapshotsControl : UserControl
                 activeChip.IsChecked = true;
 
             // Writing Text only when it differs keeps the caret and any pending typing intact.
-            if (SearchBox.Text != viewModel.SearchText)
+            if (!_searchTimer.IsEnabled && SearchBox.Text != viewModel.SearchText)
                 SearchBox.Text = viewModel.SearchText;
         }
         finally
