@@ -536,7 +536,9 @@ namespace MelsaRa.DiskCommander.WinApp.UI.MainControls
 		{
 			while (d != null && d is not T)
 			{
-				d = VisualTreeHelper.GetParent(d);
+				d = d is Visual || d is System.Windows.Media.Media3D.Visual3D
+					? VisualTreeHelper.GetParent(d)
+					: LogicalTreeHelper.GetParent(d);
 			}
 
 			return d as T;
@@ -564,7 +566,9 @@ namespace MelsaRa.DiskCommander.WinApp.UI.MainControls
 			{
 				if (parent is System.Windows.Controls.Primitives.ScrollBar)
 					return true;
-				parent = VisualTreeHelper.GetParent(parent);
+				parent = parent is Visual || parent is System.Windows.Media.Media3D.Visual3D
+					? VisualTreeHelper.GetParent(parent)
+					: LogicalTreeHelper.GetParent(parent);
 			}
 			return false;
 		}
@@ -778,7 +782,7 @@ namespace MelsaRa.DiskCommander.WinApp.UI.MainControls
 						var targetFolderForLambda = targetFolder;
 						// The effect and the allowed effects are copied into locals because the
 						// event args must not be read once the deferred action runs.
-						var effect = e.Effects;
+						var effect = DragDropHelper.GetDragEffect(e.AllowedEffects, e.KeyStates, true);
 						// A right-button drag asks what to do through a menu instead of applying
 						// the effect directly. AfterDrag defers the work until DoDragDrop has
 						// returned, keeping the source's modal drag loop short.

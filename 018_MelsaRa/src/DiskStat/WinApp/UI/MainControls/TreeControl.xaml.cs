@@ -339,7 +339,7 @@ namespace MelsaRa.DiskStat.WinApp.UI.MainControls
                 }
 
                 // The effect is chosen from the allowed effects, the modifier keys and the drag
-                // origin. The result is what Drop later receives in e.Effects.
+                // origin.
                 e.Effects = DragDropHelper.GetDragEffect(e.AllowedEffects, e.KeyStates, isInternalDrag);
                 e.Handled = true;
             }
