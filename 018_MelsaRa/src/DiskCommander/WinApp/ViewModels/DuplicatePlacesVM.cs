@@ -372,7 +372,8 @@ public sealed class DuplicatePlacesVM : ObservableObject
         // A checked place that lies in another checked place is left out, so the same files are
         // not walked twice. The same filter feeds the cost estimate, so rows and costs stay
         // aligned.
-        return rows.Where(row => !rows.Any(other => NetworkFolders.LiesIn(row.Root, other.Root))).ToList();
+        return rows.Where(row => !rows.Any(other => !ReferenceEquals(other, row)
+            && (row.Root.IsChildOf(other.Root) || NetworkFolders.LiesIn(row.Root, other.Root)))).ToList();
     }
 
     /// <summary>
