@@ -216,7 +216,7 @@ public class FileChangeLogVM : ObservableObject, IDisposable
         if (!File.Exists(e.FullPath) && e.ChangeType != System.IO.WatcherChangeTypes.Deleted) return;
 
         var size = 0L;
-        // A delta the sender already supplied is trusted, and Size then stays 0.
+        // A delta the sender already supplied is trusted; the current Size is still recorded.
         if (e.SizeDelta == 0)
         {
             try
@@ -226,9 +226,9 @@ public class FileChangeLogVM : ObservableObject, IDisposable
                 if (e.ChangeType == System.IO.WatcherChangeTypes.Changed)
                 {
                     var existing = FindItem(e.FullPath);
+                    size = new FileInfo(e.FullPath).Length;
                     if (existing != null)
                     {
-                        size = new FileInfo(e.FullPath).Length;
                         e.SizeDelta = size - existing.Size;
                     }
                 }
@@ -247,6 +247,14 @@ public class FileChangeLogVM : ObservableObject, IDisposable
                         e.SizeDelta = -existing.Size;
                     }
                 }
+            }
+            catch { }
+        }
+        else if (e.ChangeType != System.IO.WatcherChangeTypes.Deleted)
+        {
+            try
+            {
+                size = new FileInfo(e.FullPath).Length;
             }
             catch { }
         }
