@@ -207,7 +207,7 @@ public class OpenFileVM : ObservableObject
         // Only the first two characters are compared case-insensitively, so "d", "D:" and "d:\\x"
         // each work as filters.
         var filter = driveLetter.Substring(0, Math.Min(2, driveLetter.Length)).ToUpperInvariant();
-        return drive == filter;
+        return drive == (filter.Length == 1 ? filter + ":" : filter);
     }
 
     public static OpenFileVM FromOpenFileInfo(OpenFileInfo info, int lockCount = 1)
