@@ -476,7 +476,7 @@ public sealed class SearchVM : ObservableObject, IDisposable
 				result.Dispose();
 				return;
 			}
-			this.CurrentResults?.Dispose();
+			if (!ReferenceEquals(this.CurrentResults, this.LastCompleteResults)) this.CurrentResults?.Dispose();
 			this.CurrentResults = result;
 			// The last complete set turns the next (refining) search into a filter.
 			if (result.IsComplete)
