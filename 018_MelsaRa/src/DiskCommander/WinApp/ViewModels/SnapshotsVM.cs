@@ -804,6 +804,12 @@ namespace MelsaRa.DiskCommander.WinApp.ViewModels
             RaisePropertyChanged(nameof(HasResult));
             RaisePropertyChanged(nameof(HeadlineText));
             RaisePropertyChanged(nameof(SublineText));
+            RaisePropertyChanged(nameof(AddedCountText));
+            RaisePropertyChanged(nameof(AddedLabelText));
+            RaisePropertyChanged(nameof(DeletedCountText));
+            RaisePropertyChanged(nameof(DeletedLabelText));
+            RaisePropertyChanged(nameof(ModifiedCountText));
+            RaisePropertyChanged(nameof(ModifiedLabelText));
             RaisePropertyChanged(nameof(TopFolders));
             RaisePropertyChanged(nameof(ChangedCount));
         }
