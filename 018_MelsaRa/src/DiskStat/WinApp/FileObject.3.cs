@@ -178,7 +178,7 @@ namespace MelsaRa.DiskStat.WinApp
             while (folders.Any())
             {
                 var item = folders.Pop();
-                if (item?.Children != null && item.IsFolderAnalyzed && !item.IsFileObjectExcluded)
+                if (item?.Children != null && (item.IsFolderAnalyzed || item.IsSubRoot || item.IsVolume) && !item.IsFileObjectExcluded)
                 {
                     foreach (var child in item.Children.Where(p => p.IsFile && !p.IsReparsePoint))
                     {
