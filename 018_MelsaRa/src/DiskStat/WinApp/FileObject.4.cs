@@ -671,14 +671,15 @@ namespace MelsaRa.DiskStat.WinApp
         public void UpdateProgressBar()
         {
             // With throttling on, one shared static throttler coalesces requests from every node.
-            // It is created on first use and bound to whichever instance asked first, so later
-            // requests run that first instance's update.
+            // Each requesting node is queued, and the throttled run updates every queued node.
             if (Configuration.ResponsivenessConfig.IsThrottlingEnabled)
             {
+                lock (_pendingProgressUpdates)
+                    _pendingProgressUpdates.Add(this);
                 if (_progressUpdateThrottler == null)
                 {
                     _progressUpdateThrottler = new Logic.UIUpdateThrottler(
-                        () => PerformProgressUpdate(),
+                        () => RunPendingProgressUpdates(),
                         Configuration.ResponsivenessConfig.GetUIUpdateInterval());
                 }
                 _progressUpdateThrottler.RequestUpdate();
@@ -687,6 +688,20 @@ namespace MelsaRa.DiskStat.WinApp
             {
                 PerformProgressUpdate();
             }
+        }
+
+        private static readonly HashSet<FileObject> _pendingProgressUpdates = new HashSet<FileObject>();
+
+        private static void RunPendingProgressUpdates()
+        {
+            FileObject[] pending;
+            lock (_pendingProgressUpdates)
+            {
+                pending = _pendingProgressUpdates.ToArray();
+                _pendingProgressUpdates.Clear();
+            }
+            foreach (var node in pending)
+                node.PerformProgressUpdate();
         }
 
         private void PerformProgressUpdate()
@@ -983,20 +998,22 @@ namespace MelsaRa.DiskStat.WinApp
         {
             if (IsAnyScanRunningOrScheduled)
                 return;
-            // Unlike the other handlers, rename runs on the watcher thread, not through the
-            // dispatcher.
-            var fileObj = FindFileObject(e.OldFullPath);
-            if (fileObj != null)
+            // Like the other handlers, rename is handed to the dispatcher at Background priority.
+            Application.Current?.Dispatcher?.BeginInvoke(DispatcherPriority.Background, (Action)(() =>
             {
-                fileObj.Rename(e.FullPath);
-                FileChanged?.Invoke(null, new FileChangeEventArgs
+                var fileObj = FindFileObject(e.OldFullPath);
+                if (fileObj != null)
                 {
-                    FullPath = e.FullPath,
-                    ChangeType = WatcherChangeTypes.Renamed,
-                    SizeDelta = 0,
-                    OldFileName = Path.GetFileName(e.OldFullPath)
-                });
-            }
+                    fileObj.Rename(e.FullPath);
+                    FileChanged?.Invoke(null, new FileChangeEventArgs
+                    {
+                        FullPath = e.FullPath,
+                        ChangeType = WatcherChangeTypes.Renamed,
+                        SizeDelta = 0,
+                        OldFileName = Path.GetFileName(e.OldFullPath)
+                    });
+                }
+            }));
         }
 
         private FileObject FindFileObject(string fullname)
