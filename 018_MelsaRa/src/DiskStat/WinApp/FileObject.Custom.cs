@@ -514,10 +514,13 @@ public partial class FileObject : ObservableObject
         // when the last child reaches zero the parent already holds the sum of all its children.
         if (Parent != null)
         {
-            Parent.FolderSizeOnDisk += FolderSizeOnDisk;
-            Parent.FolderSize += FolderSize;
-            Parent.FolderCount += FolderCount;
-            Parent.FileCount += FileCount;
+            lock (Parent)
+            {
+                Parent.FolderSizeOnDisk += FolderSizeOnDisk;
+                Parent.FolderSize += FolderSize;
+                Parent.FolderCount += FolderCount;
+                Parent.FileCount += FileCount;
+            }
 
             // Each child decrements the parent's pending-folder counter atomically because sibling
             // folders finish on different threads; only the child that brings it to zero continues
