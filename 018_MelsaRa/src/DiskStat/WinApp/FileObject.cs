@@ -1074,6 +1074,17 @@ namespace MelsaRa.DiskStat.WinApp
             RaisePropertyChanged(nameof(ChildrenCount));
         }
 
+        private void InvalidateMarkedChildren()
+        {
+            FileObject p = this;
+            while (p != null)
+            {
+                p._MarkedChildrenValid = false;
+                p.RaisePropertyChanged(nameof(Marked));
+                p = p.Parent;
+            }
+        }
+
         public void AddChild(FileObject fileObject, bool checkForDuplicates = false)
         {
             // Reading Children creates the list, so the null check always passes. Adding a child
@@ -1088,6 +1099,7 @@ namespace MelsaRa.DiskStat.WinApp
                 }
                 Children.Add(fileObject);
                 RaisePropertiesChangedChild();
+                InvalidateMarkedChildren();
                 if (fileObject.IsFolder)
                 {
                     // The sub-folder list is rebuilt only when a folder is added. Files never
@@ -1103,6 +1115,7 @@ namespace MelsaRa.DiskStat.WinApp
             {
                 Children.Insert(index, fileObject);
                 RaisePropertiesChangedChild();
+                InvalidateMarkedChildren();
                 if (fileObject.IsFolder)
                 {
                     UpdateSubFolders();
@@ -1116,6 +1129,7 @@ namespace MelsaRa.DiskStat.WinApp
             {
                 Children.Remove(fileObject);
                 RaisePropertiesChangedChild();
+                InvalidateMarkedChildren();
 
                 if (fileObject.IsFolder)
                 {
