@@ -109,12 +109,17 @@ namespace MelsaRa.DiskStat.WinApp
 				{
 					return;
 				}
+				bool wasMarked = _Marked ?? false;
 				_Marked = value;
 				RaisePropertyChanged("Marked");
+				if ((value ?? false) == wasMarked)
+				{
+					return;
+				}
 				if (MarkedCountByExtension.ContainsKey(Extension))
 				{
-					// Marking adds one, while unmarking or null subtracts one. An extension seen
-					// for the first time starts at ±1, so the count can go negative.
+					// Only a change of marked state counts: marking adds one, unmarking subtracts
+					// one. An extension seen for the first time starts at ±1.
 					MarkedCountByExtension[Extension] += ((!(value ?? false)) ? (-1) : 1);
 				}
 				else
