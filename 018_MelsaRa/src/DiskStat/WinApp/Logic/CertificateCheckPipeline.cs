@@ -1,6 +1,7 @@
 using MelsaRa.DiskStat.WinApp.Helpers;
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
@@ -43,7 +44,7 @@ namespace MelsaRa.DiskStat.WinApp.Logic {
     /// shared task without their callback. A missing file returns NotAvailable without invoking it.
     /// </summary>
     public Task<string> CheckSignatureAsync(string filePath, Action<string> onCompleted = null) {
-      return _pendingChecks.GetOrAdd(
+      var task = _pendingChecks.GetOrAdd(
         filePath,
         path => Task.Run(async () => {
           try {
@@ -107,13 +108,15 @@ namespace MelsaRa.DiskStat.WinApp.Logic {
             onCompleted?.Invoke(e);
             return e;
           }
-          finally {
-            // Removing the entry when done lets a later call recheck the same path instead of
-            // reusing the stored result.
-            _pendingChecks.TryRemove(filePath, out _);
-          }
         })
       );
+      // Removing the entry when done lets a later call recheck the same path instead of
+      // reusing the stored result; only this task's own entry is removed.
+      task.ContinueWith(
+        t => ((ICollection<KeyValuePair<string, Task<string>>>)_pendingChecks).Remove(
+          new KeyValuePair<string, Task<string>>(filePath, t)),
+        TaskContinuationOptions.ExecuteSynchronously);
+      return task;
     }
 
     public bool IsCheckInProgress(string filePath) {
