@@ -455,11 +455,10 @@ public class CleanableItemClassifier
 
         try
         {
-            // The pattern splits at its last separator. Example: "...\Prefetch\*.pf" gives base
-            // "...\Prefetch" and search "*.pf". A pattern with no directory part has an empty base
-            // and yields no matches.
-            var basePath = Path.GetDirectoryName(pattern.PathPattern) ?? string.Empty;
-            var searchPattern = Path.GetFileName(pattern.PathPattern);
+            // The pattern splits at its wildcard segment. Example: "...\Prefetch\*.pf" gives base
+            // "...\Prefetch" and search "*.pf"; segments after the wildcard are appended to each
+            // match. A pattern with no directory part has an empty base and yields no matches.
+            SplitWildcardPattern(pattern.PathPattern, out var basePath, out var searchPattern, out var remainder);
 
             if (string.IsNullOrEmpty(basePath) || !Directory.Exists(basePath))
                 return items;
@@ -468,8 +467,9 @@ public class CleanableItemClassifier
             {
                 // Find matching directories
                 var directories = Directory.GetDirectories(basePath, searchPattern, SearchOption.TopDirectoryOnly);
-                foreach (var dir in directories)
+                foreach (var match in directories)
                 {
+                    var dir = string.IsNullOrEmpty(remainder) ? match : Path.Combine(match, remainder);
                     var directoryInfo = CreateCleanableItemFromDirectory(dir, pattern.Category, pattern.RiskLevel,
                         pattern.Description);
                     if (directoryInfo != null && (pattern.CustomMatcher == null || pattern.CustomMatcher(dir)))
@@ -513,8 +513,7 @@ public class CleanableItemClassifier
             if (cancellationToken.IsCancellationRequested)
                 return;
 
-            var basePath = Path.GetDirectoryName(pattern.PathPattern) ?? string.Empty;
-            var searchPattern = Path.GetFileName(pattern.PathPattern);
+            SplitWildcardPattern(pattern.PathPattern, out var basePath, out var searchPattern, out var remainder);
 
             if (string.IsNullOrEmpty(basePath) || !Directory.Exists(basePath))
                 return;
@@ -523,11 +522,12 @@ public class CleanableItemClassifier
             {
                 // Find matching directories
                 var directories = Directory.GetDirectories(basePath, searchPattern, SearchOption.TopDirectoryOnly);
-                foreach (var dir in directories)
+                foreach (var match in directories)
                 {
                     if (cancellationToken.IsCancellationRequested)
                         break;
 
+                    var dir = string.IsNullOrEmpty(remainder) ? match : Path.Combine(match, remainder);
                     var directoryInfo = CreateCleanableItemFromDirectory(dir, pattern.Category, pattern.RiskLevel,
                         pattern.Description);
                     if (directoryInfo != null && (pattern.CustomMatcher == null || pattern.CustomMatcher(dir)))
@@ -558,6 +558,17 @@ public class CleanableItemClassifier
         {
             // Continue
         }
+    }
+
+    private static void SplitWildcardPattern(string pathPattern, out string basePath, out string searchPattern,
+        out string remainder)
+    {
+        var separator = Path.DirectorySeparatorChar.ToString();
+        var segments = pathPattern.Split(Path.DirectorySeparatorChar);
+        var index = Array.FindIndex(segments, s => s.Contains("*"));
+        basePath = Path.GetDirectoryName(string.Join(separator, segments.Take(index + 1))) ?? string.Empty;
+        searchPattern = segments[index];
+        remainder = string.Join(separator, segments.Skip(index + 1));
     }
 
     /// <summary>
