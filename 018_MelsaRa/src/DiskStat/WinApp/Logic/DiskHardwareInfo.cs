@@ -437,9 +437,9 @@ public class DiskHardwareInfo
 	{
 		try
 		{
-			// Capabilities is read as a string array. If the property has another shape, the cast
-			// gives null and SMART is reported as not supported.
-			var capabilities = disk["Capabilities"] as string[];
+			// CapabilityDescriptions is read as a string array. If the property has another shape,
+			// the cast gives null and SMART is reported as not supported.
+			var capabilities = disk["CapabilityDescriptions"] as string[];
 			if (capabilities != null)
 			{
 				foreach (var cap in capabilities)
