@@ -409,11 +409,14 @@ public class FileOperations
             }
 
             // Check for file name collisions before extracting
+            string extractDirectory = targetDirectory;
             if (File.Exists(targetFilePath))
             {
-                // The computed unique name is not passed to ExtractFile, which receives only the
-                // target directory.
+                // ExtractFile receives only a directory, so the file is extracted to a temporary
+                // folder and then moved to the unique name.
                 targetFilePath = GenerateUniqueFilePath(targetDirectory, fileName);
+                extractDirectory = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+                Directory.CreateDirectory(extractDirectory);
             }
 
             // Use the abstraction layer's extraction method
@@ -421,10 +424,24 @@ public class FileOperations
             Logging.Internals.Log?.Debug($"Copying file: {fileObject.FullPath} -> {targetFilePath}");
             // A missing volume or filesystem is treated as error code 1 so it fails like a
             // non-zero extraction result.
-            uint err = fileObject.AbstractRootVolume?.VolumeFilesystem?.ExtractFile(fileObject.AbstractObject.ObjectID, targetDirectory) ?? 1u;
-            if (err != 0)
+            try
             {
-                throw new IOException($"Failed to extract file: {fileObject.FullPath} with error code {err}.");
+                uint err = fileObject.AbstractRootVolume?.VolumeFilesystem?.ExtractFile(fileObject.AbstractObject.ObjectID, extractDirectory) ?? 1u;
+                if (err != 0)
+                {
+                    throw new IOException($"Failed to extract file: {fileObject.FullPath} with error code {err}.");
+                }
+                if (extractDirectory != targetDirectory)
+                {
+                    File.Move(Path.Combine(extractDirectory, fileName), targetFilePath);
+                }
+            }
+            finally
+            {
+                if (extractDirectory != targetDirectory && Directory.Exists(extractDirectory))
+                {
+                    Directory.Delete(extractDirectory, true);
+                }
             }
         }
         catch (PathTooLongException pte)
