@@ -108,19 +108,19 @@ internal class ProgressState : IDisposable
     /// </summary>
     private void PerformUIUpdate()
     {
-        // Edge case: empty collection with progress recorded
-        if (ProgressMaxValue == 0 && ProgressCurrentValue > 0)
+        // Edge case: empty collection, or maximum not yet set
+        if (ProgressMaxValue == 0)
         {
-            // Zero max with progress shows 100%; zero max with zero progress divides 0 by 0 and
-            // gives NaN below.
-            ProgressValueInPercent = 100;
+            // Zero max with progress shows 100%; zero max with zero progress shows 0%
+            // (100% when inverted).
+            ProgressValueInPercent = ProgressCurrentValue > 0 || Invert ? 100 : 0;
         }
         else
         {
-            // In log mode a value of 0 gives negative infinity, and a max of 1 gives log 0, which
-            // divides by zero.
-            double max = Logarithmic ? Math.Log(ProgressMaxValue) : ProgressMaxValue;
-            double curr = Logarithmic ? Math.Log(ProgressCurrentValue) : ProgressCurrentValue;
+            // In log mode values are shifted by one, so a value of 0 maps to 0 and a max of 1
+            // still gives a non-zero divisor.
+            double max = Logarithmic ? Math.Log(ProgressMaxValue + 1.0) : ProgressMaxValue;
+            double curr = Logarithmic ? Math.Log(ProgressCurrentValue + 1.0) : ProgressCurrentValue;
             
             if (Invert)
             {
