@@ -81,11 +81,12 @@ namespace MelsaRa.DiskStat.WinApp.UI.Charts
             List<double> values = new List<double>();
             List<DataPoint> dataPoints = new List<DataPoint>();
 
-            // usedSpace is never reset, so each point is the running total of SizeOnDisk over this
-            // entry and all earlier ones. values and dataPoints keep the same index as stats,
+            // usedSpace is reset for each entry, so each point is the total of SizeOnDisk over that
+            // entry's categories. values and dataPoints keep the same index as stats,
             // which GetValueForDate relies on.
             foreach (var fileCategoryStats in stats)
             {
+                usedSpace = 0;
                 foreach (var fileCategoryStat in fileCategoryStats.FileCategoryStatsList)
                 {
                     usedSpace += fileCategoryStat.SizeOnDisk;
@@ -138,6 +139,7 @@ namespace MelsaRa.DiskStat.WinApp.UI.Charts
             }
             else if (extrapolationResult?.AnnotationText != null)
             {
+                ExtrapolatedAnnotation.Visibility = Visibility.Visible;
                 // Newlines are flattened so the text fits the single-line info panel.
                 ExtrapolatedAnnotation.Text = extrapolationResult.AnnotationText.Replace(Environment.NewLine, " ");
                 ExtrapolatedAnnotation.Status = extrapolationResult.Status;
