@@ -106,8 +106,8 @@ namespace MelsaRa.DiskStat.WinApp.UI.Controls
                 // ItemsSource must be replaced before SelectedIndex is set, so the index is
                 // applied to the new options.
                 this.FilterDialog_Category.ItemsSource = options;
-                index = this.FilterContext.FileCategory != null ? SharedConfig.UserSettings.FileCategories?.GetIndex(this.FilterContext.FileCategory) ?? 0 : 0;
-                this.FilterDialog_Category.SelectedIndex = index > 0 ? index + 1 : 0;
+                index = this.FilterContext.FileCategory != null ? SharedConfig.UserSettings.FileCategories?.GetIndex(this.FilterContext.FileCategory) ?? -1 : -1;
+                this.FilterDialog_Category.SelectedIndex = index >= 0 ? index + 1 : 0;
             }
         }
 
