@@ -298,7 +298,7 @@ namespace MelsaRa.DiskStat.WinApp.UI.Controls
                 // ignored
             }
 
-            if (Application.Current?.MainWindow?.FindResource("TreeMapBackgroundColor") is Color resourceColor)
+            if (Application.Current?.MainWindow?.TryFindResource("TreeMapBackgroundColor") is Color resourceColor)
             {
                 return resourceColor;
             }
