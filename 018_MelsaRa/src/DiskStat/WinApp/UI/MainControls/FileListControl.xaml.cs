@@ -425,9 +425,10 @@ public partial class FileListControl : BaseFilesControl
                 FileObjectCollection fileObjects = DragDropHelper.GetInternalDragData(e.Data);
                 if (fileObjects != null && fileObjects.Count > 0)
                 {
-                    // Only an effect of exactly Move or exactly Copy does anything; any other
-                    // value, including combined flags, drops nothing.
-                    PerformInternalDrop(fileObjects, targetFolder, e.Effects);
+                    // The effect is resolved from the allowed effects and modifier keys, as in
+                    // DragOver; only Move or Copy does anything.
+                    PerformInternalDrop(fileObjects, targetFolder,
+                        DragDropHelper.GetDragEffect(e.AllowedEffects, e.KeyStates, true));
                 }
             }
             else
