@@ -105,6 +105,7 @@ namespace MelsaRa.DiskStat.WinApp.UI.MainControls
             MainControlHeader.SetButtonState(true, false); // Refresh enabled, others disabled
 
             string filterPath = GetFilterPath(_currentFileObject);
+            string scanKey = GetCacheKey(_currentFileObject);
 
             try
             {
@@ -187,6 +188,9 @@ namespace MelsaRa.DiskStat.WinApp.UI.MainControls
                     // worker until the update and the cache write finish.
                     Dispatcher.Invoke(() =>
                     {
+                        if (_currentFileObject == null || GetCacheKey(_currentFileObject) != scanKey)
+                            return;
+
                         _viewModel.OpenFiles.Clear();
                         foreach (var fileVm in resultList)
                         {
@@ -509,7 +513,7 @@ namespace MelsaRa.DiskStat.WinApp.UI.MainControls
                     );
 
                     // Refresh the list after killing the process
-                    Task.Run(async () =>
+                    Dispatcher.InvokeAsync(async () =>
                     {
                         try
                         {
@@ -532,7 +536,7 @@ namespace MelsaRa.DiskStat.WinApp.UI.MainControls
                 );
 
                 // Refresh anyway since process might have already closed
-                Task.Run(async () =>
+                Dispatcher.InvokeAsync(async () =>
                 {
                     try
                     {
