@@ -102,8 +102,12 @@ namespace MelsaRa.DiskStat.WinApp.UI.MainControls
             var localDrives = ExpandSubRoot(FileObject.LocalDrives);
             if (localDrives != null)
             {
-                // Assumes LocalDrives has at least one child, which ExpandSubRoot only guarantees
-                // when it made the container visible. If there is none, GetItemAt throws.
+                // ExpandSubRoot also returns a hidden container with no children, so a drive is
+                // selected only when there is at least one child.
+                if (localDrives.Items.Count == 0) localDrives = null;
+            }
+            if (localDrives != null)
+            {
                 var item = localDrives.Items.GetItemAt(0);
                 var container = TreeViewHelper.ContainerFromItem(this.TreeViewControl, item);
                 if (container != null)
@@ -220,7 +224,7 @@ namespace MelsaRa.DiskStat.WinApp.UI.MainControls
         private void InitializeDragAndDrop()
         {
             this.TreeViewControl.AllowDrop = true;
-            this.TreeViewControl.MouseLeftButtonDown += TreeView_MouseLeftButtonDown;
+            this.TreeViewControl.PreviewMouseLeftButtonDown += TreeView_MouseLeftButtonDown;
             this.TreeViewControl.MouseMove += TreeView_MouseMove;
             this.TreeViewControl.DragOver += TreeView_DragOver;
             this.TreeViewControl.Drop += TreeView_Drop;
@@ -372,9 +376,10 @@ namespace MelsaRa.DiskStat.WinApp.UI.MainControls
                     var fileObjects = DragDropHelper.GetInternalDragData(e.Data);
                     if (fileObjects != null && fileObjects.Count > 0)
                     {
-                        // e.Effects holds the effect last set by DragOver. Only a pure Move or a
-                        // pure Copy acts; any other combination is ignored by PerformInternalDrop.
-                        PerformInternalDrop(fileObjects, target, e.Effects);
+                        // Drop receives the allowed effects, so the effect is chosen again as in
+                        // DragOver. Only a pure Move or a pure Copy acts; any other combination is
+                        // ignored by PerformInternalDrop.
+                        PerformInternalDrop(fileObjects, target, DragDropHelper.GetDragEffect(e.AllowedEffects, e.KeyStates, true));
                     }
                 }
                 else
