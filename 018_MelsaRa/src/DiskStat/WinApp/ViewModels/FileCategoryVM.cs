@@ -58,7 +58,7 @@ namespace MelsaRa.DiskStat.WinApp.ViewModels
             }
             set
             {
-                if (value != null && FileCategory?.Files != null)
+                if (value != null && FileCategory != null)
                 {
                     // Input is split only on the platform newline, matching FilesWithNL.
                     String[] list = value.Split(new String[] { Environment.NewLine }, StringSplitOptions.None);
@@ -95,7 +95,7 @@ namespace MelsaRa.DiskStat.WinApp.ViewModels
             }
             set
             {
-                if (value != null && FileCategory?.Paths != null)
+                if (value != null && FileCategory != null)
                 {
                     String[] list = value.Split(new String[] { Environment.NewLine }, StringSplitOptions.None);
                     FileCategory.Paths = new List<String>();
