@@ -25,6 +25,16 @@ public class FilterVM : ObservableObject
         // A fresh Filter replaces the reference, so earlier callers holding the old Filter keep
         // their own copy of it.
         Filter = new Filter();
+        RaisePropertyChanged("Filter");
+        RaisePropertyChanged("HasData");
+        RaisePropertyChanged("Pattern");
+        RaisePropertyChanged("PatternMode");
+        RaisePropertyChanged("Scope");
+        RaisePropertyChanged("DateModified");
+        RaisePropertyChanged("Size");
+        RaisePropertyChanged("PathLength");
+        RaisePropertyChanged("FileCategory");
+        RaisePropertyChanged("CheckSubFolders");
     }
 
     /// <summary>
