@@ -36,13 +36,14 @@ namespace MelsaRa.ValnoLio.Offline.Target {
             var demo = TargetRoot.DemoTargetFile;
             if (demo != null) {
                 // Im Demo ist der Vertrag eine Datei: beobachtet werden Schreiben,
-                // Anlegen und Umbenennen.
+                // Anlegen, Löschen und Umbenennen.
                 _demoWatcher = new FileSystemWatcher(Path.GetDirectoryName(demo), Path.GetFileName(demo)) {
                     NotifyFilter = NotifyFilters.FileName | NotifyFilters.LastWrite | NotifyFilters.CreationTime
                 };
                 _demoWatcher.Changed += (_, _) => Report();
                 _demoWatcher.Created += (_, _) => Report();
                 _demoWatcher.Renamed += (_, _) => Report();
+                _demoWatcher.Deleted += (_, _) => Report();
                 _demoWatcher.EnableRaisingEvents = true;
                 // In the demo no registry thread is started, so _thread stays null. Dispose relies
                 // on the null checks.
