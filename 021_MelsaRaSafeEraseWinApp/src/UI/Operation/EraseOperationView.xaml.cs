@@ -362,10 +362,13 @@ public partial class EraseOperationView : UserControl, INavigationPage
             rawProgress = _tracker.Progress;
             progressInformation = e.Progress;
 
-            // Runs synchronously on the UI thread. The values are copied into locals first, so the
-            // card shows the same snapshot that the counters below are based on.
-            Dispatcher.Invoke(() =>
+            // Queued to the UI thread; the engine thread does not wait for it. The values are copied
+            // into locals first, so the card shows the same snapshot that the counters below are
+            // based on. Once the run has finished, a queued update is skipped.
+            Dispatcher.InvokeAsync(() =>
             {
+                if (!IsRunning)
+                    return;
                 _card.IsProgressIndeterminate = false;
                 _card.ProgressValue = progress;
                 _factProgress.Value = progress + " %";
