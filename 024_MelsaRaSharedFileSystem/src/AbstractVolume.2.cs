@@ -43,10 +43,13 @@ namespace MelsaRa.Shared.FileSystem
                     {
                         var aDriveInfo = new System.IO.DriveInfo(volume.LogicalDiskVolume);
 
-                        TotalSize = aDriveInfo.TotalSize;
-                        AvailableFreeSpace = aDriveInfo.AvailableFreeSpace;
+                        if (aDriveInfo.IsReady)
+                        {
+                            TotalSize = aDriveInfo.TotalSize;
+                            AvailableFreeSpace = aDriveInfo.AvailableFreeSpace;
 
-                        VolumeLabel = aDriveInfo.VolumeLabel;
+                            VolumeLabel = aDriveInfo.VolumeLabel;
+                        }
                     }
                 }
             }
