@@ -85,7 +85,7 @@ namespace MelsaRa.Shared.FileSystem
                 ? creationTime
                 : creationTime.ToUniversalTime();
 
-            return checker == FileTimeEpochUtc;
+            return creationTime == FileTimeEpochUtc || checker == FileTimeEpochUtc;
         }
     }
 }
