@@ -22,7 +22,7 @@ public static class NativeMethods
     /// Without SetLastError the end of the listing cannot be told from a failure through
     /// Marshal.GetLastWin32Error.
     /// </summary>
-    [DllImport("kernel32.dll", EntryPoint = "FindNextFile", CharSet = CharSet.Auto)]
+    [DllImport("kernel32.dll", EntryPoint = "FindNextFile", CharSet = CharSet.Auto, SetLastError = true)]
     internal static extern bool FindNextFile(IntPtr hFindFile, out Win32FindData lpFindFileData);
 
     [DllImport("kernel32.dll", EntryPoint = "FindClose")]
@@ -239,7 +239,9 @@ public static class NativeMethods
         /// The native fields are one byte BOOLEANs, while a bool field marshals as four bytes by
         /// default.
         /// </summary>
+        [MarshalAs(UnmanagedType.U1)]
         internal bool DeletePending;
+        [MarshalAs(UnmanagedType.U1)]
         internal bool Directory;
     }
 
