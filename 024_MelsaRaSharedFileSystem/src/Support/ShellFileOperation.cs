@@ -221,13 +221,13 @@ public class ShellFileOperation
             fileop.fFlags = flags;
 
             if (targetPath != default)
-                fileop.pTo = targetPath;
+                fileop.pTo = targetPath + '\0' + '\0';
                
             //Call the operation
-            SHFileOperation(ref fileop);
+            int result = SHFileOperation(ref fileop);
 
             //All done
-            return true;
+            return result == 0 && !fileop.fAnyOperationsAborted;
         }
         catch (Exception)
         {
@@ -266,8 +266,7 @@ public class ShellFileOperation
             // A double null ends the one entry list as Send does for many paths.
             fileop.pFrom = path + '\0' + '\0';
             fileop.fFlags = flags;
-            SHFileOperation(ref fileop);
-            return true;
+            return SHFileOperation(ref fileop) == 0;
         }
         catch (Exception)
         {
