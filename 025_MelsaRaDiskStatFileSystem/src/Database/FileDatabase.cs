@@ -155,7 +155,7 @@ namespace MelsaRa.DiskStat.FileSystem.Database
             {
                 using var cmd = Connection.CreateCommand();
                 cmd.CommandText = @"WITH RECURSIVE getpath(folderName, folderID) AS(VALUES('', 0) UNION ALL SELECT printf('%s\%s', folderName, folder.name), folder.id FROM folder as folder JOIN getpath ON folder.parentfolderid = getpath.folderID ) SELECT folderName, folderID FROM getpath WHERE folderName = @folderName;";
-                cmd.Parameters.AddWithValue("@folderName", folderName);
+                cmd.Parameters.AddWithValue("@folderName", Path.DirectorySeparatorChar + FileOps.RemoveLastDirectorySeparator(folderName));
 
                 using (SqliteDataReader reader = cmd.ExecuteReader())
                 {
