@@ -428,6 +428,7 @@ namespace MelsaRa.DiskImage.EAL.Lib {
       catch {
       }
       finally {
+        RescanDisks();
         ProcessStatus(99002, 0, 0, string.Empty, true);
       }
       // Reached only after an exception, such as a null linkages argument, which is swallowed by
