@@ -190,7 +190,7 @@ namespace MelsaRa.Shared.FileSystem.Database
                 using (var command = Connection.CreateCommand())
                 {
                     // Paths are built as '' + '\' + name, so each one starts with a backslash, for
-                    // example \C:\a. Only a folderName in that same form matches.
+                    // example \C:\a; the folder name is put in that same form.
                     command.CommandText = "WITH RECURSIVE getpath(folderName, folderID) " +
                         "AS(VALUES('', 0) UNION ALL " +
                         "SELECT printf('%s\\%s', folderName, folder.name), folder.id FROM " + TABLE_FOLDER + " as folder JOIN getpath " +
@@ -198,7 +198,8 @@ namespace MelsaRa.Shared.FileSystem.Database
                         ") " +
                         "SELECT folderName, folderID FROM getpath WHERE folderName = @folderName;";
 
-                    command.Parameters.AddWithValue("@folderName", folderName);
+                    command.Parameters.AddWithValue("@folderName",
+                        Path.DirectorySeparatorChar + folderName.RemoveLastDirectorySeparator());
 
                     using (SqliteDataReader reader = command.ExecuteReader())
                     {
