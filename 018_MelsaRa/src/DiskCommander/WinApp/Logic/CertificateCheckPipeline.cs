@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
@@ -58,7 +59,7 @@ namespace MelsaRa.DiskCommander.WinApp.Logic
         {
             // One task per path: concurrent callers for the same file share the running check, and
             // only the first caller's onCompleted is used.
-            return _pendingChecks.GetOrAdd(filePath, path =>
+            var task = _pendingChecks.GetOrAdd(filePath, path =>
             {
                 // GetOrAdd can run this factory more than once under a race, so a second task may
                 // be started and then discarded.
@@ -150,14 +151,13 @@ namespace MelsaRa.DiskCommander.WinApp.Logic
                         onCompleted?.Invoke(result);
                         return result;
                     }
-                    finally
-                    {
-                        // Removing the entry when done lets a later call recheck the file instead
-                        // of returning a cached result.
-                        _pendingChecks.TryRemove(filePath, out _);
-                    }
                 });
             });
+            // Removing the entry when done lets a later call recheck the file instead of returning
+            // a cached result; only this task's own entry is removed.
+            task.ContinueWith(t => _pendingChecks.TryRemove(new KeyValuePair<string, Task<string>>(filePath, t)),
+                TaskContinuationOptions.ExecuteSynchronously);
+            return task;
         }
 
         /// <summary>

@@ -56,7 +56,7 @@ public class SHA256ComputationPipeline
     {
         // Concurrent calls for the same path share one task; a later caller's onCompleted is never
         // invoked.
-        return _pendingComputations.GetOrAdd(filePath, _ =>
+        var task = _pendingComputations.GetOrAdd(filePath, _ =>
         {
             // Task.Run means the factory returns at once, even if GetOrAdd calls it more than once
             // under a race.
@@ -108,14 +108,13 @@ public class SHA256ComputationPipeline
                     onCompleted?.Invoke(errorHash);
                     return errorHash;
                 }
-                finally
-                {
-                    // Removing the entry on completion means results are not cached; a later call
-                    // hashes the file again.
-                    _pendingComputations.TryRemove(filePath, out var _);
-                }
             });
         });
+        // Removing the entry on completion means results are not cached; a later call hashes the
+        // file again. Only this task's own entry is removed.
+        task.ContinueWith(t => _pendingComputations.TryRemove(new KeyValuePair<string, Task<string>>(filePath, t)),
+            TaskContinuationOptions.ExecuteSynchronously);
+        return task;
     }
 
     /// <summary>
