@@ -93,7 +93,10 @@ namespace MelsaRa.DiskCommander.WinApp.Main
 
         private static T? AncestorOf<T>(DependencyObject? from) where T : class
         {
-            while (from != null && from is not T) from = VisualTreeHelper.GetParent(from);
+            while (from != null && from is not T)
+                from = from is Visual || from is System.Windows.Media.Media3D.Visual3D
+                    ? VisualTreeHelper.GetParent(from)
+                    : LogicalTreeHelper.GetParent(from);
             return from as T;
         }
 

@@ -338,7 +338,9 @@ public partial class Content
 	{
 		while (d != null && d is not T)
 		{
-			d = VisualTreeHelper.GetParent(d);
+			d = d is Visual || d is System.Windows.Media.Media3D.Visual3D
+				? VisualTreeHelper.GetParent(d)
+				: LogicalTreeHelper.GetParent(d);
 		}
 
 		// Without a grid among the visual ancestors, the grid commands act on is returned instead.

@@ -211,7 +211,9 @@ namespace MelsaRa.DiskCommander.WinApp.UI.MainControls
 
         public static T? FindVisualParent<T>(DependencyObject child) where T : DependencyObject {
             // get parent item
-            DependencyObject parentObject = VisualTreeHelper.GetParent(child);
+            DependencyObject parentObject = child is Visual || child is System.Windows.Media.Media3D.Visual3D
+                ? VisualTreeHelper.GetParent(child)
+                : LogicalTreeHelper.GetParent(child);
             // we've reached the end of the tree
             if (parentObject == null) return null;
             // check if the parent matches the type we're looking for
