@@ -643,12 +643,10 @@ namespace MelsaRa.DiskCommander.WinApp.UI.MainControls
                     var fileObjects = DragDropHelper.GetInternalDragData(e.Data);
                     if (fileObjects != null && fileObjects.Count > 0)
                     {
-                        // Between two lists the effect is recomputed from the keys held at drop
-                        // time, following DropEffect. Otherwise the effect set during DragOver is
-                        // kept.
-                        var effect = (_dragSource != null && _dragSource != this)
-                            ? DropEffect(e, true)
-                            : e.Effects;
+                        // The effect is recomputed from the keys held at drop time, following
+                        // DropEffect as DragOver does; the drop's own Effects hold only the
+                        // allowed set.
+                        var effect = DropEffect(e, true);
                         // Copies into locals so that the deferred actions capture these values
                         // rather than the event arguments.
                         var dropped = fileObjects;
