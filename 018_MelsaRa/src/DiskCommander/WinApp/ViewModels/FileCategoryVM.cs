@@ -42,7 +42,7 @@ public class FileCategoryVM : ObservableObject
         {
             // Input is split on newlines, although the getter joins with ", ", so text read back
             // from Files and written again stays a single entry.
-            if (value is not null && FileCategory?.Files is not null)
+            if (value is not null && FileCategory is not null)
             {
                 var files = value.Split(new string[] { Environment.NewLine }, StringSplitOptions.None);
                 // The list is replaced before the loop, so the Contains check only sees entries
@@ -75,8 +75,8 @@ public class FileCategoryVM : ObservableObject
         }
         set
         {
-            // Same rules as Files: newline split, empty lines dropped, and a null list stays null.
-            if(value is not null && FileCategory?.Paths is not null)
+            // Same rules as Files: newline split, empty lines dropped, and a null value clears the list.
+            if(value is not null && FileCategory is not null)
             {
                 var paths = value.Split(new string[] { Environment.NewLine }, StringSplitOptions.None);
                 FileCategory.Paths = [];
