@@ -87,7 +87,8 @@ public static class IconHelper
 
     private static ImageSource GetStockIcon(uint type)
     {
-        return DefaultIcons.GetStockIconSmall(type).ToImageSource();
+        using Icon icon = DefaultIcons.GetStockIconSmall(type);
+        return icon.ToImageSource();
     }
 
     private static ImageSource ToImageSource(this Icon icon)

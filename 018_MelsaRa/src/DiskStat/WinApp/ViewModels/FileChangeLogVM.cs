@@ -232,10 +232,9 @@ namespace MelsaRa.DiskStat.WinApp.ViewModels
                     if (e.ChangeType == WatcherChangeTypes.Changed)
                     {
                         FileChangeLogItemVM? lastItem = FindItem(e.FullPath);
+                        fileSize = new FileInfo(e.FullPath).Length;
                         if (lastItem != null)
                         {
-                            // Measured only when an earlier entry exists; otherwise Size stays 0.
-                            fileSize = new FileInfo(e.FullPath).Length;
                             // Example: previous entry 1000 bytes, now 1500 gives +500. Because the
                             // earlier entry's Size may be 0, the delta can be the full length.
                             e.SizeDelta = fileSize - lastItem.Size;

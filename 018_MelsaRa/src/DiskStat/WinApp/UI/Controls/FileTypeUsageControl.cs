@@ -446,6 +446,8 @@ public partial class FileTypeUsageControl : BaseControl
         if (e.PropertyName == nameof(FileObject.FileCategoryStats) ||
             e.PropertyName == nameof(FileObject.FileTypeStats))
         {
+            // The stats changed, so the cached groups no longer match.
+            _cachedGroupedStats = null;
             // Check visibility
             if (!IsControlVisibleForUpdate())
                 return;

@@ -27,6 +27,7 @@ namespace MelsaRa.DiskStat.WinApp.UI.MainControls
         public BaseControl() {
             this.DataContextChanged += new DependencyPropertyChangedEventHandler(BaseControl_DataContextChanged);
             Unloaded += new RoutedEventHandler(BaseControl_Unloaded);
+            Loaded += new RoutedEventHandler(BaseControl_Loaded);
             IsVisibleChanged += new DependencyPropertyChangedEventHandler(BaseControl_IsVisibleChanged);
         }
 
@@ -105,6 +106,14 @@ namespace MelsaRa.DiskStat.WinApp.UI.MainControls
             if (_pendingTabItem != null) {
                 _pendingTabItem.RemoveHandler(Selector.SelectedEvent, new RoutedEventHandler(PendingTabItem_Selected));
                 _pendingTabItem = null;
+            }
+        }
+
+        //Resume listening to the FileObject after the control is loaded again.
+        private void BaseControl_Loaded(object? sender, RoutedEventArgs e) {
+            if (_currentFileObject == null && DataContext is FileObject fileObject) {
+                _currentFileObject = fileObject;
+                _currentFileObject.PropertyChanged += new PropertyChangedEventHandler(OnFileObjectPropertyChanged);
             }
         }
 
