@@ -27,12 +27,13 @@ namespace MelsaRa.DiskStat.FileSystem
                 {
                     if (!string.IsNullOrEmpty(volume.LogicalDiskVolume))
                     {
-                        // DriveInfo throws here if the drive is not ready. The exception is not
-                        // caught.
                         DriveInfo di = new DriveInfo(volume.LogicalDiskVolume);
-                        TotalSize = di.TotalSize;
-                        AvailableFreeSpace = di.AvailableFreeSpace;
-                        VolumeLabel = di.VolumeLabel;
+                        if (di.IsReady)
+                        {
+                            TotalSize = di.TotalSize;
+                            AvailableFreeSpace = di.AvailableFreeSpace;
+                            VolumeLabel = di.VolumeLabel;
+                        }
                     }
                 }
             }

@@ -111,9 +111,9 @@ namespace MelsaRa.DiskStat.LibEngine.DataStructures
 
         public int GetIndex(FileCategory fileCategory)
         {
-            // Categories are compared by Name; returns -1 for null or when no category has that
-            // name.
-            return fileCategory == null ? -1 : base.FindIndex(p => p.Name == fileCategory.Name);
+            // Categories are compared by Category and Name, since default categories share an
+            // empty Name; returns -1 for null or when no category matches.
+            return fileCategory == null ? -1 : base.FindIndex(p => p.Category == fileCategory.Category && p.Name == fileCategory.Name);
         }
 
         public FileCategory GetItem(int index)
