@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using MelsaRa.DiskImage.EAL.Lib;
 using Result = MelsaRa.DiskImage.EAL.Lib.DiskImageEALStatus.ResultEnum;
 
@@ -43,5 +44,25 @@ public sealed class EngineCallbackTests : IDisposable
 
         // A failed call keeps its own result and reads no error information.
         Assert.Equal(5, DiskImageEAL.EvaluateSilentEngineError("CreateImage", 5, policy, () => throw new InvalidOperationException(), _ => null!, _ => { }));
+    }
+
+    [Fact]
+    public void DriveIdentifyBlockIsReadAtItsByteOffsets()
+    {
+        // The current capacity sits at byte 114 (words 57-58), the total sectors at byte 120.
+        var block = new byte[512];
+        BitConverter.GetBytes(1_000_000u).CopyTo(block, 114);
+        BitConverter.GetBytes(2_000_000u).CopyTo(block, 120);
+        var pinned = GCHandle.Alloc(block, GCHandleType.Pinned);
+        try
+        {
+            var identify = Marshal.PtrToStructure<DiskImageEAL.SMARTIDENTIFY>(pinned.AddrOfPinnedObject());
+            Assert.Equal(1_000_000u, identify.CurrentSectorCapacity);
+            Assert.Equal(2_000_000u, identify.TotalAddressableSectors);
+        }
+        finally
+        {
+            pinned.Free();
+        }
     }
 }

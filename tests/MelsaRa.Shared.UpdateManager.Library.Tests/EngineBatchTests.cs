@@ -2,6 +2,7 @@ using MelsaRa.Shared.UpdateManager.Library.History;
 using MelsaRa.Shared.UpdateManager.Library.Packages;
 using MelsaRa.Shared.UpdateManager.Library.Results;
 using MelsaRa.Shared.UpdateManager.Library.Targets;
+using MelsaRa.Shared.UpdateManager.Library.WindowsUpdate;
 
 namespace MelsaRa.Shared.UpdateManager.Library.Tests;
 
@@ -100,5 +101,41 @@ public sealed class EngineBatchTests
 
         Assert.Equal(OperationOutcome.SucceededRebootRequired, pending.Outcome);
         Assert.Equal(OperationOutcome.PartiallySucceeded, mixed.Outcome);
+    }
+
+    [Fact]
+    public void DownloadJobThatThrowsFailsEachUpdate()
+    {
+        using var temp = new TempFolder();
+        const string id = "5b3f3a3e-9c0a-4d7e-8f6b-1a2b3c4d5e6f";
+        using var engine = TestEngine.Create(temp, new FakeImage(), windowsUpdate: new ThrowingDownloadAgent(id));
+
+        var download = engine.DownloadWindowsUpdates([id]);
+
+        Assert.True(download.Success, download.ErrorMessage);
+        var item = Assert.Single(download.Value.Items);
+        Assert.Equal(id, item.Item);
+        Assert.Equal(ItemOutcome.Failed, item.Outcome);
+        Assert.False(download.Value.AllDownloaded);
+    }
+
+    /// <summary>An agent that finds the one update and whose download job throws.</summary>
+    private sealed class ThrowingDownloadAgent(string id) : IWindowsUpdateAgentFactory, IWindowsUpdateAgent
+    {
+        public IWindowsUpdateAgent Create(string clientApplicationId) => this;
+        public string AgentVersion => "10.0";
+        public bool SystemRebootRequired => false;
+        public bool IsInstallerBusy => false;
+        public bool RebootRequiredBeforeInstallation => false;
+        public IReadOnlyList<WuUpdateHandle> Search(string criteria, WuServer server, bool online, CancellationToken cancellationToken)
+            => [new WuUpdateHandle(new WuUpdate { UpdateId = id, Title = "Update", LicenseAccepted = true }, new object())];
+        public void AcceptLicense(WuUpdateHandle update) { }
+        public void SetHidden(WuUpdateHandle update, bool hidden) { }
+        public IReadOnlyList<WuItemResult> Download(IReadOnlyList<WuUpdateHandle> updates, Action<WuProgress> progress, CancellationToken cancellationToken)
+            => throw new InvalidOperationException("The download job failed.");
+        public (WuItemResult Result, bool RebootRequired) InstallOne(WuUpdateHandle update, bool forceQuiet, Action<WuProgress> progress) => throw new NotSupportedException();
+        public int GetTotalHistoryCount() => 0;
+        public IReadOnlyList<WuHistoryEntry> QueryHistory(int startIndex, int count) => [];
+        public void Dispose() { }
     }
 }

@@ -45,14 +45,14 @@ internal sealed class TempFolder : IDisposable
 internal static class TestEngine
 {
     internal static UpdateManagerEngine Create(TempFolder temp, FakeImage image, IUpdateManagerCallbacks? callbacks = null,
-        ISystemEnvironment? environment = null, IPackageExpander? expander = null)
+        ISystemEnvironment? environment = null, IPackageExpander? expander = null, IWindowsUpdateAgentFactory? windowsUpdate = null)
         => new(callbacks ?? new RecordingCallbacks(), new UpdateManagerOptions { DataDirectory = temp.Combine("data") }, new EngineServices
         {
             SystemEnvironment = environment ?? new FakeSystemEnvironment(),
             DismHosts = new FakeDismHost(image),
             ServicingLock = new FreeLock(),
             PackageExpander = expander ?? new NoExpander(),
-            WindowsUpdate = new NoWindowsUpdate(),
+            WindowsUpdate = windowsUpdate ?? new NoWindowsUpdate(),
             TrustedBaseForTests = temp.Path,
             ProtectDataDirectoriesForTests = false,
         });
