@@ -30,4 +30,17 @@ public class MinMaxCurrentTests
         Assert.Equal(3, value.CopyLastHistoryItems(copy, 10));
         Assert.Equal([20f, 30f, 40f, 0f, 0f], copy);
     }
+
+    [Fact]
+    public void Callback_SeesTheNewSampleAndItsStatistics()
+    {
+        var value = new MinMaxCurrent(maxHistoryItems: 3, averageMinSampleCount: 1);
+        var seen = new List<(float Current, float Max, float Average)>();
+        value.NewCurrentValueCallback = () => seen.Add((value.Current, value.Max, value.Average));
+
+        value.Current = 10;
+        value.Current = 20;
+
+        Assert.Equal([(10f, 10f, 10f), (20f, 20f, 15f)], seen);
+    }
 }

@@ -25,6 +25,7 @@ internal static class ReportFixture
                 [VbsSecurityService.CredentialGuard, VbsSecurityService.HypervisorEnforcedCodeIntegrity]));
             b.Add("Comment", "<b>bold</b>");
             b.Add("Formula", "=1+2");
+            b.Add("ProfilePath", @"C:\Users\" + Environment.UserName);
         }),
         new SystemReportNode("Components").AddChild(new SystemReportNode("Components.Storage")
             .AddSection("Components.Storage.Drives", SystemReportCost.Cheap, (_, b, _) =>

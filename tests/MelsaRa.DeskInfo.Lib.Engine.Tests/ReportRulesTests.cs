@@ -39,6 +39,24 @@ public class ReportRulesTests
     }
 
     [Fact]
+    public void SectionBuilder_SortsAMixedColumnAsText_AndEmptyCellsFirstInATypedOne()
+    {
+        SystemReportSectionBuilder mixed = Builder().Columns("Value");
+        mixed.Row(SystemReportValue.Integer(2));
+        mixed.Row(SystemReportValue.Integer(10));
+        mixed.Row(SystemReportValue.Text("1a"));
+        mixed.SortRows();
+        Assert.Equal([10L, "1a", 2L], mixed.Build(DateTime.UtcNow, TimeSpan.Zero).Table!.Rows.Select(r => r[0].Raw));
+
+        SystemReportSectionBuilder typed = Builder().Columns("Value");
+        typed.Row(SystemReportValue.Integer(10));
+        typed.Row(SystemReportValue.Empty);
+        typed.Row(SystemReportValue.Integer(9));
+        typed.SortRows();
+        Assert.Equal([null, 9L, 10L], typed.Build(DateTime.UtcNow, TimeSpan.Zero).Table!.Rows.Select(r => r[0].Raw));
+    }
+
+    [Fact]
     public void SharedResources_NeedTwoDistinctDevices()
     {
         HardwareResourceAssignment Irq(ulong irq, string device)

@@ -104,6 +104,8 @@ public class SystemReportExporterTests
         Assert.True(Value("SecureBootState").GetProperty("warning").GetBoolean());
         Assert.Equal(["CredentialGuard", "HypervisorEnforcedCodeIntegrity"],
             Value("VbsServicesRunning").GetProperty("raw").EnumerateArray().Select(e => e.GetString()));
+        // The user name is masked in the raw payload as in the text.
+        Assert.Equal(Value("ProfilePath").GetProperty("text").GetString(), Value("ProfilePath").GetProperty("raw").GetString());
 
         JsonElement storage = root.GetProperty("nodes")[1].GetProperty("children")[0];
         Assert.Equal("Components.Storage", storage.GetProperty("id").GetString());
