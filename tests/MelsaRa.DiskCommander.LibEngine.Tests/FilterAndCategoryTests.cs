@@ -129,6 +129,15 @@ public class FilterAndCategoryTests
     }
 
     [Fact]
+    public void DefaultCategories_AreFoundAtTheirOwnIndex()
+    {
+        var categories = new FileCategoryCollection();
+        categories.SetInitialCategories();
+
+        Assert.Equal(2, categories.GetIndex(new FileCategory(FileCategory.CategoryType.Video)));
+    }
+
+    [Fact]
     public void ExcludedFolders_MatchEverythingBelowThem()
     {
         var excluded = new ExcludedFileObjectCollection();

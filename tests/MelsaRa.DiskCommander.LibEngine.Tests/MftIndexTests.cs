@@ -139,6 +139,30 @@ public class MftIndexTests
     }
 
     [Fact]
+    public async Task InvalidatedIndex_IsNotLeasedAgain_NorInstalledByAnEarlierBuild_AndAnAdoptedOneSurvivesOldLeases()
+    {
+        var service = new SearchIndexService();
+        service.Adopt("/", BuildIndex("/"));
+        SearchIndexLease old = service.TryAcquire("/");
+        service.Invalidate("/");
+        Assert.Null(service.TryAcquire("/"));
+        service.Adopt("/", BuildIndex("/"));
+        old.Dispose();
+        using (SearchIndexLease adopted = service.TryAcquire("/"))
+            Assert.NotNull(adopted);
+
+        using var started = new ManualResetEventSlim();
+        using var finish = new ManualResetEventSlim();
+        service.ScanForTest = root => { started.Set(); finish.Wait(); return BuildIndex(root); };
+        Task<SearchIndexLease> building = service.AcquireAsync("/b");
+        started.Wait();
+        service.Invalidate("/b");
+        finish.Set();
+        Assert.Null(await building);
+        Assert.Equal(VolumeIndexState.NotStarted, service.GetStatus("/b").State);
+    }
+
+    [Fact]
     public async Task Search_ServedByAnAdoptedIndex_KeepsToTheScopeAndSkipsMetafiles()
     {
         var service = new SearchIndexService();

@@ -36,6 +36,18 @@ public class SearchQueryParserTests
     }
 
     [Fact]
+    public void SemicolonsBesideSpaces_StillSeparateAlternatives_AndABareWildcardExtensionKeepsAll()
+    {
+        SearchQuery spaced = Parse("report *.txt; *.log ; *.md size:>1KB");
+        Assert.True(spaced.MatchesName("report.log"));
+        Assert.True(spaced.MatchesName("report.md"));
+        Assert.False(spaced.MatchesName("notes.log"));
+
+        Assert.True(Parse("ext:*").MatchesName("notes.txt"));
+        Assert.True(Parse("ext:*.*").MatchesName("notes.txt"));
+    }
+
+    [Fact]
     public void EmptyText_MatchesEverything_AndTheNameKindOfTheSearchBoxAdaptsToWildcards()
     {
         SearchQuery empty = Parse("   ");
