@@ -87,6 +87,30 @@ public sealed class DiskStatTests : IDisposable
     }
 
     [Fact]
+    public void TheDiskCleanerFindsTheCacheInsideEachBrowserProfile()
+    {
+        string local = Directory.CreateDirectory(Path.Combine(_dir, "local")).FullName;
+        string cache = Directory.CreateDirectory(Path.Combine(local, "Google", "Chrome", "User Data", "Default", "Cache")).FullName;
+        File.WriteAllBytes(Path.Combine(cache, "data_1"), new byte[200]);
+
+        string? savedData = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        CleanableItemClassifier classifier;
+        try
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", local);
+            classifier = new CleanableItemClassifier();
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", savedData);
+        }
+
+        var browserCache = Assert.Single(classifier.ScanForCleanableItems(_dir), item => item.Category == CleanableItemCategory.BrowserCache);
+        Assert.Equal(cache, browserCache.FullPath);
+        Assert.Equal(200, browserCache.SizeOnDisk);
+    }
+
+    [Fact]
     public void TheMarkedFilesExportWritesOnePathALineAndTheNoticeAndReportsAnUnwritableTarget()
     {
         string file = Path.Combine(_dir, "marked.scr");
@@ -137,5 +161,18 @@ public sealed class DiskStatTests : IDisposable
         Assert.Equal(R.Category_Picture, new FileCategoryVM(new FileCategory(FileCategory.CategoryType.Picture)).Name);
         Assert.Equal(R.Category_System, new FileCategoryVM(new FileCategory(FileCategory.CategoryType.System)).Name);
         Assert.Equal(R.Category_AllFiles, new FileCategoryVM(new FileCategory(FileCategory.CategoryType.None)).Name);
+    }
+
+    [Fact]
+    public void FileNamesAndPathsEnteredForACategoryThatHasNoneYetAreKept()
+    {
+        var category = new FileCategory(FileCategory.CategoryType.Custom);
+        var viewModel = new FileCategoryVM(category);
+
+        viewModel.Files = "a.txt" + Environment.NewLine + "b.txt";
+        viewModel.Paths = Path.Combine(_dir, "Data");
+
+        Assert.Equal(["a.txt", "b.txt"], category.Files);
+        Assert.Equal([Path.Combine(_dir, "Data")], category.Paths);
     }
 }
