@@ -201,7 +201,7 @@ public sealed class OfflineTests : IDisposable
     }
 
     [Fact]
-    public void TargetWatcher_InTheDemoReportsANewlyPublishedTarget()
+    public void TargetWatcher_InTheDemoReportsANewlyPublishedTargetAndItsRemoval()
     {
         string demo = Directory.CreateDirectory(Path.Combine(_dir, "Demo")).FullName;
         Environment.SetEnvironmentVariable(TargetRoot.DemoVariable, demo);
@@ -216,5 +216,10 @@ public sealed class OfflineTests : IDisposable
 
         Assert.True(seen.TryTake(out string? target, TimeSpan.FromSeconds(10)));
         Assert.Equal(@"E:\Windows", target);
+
+        // The move may raise more than one event; deleting the file then reports no target.
+        File.Delete(Path.Combine(demo, TargetRoot.ValueName));
+        do Assert.True(seen.TryTake(out target, TimeSpan.FromSeconds(10)));
+        while (target != null);
     }
 }
