@@ -330,7 +330,7 @@ public partial class FileObject : ObservableObject
     #region Scan
 
     // The scan steps ScanFolder, ScanOneFolderPreparation, ScanOneFolder and ScanChildrenOfThisFolder
-    // are built from FileObject.7.cs; these repeats stay out of the build (they also call folderFill,
+    // are built from FileObject.FolderScan.cs; these repeats stay out of the build (they also call folderFill,
     // which stands nowhere).
 #if false
     private async Task ScanFolder()
@@ -375,7 +375,7 @@ public partial class FileObject : ObservableObject
         await Task.WhenAll(taskList).ConfigureAwait(false);
     }
 
-    // The repeat of ScanChildrenOfThisFolder in FileObject.7.cs (see above); its UpdateFileObjectSize,
+    // The repeat of ScanChildrenOfThisFolder in FileObject.FolderScan.cs (see above); its UpdateFileObjectSize,
     // ScanReportProgressMessage and Translations stand nowhere.
 #if false
     private async Task ScanChildrenOfThisFolder()

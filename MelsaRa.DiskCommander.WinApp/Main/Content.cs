@@ -112,7 +112,7 @@ namespace MelsaRa.DiskCommander.WinApp.Main
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }
 
-        // SelectedFolderSourceType stands in Content.5.cs with the members the code uses.
+        // SelectedFolderSourceType stands in Content.PaneTypes.cs with the members the code uses.
 #if false
         public enum SelectedFolderSourceType
         {

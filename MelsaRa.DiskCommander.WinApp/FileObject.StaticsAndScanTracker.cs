@@ -47,7 +47,7 @@ public partial class FileObject : ObservableObject
     }
 
     // SubFolders, ChildrenWithoutSubRoots, AbstractVolume, IsVolume, HasSubFolders, TreeFolders,
-    // RemoteStorageConnection and LocalScanTracker stand fuller in the other FileObject fragments.
+    // RemoteStorageConnection and LocalScanTracker stand fuller in the other FileObject files.
 #if false
     /// <summary>
     /// Reading this property loads the children through EnsureSubFoldersLoaded; bindings that only

@@ -39,7 +39,7 @@ public partial class Content : UserControl, INotifyPropertyChanged
     /// </summary>
     internal static string ResultTimeText(ResultPage page) => (page.Finished?.LocalDateTime ?? page.Location?.AnalysisCreated)?.ToString("g", CultureInfo.CurrentCulture) ?? String.Empty;
 
-    // SearchTarget stands, documented, in Content.4.cs.
+    // SearchTarget stands, documented, in Content.RestoreAndSearch.cs.
 #if false
     internal enum SearchTarget
     {
