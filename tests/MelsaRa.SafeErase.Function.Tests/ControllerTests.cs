@@ -35,7 +35,9 @@ public sealed class ControllerTests : IDisposable
         Controller.EngineFinished += end;
         try
         {
-            Assert.True(Controller.Start(TasksToExecute.MarkedForExecution, method, false, true, logFolder, false));
+            // One erase runs at a time machine-wide, so a run of the other SafeErase test project is waited for.
+            Assert.True(SpinWait.SpinUntil(() => Controller.Start(TasksToExecute.MarkedForExecution, method, false, true, logFolder, false),
+                TimeSpan.FromSeconds(60)));
             Assert.True(finished.Wait(TimeSpan.FromSeconds(60)));
         }
         finally

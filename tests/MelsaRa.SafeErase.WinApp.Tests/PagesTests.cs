@@ -34,8 +34,9 @@ public class PagesTests
             Controller.EngineFinished += end;
             try
             {
-                Assert.True(Controller.Start(TasksToExecute.MarkedForExecution, EraseMethod.Random, false, false, string.Empty,
-                    TasksToExecute.IsAutomaticCreatedCollection));
+                // One erase runs at a time machine-wide, so a run of the other SafeErase test project is waited for.
+                Assert.True(SpinWait.SpinUntil(() => Controller.Start(TasksToExecute.MarkedForExecution, EraseMethod.Random, false, false,
+                    string.Empty, TasksToExecute.IsAutomaticCreatedCollection), TimeSpan.FromSeconds(60)));
                 Assert.True(finished.Wait(TimeSpan.FromSeconds(60)));
             }
             finally
