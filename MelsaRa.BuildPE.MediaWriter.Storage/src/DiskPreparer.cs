@@ -12,11 +12,11 @@ namespace MelsaRa.BuildPE.MediaWriter.Storage;
 /// <summary>
 /// Readies the verified target disk. It is cleared and given the chosen partition
 /// style and one partition, and then a file system. Every destructive step follows a
-/// fresh verification of the disk (B-4, B-5).
+/// fresh verification of the disk.
 /// </summary>
 internal sealed class DiskPreparer
 {
-    // B-6: the only volume type written by default.
+    // The only volume type written by default.
     private const string GptBasicData = "{ebd0a0a2-b9e5-4433-87c0-68b6b72699c7}";
 
     /// <summary>
@@ -104,13 +104,13 @@ internal sealed class DiskPreparer
         // All later storage calls share this one connection.
         ManagementScope scope = StorageWmi.Connect();
 
-        // B-1..B-3: the evidence sources must still agree with the mapping.
+        // The evidence sources must still agree with the mapping.
         DiskFacts disk = TargetVerifier.Reverify(
             target,
             StorageWmi.ReadAllDisks(scope),
             "Nothing was erased.");
 
-        // B-4: an offline disk is brought online first, then cleared of whatever
+        // An offline disk is brought online first, then cleared of whatever
         // it carries.
         using (ManagementObject d = StorageWmi.GetDiskByObjectId(scope, disk.ObjectId))
         {
@@ -133,7 +133,7 @@ internal sealed class DiskPreparer
         // CreatePartition does not run on a stale snapshot.
         WaitUntilCleared(scope, disk.ObjectId, ct);
 
-        // B-5: the chosen style is applied, or is already in effect.
+        // The chosen style is applied, or is already in effect.
         ushort style = options.PartitionScheme == PartitionScheme.Gpt
             ? PartitionStyleGpt
             : PartitionStyleMbr;
@@ -145,8 +145,8 @@ internal sealed class DiskPreparer
         // sector size read from the opened volume.
         uint sectorSize = StorageWmi.Get<uint>(fresh, "LogicalSectorSize", 512);
 
-        // B-10..B-12: one partition, up to its end. The drive letter is whatever
-        // Windows assigns, and drive letter order is never a safety criterion (B-3).
+        // One partition, up to its end. The drive letter is whatever
+        // Windows assigns, and drive letter order is never a safety criterion.
         (char letter, ulong offset, ulong size) = styleInitialized
             ? CreatePartitionSettled(scope, fresh, disk, options, ct)
             // The disk could not be emptied: the one partition left on it is reused
@@ -184,7 +184,7 @@ internal sealed class DiskPreparer
             };
         }
 
-        // B-13: the new file system is asked for on its own.
+        // The new file system is asked for on its own.
         Format(scope, letter, disk.Number, options);
 
         return new PreparedVolume(letter, $"{letter}:\\", options.FileSystem, disk);
@@ -455,7 +455,7 @@ internal sealed class DiskPreparer
             string what =
                 $"partition style {style}, {TargetDisk.FormatSize(size)} at offset {offset:N0}";
 
-            // B-8: a partition that does not reach the end on a whole-disk target is
+            // A partition that does not reach the end on a whole-disk target is
             // a surviving container, not a usable write region.
             if (offset + size + LeftoverSlackBytes < disk.SizeBytes)
             {
@@ -469,7 +469,7 @@ internal sealed class DiskPreparer
                     $"{set_up}: it is larger than {TargetDisk.FormatSize(limit)} ({what}).");
             }
 
-            // The flags are set again over whatever the partition carried (B-11):
+            // The flags are set again over whatever the partition carried:
             // a BIOS boots only the one marked active.
             if (offset == 0)
             {
@@ -792,7 +792,7 @@ internal sealed class DiskPreparer
     }
 
     /// <summary>
-    /// B-1/B-3: the letter must belong to a partition of the verified device. A letter
+    /// The letter must belong to a partition of the verified device. A letter
     /// that has moved (assigned to something else after partitioning) stops the run.
     /// </summary>
     private static void RequireLetterOnDisk(ManagementScope scope, char letter, uint diskNumber)
@@ -816,7 +816,7 @@ internal sealed class DiskPreparer
     }
 
     /// <summary>
-    /// B-5: the partition style is applied through the disk's own interface and then
+    /// The partition style is applied through the disk's own interface and then
     /// read back. Returns false when the disk still carries a partition that has to be
     /// reused instead.
     /// </summary>

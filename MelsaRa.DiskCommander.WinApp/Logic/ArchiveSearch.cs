@@ -11,7 +11,7 @@ namespace MelsaRa.DiskCommander.WinApp.Logic;
 /// Searches the archives of a drive - their content is searchable like a drive itself.
 /// LibEngine's engine walks file systems; this reads the entries of every archive and filters
 /// them through the query's metadata and name criteria and - where asked - the path the
-/// entry would carry once found (DR-265).
+/// entry would carry once found.
 /// </summary>
 internal sealed class ArchiveSearch : IArchiveSearch
 {
@@ -22,7 +22,7 @@ internal sealed class ArchiveSearch : IArchiveSearch
 
     /// <summary>
     /// Collects every entry of <paramref name="archivePaths"/> that matches the query.
-    /// <paramref name="examined"/> counts entries whether they matched or not (DR-266).
+    /// <paramref name="examined"/> counts entries whether they matched or not.
     /// </summary>
     public IReadOnlyList<SearchHit> Search(string volumeRoot, IReadOnlyList<string> archivePaths, SearchQuery query, CancellationToken cancellationToken, out long examined)
     {
@@ -73,7 +73,7 @@ internal sealed class ArchiveSearch : IArchiveSearch
     }
 
     // A FileTime a 7z could not be decoded into may lie far outside DateTime's range - which
-    // reads as "was not recorded", not as a crash in the scan of an archive (DR-267, LF-905).
+    // reads as "was not recorded", not as a crash in the scan of an archive.
     private static long ToFiletime(DateTime Time)
     {
         try
@@ -87,14 +87,14 @@ internal sealed class ArchiveSearch : IArchiveSearch
         }
     }
 
-    /// <summary>True when a snapshot hit belongs to an archive - the results list shows its icon (DR-116).</summary>
+    /// <summary>True when a snapshot hit belongs to an archive - the results list shows its icon.</summary>
     public static bool IsArchiveHit(SearchHit hit)
     {
         return hit.Source is ArchiveHitSource;
     }
 }
 
-/// <summary>An archive's entries as search results (DR-274, LF-751).</summary>
+/// <summary>An archive's entries as search results.</summary>
 internal sealed class ArchiveHitSource : ISearchHitSource
 {
     private readonly List<Entry> Entries = [];

@@ -21,13 +21,13 @@ namespace MelsaRa.DiskCommander.WinApp.Logic;
 /// knowing that photos were there, the file info stage shows them again and a search for
 /// pictures can show its results as thumbnails long after the drive itself is gone. Each
 /// remembered drive keeps them in their own file next to the catalog, so "Forget" takes care
-/// of them as well (DR-406).
+/// of them as well.
 /// </summary>
 /// <remarks>
 /// One SQLite table keyed by the picture's path on the volume, with its size and modification
-/// time kept alongside (DR-407): a thumbnail whose picture changed is rebuilt next time around
+/// time kept alongside: a thumbnail whose picture changed is rebuilt next time around
 /// and one whose picture is gone is removed, while a thumbnail whose picture merely sits in an
-/// archive neither (DR-408).
+/// archive neither.
 /// </remarks>
 internal static class RememberedThumbnails
 {
@@ -39,7 +39,7 @@ internal static class RememberedThumbnails
 
     /// <summary>
     /// Where the thumbnails of this drive are kept: next to its catalog, with the extension
-    /// .thumbnails (NF-24).
+    /// .thumbnails.
     /// </summary>
     public static string StorePathOf(RememberedDrive drive)
     {
@@ -65,7 +65,7 @@ internal static class RememberedThumbnails
     /// Generates the thumbnails the store is still missing - one per picture not already kept,
     /// and the ones of pictures that changed or are gone are rebuilt or removed. A thumbnail
     /// takes a COM call each, so the work runs on its own thread and the count of processed
-    /// pictures is what the stage's progress pane shows (DR-405).
+    /// pictures is what the stage's progress pane shows.
     /// </summary>
     /// <returns>The number of kept thumbnails, or -1 when storing the thumbnails failed.</returns>
     public static Task<int> BuildAsync(FileObject volume, RememberedDrive drive, IProgress<(int Done, int Total, string File)> progress, CancellationToken cancel)
@@ -112,7 +112,7 @@ internal static class RememberedThumbnails
         // picture in all three.
         Execute(Connection, "CREATE TABLE IF NOT EXISTS thumbnails (path TEXT PRIMARY KEY COLLATE NOCASE, size INTEGER, modified INTEGER, image BLOB)");
         // What the store holds right now - a picture whose size and modification time did not
-        // change keeps its thumbnail (DR-407).
+        // change keeps its thumbnail.
         var Kept = new Dictionary<string, (long Size, long Modified)>(StringComparer.OrdinalIgnoreCase);
         using (var Query = Connection.CreateCommand())
         {
@@ -218,8 +218,8 @@ internal static class RememberedThumbnails
 
     /// <summary>
     /// A picture's thumbnail out of the store - null when there is none, because there are no
-    /// thumbnails (DR-12) or this file is not a picture one (DR-409). Reading is lazy, so a
-    /// thumbnail only costs when it is shown (DR-410).
+    /// thumbnails or this file is not a picture one. Reading is lazy, so a
+    /// thumbnail only costs when it is shown.
     /// </summary>
     public static ImageSource Get(FileObject file, int edge)
     {
@@ -266,7 +266,7 @@ internal static class RememberedThumbnails
     }
 
     // One read-only connection per kept drive is enough, and keeping them alive saves opening
-    // the store for every visible picture (DR-411).
+    // the store for every visible picture.
     private static readonly Dictionary<string, SqliteConnection> Readers = new(StringComparer.OrdinalIgnoreCase);
 
     private static SqliteConnection ReaderFor(string Store)
@@ -301,7 +301,7 @@ internal static class RememberedThumbnails
 
     /// <summary>
     /// Deletes the stored thumbnails - taken with the remembered drive, when the user switches
-    /// storing them off, or when it is re-scanned with the option off (DR-412).
+    /// storing them off, or when it is re-scanned with the option off.
     /// </summary>
     public static void Delete(RememberedDrive drive)
     {
@@ -329,7 +329,7 @@ internal static class RememberedThumbnails
         }
     }
 
-    /// <summary>The drives with thumbnails and how much room they take together (DR-413).</summary>
+    /// <summary>The drives with thumbnails and how much room they take together.</summary>
     public static (int Drives, long Thumbnails, long Bytes) Usage()
     {
         var Drives = 0;
@@ -345,7 +345,7 @@ internal static class RememberedThumbnails
         return (Drives, Thumbnails, Bytes);
     }
 
-    /// <summary>Deletes the thumbnails of every remembered drive - the options page button (DR-414).</summary>
+    /// <summary>Deletes the thumbnails of every remembered drive - the options page button.</summary>
     public static void RemoveAll()
     {
         // Copied first, since Delete changes every drive and the live collection might change

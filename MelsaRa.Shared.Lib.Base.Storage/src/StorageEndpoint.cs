@@ -1,14 +1,14 @@
 namespace MelsaRa.Shared.Lib.Base.Storage;
 
 /// <summary>
-/// Where one store's files live, and how to reach them (TASK-106-09 on TASK-106-05).
+/// Where one store's files live, and how to reach them.
 /// Plain-configuration mirror of the Core.Speichern <c>StorageTarget</c> union, flattened
 /// to one shape with a kind discriminator — the bridge maps it 1:1 onto a <c>file_store</c>
 /// row, Probe and Provisioner build the client from it, and nothing static ever holds
 /// one. Location means a path for <see cref="KindLocal"/>, a URL for
 /// <see cref="KindWebDav"/>, and an endpoint (host[:port][/path]) for
 /// <see cref="KindS3"/>. Secret is never persisted on its own: <c>Probe</c> strips it to
-/// a sealed blob before a row is written (TASK-106-53/54), so a foreign-keyed blob does
+/// a sealed blob before a row is written, so a foreign-keyed blob does
 /// not open elsewhere — even though this lib could open it, it carries the seal's own
 /// master key.
 /// </summary>
@@ -36,7 +36,7 @@ public sealed record StorageEndpoint {
     public string Kind { get; init; } = KindLocal;
 
     /// <summary>Roots the backend's area of the tree: a local directory, or (WebDAV or S3)
-    /// the base URL (ADR-037).</summary>
+    /// the base URL.</summary>
     public string Location { get; init; } = string.Empty;
 
     /// <summary>WebDAV Basic and S3 (the access key) auth; empty for an open dev share or
@@ -47,37 +47,37 @@ public sealed record StorageEndpoint {
 
     /// <summary>WebDAV Basic and S3 (the secret key) password; empty for an open dev share
     /// or local. The one field <c>Probe</c> seals — replaced by its blob before a row
-    /// is written (TASK-106-53/54).</summary>
+    /// is written.</summary>
     public string Secret { get; init; } = string.Empty;
 
-    /// <summary>S3 bucket, created if missing (ADR-053). Empty for the other kinds.</summary>
+    /// <summary>S3 bucket, created if missing. Empty for the other kinds.</summary>
     public string BucketName { get; init; } = string.Empty;
 
     /// <summary>S3 region; empty lets the client default it (on-prem S3 rarely cares).</summary>
     public string Region { get; init; } = string.Empty;
 
     /// <summary>S3 key prefix, enclosing every photo and facility so several areas can
-    /// share one bucket (ADR-053 §4). Rooted with exactly one leading <c>/</c> (none if
+    /// share one bucket. Rooted with exactly one leading <c>/</c> (none if
     /// empty), built by the parser from a root code, a store area and an entity.</summary>
     public string Prefix { get; init; } = string.Empty;
 
     /// <summary>WebDAV HTTPS vs plain HTTP. Ignored for local.</summary>
     public bool UseSsl { get; init; } = true;
 
-    /// <summary>S3 bucket-as-subdomain vs path style (ADR-054). Path style — the form MinIO
+    /// <summary>S3 bucket-as-subdomain vs path style. Path style — the form MinIO
     /// (nearly every on-prem store's S3) serves best; virtual-hosted adds a DNS wildcard
     /// plus a server certificate for every bucket name.</summary>
     public bool S3VirtualHostedStyle { get; init; }
 
     /// <summary>S3 storage class written on every upload. Empty for the family default;
-    /// the input is the class's name, trimmed and uppercased (ADR-054).</summary>
+    /// the input is the class's name, trimmed and uppercased.</summary>
     public string S3StorageClass { get; init; } = string.Empty;
 
     /// <summary>
-    /// A TLS identity the OS store alone cannot vouch for (ADR-035 §8, TASK-106-64): the
+    /// A TLS identity the OS store alone cannot vouch for: the
     /// SHA-256 thumbprint of one trusted certificate. Empty for the OS store. The async
     /// stores replace the whole bridge <c>file_store</c> row, and the bridge runs every
-    /// client under the E-030 isolation network provider — with it, the only CA source a
+    /// client under the isolation network provider — with it, the only CA source a
     /// store with one of these has. A thumbprint rather than the full certificate, so
     /// nothing has to persist a PEM.
     /// </summary>
@@ -101,7 +101,7 @@ public sealed record StorageEndpoint {
     /// <summary>
     /// A target rooted at a local directory on this machine — nothing crosses the network,
     /// so there is nothing to reach, persist or provision. Shared by the sync local mirror
-    /// (TASK-106-21, TASK-106-22) and the active-photo resolver (TASK-106-07).
+    /// and the active-photo resolver.
     /// </summary>
     public static StorageEndpoint ForLocalPath(string path) => new() {
         Kind = KindLocal,

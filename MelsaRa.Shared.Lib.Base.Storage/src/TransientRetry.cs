@@ -6,14 +6,14 @@ namespace MelsaRa.Shared.Lib.Base.Storage;
 
 /// <summary>
 /// Retries a request that failed on the wire rather than in the store — the dropped
-/// connection a long sync eventually meets (TASK-106-62). The two work kinds are not
+/// connection a long sync eventually meets. The two work kinds are not
 /// uniformly safe to repeat, so the caller chooses whether to: every state-reading
 /// request (a read, a probe, a tree) is side-effect-free, while an upload or a move may
 /// have already landed its write without a reply. <c>cancellationToken</c>
 /// is the caller's host token, deliberately <i>not</i> the retried operation's own
 /// deadline: if the whole operation shares one timeout and an attempt eats it, retrying
-/// under that same <c>CancellationToken</c> would still be cancelled — the P095b mistake
-/// (TASK-106-66). Shared by both clients.
+/// under that same <c>CancellationToken</c> would still be cancelled.
+/// Shared by both clients.
 /// </summary>
 internal static class TransientRetry {
     /// <summary>
@@ -63,18 +63,18 @@ internal static class TransientRetry {
         // The first matching case wins, so the order below decides the outcome whenever an
         // exception fits more than one case.
         switch (ex) {
-            // A full store stays full — resending cannot help (ADR-067). Must lead the
+            // A full store stays full — resending cannot help. Must lead the
             // checks below: its S3 wire code would otherwise read as a transient fault.
             case FileStoreFullException:
                 return false;
-            // Fossils reports an abort as its own timeout error (TASK-115): the upload
+            // Fossils reports an abort as its own timeout error: the upload
             // ran out of time. Retry, not resume — the next pass overwrites the file
             // whole, and the photo leaves the work queue rather than growing it.
             case FileStoreException { IsTimeout: true }:
                 return true;
             // A store without an HTTP code, matched as the wire stated it; the S3 codes
             // name faults a re-sent request tends to clear — checked before the status, a
-            // store may send either (ADR-068, TASK-128).
+            // store may send either.
             case FileStoreException { ErrorCode:
                 "RequestTimeout" or "SlowDown" or "InternalError" or "ServiceUnavailable" }:
                 return true;
@@ -93,8 +93,8 @@ internal static class TransientRetry {
                 return false;
             // HttpClient.Timeout surfaces exactly as a transport failure, so telling it
             // apart from a connection that simply dropped is the cancellation check's
-            // job. A refused *TLS handshake* — this host's store certificate (ADR-035,
-            // Core.Speichern ADR-027) — a refused authentication, a failed proxy tunnel
+            // job. A refused *TLS handshake* — this host's store certificate —
+            // a refused authentication, a failed proxy tunnel
             // and an exceeded configuration limit are the permanent failures in the set:
             // every retry meets the same refusal again.
             case HttpRequestException { InnerException: var inner } httpError
@@ -120,10 +120,10 @@ internal static class TransientRetry {
     }
 
     /// <summary>
-    /// Whether a transfer that failed mid-stream can <i>continue</i> rather than restart
-    /// (TASK-118): <see cref="IsTransient"/>, plus any cancellation, whether requested on
+    /// Whether a transfer that failed mid-stream can <i>continue</i> rather than restart:
+    /// <see cref="IsTransient"/>, plus any cancellation, whether requested on
     /// the token or wearing an <see cref="OperationCanceledException"/> — the application
-    /// hosting the library cancelling or timing out its own deadline (ADR-072).
+    /// hosting the library cancelling or timing out its own deadline.
     /// </summary>
     public static bool IsWorthResuming(Exception ex, CancellationToken cancellationToken) =>
         cancellationToken.IsCancellationRequested

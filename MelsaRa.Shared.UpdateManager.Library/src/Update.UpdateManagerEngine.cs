@@ -319,7 +319,7 @@ public sealed partial class UpdateManagerEngine : IDisposable
 	}
 
 	/// <summary>
-	/// Reads the details of a single package from the target (7.2.5, <c>DismGetPackageInfoEx</c>), also for
+	/// Reads the details of a single package from the target (<c>DismGetPackageInfoEx</c>), also for
 	/// packages that <see cref="GetInstalledUpdates"/> leaves out by default.
 	/// </summary>
 	public EngineResult<InstalledUpdate> GetUpdateDetails(UpdateTarget target, string name, CancellationToken cancellationToken = default)

@@ -11,7 +11,7 @@ namespace MelsaRa.Shared.UpdateManager.Library;
 
 public sealed partial class UpdateManagerEngine
 {
-    // History and the undo (§2.7)
+    // History and the undo
 
     /// <summary>Reads the operation history of one target (<see cref="TargetKeys"/>). A newer schema, a
     /// corrupt file and an unreadable store never throw: the result is a <see cref="HistoryView"/> with
@@ -272,8 +272,8 @@ public sealed partial class UpdateManagerEngine
         CancellationToken stopToken,
         Stopwatch stopwatch)
     {
-        // §2.7.5 sub-lists: removals and reinstallations are package work, the hide flags belong to
-        // Windows Update (§2.3).
+        // Sub-lists: removals and reinstallations are package work, the hide flags belong to
+        // Windows Update.
         var packageItems = new List<PackageWorkItem>();
         var wuItems = new List<WuHideItem>();
 
@@ -315,7 +315,7 @@ public sealed partial class UpdateManagerEngine
 
         var environment = _services.SystemEnvironment;
 
-        // §2.2/§2.3: Windows PE and a mounted or external image have no Windows Update.
+        // Windows PE and a mounted or external image have no Windows Update.
         if (wuItems.Count > 0 && (environment.IsWindowsPE || target is not LiveTarget))
         {
             Log?.Info("ExecuteRollback: NotSupported (Windows Update steps outside the running Windows).");
@@ -324,7 +324,7 @@ public sealed partial class UpdateManagerEngine
                 OperationType.Rollback, target, OperationOutcome.NotSupported, Text("Wu_NotSupportedForTarget"), stopwatch.Elapsed);
         }
 
-        // §2.4: a non-elevated caller is servicing preflight, not a WU logical failure.
+        // A non-elevated caller is servicing preflight, not a WU logical failure.
         if (!environment.IsElevated)
         {
             Log?.Info("ExecuteRollback: NotElevated.");
@@ -528,7 +528,7 @@ public sealed partial class UpdateManagerEngine
         _ => null
     };
 
-    // §2.2  Mounting an .wim/.esd and releasing it with commit/discard
+    // Mounting an .wim/.esd and releasing it with commit/discard
 
     /// <summary>Mounts an <c>.wim</c> or <c>.esd</c> file on an empty folder for offline servicing.</summary>
     /// <param name="target">The image file and 1-based image index.</param>

@@ -1,8 +1,8 @@
 namespace MelsaRa.DiskCommander.WinApp.Logic.SystemFiles;
 
 /// <summary>
-/// Category of the deletable system files of the system files report
-/// (#156). The values are persisted in settings — do not reorder.
+/// Category of the deletable system files of the system files report.
+/// The values are persisted in settings — do not reorder.
 /// </summary>
 public enum SystemFileKind
 {

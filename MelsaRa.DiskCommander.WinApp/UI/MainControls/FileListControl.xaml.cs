@@ -143,7 +143,7 @@ namespace MelsaRa.DiskCommander.WinApp.UI.MainControls
 
             if (fileObject.ShouldReadChildrenInBackground)
             {
-                // Small folders appear within 30 ms; only after that the progress display may take over (DD 3.7.0 t100).
+                // Small folders appear within 30 ms; only after that the progress display may take over.
                 ShowWhenRead(fileObject);
             }
             else
@@ -172,7 +172,7 @@ namespace MelsaRa.DiskCommander.WinApp.UI.MainControls
             {
                 return;
             }
-            // Once per request, and only in this control. Waits until the children are built (FD-118).
+            // Once per request, and only in this control. Waits until the children are built.
             Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.ContextIdle, (System.Action)(() =>
             {
                 // Between queueing and running, a newer request or a different folder may have
@@ -439,7 +439,7 @@ namespace MelsaRa.DiskCommander.WinApp.UI.MainControls
 
         private Point _dragStartPoint;
         private bool _isDragging = false;
-        // Left button over an already selected entry: keep the whole selection for the drag (DD 2.7.0).
+        // Left button over an already selected entry: keep the whole selection for the drag.
         private bool _preservedSelectionForDrag = false;
         /// <summary>
         /// Static, so every list sees the moment a right-button drag ended, even when the button is
@@ -534,7 +534,7 @@ namespace MelsaRa.DiskCommander.WinApp.UI.MainControls
                     return;
                 }
 
-                // Archive entries only exist inside their archive; hand Explorer an extracted copy (DD 3.8.0 NTK-038).
+                // Archive entries only exist inside their archive; hand Explorer an extracted copy.
                 if (selectedItems.Any(p => p.IsArchiveEntry))
                 {
                     var extraction = Logic.ArchiveExtraction.ExtractForDrag(selectedItems);
@@ -571,7 +571,7 @@ namespace MelsaRa.DiskCommander.WinApp.UI.MainControls
             }
         }
 
-        // Between two of our own lists a drop copies; Shift without Ctrl moves (DD 3.7.0 t113).
+        // Between two of our own lists a drop copies; Shift without Ctrl moves.
         private DragDropEffects DropEffect(DragEventArgs e, bool isInternal)
         {
             // The rule applies only when the source is a different list instance. A drag within
@@ -759,7 +759,7 @@ namespace MelsaRa.DiskCommander.WinApp.UI.MainControls
                 Internals.Log?.Info($"External drop: {filePaths.Count} item(s) to {targetFolder.FullPath}");
 
                 string externalTarget = targetFolder.FullPath;
-                // New name on a clash (DD 3.8.0 t148).
+                // New name on a clash.
                 ShellOperationRunner.Run("Copy", () => MelsaRa.Shared.FileSystem.Support.ShellFileOperation.Copy(
                     filePaths, externalTarget,
                     FileOperations.RenameOnCollision(filePaths, externalTarget)));

@@ -3,7 +3,7 @@ using MelsaRa.Shared.UpdateManager.Library.Targets;
 
 namespace MelsaRa.Shared.UpdateManager.Library.History;
 
-/// <summary>The on-disk history envelope: one offline target, its operations oldest-first (F-11).</summary>
+/// <summary>The on-disk history envelope: one offline target, its operations oldest-first.</summary>
 internal sealed class HistoryDocument
 {
     /// <summary>
@@ -20,7 +20,7 @@ internal sealed class HistoryDocument
 }
 
 /// <summary>The target identity one history file belongs to: key, kind, display path and — for .wim/.esd
-/// targets — the image coordinates, so a recorded row can be re-targeted exactly (F-12).</summary>
+/// targets — the image coordinates, so a recorded row can be re-targeted exactly.</summary>
 internal sealed record HistoryTargetRecord
 {
     public string Key { get; init; } = string.Empty;

@@ -1,7 +1,7 @@
 namespace MelsaRa.Shared.UpdateManager.Library.Packages;
 
 /// <summary>Computes supersedence truth over a single inspection's packages: u8750 is declared superseded by
-/// u8755 only when u8755's published identity encodes a strictly newer version in the same KB family (F-16).</summary>
+/// u8755 only when u8755's published identity encodes a strictly newer version in the same KB family.</summary>
 internal static class SupersedenceResolver
 {
     /// <summary>Returns <paramref name="updates"/> with <see cref="InstalledUpdate.SupersededBy"/> set

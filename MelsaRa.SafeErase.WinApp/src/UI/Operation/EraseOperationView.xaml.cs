@@ -255,7 +255,7 @@ public partial class EraseOperationView : UserControl, INavigationPage
 
         if (Controller.IsRunInProgress)
         {
-            // OOSE-849: another erasure is running (a second instance was let through). Starting
+            // Another erasure is running (a second instance was let through). Starting
             // one here would take over that run's progress display and shut down without waiting
             // for it - so refuse.
             ShowStartRefused();
@@ -276,7 +276,7 @@ public partial class EraseOperationView : UserControl, INavigationPage
 
         if (_kind == EraseKind.TotalErase)
         {
-            // OOSE-858: the drives are whatever the run was told to erase.
+            // The drives are whatever the run was told to erase.
             _supportRun = true;
             // A task without selected targets adds no disks. Only DiskTarget entries are kept.
             _supportDisks = tasks.OfType<DiskEraseTask>()
@@ -321,7 +321,7 @@ public partial class EraseOperationView : UserControl, INavigationPage
         }
     }
 
-    /// <summary>OOSE-849: another erasure is running, so ours could not start (the engine is
+    /// <summary>Another erasure is running, so ours could not start (the engine is
     /// single-run). Shown like any other errored result, with the way back.</summary>
     private void ShowStartRefused()
     {
@@ -456,7 +456,7 @@ public partial class EraseOperationView : UserControl, INavigationPage
 
         // The engine's finished event is not owned by this page: the view is replaced by the
         // next step in the meantime, and a forgotten handler keeps a reference to the closed
-        // view alive (OOSE-850), getting the next run's events too. So take the handlers off
+        // view alive, getting the next run's events too. So take the handlers off
         // again first.
         LoggingService.WriteToLog("EraseOperationView.EngineFinished start");
         lock (LockObject)
