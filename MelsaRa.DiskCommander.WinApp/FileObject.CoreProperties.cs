@@ -30,8 +30,7 @@ namespace MelsaRa.DiskCommander.WinApp
         /// </summary>
         private FileObjectExtras Extras => _extras ?? (Interlocked.CompareExchange(ref _extras, new FileObjectExtras(), null) ?? _extras);
 
-        private const long NotComputed = -1L;
-        internal const long NotComputedValue = -1L;
+        internal const long NotComputed = -1L;
         private volatile bool _IsDiscarded;
         private string? _NodeName;
         private DateTime _CreationTime;

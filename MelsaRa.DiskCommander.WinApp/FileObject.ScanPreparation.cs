@@ -20,10 +20,10 @@ namespace MelsaRa.DiskCommander.WinApp
 	/// </summary>
 	internal sealed class FolderData
 	{
-		public long FileCount = -1;
-		public long FolderCount = -1;
-		public long FolderSize = -1;
-		public long FolderSizeOnDisk = -1;
+		public long FileCount = FileObject.NotComputed;
+		public long FolderCount = FileObject.NotComputed;
+		public long FolderSize = FileObject.NotComputed;
+		public long FolderSizeOnDisk = FileObject.NotComputed;
 		public int ScanCurrentFolderCount;
 		public double ScanProgressValue;
 		public FileObjectCollection? SubFolders;

@@ -647,13 +647,13 @@ public partial class FileObject : ObservableObject
             // pass, checked recursively. A folder whose children are not loaded fails.
             if (Filter?.CheckSubFolders == true && IsFolder && IsFolderAnalyzed)
             {
-                FileObjectCollection? childs = Children;
-                if (childs == null)
+                FileObjectCollection? children = Children;
+                if (children == null)
                 {
                     return false;
                 }
 
-                return childs.Any(p => p.CheckFilter);
+                return children.Any(p => p.CheckFilter);
             }
             return false;
         }

@@ -744,17 +744,17 @@ namespace MelsaRa.DiskCommander.WinApp
             var usedSpaceStatsList = new List<UsedSpaceStats>(dates.Count);
             foreach (var slot in dates)
             {
-                var u = new UsedSpaceStats { CreationDate = slot.CreationDate };
+                var dayStats = new UsedSpaceStats { CreationDate = slot.CreationDate };
                 // Each day gets exactly one category entry, taken from the day's first file, and
                 // that entry holds the whole day's size and count.
-                u.FileCategoryStatsList.Add(new FileCategoryStats
+                dayStats.FileCategoryStatsList.Add(new FileCategoryStats
                 {
                     Category = slot.ReferenceFile.Category,
                     IsCloud = false,
                     SizeOnDisk = slot.SizeOnDisk,
                     Count = slot.FileCount
                 });
-                usedSpaceStatsList.Add(u);
+                usedSpaceStatsList.Add(dayStats);
             }
             return usedSpaceStatsList;
         }

@@ -30,22 +30,22 @@ namespace MelsaRa.DiskCommander.WinApp
                 // event is raised for it here.
                 _FillGradeValue = null;
                 ScanProgressValue = 0;
-                System.Collections.Generic.Stack<FileObject> fos = new System.Collections.Generic.Stack<FileObject>();
-                fos.Push(this);
-                while (fos.Count > 0)
+                Stack<FileObject> pending = new Stack<FileObject>();
+                pending.Push(this);
+                while (pending.Count > 0)
                 {
                     // Only children already in memory are reset; walking down never loads
                     // children.
-                    Logic.FileObjectCollection? fc = fos.Pop()?.LoadedChildren;
-                    if (fc != null)
+                    Logic.FileObjectCollection? children = pending.Pop()?.LoadedChildren;
+                    if (children != null)
                     {
-                        foreach (FileObject? fo in fc)
+                        foreach (FileObject? child in children)
                         {
-                            fo._FillGradeValue = null;
-                            fo._ScanProgressValue = 0;
-                            if (fo.IsFolder)
+                            child._FillGradeValue = null;
+                            child._ScanProgressValue = 0;
+                            if (child.IsFolder)
                             {
-                                fos.Push(fo);
+                                pending.Push(child);
                             }
                         }
                     }

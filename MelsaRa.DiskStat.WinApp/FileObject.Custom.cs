@@ -578,7 +578,7 @@ public partial class FileObject : ObservableObject
         ScanFileObjects[this].SetState(ScanTracker.ScanStateType.Finished);
     }
 
-    #region Isawaits
+    #region Scan run state
 
     public static bool IsAnyScanRunningOrScheduled =>
         ScanFileObjects.Any(p => p.Value.IsRunning || p.Value.IsScheduled);

@@ -40,13 +40,13 @@ public partial class FileObject : ObservableObject
             {
                 if (fileObject.Children != null)
                 {
-                    foreach (FileObject p2 in fileObject.Children)
+                    foreach (FileObject volume in fileObject.Children)
                     {
-                        if (p2.Children != null)
+                        if (volume.Children != null)
                         {
-                            foreach (FileObject p3 in p2.Children)
+                            foreach (FileObject subFolder in volume.Children)
                             {
-                                _ChildrenWithoutSubRoots.Add(p3);
+                                _ChildrenWithoutSubRoots.Add(subFolder);
                             }
                         }
                     }
@@ -55,13 +55,13 @@ public partial class FileObject : ObservableObject
         }
         else
         {
-            foreach (FileObject p4 in Children)
+            foreach (FileObject folder in Children)
             {
-                if (p4.Children != null)
+                if (folder.Children != null)
                 {
-                    foreach (FileObject p5 in p4.Children)
+                    foreach (FileObject subFolder in folder.Children)
                     {
-                        _ChildrenWithoutSubRoots.Add(p5);
+                        _ChildrenWithoutSubRoots.Add(subFolder);
                     }
                 }
             }

@@ -468,13 +468,13 @@ public static List<UsedSpaceStats> ProcessUsedSpaceStats(FileObject folder)
             lock (UsedSpaceSizesLock)
             {
                 // Get the used space from cache          
-                var root = folder.LogicalDiskVolume; // return string
-                if (UsedSpaceSizes.ContainsKey(root) == false)
+                var volumeKey = folder.LogicalDiskVolume; // volume ID plus drive, the cache key
+                if (!UsedSpaceSizes.ContainsKey(volumeKey))
                 {
-                    var adi = new AbstractDriveInfo(folder.AbstractRootVolume);
-                    UsedSpaceSizes[root] = adi.TotalSize - adi.AvailableFreeSpace;
+                    var driveInfo = new AbstractDriveInfo(folder.AbstractRootVolume);
+                    UsedSpaceSizes[volumeKey] = driveInfo.TotalSize - driveInfo.AvailableFreeSpace;
                 }
-                return UsedSpaceSizes[root];
+                return UsedSpaceSizes[volumeKey];
             }
         }
 

@@ -630,21 +630,21 @@ namespace MelsaRa.DiskStat.WinApp
                         var first = true;
                         if (Children != null)
                         {
-                            foreach (FileObject fod in Children)
+                            foreach (FileObject child in Children)
                             {
-                                if (fod != null)
+                                if (child != null)
                                 {
                                     if (first)
                                     {
                                         // Each child's Marked may itself be a cached aggregate of
                                         // its own subtree, so this read can recurse one level per
                                         // folder depth.
-                                        _MarkedChildren = fod.Marked;
+                                        _MarkedChildren = child.Marked;
                                         first = false;
                                     }
                                     else
                                     {
-                                        if (_MarkedChildren != fod.Marked)
+                                        if (_MarkedChildren != child.Marked)
                                         {
                                             // Children disagree, for example one true and one
                                             // false. The result is null and the remaining children
@@ -675,13 +675,13 @@ namespace MelsaRa.DiskStat.WinApp
                 {
                     if (Children != null)
                     {
-                        foreach (FileObject fod in Children)
+                        foreach (FileObject child in Children)
                         {
                             // Setting a child already cascades through MarkAllChildren. The
                             // explicit recursive call also reaches grandchildren whose state did
                             // not change at this level.
-                            fod.Marked = _Marked == true;
-                            fod.UpdateSelectionForChildren();
+                            child.Marked = _Marked == true;
+                            child.UpdateSelectionForChildren();
                         }
                     }
                 }
@@ -698,14 +698,14 @@ namespace MelsaRa.DiskStat.WinApp
             {
                 if (Children != null)
                 {
-                    foreach (FileObject fod in Children)
+                    foreach (FileObject child in Children)
                     {
                         // Only children whose state differs are set, which avoids a full subtree
                         // cascade and notifications for unchanged items. The return value tells
                         // whether anything changed.
-                        if (fod.Marked != value)
+                        if (child.Marked != value)
                         {
-                            fod.Marked = value;
+                            child.Marked = value;
                             change = true;
                         }
                     }

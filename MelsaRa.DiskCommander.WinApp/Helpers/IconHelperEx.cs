@@ -140,10 +140,10 @@ public static class IconHelperEx
     static nint GetXLIcon(int iImage)
     {
         Shell32Ex.IImageList? spiml = null;
-        var guil = new Guid(IID_IImageList);
+        var imageListIid = new Guid(IID_IImageList);
         // Requests the extra-large list with IID_IImageList; GetJumboIcon asks for IID_IImageList2
         // instead.
-        MelsaRa.Shared.Lib.UI.Support.Icons.Shell32Ex.SHGetImageList(MelsaRa.Shared.Lib.UI.Support.Icons.Shell32Ex.ShellImageListSize.ExtraLarge, ref guil!, ref spiml);
+        MelsaRa.Shared.Lib.UI.Support.Icons.Shell32Ex.SHGetImageList(MelsaRa.Shared.Lib.UI.Support.Icons.Shell32Ex.ShellImageListSize.ExtraLarge, ref imageListIid!, ref spiml);
         nint hIcon = nint.Zero;
         spiml.GetIcon(iImage, 33/*ILD_TRANSPARENT | ILD_IMAGE*/, ref hIcon);
 
@@ -200,8 +200,8 @@ public static class IconHelperEx
     static nint GetJumboIcon(int iImage)
     {
         Shell32Ex.IImageList? spiml = null;
-        var guil = new Guid(IID_IImageList2);
-        MelsaRa.Shared.Lib.UI.Support.Icons.Shell32Ex.SHGetImageList(MelsaRa.Shared.Lib.UI.Support.Icons.Shell32Ex.ShellImageListSize.Jumbo, ref guil!, ref spiml);
+        var imageListIid = new Guid(IID_IImageList2);
+        MelsaRa.Shared.Lib.UI.Support.Icons.Shell32Ex.SHGetImageList(MelsaRa.Shared.Lib.UI.Support.Icons.Shell32Ex.ShellImageListSize.Jumbo, ref imageListIid!, ref spiml);
         nint hIcon = nint.Zero;
         spiml.GetIcon(iImage, 33/*ILD_TRANSPARENT | ILD_IMAGE*/, ref hIcon);
         return hIcon;

@@ -615,7 +615,7 @@ public sealed class DuplicatePlacesVM : ObservableObject
             : mode;
     }
 
-    private static string Bytes(long bytes) => Converter.ConvertBytes(bytes, digits: 2, abbrevalate: true) ?? string.Empty;
+    private static string Bytes(long bytes) => Converter.ConvertBytes(bytes, digits: 2, trimTrailingZeros: true) ?? string.Empty;
 
     private void Remember()
     {

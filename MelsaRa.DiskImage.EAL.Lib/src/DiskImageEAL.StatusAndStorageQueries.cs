@@ -343,20 +343,20 @@ namespace MelsaRa.DiskImage.EAL.Lib {
     /// <param name="globalScope">Defines whether the message has global scope.</param>
     private static int ProcessStatus(ulong message, ulong status, ulong largeStatus, string variable, bool globalScope) {
       // Structure containing all information for the current process.
-      DiskImageEALStatus deal = new DiskImageEALStatus(message, status, largeStatus, variable, globalScope);
+      DiskImageEALStatus engineStatus = new DiskImageEALStatus(message, status, largeStatus, variable, globalScope);
       // Provides an information for the calling process to decide about breaking the process.
       DiskImageEALStatus.ResultEnum? result = DiskImageEALStatus.ResultEnum.Success;
 
       // The module part of the message id picks the evaluator, e.g. 7003 goes to the image handler
       // and 18001 to the file system handler. An unknown module leaves the result at Success, so
       // the engine continues.
-      switch (deal.ModuleID) {
-        case (ulong)1: result = ProcessBasementStatus(deal); break;
-        case (ulong)5: result = ProcessSystemStatus(deal); break;
-        case (ulong)7: result = ProcessImageStatus(deal); break;
-        case (ulong)18: result = ProcessFsInterpreterStatus(deal); break;
-        case (ulong)25: result = ProcessBackupStatus(deal); break;
-        case (ulong)99: result = InternalStatus(deal); break;
+      switch (engineStatus.ModuleID) {
+        case (ulong)1: result = ProcessBasementStatus(engineStatus); break;
+        case (ulong)5: result = ProcessSystemStatus(engineStatus); break;
+        case (ulong)7: result = ProcessImageStatus(engineStatus); break;
+        case (ulong)18: result = ProcessFsInterpreterStatus(engineStatus); break;
+        case (ulong)25: result = ProcessBackupStatus(engineStatus); break;
+        case (ulong)99: result = InternalStatus(engineStatus); break;
       }
       // The enum value goes back to the engine as an int; only the file system handlers can return
       // anything other than Success.

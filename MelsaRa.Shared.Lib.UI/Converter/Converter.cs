@@ -14,19 +14,19 @@ public static class Converter
     /// <summary>
     /// The size with <paramref name="digits"/> decimals in the largest unit that keeps the value at
     /// 1 or above ("1.50 GB"); plain bytes have no decimals ("512 Bytes"). With
-    /// <paramref name="abbrevalate"/> the trailing zeros of the decimals are left out ("1.5 GB",
+    /// <paramref name="trimTrailingZeros"/> the trailing zeros of the decimals are left out ("1.5 GB",
     /// "2 GB"). A negative size gives null.
     /// </summary>
-    public static string? ConvertBytes(long bytes, int digits, bool abbrevalate)
+    public static string? ConvertBytes(long bytes, int digits, bool trimTrailingZeros)
     {
-        return bytes < 0 ? null : ConvertBytes((ulong)bytes, digits, abbrevalate);
+        return bytes < 0 ? null : ConvertBytes((ulong)bytes, digits, trimTrailingZeros);
     }
 
     /// <summary>The size with two decimals at most, trailing zeros left out ("1.5 GB").</summary>
     public static string? ConvertBytes(long bytes) => ConvertBytes(bytes, 2, true);
 
     /// <inheritdoc cref="ConvertBytes(long, int, bool)"/>
-    public static string? ConvertBytes(ulong bytes, int digits, bool abbrevalate)
+    public static string? ConvertBytes(ulong bytes, int digits, bool trimTrailingZeros)
     {
         digits = Math.Clamp(digits, 0, 15);
         int scale = ScaleOf(bytes, 0);
@@ -36,7 +36,7 @@ public static class Converter
         }
 
         double value = bytes / Math.Pow(1024, scale);
-        string format = abbrevalate ? "#,##0." + new string('#', digits) : "N" + digits.ToString(CultureInfo.InvariantCulture);
+        string format = trimTrailingZeros ? "#,##0." + new string('#', digits) : "N" + digits.ToString(CultureInfo.InvariantCulture);
         string text = value.ToString(format, CultureInfo.CurrentCulture);
         // Rounding can carry the value up to the next unit: 1023.996 KB with two decimals is
         // shown as 1 MB, not as 1,024.00 KB.

@@ -154,8 +154,8 @@ public sealed partial class UpdateManagerEngine : IDisposable
 
             try
             {
-                var files2 = CreatePackageFileInspector().InspectFiles(files, cancellationToken);
-                return EngineResult<IReadOnlyList<PackageFileInfo>>.Succeeded(files2, stopwatch.Elapsed, null);
+                var inspected = CreatePackageFileInspector().InspectFiles(files, cancellationToken);
+                return EngineResult<IReadOnlyList<PackageFileInfo>>.Succeeded(inspected, stopwatch.Elapsed, null);
             }
             catch (DismLayerException error)
             {

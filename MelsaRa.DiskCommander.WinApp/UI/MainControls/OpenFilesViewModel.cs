@@ -56,7 +56,7 @@ namespace MelsaRa.DiskCommander.WinApp.UI.MainControls
     /// </summary>
     internal static OpenFilesResult For(ResultPage page)
     {
-      return _ofPage.GetValue(page, a => new OpenFilesResult(a));
+      return ResultsByPage.GetValue(page, resultPage => new OpenFilesResult(resultPage));
     }
 
     /// <summary>
@@ -64,7 +64,7 @@ namespace MelsaRa.DiskCommander.WinApp.UI.MainControls
     /// </summary>
     internal static OpenFilesResult? Of(ResultPage? page)
     {
-      return (page is not null && _ofPage.TryGetValue(page, out OpenFilesResult result)) ? result : null;
+      return (page is not null && ResultsByPage.TryGetValue(page, out OpenFilesResult result)) ? result : null;
     }
 
     private OpenFilesResult(ResultPage page)
@@ -328,6 +328,6 @@ namespace MelsaRa.DiskCommander.WinApp.UI.MainControls
     private readonly object _cancellationLock = new ();
 
     // A ConditionalWeakTable, so a page's result lives only as long as the page itself.
-    static readonly ConditionalWeakTable<ResultPage, OpenFilesResult> _ofPage = new ();
+    static readonly ConditionalWeakTable<ResultPage, OpenFilesResult> ResultsByPage = new ();
   }
 }

@@ -4,7 +4,9 @@ using System.Collections.Generic;
 namespace MelsaRa.DiskStat.WinApp.Logic.Statistics;
 
 /// <summary>
-/// A snapshot of the per-category totals taken at CreationDate.
+/// What the files created on one calendar day (CreationDate, time of day dropped) add: their
+/// size on disk and count, in FileCategoryStatsList. An entry holds only that day's additions,
+/// not the totals up to that day.
 /// </summary>
 public class UsedSpaceStats
 {

@@ -91,10 +91,10 @@ namespace MelsaRa.SafeErase.Function.Tasks
 				}
 
 				context.DiskFinished(target.DiskId, error == 0, error);
-				var disk2 = target as DiskTarget;
-				_records.Add(new ErasureRecordEntry(target.DisplayName, disk2?.DiskName ?? string.Empty, disk2?.SerialNumber ?? string.Empty,
-					disk2?.StorageBusType ?? string.Empty, target.Size, context.Method.ToString(), passes.Count, start, DateTime.Now,
-					error == 0, error, disk2?.AssetTag, disk2?.Disposition, formatted));
+				var diskTarget = target as DiskTarget;
+				_records.Add(new ErasureRecordEntry(target.DisplayName, diskTarget?.DiskName ?? string.Empty, diskTarget?.SerialNumber ?? string.Empty,
+					diskTarget?.StorageBusType ?? string.Empty, target.Size, context.Method.ToString(), passes.Count, start, DateTime.Now,
+					error == 0, error, diskTarget?.AssetTag, diskTarget?.Disposition, formatted));
 			}
 		}
 

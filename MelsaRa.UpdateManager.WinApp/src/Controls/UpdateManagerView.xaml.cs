@@ -116,7 +116,7 @@ public partial class UpdateManagerView : System.Windows.Controls.UserControl, Me
     private MelsaRa.UpdateManager.WinApp.UI.Models.RunOutcome _lastOutcome;
     private MelsaRa.UpdateManager.WinApp.UI.Models.Notice _transientNotice;
     private System.Nullable<System.DateTimeOffset> _lastWuSearchUtc;
-    private System.Boolean _wuStale;
+    private bool _wuStale;
     private System.Action? _transientAction;
     private MelsaRa.UpdateManager.WinApp.UI.Models.Notice _notice;
     private MelsaRa.UpdateManager.WinApp.UI.Models.EmptyState _emptyState;
@@ -202,12 +202,12 @@ public partial class UpdateManagerView : System.Windows.Controls.UserControl, Me
     /// Any busy kind other than `None` counts as busy, including non-servicing work such as loading
     /// lists.
     /// </summary>
-    public System.Boolean IsBusy => _busy != MelsaRa.UpdateManager.WinApp.UI.Models.BusyKind.None;
+    public bool IsBusy => _busy != MelsaRa.UpdateManager.WinApp.UI.Models.BusyKind.None;
 
-    public System.Boolean IsServicing => MelsaRa.UpdateManager.WinApp.UI.Support.BusyKinds.IsServicing(_busy);
+    public bool IsServicing => MelsaRa.UpdateManager.WinApp.UI.Support.BusyKinds.IsServicing(_busy);
 
     /// <summary>Whether there's a (not yet unmounted) session image - the window asks before closing over it.</summary>
-    public System.Boolean HasSessionMount => _targets.Any(static target => target.IsSessionMount);
+    public bool HasSessionMount => _targets.Any(static target => target.IsSessionMount);
 
     public event System.EventHandler? BusyChanged;
 
@@ -399,8 +399,8 @@ public partial class UpdateManagerView : System.Windows.Controls.UserControl, Me
         }
     }
 
-    /// <summary>Loads the active tab's list - only when the step 1 view is shown, nothing runs and the target is available.</summary>
-    private void LoadTaskData(System.Boolean refresh = false)
+    /// <summary>Loads the active tab's list - only when the start step is shown, nothing runs and the target is available.</summary>
+    private void LoadTaskData(bool refresh = false)
     {
         // Loading needs an idle view, the start step, and a target that exists and is available.
         // Otherwise the call does nothing and the stale flags stay set for a later load.
