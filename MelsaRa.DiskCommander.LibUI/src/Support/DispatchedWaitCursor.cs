@@ -74,16 +74,9 @@ public class DispatchedWaitCursor : IDisposable
                         {
                             try
                             {
-                                // When no override was active before, the override is cleared;
-                                // otherwise the previous cursor is reapplied.
-                                if (_previousCursor != null)
-                                {
-                                    Mouse.OverrideCursor = _previousCursor;
-                                }
-                                else
-                                {
-                                    Mouse.OverrideCursor = null;
-                                }
+                                // The cursor from before is put back; with no override before,
+                                // that clears the override.
+                                Mouse.OverrideCursor = _previousCursor;
                             }
                             catch
                             {
