@@ -91,14 +91,8 @@ namespace MelsaRa.DiskCommander.WinApp.Main
                 Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
         }
 
-        private static T? AncestorOf<T>(DependencyObject? from) where T : class
-        {
-            while (from != null && from is not T)
-                from = from is Visual || from is System.Windows.Media.Media3D.Visual3D
-                    ? VisualTreeHelper.GetParent(from)
-                    : LogicalTreeHelper.GetParent(from);
-            return from as T;
-        }
+        private static T? AncestorOf<T>(DependencyObject? from) where T : DependencyObject
+            => MelsaRa.Shared.Lib.UI.Support.TreeSearch.FindAncestor<T>(from);
 
         internal void BindResultsSection()
         {

@@ -334,22 +334,17 @@ public partial class Content
 	/// <summary>Gets ancestor parent container (shallow not deep)</summary>
 	/// <typeparam name="T">Type of control</typeparam>
 	/// <param name="d">Control to search upward</param>
-	internal T GetParent<T>(DependencyObject d) where T : class
+	internal T GetParent<T>(DependencyObject d) where T : DependencyObject
 	{
-		while (d != null && d is not T)
-		{
-			d = d is Visual || d is System.Windows.Media.Media3D.Visual3D
-				? VisualTreeHelper.GetParent(d)
-				: LogicalTreeHelper.GetParent(d);
-		}
+		T found = MelsaRa.Shared.Lib.UI.Support.TreeSearch.FindAncestor<T>(d);
 
 		// Without a grid among the visual ancestors, the grid commands act on is returned instead.
-		if (d == null && typeof(T) == typeof(SortKeepingDataGrid))
+		if (found == null && typeof(T) == typeof(SortKeepingDataGrid))
 		{
 			return SelectedDataGrid as T;
 		}
 
-		return d as T;
+		return found;
 	}
 
 	/// <summary>True if tree view control has any rows selected.</summary>

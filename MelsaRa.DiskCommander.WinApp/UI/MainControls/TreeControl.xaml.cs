@@ -532,17 +532,8 @@ namespace MelsaRa.DiskCommander.WinApp.UI.MainControls
 				MainWindow.Instance?.DiskCommanderContent.HandlePreviewKeyDown([fo], e);
 		}
 
-		private T GetParent<T>(DependencyObject d) where T : class
-		{
-			while (d != null && d is not T)
-			{
-				d = d is Visual || d is System.Windows.Media.Media3D.Visual3D
-					? VisualTreeHelper.GetParent(d)
-					: LogicalTreeHelper.GetParent(d);
-			}
-
-			return d as T;
-		}
+		private T GetParent<T>(DependencyObject d) where T : DependencyObject
+			=> MelsaRa.Shared.Lib.UI.Support.TreeSearch.FindAncestor<T>(d);
 
 		#region Drag and Drop
 
