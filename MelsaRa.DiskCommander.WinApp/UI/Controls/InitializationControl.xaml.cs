@@ -18,10 +18,9 @@ public partial class InitializationControl : UserControl
     public static readonly RoutedEvent AddClickEvent = EventManager.RegisterRoutedEvent("AddClick", RoutingStrategy.Bubble, typeof(RoutedEventHandler), typeof(InitializationControl));
 
     /// <summary>
-    /// Tracks whether the AddClick accessor has been used; it is cleared once no handler added
-    /// through the accessor remains.
+    /// True while a handler added through the AddClick accessor remains, counted by addclick_count.
     /// </summary>
-    private bool addclick_subscribed = false;
+    private bool addclick_subscribed => addclick_count > 0;
 
     private int addclick_count = 0;
 
@@ -42,14 +41,12 @@ public partial class InitializationControl : UserControl
         {
             AddHandler(AddClickEvent, value);
             addclick_count++;
-            addclick_subscribed = true;
         }
         remove
         {
             RemoveHandler(AddClickEvent, value);
             if (addclick_count > 0)
                 addclick_count--;
-            addclick_subscribed = addclick_count > 0;
         }
     }
 
