@@ -557,13 +557,7 @@ namespace MelsaRa.DiskStat.WinApp
 
                     // Each ancestor's cached MarkedChildren may have changed. Walk up to the top
                     // so every tri-state checkbox on the path re-reads its value.
-                    FileObject p = Parent;
-                    while (p != null)
-                    {
-                        p._MarkedChildrenValid = false;
-                        p.RaisePropertyChanged(nameof(Marked));
-                        p = p.Parent;
-                    }
+                    Parent?.InvalidateMarkedChildren();
                 }
             }
         }
