@@ -113,8 +113,7 @@ namespace MelsaRa.DiskStat.WinApp.Logic {
       // Removing the entry when done lets a later call recheck the same path instead of
       // reusing the stored result; only this task's own entry is removed.
       task.ContinueWith(
-        t => ((ICollection<KeyValuePair<string, Task<string>>>)_pendingChecks).Remove(
-          new KeyValuePair<string, Task<string>>(filePath, t)),
+        t => _pendingChecks.TryRemove(new KeyValuePair<string, Task<string>>(filePath, t)),
         TaskContinuationOptions.ExecuteSynchronously);
       return task;
     }
