@@ -100,13 +100,9 @@ namespace MelsaRa.DiskStat.WinApp.UI.MainControls
             ExpandSubRoot(FileObject.Computer);
 
             var localDrives = ExpandSubRoot(FileObject.LocalDrives);
-            if (localDrives != null)
-            {
-                // ExpandSubRoot also returns a hidden container with no children, so a drive is
-                // selected only when there is at least one child.
-                if (localDrives.Items.Count == 0) localDrives = null;
-            }
-            if (localDrives != null)
+            // ExpandSubRoot also returns a hidden container with no children, so a drive is
+            // selected only when there is at least one child.
+            if (localDrives != null && localDrives.Items.Count > 0)
             {
                 var item = localDrives.Items.GetItemAt(0);
                 var container = TreeViewHelper.ContainerFromItem(this.TreeViewControl, item);
