@@ -48,6 +48,18 @@ public sealed class PackageListTests
     }
 
     [Fact]
+    public void APartiallyInstalledNewerPackageStillSupersedesTheOlderOne()
+    {
+        var resolved = SupersedenceResolver.Resolve(
+        [
+            PackageMapper.FromPackage(Listing[0]),
+            PackageMapper.FromPackage(Package(Listing[1].PackageName, DismPackageFeatureState.PartiallyInstalled)),
+        ]);
+
+        Assert.Equal(Listing[1].PackageName, resolved[0].SupersededBy);
+    }
+
+    [Fact]
     public void CumulativePackageLiftsTheKernelVersion()
     {
         var kernel = new OsVersionInfo { Version = new Version(10, 0, 19041, 1), Source = OsVersionSource.KernelFileVersion };

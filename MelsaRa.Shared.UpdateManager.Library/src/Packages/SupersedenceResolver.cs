@@ -20,7 +20,7 @@ internal static class SupersedenceResolver
             // removed entries and ones without a parsed version never win.
             if (update.Identity is not { Version: not null } identity
                 || update.State is not (PackageState.Installed or PackageState.Staged
-                    or PackageState.UninstallPending or PackageState.PartiallyUninstalled))
+                    or PackageState.UninstallPending or PackageState.PartiallyInstalled))
             {
                 continue;
             }
