@@ -104,7 +104,7 @@ namespace EventViewerNET {
                     // Byte arrays are decoded with Encoding.Default, which is UTF-8 on .NET.
                     return Encoding.Default.GetString(i.Value as byte[]);
                 } else {
-                    return i.Value.ToString();
+                    return i.Value?.ToString();
                 }
             }).ToArray());
             // When the formatted message is blank, the raw property values stand in as the
