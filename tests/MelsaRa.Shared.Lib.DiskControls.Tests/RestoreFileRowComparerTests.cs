@@ -5,8 +5,8 @@ namespace MelsaRa.Shared.Lib.DiskControls.Tests;
 
 public sealed class RestoreFileRowComparerTests
 {
-    private static RestoreFileRowViewModel Row(string path, bool folder = false, bool parent = false, bool selected = false) =>
-        new(new Node(path, folder, parent) { IsSelected = selected });
+    private static RestoreFileRowViewModel Row(string path, bool folder = false, bool parent = false, bool selected = false, DateTime? created = null) =>
+        new(new Node(path, folder, parent, created) { IsSelected = selected });
 
     [Theory]
     [InlineData(ListSortDirection.Ascending)]
@@ -40,12 +40,23 @@ public sealed class RestoreFileRowComparerTests
         Assert.True(comparer.Compare(one, off) > 0);
     }
 
-    private sealed class Node(string path, bool folder, bool parent) : IRestoreFileNode
+    [Fact]
+    public void The_creation_time_column_puts_a_row_without_a_date_on_one_side_in_both_orders()
+    {
+        var comparer = new RestoreFileRowComparer(ListSortDirection.Ascending, nameof(RestoreFileRowViewModel.CreationTime));
+        var none = Row(@"C:.txt");
+        var dated = Row(@"C:.txt", created: new DateTime(2020, 1, 1));
+
+        Assert.True(comparer.Compare(none, dated) < 0);
+        Assert.True(comparer.Compare(dated, none) > 0);
+    }
+
+    private sealed class Node(string path, bool folder, bool parent, DateTime? created) : IRestoreFileNode
     {
         public string Name => Path.GetFileName(path);
         public string? FullPath => path;
         public long Length => 0;
-        public DateTime? CreationTime => null;
+        public DateTime? CreationTime => created;
         public DateTime? ChildrenMaxCreationTime => null;
         public long ChildrenFilesLength => 0;
         public bool IsRoot => false;

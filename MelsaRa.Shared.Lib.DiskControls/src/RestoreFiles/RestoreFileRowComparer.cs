@@ -73,7 +73,7 @@ namespace MelsaRa.Shared.Lib.DiskControls.RestoreFiles
 						break;
 
 					case nameof(RestoreFileRowViewModel.CreationTime):
-						result = a.CreationTime == b.CreationTime ? 0 : a.CreationTime > b.CreationTime ? 1 : -1;
+						result = Nullable.Compare(a.CreationTime, b.CreationTime);
 						break;
 
 					case nameof(RestoreFileRowViewModel.FullPath):
