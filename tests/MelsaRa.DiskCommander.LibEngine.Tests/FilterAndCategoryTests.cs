@@ -147,4 +147,15 @@ public class FilterAndCategoryTests
         Assert.False(excluded.Exists(Path.Combine("C:", "Temporary", "b.txt")));
         Assert.False(excluded.Exists(""));
     }
+
+    [Fact]
+    public void FolderSet_AddedFromManyThreadsAtOnce_HoldsEachFolderOnce()
+    {
+        var set = new Engine.FolderSet();
+        var folders = Enumerable.Range(0, 2000).Select(i => "C:\\F" + i).ToArray();
+
+        Parallel.For(0, 8, _ => { foreach (var folder in folders) set.AddFolder(folder); });
+
+        Assert.Equal(folders.Length, set.Count);
+    }
 }

@@ -58,15 +58,15 @@ namespace MelsaRa.DiskCommander.LibEngine.Engine
         /// <returns>Index of the added folder in collection</returns>
         public int AddFolder(string folder)
         {
-            // The Contains/IndexOf check runs outside the lock, so the lock alone does not keep
-            // two concurrent callers from adding the same folder twice.
-            if (Contains(folder))
+            // The Contains/IndexOf check runs under the same lock as the Add, so two concurrent
+            // callers cannot add the same folder twice.
+            lock (ListLock)
             {
-                return IndexOf(folder);
-            }
-            else
-            {
-                lock (ListLock)
+                if (Contains(folder))
+                {
+                    return IndexOf(folder);
+                }
+                else
                 {
                     Add(folder);
 

@@ -151,18 +151,18 @@ namespace MelsaRa.DiskStat.LibEngine.Engine
         private readonly object ListLock = new object();
         public int AddFolder(string folder)
         {
-            // Only the Add is done under the lock; Contains and IndexOf run outside it.
-            if (this.Contains(folder))
+            // Contains, IndexOf and the Add all run under the lock.
+            lock (ListLock)
             {
-                return IndexOf(folder);
-            }
-            else
-            {
-                lock (ListLock)
+                if (this.Contains(folder))
+                {
+                    return IndexOf(folder);
+                }
+                else
                 {
                     Add(folder);
-                    // The index of the new item is valid only while nothing else is added between
-                    // the Add and the Count read.
+                    // The Count read follows the Add under the same lock, so it gives the new
+                    // item's index.
                     return Count - 1;
                 }
             }
