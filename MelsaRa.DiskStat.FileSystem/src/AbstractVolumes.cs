@@ -1,3 +1,4 @@
+using MelsaRa.Shared.FileSystem.Security;
 using MelsaRa.Shared.Lib.Base.Logging;
 using System.Security;
 
@@ -77,10 +78,13 @@ namespace MelsaRa.DiskStat.FileSystem
         /// <summary>
         /// Unlike InitDiskImageFiles, this extension test is case-sensitive. It returns true only
         /// if loading yields at least one drive. A null or empty list, or any other extension,
-        /// gives false.
+        /// gives false. The password is stored first, so the loaders below read with it.
         /// </summary>
         public static bool CheckPasswordValidity(string fullPath, SecureString password)
         {
+            if (password != null)
+                DiskImagePasswordManager.Instance.StorePassword(fullPath, password);
+
             if (fullPath.EndsWith(FileExtension_DiskImage))
             {
                 List<DiskImageDrive> list = DiskImageDrives.LoadOneImage(fullPath);
