@@ -87,12 +87,15 @@ namespace MelsaRa.DiskStat.FileSystem
 
             if (fullPath.EndsWith(FileExtension_DiskImage))
             {
-                List<DiskImageDrive> list = DiskImageDrives.LoadOneImage(fullPath);
+                // The drives are only counted, so the session they read through is closed at once.
+                List<DiskImageDrive> list = DiskImageDrives.LoadOneImage(fullPath, out _, out var imageInformation);
+                imageInformation?.Dispose();
                 return list != null && list.Count > 0;
             }
             else if (fullPath.EndsWith(FileExtension_FileBackup))
             {
-                List<DiskBackupDrive> list = DiskBackupDrives.LoadOneBackup(fullPath);
+                List<DiskBackupDrive> list = DiskBackupDrives.LoadOneBackup(fullPath, out _, out var backupInformation);
+                backupInformation?.Dispose();
                 return list != null && list.Count > 0;
             }
             return false;
