@@ -15,8 +15,8 @@ namespace MelsaRa.DiskCommander.WinApp.Logic.Duplicates
     /// <summary>
     /// Gruppiert Kandidaten gleicher Größe, bei denen mindestens einer auf einem entfernten
     /// Datenträger liegt. Je nach Einstellung des Ortes wird die dort gespeicherte SHA-256
-    /// übernommen, die entfernte Datei gelesen und gehasht oder nur Name und Größe verglichen.
-    /// Treffer nur nach Name und Größe gelten als wahrscheinlich, nicht als sicher.
+    /// übernommen, die entfernte Datei gelesen und gehasht oder nur Name, Größe und Änderungszeit verglichen.
+    /// Treffer nur nach Name, Größe und Änderungszeit gelten als wahrscheinlich, nicht als sicher.
     /// </summary>
     internal static class DuplicateRemoteMatcher
     {
@@ -120,19 +120,20 @@ namespace MelsaRa.DiskCommander.WinApp.Logic.Duplicates
                     groupedHere.UnionWith(members);
                 }
 
-                // Remote ohne Prüfsumme werden nur über Name und Größe zugeordnet und gelten
-                // deshalb als wahrscheinliche Treffer.
+                // Remote ohne Prüfsumme werden nur über Name, Größe und Änderungszeit zugeordnet und
+                // gelten deshalb als wahrscheinliche Treffer.
                 foreach (var namedGroup in remotesInEntry.Where(file => !objectHashes.ContainsKey(file))
                     .GroupBy(file => file.Name ?? string.Empty, StringComparer.OrdinalIgnoreCase))
                 {
-                    // Only the first free local with the same name becomes the anchor; further
-                    // locals with that name stay unmatched for this remote group.
+                    // Only the first free local with the same name and modified time becomes the
+                    // anchor; further locals with that name stay unmatched for this remote group.
                     FileObject? local = locals.FirstOrDefault(file => !groupedHere.Contains(file)
-                        && string.Equals(file.Name, namedGroup.Key, StringComparison.OrdinalIgnoreCase));
+                        && string.Equals(file.Name, namedGroup.Key, StringComparison.OrdinalIgnoreCase)
+                        && namedGroup.Any(remote => remote.LastWriteTimeUtc == file.LastWriteTimeUtc));
                     if (local == null)
                         continue;
 
-                    result.Add(new DuplicateGroup(local, new FileObjectCollection(namedGroup)) { IsProbable = true });
+                    result.Add(new DuplicateGroup(local, new FileObjectCollection(namedGroup.Where(remote => remote.LastWriteTimeUtc == local.LastWriteTimeUtc))) { IsProbable = true });
                     // Marking the local as used keeps a second name group (differing only in case)
                     // from claiming it again.
                     groupedHere.Add(local);
@@ -142,7 +143,7 @@ namespace MelsaRa.DiskCommander.WinApp.Logic.Duplicates
             return result;
         }
 
-        // Ohne Angabe des Ortes zählen nur Name und Größe.
+        // Ohne Angabe des Ortes zählen nur Name, Größe und Änderungszeit.
         private static DuplicateRemoteMode ModeOf(FileObject remote, DuplicateSearchScope? scope)
         {
             return scope?.PlaceOf(remote)?.RemoteMode ?? DuplicateRemoteMode.SizeAndName;

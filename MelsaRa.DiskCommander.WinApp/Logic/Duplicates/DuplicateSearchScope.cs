@@ -101,7 +101,7 @@ public sealed class DuplicateSearchScope
     public DuplicatePlace? PlaceOf(FileObject file) =>
         Places.Where(place => place.Contains(file)).OrderByDescending(place => place.Root.FullPath?.Length ?? 0).FirstOrDefault();
 
-    /// <summary>Flags a group (by its anchor) as matched by name and size only.</summary>
+    /// <summary>Flags a group (by its anchor) as matched by name, size and modified time only.</summary>
     public void MarkProbable(FileObject anchor) => _probable.AddOrUpdate(anchor, true);
 
     public bool IsProbable(FileObject anchor) => _probable.TryGetValue(anchor, out _);
@@ -133,7 +133,7 @@ public sealed class DuplicateGroup
     public FileObject Anchor { get; }
     public FileObjectCollection Copies { get; }
 
-    /// <summary>Matched by name and size only (remote places compared without content).</summary>
+    /// <summary>Matched by name, size and modified time only (remote places compared without content).</summary>
     public bool IsProbable { get; init; }
 }
 
