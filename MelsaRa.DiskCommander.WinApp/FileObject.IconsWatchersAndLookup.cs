@@ -579,6 +579,7 @@ public partial class FileObject : ObservableObject
 
     private void PerformProgressUpdate()
     {
+        RaisePropertiesChangedProgress();
         // Progress is passed only to a parent that is a sub-root; nodes further up are not
         // refreshed from here.
         if (Parent?.IsSubRoot == true)

@@ -421,7 +421,11 @@ namespace MelsaRa.DiskStat.WinApp
 
         public void RaisePropertiesChangedProgress()
         {
-
+            RaisePropertyChanged(nameof(IsProgressVisible));
+            RaisePropertyChanged(nameof(IsScanInProgress));
+            RaisePropertyChanged(nameof(FillGradeValue));
+            RaisePropertyChanged(nameof(ScanProgressValue));
+            RaisePropertyChanged(nameof(ScanProgressValueText));
         }
 
         /// <summary>
@@ -706,6 +710,7 @@ namespace MelsaRa.DiskStat.WinApp
 
         private void PerformProgressUpdate()
         {
+            RaisePropertiesChangedProgress();
             // Only a direct child of a sub-root passes the update upward, so the sub-root can
             // refresh its aggregate bar.
             if (Parent?.IsSubRoot == true)
