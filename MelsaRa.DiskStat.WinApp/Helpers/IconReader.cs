@@ -33,8 +33,11 @@ public static class IconReader
     private const uint LINK_OVERLAY_FLAG = 0x8000;
     private const uint SMALL_ICON_FLAG = 0x1;
     private const uint LARGE_ICON_FLAG = 0x0;
-    private const uint EXTRA_LARGE_ICON_FLAG = 0x2;
-    private const uint JUMBO_ICON_FLAG = 0x4;
+    // SHGetFileInfo has no flag for icons above the large size (0x2 is SHGFI_OPENICON, 0x4
+    // SHGFI_SHELLICONSIZE); extra-large and jumbo icons come from the system image list
+    // (IconHelperEx), so here they get the large icon.
+    private const uint EXTRA_LARGE_ICON_FLAG = LARGE_ICON_FLAG;
+    private const uint JUMBO_ICON_FLAG = LARGE_ICON_FLAG;
     private const uint FILE_ATTRIBUTE_DIRECTORY = 0x10;
     private const uint FILE_ATTRIBUTE_NORMAL = 0x80;
 
