@@ -895,6 +895,12 @@ namespace MelsaRa.DiskCommander.WinApp.Properties {
             }
         }
         
+        public static string Result_Security {
+            get {
+                return ResourceManager.GetString("Result_Security", resourceCulture);
+            }
+        }
+        
         public static string Result_SpaceAnalysis {
             get {
                 return ResourceManager.GetString("Result_SpaceAnalysis", resourceCulture);

@@ -334,6 +334,7 @@ public sealed class ResultPage : ObservableObject
                           ResultKind.FilesInUse => Resources.TabItem_OpenFiles,
                           ResultKind.Marked => Resources.Result_Marked,
                           ResultKind.Comparison => Resources.Crumb_Comparison,
+                          ResultKind.Security => Resources.Result_Security,
                           _ => string.Empty
                        };
 
