@@ -293,9 +293,9 @@ public static class TabItemVisibilityBehavior
             showDoNotAskAgain: true,
             allowSave: false);
 
-        // Saved whatever the answer. From then on the silent path always cancels, even if No was
-        // chosen here.
-        if (donotAskAgain)
+        // Saved only with a Yes: from then on the silent path always cancels, so a No must not be
+        // stored there.
+        if (donotAskAgain && result == MessageBoxResult.Yes)
             MelsaRa.DiskCommander.LibEngine.Configuration.SharedConfig.UserSettings.DoNotAskCancelAnalysis = true;
 
         // Any result other than Yes keeps the scan running.

@@ -307,8 +307,9 @@ public static class TabItemVisibilityBehavior
             MessageBoxImage.Question,
             showDoNotAskAgain: true, allowSave: false);
 
-        // The do-not-ask choice is saved even when the user answers No.
-        if (result.CheckBoxChecked)
+        // The do-not-ask choice is saved only with a Yes, because the stored setting means "cancel
+        // without asking".
+        if (result.CheckBoxChecked && result.Result == MessageBoxResult.Yes)
         {
             SharedConfig.UserSettings.DoNotAskCancelAnalysis = true;
         }
