@@ -19,8 +19,8 @@ namespace MelsaRa.DiskStat.WinApp.UI.Controls;
 public partial class FileTypeUsageControl : BaseControl
 {
     /// <summary>
-    /// Any change to Compact re-runs UpdateData, which reuses the cached groups when the category
-    /// count is unchanged.
+    /// Any change to Compact re-runs UpdateData, which reuses the cached groups when the object and
+    /// its category count are unchanged.
     /// </summary>
     private static void OnCompactChanged(DependencyObject target, DependencyPropertyChangedEventArgs e)
     {
@@ -46,6 +46,7 @@ public partial class FileTypeUsageControl : BaseControl
 
     // Cache for grouped data
     private List<FileTypeGroupStats>? _cachedGroupedStats;
+    private FileObject? _cachedFileObject;
     /// <summary>
     /// -1 never equals a real count, so after ClearData the next update always recomputes the
     /// groups.
@@ -124,6 +125,7 @@ public partial class FileTypeUsageControl : BaseControl
 
         // Check if we need to regenerate grouped stats
         if (_cachedGroupedStats != null &&
+            ReferenceEquals(_cachedFileObject, fileObject) &&
             _cachedFileCategoryStatsCount == fileCategoryStats.Count)
         {
             // Data unchanged - just reuse cached results
@@ -145,6 +147,7 @@ public partial class FileTypeUsageControl : BaseControl
         // Update cache with new data
         _cachedGroupedStats = groupedStats;
         _cachedFileCategoryStatsCount = fileCategoryStats.Count;
+        _cachedFileObject = fileObject;
 
         UpdateProgressBar(groupedStats);
         UpdateDataGrid(groupedStats);
@@ -421,6 +424,7 @@ public partial class FileTypeUsageControl : BaseControl
         // Invalidate cache
         _cachedGroupedStats = null;
         _cachedFileCategoryStatsCount = -1;
+        _cachedFileObject = null;
     }
 
     /// <summary>
