@@ -220,13 +220,13 @@ namespace MelsaRa.DiskStat.WinApp.UI.MainControls
         /// </summary>
         private async Task ScanForCleanableItems()
         {
+            CancellationToken cancellationToken = CancellationToken.None;
             try
             {
                 // Cancel any previous operation
                 CancelCurrentOperation();
 
                 // Create new cancellation token
-                CancellationToken cancellationToken;
                 lock (_cancellationLock)
                 {
                     _cancellationTokenSource = new CancellationTokenSource();
@@ -303,13 +303,23 @@ namespace MelsaRa.DiskStat.WinApp.UI.MainControls
             }
             finally
             {
-                IsScanning = false;
-                ScanProgress = string.Empty;
+                // A scan replaced by a newer one leaves the UI to that newer scan.
+                bool isCurrentScan;
+                lock (_cancellationLock)
+                {
+                    isCurrentScan = _cancellationTokenSource == null || _cancellationTokenSource.Token == cancellationToken;
+                }
 
-                // Return UI buttons to default state
-                bool hasItems = CleanableItems.Count > 0;
-                // Export is enabled only when the scan left at least one item.
-                MainControlHeader.SetButtonState(cancelVisible: false, isAnalyzed: hasItems);
+                if (isCurrentScan)
+                {
+                    IsScanning = false;
+                    ScanProgress = string.Empty;
+
+                    // Return UI buttons to default state
+                    bool hasItems = CleanableItems.Count > 0;
+                    // Export is enabled only when the scan left at least one item.
+                    MainControlHeader.SetButtonState(cancelVisible: false, isAnalyzed: hasItems);
+                }
             }
         }
 
