@@ -87,6 +87,31 @@ public sealed class DiskStatTests : IDisposable
     }
 
     [Fact]
+    public void TheDiskCleanerFindsTheRecycleBinOldLogsAndThumbnailsInTheChosenRoot()
+    {
+        string bin = Directory.CreateDirectory(Path.Combine(_dir, "$Recycle.Bin", "S-1-5-21")).FullName;
+        File.WriteAllBytes(Path.Combine(bin, "$R1.txt"), new byte[400]);
+        string oldLog = Path.Combine(_dir, "setup.log");
+        File.WriteAllBytes(oldLog, new byte[70]);
+        File.SetLastWriteTime(oldLog, DateTime.Now.AddDays(-45));
+        File.WriteAllBytes(Path.Combine(_dir, "new.log"), new byte[5]);
+        File.WriteAllBytes(Path.Combine(_dir, "Thumbs.db"), new byte[20]);
+
+        var classifier = new CleanableItemClassifier();
+        var items = classifier.ScanForCleanableItems(_dir);
+
+        var recycleBin = Assert.Single(items, item => item.Category == CleanableItemCategory.RecycleBin);
+        Assert.Equal(Path.Combine(_dir, "$Recycle.Bin"), recycleBin.FullPath);
+        Assert.Equal(400, recycleBin.SizeOnDisk);
+        Assert.Equal(oldLog, Assert.Single(items, item => item.Category == CleanableItemCategory.LogFiles).FullPath);
+        Assert.Equal(20, Assert.Single(items, item => item.Category == CleanableItemCategory.ThumbnailCache).SizeOnDisk);
+
+        var found = new List<CleanableItem>();
+        classifier.ScanForCleanableItems(_dir, null, found.Add);
+        Assert.Equal(items.Select(item => item.FullPath), found.Select(item => item.FullPath));
+    }
+
+    [Fact]
     public void TheDiskCleanerFindsTheCacheInsideEachBrowserProfile()
     {
         string local = Directory.CreateDirectory(Path.Combine(_dir, "local")).FullName;

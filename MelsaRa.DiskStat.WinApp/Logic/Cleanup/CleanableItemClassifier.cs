@@ -25,7 +25,8 @@ public class CleanableItemClassifier
         // Get common system paths
         var tempPath = Path.GetTempPath();
         // These folders are resolved once at construction, so every pattern holds an absolute path
-        // for the current user and machine.
+        // for the current user and machine, except the recycle bin, log and Thumbs.db patterns,
+        // which are relative to the scanned root.
         var windowsPath = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
         var userProfilePath = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         var localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
@@ -281,7 +282,7 @@ public class CleanableItemClassifier
                 // finished. The value reaches 100 only in the final call.
                 progressCallback?.Invoke(processedPatterns * 100 / totalPatterns, pattern.Description);
 
-                var items = FindMatchingItems(pattern, normalizedRootPath);
+                var items = FindMatchingItems(pattern, rootPath);
                 cleanableItems.AddRange(items);
             }
             catch (Exception)
@@ -340,7 +341,7 @@ public class CleanableItemClassifier
                 // share done before this pattern starts.
                 progressCallback?.Invoke(processedPatterns * 100 / totalPatterns, pattern.Description);
 
-                FindMatchingItems(pattern, normalizedRootPath, itemFoundCallback, cancellationToken);
+                FindMatchingItems(pattern, rootPath, itemFoundCallback, cancellationToken);
             }
             catch (Exception)
             {
@@ -374,21 +375,22 @@ public class CleanableItemClassifier
             }
             else
             {
-                // For direct paths, just check if they exist
-                if (pattern.IsDirectory && Directory.Exists(pattern.PathPattern))
+                // For direct paths, just check if they exist; a relative one lies in the root
+                var path = Path.Combine(rootPath, pattern.PathPattern);
+                if (pattern.IsDirectory && Directory.Exists(path))
                 {
-                    var directoryInfo = CreateCleanableItemFromDirectory(pattern.PathPattern, pattern.Category,
+                    var directoryInfo = CreateCleanableItemFromDirectory(path, pattern.Category,
                         pattern.RiskLevel, pattern.Description);
                     if (directoryInfo != null && (pattern.CustomMatcher == null ||
-                                                  pattern.CustomMatcher(pattern.PathPattern)))
+                                                  pattern.CustomMatcher(path)))
                         items.Add(directoryInfo);
                 }
-                else if (!pattern.IsDirectory && File.Exists(pattern.PathPattern))
+                else if (!pattern.IsDirectory && File.Exists(path))
                 {
-                    var fileInfo = CreateCleanableItemFromFile(pattern.PathPattern, pattern.Category, pattern.RiskLevel,
+                    var fileInfo = CreateCleanableItemFromFile(path, pattern.Category, pattern.RiskLevel,
                         pattern.Description);
                     if (fileInfo != null && (pattern.CustomMatcher == null ||
-                                             pattern.CustomMatcher(pattern.PathPattern)))
+                                             pattern.CustomMatcher(path)))
                         items.Add(fileInfo);
                 }
             }
@@ -420,21 +422,22 @@ public class CleanableItemClassifier
             }
             else
             {
-                // For direct paths, just check if they exist
-                if (pattern.IsDirectory && Directory.Exists(pattern.PathPattern))
+                // For direct paths, just check if they exist; a relative one lies in the root
+                var path = Path.Combine(rootPath, pattern.PathPattern);
+                if (pattern.IsDirectory && Directory.Exists(path))
                 {
-                    var directoryInfo = CreateCleanableItemFromDirectory(pattern.PathPattern, pattern.Category,
+                    var directoryInfo = CreateCleanableItemFromDirectory(path, pattern.Category,
                         pattern.RiskLevel, pattern.Description);
                     if (directoryInfo != null && (pattern.CustomMatcher == null ||
-                                                  pattern.CustomMatcher(pattern.PathPattern)))
+                                                  pattern.CustomMatcher(path)))
                         itemFoundCallback?.Invoke(directoryInfo);
                 }
-                else if (!pattern.IsDirectory && File.Exists(pattern.PathPattern))
+                else if (!pattern.IsDirectory && File.Exists(path))
                 {
-                    var fileInfo = CreateCleanableItemFromFile(pattern.PathPattern, pattern.Category, pattern.RiskLevel,
+                    var fileInfo = CreateCleanableItemFromFile(path, pattern.Category, pattern.RiskLevel,
                         pattern.Description);
                     if (fileInfo != null && (pattern.CustomMatcher == null ||
-                                             pattern.CustomMatcher(pattern.PathPattern)))
+                                             pattern.CustomMatcher(path)))
                         itemFoundCallback?.Invoke(fileInfo);
                 }
             }
@@ -457,8 +460,8 @@ public class CleanableItemClassifier
         {
             // The pattern splits at its wildcard segment. Example: "...\Prefetch\*.pf" gives base
             // "...\Prefetch" and search "*.pf"; segments after the wildcard are appended to each
-            // match. A pattern with no directory part has an empty base and yields no matches.
-            SplitWildcardPattern(pattern.PathPattern, out var basePath, out var searchPattern, out var remainder);
+            // match. A pattern with no directory part, like "*.log", has the scanned root as base.
+            SplitWildcardPattern(Path.Combine(rootPath, pattern.PathPattern), out var basePath, out var searchPattern, out var remainder);
 
             if (string.IsNullOrEmpty(basePath) || !Directory.Exists(basePath))
                 return items;
@@ -513,7 +516,7 @@ public class CleanableItemClassifier
             if (cancellationToken.IsCancellationRequested)
                 return;
 
-            SplitWildcardPattern(pattern.PathPattern, out var basePath, out var searchPattern, out var remainder);
+            SplitWildcardPattern(Path.Combine(rootPath, pattern.PathPattern), out var basePath, out var searchPattern, out var remainder);
 
             if (string.IsNullOrEmpty(basePath) || !Directory.Exists(basePath))
                 return;
@@ -719,15 +722,16 @@ public class CleanableItemClassifier
         if (string.IsNullOrEmpty(pattern.PathPattern))
             return false;
 
-        // Normalize both paths for comparison
-        var normalizedPattern = NormalizePath(pattern.PathPattern);
+        // Normalize both paths for comparison; a relative pattern lies in the root
+        var patternPath = Path.Combine(normalizedRootPath, pattern.PathPattern);
+        var normalizedPattern = NormalizePath(patternPath);
 
         // For wildcard patterns, check the directory part only
         if (pattern.PathPattern.Contains("*"))
         {
             // For a wildcard, only the folder part decides scope, because the wildcard segment
             // names no real folder.
-            var basePath = Path.GetDirectoryName(pattern.PathPattern) ?? string.Empty;
+            var basePath = Path.GetDirectoryName(patternPath) ?? string.Empty;
             normalizedPattern = NormalizePath(basePath);
         }
 
