@@ -625,11 +625,11 @@ namespace MelsaRa.DiskStat.WinApp
 
             try
             {
-                // Once both sizes are cached and no update is forced, the cached values come back
-                // as they are rather than as differences.
+                // Once both sizes are cached and no update is forced, they are kept and no
+                // difference is reported.
                 if (_Size != null && _SizeOnDisk != null && !forceUpdate)
                 {
-                    return (_SizeOnDisk.Value, _Size.Value);
+                    return (0, 0);
                 }
 
                 // Reparse points always count as zero bytes, so linked content adds nothing to
